@@ -1,0 +1,10 @@
+namespace Elwig.Helpers {
+    /// <summary>
+    /// Bucket area commitment totals: area, obligation and right.
+    /// </summary>
+    public record struct AreaCmtBucket(
+        int Area,
+        int Obligation,
+        int Right
+    );
+}
