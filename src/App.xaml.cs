@@ -22,6 +22,7 @@ namespace Elwig;
 public partial class App : Application
 {
     public static new App Current => (App)Application.Current;
+    public static Dispatcher MainDispatcher => Current.Dispatcher;
 
     public static readonly string DataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Elwig");
     public static readonly string MailsPath = Path.Combine(DataPath, "mails");
@@ -466,7 +467,7 @@ public partial class App : Application
             // program has to restart and is shut down forcibly.
             await Task.Run(async () =>
             {
-                await Export.Database.Import(filename, keys);
+                await Helpers.Export.Database.Import(filename, keys);
             });
             InteractionService.ShowInformation("Datenbank ersetzen", "Das Ersetzen war erfolgreich!\n\nBitte starten Sie Elwig neu!");
             ShutdownNow();
