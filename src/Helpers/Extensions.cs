@@ -132,7 +132,7 @@ namespace Elwig.Helpers {
         /// Tries passwords in order. The first one that opens and fully reads every entry wins, and
         /// any exception counts as a miss. An empty sequence throws.
         /// </summary>
-        public async static Task<ReadOnlyMemory<char>> FindPassword(this System.IO.Compression.ZipArchive zip, IEnumerable<ReadOnlyMemory<char>> passwords) {
+        public async static Task<ReadOnlyMemory<char>> FindPassword(this ICSharpCode.SharpZipLib.Zip.ZipFile zip, IEnumerable<ReadOnlyMemory<char>> passwords) {
             foreach (ReadOnlyMemory<char> pwd in passwords) {
                 try {
                     await zip.CheckIntegrity(pwd);
@@ -142,9 +142,9 @@ namespace Elwig.Helpers {
             throw new ApplicationException("Kein passendes Passwort gefunden");
         }
 
-        public async static Task<ReadOnlyMemory<char>> CheckIntegrity(this System.IO.Compression.ZipArchive zip, IEnumerable<ReadOnlyMemory<char>> passwords) {
+        public async static Task<ReadOnlyMemory<char>> CheckIntegrity(this ICSharpCode.SharpZipLib.Zip.ZipFile zip, IEnumerable<ReadOnlyMemory<char>> passwords) {
             // Unencrypted archives return the default (empty) password.
-            if (zip.Entries.Any(e => e.IsEncrypted)) {
+            if (zip.Cast<ICSharpCode.SharpZipLib.Zip.ZipEntry>().Any(e => e.IsCrypted)) {
                 return await zip.FindPassword(passwords);
             }
 
@@ -152,12 +152,12 @@ namespace Elwig.Helpers {
             return default;
         }
 
-        public async static Task CheckIntegrity(this System.IO.Compression.ZipArchive zip, ReadOnlyMemory<char> password = default) {
-            var buffer = new byte[8192];
-            foreach (var entry in zip.Entries) {
-                using var s = await entry.OpenAsync(password.Span);
-                while (await s.ReadAsync(buffer) > 0) ;
-            }
+        public async static Task CheckIntegrity(this ICSharpCode.SharpZipLib.Zip.ZipFile zip, ReadOnlyMemory<char> password = default) {
+            // .NET 10 reads no encrypted zip entries, SharpZipLib does; TestArchive reads every entry
+            // and checks its CRC.
+            zip.Password = password.IsEmpty ? null : new string(password.Span);
+            if (!await Task.Run(() => zip.TestArchive(true)))
+                throw new InvalidDataException("Fehlerhaftes Archiv oder falsches Passwort");
         }
 
         public async static Task ExecuteBatch(this Microsoft.Data.Sqlite.SqliteConnection cnx, string sql) {
@@ -249,17 +249,17 @@ namespace Elwig.Helpers {
             }
         }
 
-        public static void AddToolTipCell(this Grid grid, string? text, int row, int col, int colSpan = 1, bool bold = false, bool alignRight = false, bool alignCenter = false, Brush? color = null) {
+        public static void AddToolTipCell(this Grid grid, string? text, int row, int col, int colspan = 1, bool bold = false, bool right = false, bool alignCenter = false, Brush? color = null) {
             var tb = new TextBlock() { Text = text };
             // Right alignment wins if both flags are set.
-            tb.TextAlignment = alignRight ? TextAlignment.Right : alignCenter ? TextAlignment.Center : TextAlignment.Left;
+            tb.TextAlignment = right ? TextAlignment.Right : alignCenter ? TextAlignment.Center : TextAlignment.Left;
             // Rows are laid out by top margin rather than Grid.Row, so every cell sits in grid row
             // 0. For example, row 3 is pushed down 36 units.
             tb.Margin = new Thickness(0, 12 * row, 0, 0);
             tb.FontWeight = bold ? FontWeights.Bold : FontWeights.Normal;
             if (color is not null) tb.Foreground = color;
             tb.SetValue(Grid.ColumnProperty, col);
-            tb.SetValue(Grid.ColumnSpanProperty, colSpan);
+            tb.SetValue(Grid.ColumnSpanProperty, colspan);
             grid.Children.Add(tb);
         }
 
