@@ -4,17 +4,17 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Elwig.Models.Dtos;
 
-public class AreaComUnderDeliveryData : DataTable<AreaComUnderDeliveryRow>
+public class AreaCmtUnderDeliveryData : DataTable<AreaCmtUnderDeliveryRow>
 {
-    public AreaComUnderDeliveryData(IEnumerable<AreaComUnderDeliveryRow> rows, int year)
+    public AreaCmtUnderDeliveryData(IEnumerable<AreaCmtUnderDeliveryRow> rows, int year)
         : base("Unterlieferungen FB", $"Unterlieferungen laut Flächenbindungen {year}", rows, FieldNames) {}
 
-    public static async Task<AreaComUnderDeliveryData> ForSeason(DbSet<AreaComUnderDeliveryRowSingle> table, int year)
+    public static async Task<AreaCmtUnderDeliveryData> ForSeason(DbSet<AreaCmtUnderDeliveryRowSingle> table, int year)
     {
         // Rows come back ordered by MgNr then bucket, so each group keeps its buckets in that
         // order and the parallel arrays in a member's row line up index by index.
         var rows = (await FromDbSet(table, year))
-            .GroupBy(r => r.MgNr, (k, g) => new AreaComUnderDeliveryRow(g));
+            .GroupBy(r => r.MgNr, (k, g) => new AreaCmtUnderDeliveryRow(g));
         return new(rows, year);
     }
 
@@ -22,7 +22,7 @@ public class AreaComUnderDeliveryData : DataTable<AreaComUnderDeliveryRow>
     /// The inner JOIN on v_under_delivery means only buckets that appear there are listed; a member
     /// with no such bucket gets no row at all.
     /// </summary>
-    private static async Task<IEnumerable<AreaComUnderDeliveryRowSingle>> FromDbSet(DbSet<AreaComUnderDeliveryRowSingle> table, int year)
+    private static async Task<IEnumerable<AreaCmtUnderDeliveryRowSingle>> FromDbSet(DbSet<AreaCmtUnderDeliveryRowSingle> table, int year)
         => await table.FromSql($"""
             SELECT m.mgnr, m.name AS name_1,
                    COALESCE(m.prefix || ' ', '') || m.given_name ||
@@ -44,21 +44,21 @@ public class AreaComUnderDeliveryData : DataTable<AreaComUnderDeliveryRow>
     /// </summary>
     private static readonly (string, string, string?, int)[] FieldNames =
     [
-        (nameof(AreaComUnderDeliveryRow.MgNr), "MgNr.", null, 12),
-        (nameof(AreaComUnderDeliveryRow.Name1), "Name", null, 40),
-        (nameof(AreaComUnderDeliveryRow.Name2), "Vorname", null, 40),
-        (nameof(AreaComUnderDeliveryRow.Address), "Adresse", null, 60),
-        (nameof(AreaComUnderDeliveryRow.Plz), "PLZ", null, 10),
-        (nameof(AreaComUnderDeliveryRow.Locality), "Ort", null, 60),
-        (nameof(AreaComUnderDeliveryRow.VtrgIds), "Vertrag", null, 14),
-        (nameof(AreaComUnderDeliveryRow.Areas), "Fläche", "m²", 16),
-        (nameof(AreaComUnderDeliveryRow.DeliveryObligations), "Lieferpflicht", "kg", 22),
-        (nameof(AreaComUnderDeliveryRow.Weights), "Geliefert", "kg", 22),
-        (nameof(AreaComUnderDeliveryRow.UnderDeliveries), "Unterliefert", "kg|%", 34),
+        (nameof(AreaCmtUnderDeliveryRow.MgNr), "MgNr.", null, 12),
+        (nameof(AreaCmtUnderDeliveryRow.Name1), "Name", null, 40),
+        (nameof(AreaCmtUnderDeliveryRow.Name2), "Vorname", null, 40),
+        (nameof(AreaCmtUnderDeliveryRow.Address), "Adresse", null, 60),
+        (nameof(AreaCmtUnderDeliveryRow.Plz), "PLZ", null, 10),
+        (nameof(AreaCmtUnderDeliveryRow.Locality), "Ort", null, 60),
+        (nameof(AreaCmtUnderDeliveryRow.VtrgIds), "Vertrag", null, 14),
+        (nameof(AreaCmtUnderDeliveryRow.Areas), "Fläche", "m²", 16),
+        (nameof(AreaCmtUnderDeliveryRow.DeliveryObligations), "Lieferpflicht", "kg", 22),
+        (nameof(AreaCmtUnderDeliveryRow.Weights), "Geliefert", "kg", 22),
+        (nameof(AreaCmtUnderDeliveryRow.UnderDeliveries), "Unterliefert", "kg|%", 34),
     ];
 }
 
-public class AreaComUnderDeliveryRow
+public class AreaCmtUnderDeliveryRow
 {
     public int MgNr;
     public string Name1;
@@ -85,7 +85,7 @@ public class AreaComUnderDeliveryRow
     /// Expects a non-empty group of rows for one member; First() throws on an empty sequence.
     /// Member fields are taken from the first row only.
     /// </summary>
-    public AreaComUnderDeliveryRow(IEnumerable<AreaComUnderDeliveryRowSingle> rows)
+    public AreaCmtUnderDeliveryRow(IEnumerable<AreaCmtUnderDeliveryRowSingle> rows)
     {
         var r = rows.First();
         this.MgNr = r.MgNr;
@@ -103,7 +103,7 @@ public class AreaComUnderDeliveryRow
 }
 
 [Keyless]
-public class AreaComUnderDeliveryRowSingle
+public class AreaCmtUnderDeliveryRowSingle
 {
     [Column("mgnr")] public int MgNr { get; set; }
     [Column("name_1")] public required string Name1 { get; set; }

@@ -59,6 +59,13 @@ public partial class OverUnderDeliveryData : DataTable<OverUnderDeliveryRow> {
         : base("Über-Unterlieferungen", $"Über- und Unterlieferungen laut gezeichneten Geschäftsanteilen {year}", rows, FieldNames) {
     }
 
+    /// <summary>
+    /// The table of one colour: "R" red, "W" white.
+    /// </summary>
+    public OverUnderDeliveryData(IEnumerable<OverUnderDeliveryRow> rows, int year, string colour)
+        : base($"Über-Unterlieferungen {colour}", $"Über- und Unterlieferungen laut gezeichneten Geschäftsanteilen {(colour == "R" ? "Rot" : "Weiß")} {year}", rows, colour == "R" ? FieldNamesRed : FieldNamesWhite) {
+    }
+
     public static async Task<(OverUnderDeliveryData, OverUnderDeliveryData, OverUnderDeliveryData)> ForSeason(DbSet<OverUnderDeliveryRow> table, int year)
     {
         // Each member is paired with the season row of the requested year, so every member

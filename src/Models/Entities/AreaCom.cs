@@ -8,11 +8,11 @@ namespace Elwig.Models.Entities;
 
 /// <summary>
 /// One row per revision of a contract. FbNr and RevNr together form the key, and FbNr links to
-/// AreaComContract.
+/// AreaCmtContract.
 /// </summary>
 [Table("area_commitment")]
 [PrimaryKey(nameof(FbNr), nameof(RevNr))]
-public class AreaCom
+public class AreaCmt
 {
     [Column("fbnr")]
     public int FbNr { get; set; }
@@ -90,11 +90,11 @@ public class AreaCom
     }
 
     [ForeignKey(nameof(FbNr))]
-    public virtual AreaComContract Contract { get; private set; } = null!;
+    public virtual AreaCmtContract Contract { get; private set; } = null!;
     [ForeignKey(nameof(MgNr))]
     public virtual Member Member { get; private set; } = null!;
     [ForeignKey(nameof(VtrgId))]
-    public virtual AreaComType AreaComType { get; private set; } = null!;
+    public virtual AreaCmtType AreaCmtType { get; private set; } = null!;
     /// <summary>
     /// The type is nullable because CultId may be null, so WineCult has no value then.
     /// </summary>
@@ -107,7 +107,7 @@ public class AreaCom
 /// </summary>
 [Table("area_commitment_contract")]
 [PrimaryKey(nameof(FbNr))]
-public class AreaComContract
+public class AreaCmtContract
 {
     [Column("fbnr")]
     public int FbNr { get; set; }
@@ -166,14 +166,14 @@ public class AreaComContract
     /// </summary>
     [ForeignKey($"{nameof(KgNr)}, {nameof(RdNr)}")]
     public virtual WbRd? Rd { get; private set; } = null!;
-    [InverseProperty(nameof(AreaCom.Contract))]
-    public virtual ICollection<AreaCom> Revisions { get; private set; } = null!;
+    [InverseProperty(nameof(AreaCmt.Contract))]
+    public virtual ICollection<AreaCmt> Revisions { get; private set; } = null!;
 
     /// <summary>
     /// Takes the revision with the highest RevNr. It is null when Revisions is empty.
     /// </summary>
     [NotMapped]
-    public AreaCom? Latest => Revisions.OrderBy(r => r.RevNr).LastOrDefault();
+    public AreaCmt? Latest => Revisions.OrderBy(r => r.RevNr).LastOrDefault();
     /// <summary>
     /// A single revision with no YearFrom makes the whole contract open-ended at the start, so the
     /// result is null rather than the smallest year.

@@ -12,7 +12,7 @@ namespace Elwig.Models.Entities;
 [Table("area_commitment_type")]
 [PrimaryKey(nameof(VtrgId))]
 [Index(nameof(SortId), nameof(AttrId), nameof(Discriminator), IsUnique = true)]
-public class AreaComType
+public class AreaCmtType
 {
     [Column("vtrgid")]
     public required string VtrgId { get; set; }
