@@ -112,28 +112,28 @@ public static class Extensions
 	/// <summary>
 	/// Document margins take effect only for content laid out after they are set.
 	/// </summary>
-	public static void SetTopMarginMM(this Document element, float top)
+	public static void SetTopMarginMM(this iText.Layout.Document element, float top)
 	{
 		element.SetTopMargin(top * MM_TO_PT);
 	}
 
-	public static void SetRightMarginMM(this Document element, float right)
+	public static void SetRightMarginMM(this iText.Layout.Document element, float right)
 	{
 		element.SetRightMargin(right * MM_TO_PT);
 	}
 
-	public static void SetBottomMarginMM(this Document element, float bottom)
+	public static void SetBottomMarginMM(this iText.Layout.Document element, float bottom)
 	{
 		element.SetBottomMargin(bottom * MM_TO_PT);
 	}
 
 
-	public static void SetLeftMarginMM(this Document element, float left)
+	public static void SetLeftMarginMM(this iText.Layout.Document element, float left)
 	{
 		element.SetLeftMargin(left * MM_TO_PT);
 	}
 
-	public static void SetMarginsMM(this Document element, float top, float right, float bottom, float left)
+	public static void SetMarginsMM(this iText.Layout.Document element, float top, float right, float bottom, float left)
 	{
 		element.SetMargins(top * MM_TO_PT, right * MM_TO_PT, bottom * MM_TO_PT,
 			left * MM_TO_PT);
