@@ -79,11 +79,11 @@ public class CreditNoteDeliveryData : DataTable<CreditNoteDeliveryRow>
         return await table.FromSql($"""
             SELECT d.year, c.tgnr, v.avnr, d.mgnr, d.did, d.lsnr, d.dpnr, d.weight, d.modifiers,
                    b.bktnr, d.sortid, b.discr, b.value, pb.price, pb.amount, p.net_amount, p.amount AS total_amount,
-                   s.name AS variety, s.type AS type, a.name AS attribute, c.name AS cultivation, q.qualid AS qualid, q.name AS quality_level, d.oe, d.kmw, d.net_weight
+                   s.name AS variety, s.type AS type, a.name AS attribute, k.name AS cultivation, q.qualid AS qualid, q.name AS quality_level, d.oe, d.kmw, d.net_weight
             FROM v_delivery d
                 JOIN wine_variety s ON s.sortid = d.sortid
                 LEFT JOIN wine_attribute a ON a.attrid = d.attrid
-                LEFT JOIN wine_cultivation c ON c.cultid = d.cultid
+                LEFT JOIN wine_cultivation k ON k.cultid = d.cultid
                 JOIN wine_quality_level q ON q.qualid = d.qualid
                 LEFT JOIN delivery_part_bucket b ON (b.year, b.did, b.dpnr) = (d.year, d.did, d.dpnr)
                 LEFT JOIN payment_variant v ON v.year = d.year

@@ -1,0 +1,53 @@
+using System.Text.Json;
+using Elwig.Helpers.Billing;
+
+namespace Elwig.Tests.Billing;
+
+public class BillingDataTests {
+
+    [Theory]
+    [InlineData("[]")]
+    [InlineData("{\"mode\": \"other\"}")]
+    [InlineData("{\"payment\": {\"GV\": \"0.50\"}}")]
+    [InlineData("{\"unknown\": 1}")]
+    [InlineData("{\"curves\": [{\"id\": 1, \"mode\": \"oe\", \"data\": {\"x\": 1}}]}")]
+    [InlineData("{\"payment\": ")]
+    public void FromJson_RefusesInvalidData(string json) {
+        Assert.ThrowsAny<Exception>(() => BillingData.FromJson(json));
+    }
+
+    [Fact]
+    public void Setters_WriteIntoData() {
+        var data = BillingData.FromJson("{}");
+        data.ConsiderDelieryModifiers = true;
+        data.ConsiderTotalPenalty = true;
+        data.NetWeightModifier = 0.03;
+        var saved = BillingData.FromJson(JsonSerializer.Serialize(data.Data));
+        Assert.True(saved.ConsiderDelieryModifiers);
+        Assert.True(saved.ConsiderTotalPenalty);
+        Assert.False(saved.ConsiderContractPenalties);
+        Assert.Equal(0.03, saved.NetWeightModifier);
+        Assert.Equal(0, saved.GrossWeightModifier);
+        saved.ConsiderDelieryModifiers = false;
+        saved.NetWeightModifier = 0;
+        Assert.Equal("{\"consider_total_penalty\":true}", JsonSerializer.Serialize(saved.Data));
+    }
+
+    [Fact]
+    public void GetPrice_MapsCurvesAndFallbacks() {
+        var data = BillingData.FromJson("""
+            {"mode": "elwig", "version": 1,
+             "payment": {"GV": "curve:1", "GV/K": 0.80, "GV-BIO": 0.90},
+             "quality": {"WEI": 0.10},
+             "curves": [{"id": 1, "mode": "oe", "data": {"70oe": 0.40, "80oe": 0.60}, "geb": 0.05}]}
+            """);
+        Assert.Equal(0.40m, data.GetPrice("GV", null, null, "QUW", 65, false));
+        Assert.Equal(0.50m, data.GetPrice("GV", null, null, "QUW", 75, false));
+        Assert.Equal(0.55m, data.GetPrice("GV", null, null, "QUW", 75, true));
+        Assert.Equal(0.60m, data.GetPrice("GV", null, "KIP", "QUW", 90, false));
+        Assert.Equal(0.90m, data.GetPrice("GV", null, "BIO", "QUW", 75, false));
+        Assert.Equal(0.80m, data.GetPrice("GV", "K", null, "KAB", 75, true));
+        Assert.Equal(0.10m, data.GetPrice("GV", "K", null, "WEI", 75, true));
+        Assert.Null(data.GetPrice("ZW", null, null, "QUW", 75, false));
+    }
+}
