@@ -1,0 +1,173 @@
+using Elwig.Models.Entities;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
+
+namespace Elwig.Helpers.Billing;
+
+/// <summary>
+/// Variant-level billing: prices and amounts per bucket, part and member (Calculate), the
+/// credits (Commit) and their removal (Revert). All amounts of the calculation are integers scaled
+/// by Season.Precision, those of the credits by 2 decimals.
+/// </summary>
+public class BillingVariant : Billing {
+
+    protected readonly int AvNr;
+    protected readonly BillingData Data;
+
+    protected BillingVariant(PaymentVar v) : base(v.Season) {
+        AvNr = v.AvNr;
+        Data = BillingData.FromJson(v.Data);
+    }
+
+    public static async Task<BillingVariant> Create(int year, int avnr) {
+        using var ctx = new AppDbContext();
+        return new(await ctx.PaymentVariants.Include(v => v.Season).Where(v => v.Year == year && v.AvNr == avnr).SingleOrDefaultAsync() ??
+            throw new KeyNotFoundException($"Die Auszahlungsvariante {year}/{avnr} ist nicht vorhanden"));
+    }
+
+    /// <summary>
+    /// Fills payment_delivery_part_bucket, payment_delivery_part and payment_member anew. Without
+    /// calculateBuckets (the preview after saving) the buckets as they stand are taken. Throws a
+    /// KeyNotFoundException naming all varieties without a price.
+    /// </summary>
+    public async Task Calculate(bool calculateBuckets = true) {
+        if (calculateBuckets) {
+            await FinishSeason();
+            await CalculateBuckets();
+        }
+        using var ctx = new AppDbContext();
+        var parts = await ctx.DeliveryParts.AsNoTracking().Where(p => p.Year == Year)
+            .Include(p => p.Delivery).Include(p => p.Variety).Include(p => p.Buckets)
+            .Include(p => p.PartModifiers).ThenInclude(m => m.Modifier)
+            .ToListAsync();
+
+        var buckets = new List<(int DId, int DPNr, int BktNr, long Price, long Amount)>();
+        var partPayments = new List<PaymentDeliveryPart>();
+        var missing = new SortedSet<string>();
+        foreach (var p in parts) {
+            long net = 0;
+            foreach (var b in p.Buckets.Where(b => b.Value > 0)) {
+                // Unbound weight is priced with the part's attribute, bound weight with its bucket's.
+                var attrid = b.Discr == "_" ? p.AttrId : b.Discr == "" ? null : b.Discr;
+                var price = Data.GetPrice(p.SortId, attrid, p.CultId, p.QualId, Math.Round(p.Oe), b.Discr != "_");
+                if (price == null) {
+                    missing.Add($"{p.Variety.Name} ({p.SortId}{(attrid != null ? "/" + attrid : "")}{(p.CultId != null ? "-" + p.CultId : "")}, {p.QualId})");
+                    continue;
+                }
+                long priceValue = Season.DecToDb(Math.Round(price.Value, Season.Precision));
+                long amount = Season.DecToDb(Math.Round(Season.DecFromDb(priceValue) * b.Value, Season.Precision));
+                buckets.Add((p.DId, p.DPNr, b.BktNr, priceValue, amount));
+                net += amount;
+            }
+            decimal total = Season.DecFromDb(net);
+            if (Data.ConsiderDelieryModifiers) {
+                total = Math.Round(total * (decimal)(1 + (p.IsNetWeight ? Data.NetWeightModifier : Data.GrossWeightModifier)), Season.Precision);
+                total += Math.Round(p.PartModifiers.Select(m => m.Modifier).Sum(m =>
+                    Season.DecFromDb(net) * (decimal)(m.RelValue ?? 0) + (m.AbsValue is long abs ? Season.DecFromDb(abs) : 0) * p.Weight), Season.Precision);
+            }
+            partPayments.Add(new PaymentDeliveryPart { Year = Year, DId = p.DId, DPNr = p.DPNr, AvNr = AvNr, NetAmountValue = net, AmountValue = Season.DecToDb(total) });
+        }
+        if (missing.Count > 0)
+            throw new KeyNotFoundException("Für folgende Sorten ist noch kein Preis festgelegt:\n" + string.Join("\n", missing));
+
+        var mgnrs = parts.ToDictionary(p => (p.DId, p.DPNr), p => p.Delivery.MgNr);
+        using var tx = await ctx.Database.BeginTransactionAsync();
+        await ctx.Database.ExecuteSqlAsync($"DELETE FROM payment_delivery_part_bucket WHERE year = {Year} AND avnr = {AvNr}");
+        await ctx.PaymentDeliveryParts.Where(p => p.Year == Year && p.AvNr == AvNr).ExecuteDeleteAsync();
+        await ctx.MemberPayments.Where(p => p.Year == Year && p.AvNr == AvNr).ExecuteDeleteAsync();
+        ctx.AddRange(partPayments);
+        ctx.AddRange(partPayments.GroupBy(p => mgnrs[(p.DId, p.DPNr)]).Select(g => new PaymentMember {
+            Year = Year, AvNr = AvNr, MgNr = g.Key, AmountValue = g.Sum(p => p.AmountValue),
+        }));
+        await ctx.SaveChangesAsync();
+
+        using (var cmd = ctx.Database.GetDbConnection().CreateCommand()) {
+            cmd.Transaction = tx.GetDbTransaction();
+            cmd.CommandText = "INSERT INTO payment_delivery_part_bucket (year, did, dpnr, bktnr, avnr, price, amount) VALUES ($year, $did, $dpnr, $bktnr, $avnr, $price, $amount)";
+            var param = new[] { "$year", "$did", "$dpnr", "$bktnr", "$avnr", "$price", "$amount" }.Select(n => {
+                var p = cmd.CreateParameter();
+                p.ParameterName = n;
+                cmd.Parameters.Add(p);
+                return p;
+            }).ToArray();
+            foreach (var b in buckets) {
+                object[] values = [Year, b.DId, b.DPNr, b.BktNr, AvNr, b.Price, b.Amount];
+                for (int i = 0; i < values.Length; i++) param[i].Value = values[i];
+                await cmd.ExecuteNonQueryAsync();
+            }
+        }
+
+        await ctx.PaymentVariants.Where(v => v.Year == Year && v.AvNr == AvNr)
+            .ExecuteUpdateAsync(s => s.SetProperty(v => v.CalcTimeUnix, DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
+        await tx.CommitAsync();
+    }
+
+    private record CreditRow(int MgNr, long NetAmount, long? Modifiers, long? PrevModifiers);
+
+    /// <summary>
+    /// Writes one credit per member of this or the last committed variant (last by transfer date,
+    /// else date, then AvNr, as PaymentVariantService), and makes the variant committed. VAT
+    /// (Member.IsAccounting: normal rate, else flat rate) is due on the increase over the last
+    /// credit only; penalties, automatic business shares and custom modifiers are deducted as
+    /// far as earlier credits have not deducted them.
+    /// </summary>
+    public async Task Commit() {
+        using var ctx = new AppDbContext();
+        using var tx = await ctx.Database.BeginTransactionAsync();
+        int? lastAvNr = await ctx.PaymentVariants.Where(v => v.Year == Year && !v.TestVariant && v.AvNr != AvNr)
+            .OrderByDescending(v => v.TransferDateString ?? v.DateString).ThenByDescending(v => v.AvNr)
+            .Select(v => (int?)v.AvNr).FirstOrDefaultAsync();
+        var prev = lastAvNr == null ? [] : await ctx.Database.SqlQuery<CreditRow>($"""
+            SELECT mgnr AS MgNr, net_amount AS NetAmount, modifiers AS Modifiers, prev_modifiers AS PrevModifiers
+            FROM credit WHERE year = {Year} AND avnr = {lastAvNr}
+            """).ToDictionaryAsync(c => c.MgNr);
+        var payments = await ctx.MemberPayments.Where(p => p.Year == Year && p.AvNr == AvNr).ToDictionaryAsync(p => p.MgNr, p => p.AmountValue);
+        var mgnrs = payments.Keys.Union(prev.Keys).Order().ToList();
+        var members = await ctx.Members.Where(m => mgnrs.Contains(m.MgNr)).ToDictionaryAsync(m => m.MgNr);
+        var deductions = await GetDeductions(ctx, mgnrs);
+        int tgnr = await ctx.Credits.Where(c => c.Year == Year).MaxAsync(c => (int?)c.TgNr) ?? 0;
+
+        foreach (var mgnr in mgnrs) {
+            var m = members[mgnr];
+            var last = prev.GetValueOrDefault(mgnr);
+            long net = Utils.DecToDb(Math.Round(Season.DecFromDb(payments.GetValueOrDefault(mgnr)), 2), 2);
+            long? prevNet = last?.NetAmount;
+            double vat = m.IsAccounting ? Season.VatNormal : Season.VatFlatrate;
+            long vatAmount = Utils.DecToDb(Math.Round(Utils.DecFromDb(net - (prevNet ?? 0), 2) * (decimal)vat, 2), 2);
+            long gross = net - (prevNet ?? 0) + vatAmount;
+            var (sharesPenalty, acPenalty, autoShares) = deductions.GetValueOrDefault(mgnr);
+            long? customMod = null;
+            long? prevModifiers = last == null ? null : (last.Modifiers ?? 0) + (last.PrevModifiers ?? 0);
+            long?[] ded = [sharesPenalty, acPenalty, autoShares, customMod];
+            long? total = ded.Any(d => d != null) ? ded.Sum(d => d ?? 0) : null;
+            long? modifiers = total == null && prevModifiers == null ? null : (total ?? 0) - (prevModifiers ?? 0);
+            long amount = gross + (modifiers ?? 0);
+            await ctx.Database.ExecuteSqlAsync($"""
+                INSERT INTO credit (year, avnr, mgnr, tgnr, net_amount, prev_net_amount, vat, vat_amount, gross_amount,
+                                    modifiers, prev_modifiers, amount, shares_penalty, ac_penalty, auto_shares, custom_mod)
+                VALUES ({Year}, {AvNr}, {mgnr}, {++tgnr}, {net}, {prevNet}, {vat}, {vatAmount}, {gross},
+                        {modifiers}, {prevModifiers}, {amount}, {sharesPenalty}, {acPenalty}, {autoShares}, {customMod})
+                """);
+        }
+        await ctx.PaymentVariants.Where(v => v.Year == Year && v.AvNr == AvNr).ExecuteUpdateAsync(s => s.SetProperty(v => v.TestVariant, false));
+        await tx.CommitAsync();
+    }
+
+    /// <summary>
+    /// Deductions per member in cents (negative), null where the variant does not consider them.
+    /// </summary>
+    private async Task<Dictionary<int, (long?, long?, long?)>> GetDeductions(AppDbContext ctx, List<int> mgnrs) {
+        return mgnrs.ToDictionary(m => m, m => ((long?)null, (long?)null, (long?)null));
+    }
+
+    /// <summary>
+    /// Deletes the variant's credits and makes it a test variant again.
+    /// </summary>
+    public async Task Revert() {
+        using var ctx = new AppDbContext();
+        using var tx = await ctx.Database.BeginTransactionAsync();
+        await ctx.Credits.Where(c => c.Year == Year && c.AvNr == AvNr).ExecuteDeleteAsync();
+        await ctx.PaymentVariants.Where(v => v.Year == Year && v.AvNr == AvNr).ExecuteUpdateAsync(s => s.SetProperty(v => v.TestVariant, true));
+        await tx.CommitAsync();
+    }
+}
