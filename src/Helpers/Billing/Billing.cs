@@ -16,7 +16,8 @@ public class Billing {
     protected readonly Season Season;
 
     private List<DeliveryPart>? Parts;
-    private Dictionary<int, Dictionary<string, AreaCmtBucket>>? MemberBuckets;
+    protected Dictionary<int, Dictionary<string, AreaCmtBucket>>? MemberBuckets;
+    protected Dictionary<string, AreaCmtType> BucketTypes = [];
 
     protected Billing(Season season) {
         Year = season.Year;
@@ -44,6 +45,7 @@ public class Billing {
                 b.Sum(c => c.Area),
                 (int)Math.Round(b.Sum(c => c.Area * (c.AreaCmtType.MinKgPerHa ?? 0) / 10_000.0)),
                 (int)Math.Round(b.Sum(c => c.Area * Math.Min(c.AreaCmtType.WineAttr?.MaxKgPerHa ?? Season.MaxKgPerHa, Season.MaxKgPerHa) / 10_000.0)))));
+        BucketTypes = cmts.Select(c => c.AreaCmtType).DistinctBy(t => t.SortId + t.AttrId).ToDictionary(t => t.SortId + t.AttrId);
     }
 
     /// <summary>

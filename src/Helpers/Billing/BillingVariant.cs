@@ -154,10 +154,47 @@ public class BillingVariant : Billing {
     }
 
     /// <summary>
-    /// Deductions per member in cents (negative), null where the variant does not consider them.
+    /// Deductions per member in cents (negative), null where the variant does not consider them:
+    /// the total penalty for delivering less than business shares × Season.MinKgPerShare
+    /// (Season.Penalty*), the contract penalty per area-commitment bucket whose bound weight
+    /// stays below the obligation (AreaCmtType.Penalty*), and the business shares subscribed
+    /// automatically for delivering more than business shares × Season.MaxKgPerShare.
+    /// "None" penalties replace the fixed amounts where nothing was delivered.
     /// </summary>
     private async Task<Dictionary<int, (long?, long?, long?)>> GetDeductions(AppDbContext ctx, List<int> mgnrs) {
-        return mgnrs.ToDictionary(m => m, m => ((long?)null, (long?)null, (long?)null));
+        if (!Data.ConsiderTotalPenalty && !Data.ConsiderContractPenalties && !Data.ConsiderAutoBusinessShares) return [];
+        if (MemberBuckets == null) await FinishSeason();
+        var parts = await ctx.DeliveryParts.AsNoTracking().Where(p => p.Year == Year).Include(p => p.Delivery).Include(p => p.Buckets).ToListAsync();
+        var weights = parts.GroupBy(p => p.Delivery.MgNr).ToDictionary(g => g.Key, g => g.Sum(p => p.Weight));
+        var bound = parts.SelectMany(p => p.Buckets.Where(b => b.Discr != "_").Select(b => (p.Delivery.MgNr, Key: p.SortId + b.Discr, b.Value)))
+            .GroupBy(b => (b.MgNr, b.Key)).ToDictionary(g => g.Key, g => g.Sum(b => b.Value));
+        var members = await ctx.Members.Where(m => mgnrs.Contains(m.MgNr)).ToDictionaryAsync(m => m.MgNr);
+        static long Deduct(decimal v) => -Utils.DecToDb(Math.Round(v, 2), 2);
+
+        return mgnrs.ToDictionary(mgnr => mgnr, mgnr => {
+            var m = members[mgnr];
+            int w = weights.GetValueOrDefault(mgnr);
+            long? shares = null, ac = null, auto = null;
+            if (Data.ConsiderTotalPenalty) {
+                int min = m.Shares * (Season.MinKgPerShare ?? 0);
+                shares = w >= min ? 0 : Deduct((min - w) * (Season.PenaltyPerKg ?? 0) + (w == 0 ?
+                    (Season.PenaltyNone ?? 0) + m.Shares * (Season.PenaltyPerShareNone ?? 0) :
+                    (Season.PenaltyAmount ?? 0) + m.Shares * (Season.PenaltyPerShareAmount ?? 0)));
+            }
+            if (Data.ConsiderContractPenalties) {
+                ac = Deduct(MemberBuckets!.GetValueOrDefault(mgnr)?.Sum(b => {
+                    int d = bound.GetValueOrDefault((mgnr, b.Key));
+                    var t = BucketTypes[b.Key];
+                    return d >= b.Value.Obligation ? 0 : (b.Value.Obligation - d) * (t.PenaltyPerKg ?? 0) +
+                        (d == 0 ? t.PenaltyNone ?? t.PenaltyAmount ?? 0 : t.PenaltyAmount ?? 0);
+                }) ?? 0);
+            }
+            if (Data.ConsiderAutoBusinessShares && Season.MaxKgPerShare is int max && max > 0) {
+                int over = w - m.Shares * max;
+                auto = over <= 0 ? 0 : Deduct((over + max - 1) / max * (Season.BusinessShareValue ?? 0));
+            }
+            return (shares, ac, auto);
+        });
     }
 
     /// <summary>
