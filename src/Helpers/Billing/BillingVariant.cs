@@ -77,7 +77,7 @@ public class BillingVariant : Billing {
         await ctx.MemberPayments.Where(p => p.Year == Year && p.AvNr == AvNr).ExecuteDeleteAsync();
         ctx.AddRange(partPayments);
         ctx.AddRange(partPayments.GroupBy(p => mgnrs[(p.DId, p.DPNr)]).Select(g => new PaymentMember {
-            Year = Year, AvNr = AvNr, MgNr = g.Key, AmountValue = g.Sum(p => p.AmountValue),
+            Year = Year, AvNr = AvNr, MgNr = g.Key, NetAmountValue = g.Sum(p => p.NetAmountValue), AmountValue = g.Sum(p => p.AmountValue),
         }));
         await ctx.SaveChangesAsync();
 
@@ -102,8 +102,6 @@ public class BillingVariant : Billing {
         await tx.CommitAsync();
     }
 
-    private record CreditRow(int MgNr, long NetAmount, long? Modifiers, long? PrevModifiers);
-
     /// <summary>
     /// Writes one credit per member of this or the last committed variant (last by transfer date,
     /// else date, then AvNr, as PaymentVariantService), and makes the variant committed. VAT
@@ -117,10 +115,7 @@ public class BillingVariant : Billing {
         int? lastAvNr = await ctx.PaymentVariants.Where(v => v.Year == Year && !v.TestVariant && v.AvNr != AvNr)
             .OrderByDescending(v => v.TransferDateString ?? v.DateString).ThenByDescending(v => v.AvNr)
             .Select(v => (int?)v.AvNr).FirstOrDefaultAsync();
-        var prev = lastAvNr == null ? [] : await ctx.Database.SqlQuery<CreditRow>($"""
-            SELECT mgnr AS MgNr, net_amount AS NetAmount, modifiers AS Modifiers, prev_modifiers AS PrevModifiers
-            FROM credit WHERE year = {Year} AND avnr = {lastAvNr}
-            """).ToDictionaryAsync(c => c.MgNr);
+        var prev = await ctx.Credits.Where(c => c.Year == Year && c.AvNr == lastAvNr).ToDictionaryAsync(c => c.MgNr);
         var payments = await ctx.MemberPayments.Where(p => p.Year == Year && p.AvNr == AvNr).ToDictionaryAsync(p => p.MgNr, p => p.AmountValue);
         var mgnrs = payments.Keys.Union(prev.Keys).Order().ToList();
         var members = await ctx.Members.Where(m => mgnrs.Contains(m.MgNr)).ToDictionaryAsync(m => m.MgNr);
@@ -131,13 +126,13 @@ public class BillingVariant : Billing {
             var m = members[mgnr];
             var last = prev.GetValueOrDefault(mgnr);
             long net = Utils.DecToDb(Math.Round(Season.DecFromDb(payments.GetValueOrDefault(mgnr)), 2), 2);
-            long? prevNet = last?.NetAmount;
+            long? prevNet = last?.NetAmountValue;
             double vat = m.IsAccounting ? Season.VatNormal : Season.VatFlatrate;
             long vatAmount = Utils.DecToDb(Math.Round(Utils.DecFromDb(net - (prevNet ?? 0), 2) * (decimal)vat, 2), 2);
             long gross = net - (prevNet ?? 0) + vatAmount;
             var (sharesPenalty, acPenalty, autoShares) = deductions.GetValueOrDefault(mgnr);
             long? customMod = null;
-            long? prevModifiers = last == null ? null : (last.Modifiers ?? 0) + (last.PrevModifiers ?? 0);
+            long? prevModifiers = last == null ? null : (last.ModifiersValue ?? 0) + (last.PrevModifiersValue ?? 0);
             long?[] ded = [sharesPenalty, acPenalty, autoShares, customMod];
             long? total = ded.Any(d => d != null) ? ded.Sum(d => d ?? 0) : null;
             long? modifiers = total == null && prevModifiers == null ? null : (total ?? 0) - (prevModifiers ?? 0);
