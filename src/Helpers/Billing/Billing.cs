@@ -36,16 +36,8 @@ public class Billing {
     public async Task FinishSeason() {
         using var ctx = new AppDbContext();
         Parts = await ctx.DeliveryParts.AsNoTracking().Include(p => p.Delivery).Where(p => p.Year == Year).ToListAsync();
-        var cmts = await ctx.AreaCommitments.AsNoTracking().Where(Utils.ActiveAreaCommitments(Year))
-            .Include(c => c.AreaCmtType).ThenInclude(t => t.WineAttr).ToListAsync();
-        // Bucket key: SortId + AttrId; obligation and right in kg, from kg/ha and m² (as MemberAreaCmtsData).
-        MemberBuckets = cmts.GroupBy(c => c.MgNr).ToDictionary(m => m.Key, m => m
-            .GroupBy(c => c.AreaCmtType.SortId + (c.AreaCmtType.AttrId ?? ""))
-            .ToDictionary(b => b.Key, b => new AreaCmtBucket(
-                b.Sum(c => c.Area),
-                (int)Math.Round(b.Sum(c => c.Area * (c.AreaCmtType.MinKgPerHa ?? 0) / 10_000.0)),
-                (int)Math.Round(b.Sum(c => c.Area * Math.Min(c.AreaCmtType.WineAttr?.MaxKgPerHa ?? Season.MaxKgPerHa, Season.MaxKgPerHa) / 10_000.0)))));
-        BucketTypes = cmts.Select(c => c.AreaCmtType).DistinctBy(t => t.SortId + t.AttrId).ToDictionary(t => t.SortId + t.AttrId);
+        MemberBuckets = await ctx.GetMemberAreaCommitmentBuckets(Year);
+        BucketTypes = (await ctx.AreaCommitmentTypes.AsNoTracking().ToListAsync()).DistinctBy(t => t.SortId + t.AttrId).ToDictionary(t => t.SortId + t.AttrId);
     }
 
     /// <summary>
