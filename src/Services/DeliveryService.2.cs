@@ -1,5 +1,6 @@
 using Elwig.Helpers;
 using Elwig.Models.Entities;
+using Elwig.ViewModels;
 using Microsoft.EntityFrameworkCore;
 
 namespace Elwig.Services;
@@ -10,7 +11,7 @@ public static partial class DeliveryService
     /// <summary>
     /// Null old keys mean a new delivery or a new part.
     /// </summary>
-    public static async Task<DeliveryPart> Save(EditDeliveryViewModel vm,
+    public static async Task<DeliveryPart> UpdateDeliveryPart(DeliveryAdminViewModel vm,
                                                 int? oldYear = null, int? oldDid = null,
                                                 int? oldDpnr = null,
                                                 bool dateHasChanged = false, bool timeHasChanged = false, bool timeIsDefault = false)

@@ -8,7 +8,7 @@ namespace Elwig.Services;
 
 public static partial class DeliveryService
 {
-    public static async Task<Delivery> SplitAsync(string lsnr, int year, int did, int[] weights)
+    public static async Task<Delivery> SplitDeliveryToLsNr(int year, int did, int[] weights, string lsnr)
     {
         using var db = new AppDbContext();
         // The target delivery is looked up by its LsNr; the source is the one given by year and
@@ -77,5 +77,74 @@ public static partial class DeliveryService
         if (!newDelivery && d.LsNr != delivery.LsNr)
             await db.Database.ExecuteSqlAsync($"DELETE FROM delivery WHERE (year, did) = ({delivery.Year}, {delivery.DId})");
         return d;
+    }
+
+    /// <summary>
+    /// Moves the given weights (one per part, in part order) onto a new delivery of member mgnr
+    /// with the same date, time and branch.
+    /// </summary>
+    public static async Task<Delivery> SplitDeliveryToMember(int year, int did, int[] weights, int mgnr)
+    {
+        string lsnr;
+        using (var db = new AppDbContext())
+        {
+            var d = await db.Deliveries.Where(d => d.Year == year && d.DId == did).SingleAsync();
+            var lnr = await db.NextLNr(d.Date, d.ZwstId);
+            lsnr = Utils.GenerateLsNr(d.Date, d.ZwstId, lnr);
+            db.Add(new Delivery
+            {
+                Year = year,
+                DId = await db.NextDId(year),
+                DateString = d.DateString,
+                TimeString = d.TimeString,
+                LNr = lnr,
+                ZwstId = d.ZwstId,
+                LsNr = lsnr,
+                MgNr = mgnr,
+            });
+            await db.SaveChangesAsync();
+        }
+        return await SplitDeliveryToLsNr(year, did, weights, lsnr);
+    }
+
+    /// <summary>
+    /// Depreciates the given weights (one per part, in part order) to quality WEI. A part whose
+    /// whole weight is given changes its quality; otherwise the weight is split off into a new
+    /// part of the same delivery.
+    /// </summary>
+    public static async Task DepreciateDelivery(int year, int did, int[] weights)
+    {
+        using var db = new AppDbContext();
+        var delivery = await db.Deliveries
+            .Where(d => d.Year == year && d.DId == did)
+            .Include(d => d.Parts)
+                .ThenInclude(p => p.PartModifiers)
+            .SingleAsync();
+        var dpnr = await db.NextDPNr(year, did);
+        foreach (var (s, w) in delivery.Parts.ToList().Zip(weights))
+        {
+            if (w <= 0)
+                continue;
+            if (w >= s.Weight)
+            {
+                s.QualId = "WEI";
+                continue;
+            }
+            s.Weight -= w;
+            var clone = new DeliveryPart { SortId = null!, QualId = null!, HkId = null! };
+            db.Entry(clone).CurrentValues.SetValues(db.Entry(s).CurrentValues);
+            clone.DPNr = dpnr++;
+            clone.Weight = w;
+            clone.QualId = "WEI";
+            db.Add(clone);
+            db.AddRange(s.PartModifiers.Select(m => new DeliveryPartModifier
+            {
+                Year = clone.Year,
+                DId = clone.DId,
+                DPNr = clone.DPNr,
+                ModId = m.ModId,
+            }));
+        }
+        await db.SaveChangesAsync();
     }
 }

@@ -5,14 +5,12 @@ using System.Threading.Tasks;
 using Elwig.Helpers;
 using Elwig.Models.Entities;
 using Microsoft.EntityFrameworkCore;
-using ScottPlot;
-using ScottPlot.WPF;
 
 namespace Elwig.Services;
 
 public static partial class DeliveryService {
-    public static async Task<(string, (string, string, string, int, int?, int?, int, string?)[], string,
-            (string, string, string, double, double, double, string)[])> GetStatistics(IQueryable<DeliveryPart> deliveryParts)
+    public static async Task<(string WeightText, string GradationText, ((string?, string?, string?, int, int?, int?, int, string?)[] Weight,
+            (string?, string?, string?, double, double, double, string?)[] Gradation) GridData)> GenerateToolTipData(IQueryable<DeliveryPart> deliveryParts)
     {
         // Grouping by a constant key makes the database aggregate everything in one row. With no
         // parts there is no group, so DefaultIfEmpty supplies zero weight and null min/max. The
@@ -30,9 +28,9 @@ public static partial class DeliveryService {
             .DefaultIfEmpty(new { Weight = 0, Min = (double?)null, Avg = 0.0, Max = (double?)null })
             .Single();
         var stats = $"{stat.Weight:N0} kg";
-        var construct = new List<(string, string, string, int, int?, int?, int, string?)>();
+        var construct = new List<(string?, string?, string?, int, int?, int?, int, string?)>();
         var wstats = "-";
-        var constructs = new List<(string, string, string, double, double, double, string)>();
+        var constructs = new List<(string?, string?, string?, double, double, double, string?)>();
         var kmwstats = "-";
 
         construct.Add(($"Menge", null, null, stat.Weight, null, null, stat.Weight, null));
@@ -40,7 +38,7 @@ public static partial class DeliveryService {
         // Null min or max only happens when there are no parts. In that case only the total weight
         // row is returned, and the gradation summary stays "-".
         if (stat.Min is not double min || stat.Max is not double max)
-            return (stats, [.. construct], kmwstats, [.. constructs]);
+            return (stats, kmwstats, ([.. construct], [.. constructs]));
 
         kmwstats = $"{stat.Min:N1}° / {stat.Avg:N1}° / {stat.Max:N1}°";
         constructs.Add(($"Gradation", null, null, min, stat.Avg, max, null));
@@ -211,6 +209,6 @@ public static partial class DeliveryService {
             }))}";
         }
 
-        return (stats, [.. construct], kmwstats, [.. constructs]);
+        return (stats, kmwstats, ([.. construct], [.. constructs]));
     }
 }

@@ -266,8 +266,8 @@ public static class MemberService
                 // Only plain grid data is computed in the background. The tooltip elements are
                 // built here because WPF elements belong to the dispatcher thread that creates
                 // them.
-                var grid = DeliveryService.GenerateToolTip(d1GridData).Item1;
-                var grid2 = DeliveryService.GenerateToolTip(d2GridData).Item1;
+                var grid = DeliveryService.GenerateToolTip(d1GridData.Weight, d1GridData.Gradation).Item1;
+                var grid2 = DeliveryService.GenerateToolTip(d2GridData.Weight, d2GridData.Gradation).Item1;
                 var grid3 = AreaCmtService.GenerateToolTip(gridData);
                 vm.StatusDeliveriesLastSeasonInfo = $"{Utils.CurrentLastSeason - 1}";
                 vm.StatusDeliveriesLastSeason = textLast;
@@ -279,7 +279,7 @@ public static class MemberService
                 vm.StatusAreaCommitment = text;
                 if (vm.StatusAreaCommitmentToolTip is not null) vm.StatusAreaCommitmentToolTip.Content = grid3;
                 // The list is indexed by year from 0 to 9998. Years without deliveries are false.
-                vm.MemberHasDeliveries = new([..Enumerable.Range(0, 9999).Select(i => deliveries.GetValueOrDefault(i))]);
+                vm.MemberHasDeliveries = [.. Enumerable.Range(0, 9999).Select(i => deliveries.GetValueOrDefault(i))];
             });
         });
 
@@ -312,7 +312,7 @@ public static class MemberService
         // Sending e-mail needs both a configured SMTP server and at least one address.
         vm.MemberCanSendEmail = App.Config.Smtp is not null && m.EmailAddresses.Count > 0;
         // Until the background load completes, every year reads as having no deliveries.
-        vm.MemberHasDeliveries = new([..Enumerable.Range(0, 9999).Select(i => false)]);
+        vm.MemberHasDeliveries = [.. Enumerable.Range(0, 9999).Select(i => false)];
     }
 
     public static void FillOrganicInputs(this MemberAdminViewModel vm, OrganicService.TracesCertificate? cert)
@@ -366,11 +366,14 @@ public static class MemberService
         }
     }
 
-    public static async Task<(List<string> FilterNames, IQueryable<Member> Query, List<string> FilterValues)> GetFilters(this MemberAdminViewModel vm, AppDbContext ctx)
+    public static Task<(List<string> FilterNames, IQueryable<Member> Query, List<string> FilterValues)> GetFilters(this MemberAdminViewModel vm, AppDbContext ctx) =>
+        GetFilters(ctx, vm.TextFilter, vm.ShowOnlyActiveMembers);
+
+    public static async Task<(List<string> FilterNames, IQueryable<Member> Query, List<string> FilterValues)> GetFilters(AppDbContext ctx, List<string> filters, bool onlyActive = false)
     {
         var filterNames = new List<string>();
         IQueryable<Member> query = ctx.Members;
-        if (vm.ShowOnlyActiveMembers)
+        if (onlyActive)
         {
             query = query.Where(m => m.IsActive);
             filterNames.Add("aktive Mitglieder");
@@ -384,7 +387,6 @@ public static class MemberService
         var filterAreaCmt = new List<string>();
         var filterNotAreaCmt = new List<string>();
 
-        var filters = vm.TextFilter;
         if (filters.Count > 0)
         {
             var branches = await ctx.FetchBranches(null, true).ToListAsync();
@@ -648,6 +650,36 @@ public static class MemberService
     }
     #endregion
 
+    /// <summary>
+    /// The members the search terms choose: recognised terms filter, the free text ranks; only
+    /// members scoring above three quarters of the best score are kept.
+    /// </summary>
+    public static List<Member> Search(string? searchQuery, List<string> textFilter)
+    {
+        using var ctx = new AppDbContext();
+        var (_, query, filter) = GetFilters(ctx, [.. textFilter]).GetAwaiter().GetResult();
+        var members = query.OrderBy(m => m.MgNr).ToList();
+        if (filter.Count > 0 && members.Count > 0)
+        {
+            var scores = members.ToDictionary(m => m, m => Utils.GetSearchScore([$"{m.MgNr}", m.Name, m.GivenName, m.Prefix, m.Suffix,
+                m.ForTheAttentionOf, m.Address, m.PostalDest.AtPlz?.Ort.Name, m.LfbisNr, m.UstIdNr, m.Comment], filter));
+            int threshold = scores.Max(a => a.Value) * 3 / 4;
+            members = scores.Where(a => a.Value > threshold).OrderByDescending(a => a.Value).Select(a => a.Key).ToList();
+        }
+        return members;
+    }
+
+    /// <summary>
+    /// Counts of the members the search terms choose: all, active, inactive, and their business
+    /// shares (normal, red, white, dormant).
+    /// </summary>
+    public static (int Members, int Active, int Inactive, int Shares, int SharesRed, int SharesWhite, int SharesDormant) Count(string? searchQuery, List<string> textFilter)
+    {
+        var members = Search(searchQuery, textFilter);
+        return (members.Count, members.Count(m => m.IsActive), members.Count(m => !m.IsActive),
+            members.Sum(m => m.Shares), members.Sum(m => m.SharesRed), members.Sum(m => m.SharesWhite), members.Sum(m => m.SharesDormant));
+    }
+
     public static async Task GenerateMemberDataSheet(Member m, ExportMode mode)
     {
         await Utils.RunForeground(async () =>
@@ -828,7 +860,7 @@ public static class MemberService
         {
             await Utils.RunForeground(async () =>
             {
-                await SyncService.Upload(App.Config.SyncUrl, App.Config.SyncUrl, App.Config.SyncPassword, query, filterNames, App.Config.SyncEncryptionKey);
+                await SyncService.Upload(App.Config.SyncUrl, App.Config.SyncUsername, App.Config.SyncPassword, query, filterNames, App.Config.SyncEncryptionKey);
             });
             return;
         }

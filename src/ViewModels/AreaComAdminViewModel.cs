@@ -8,7 +8,7 @@ using Elwig.Windows;
 
 namespace Elwig.ViewModels;
 
-public partial class AreaComAdminViewModel : ObservableObject
+public partial class AreaCmtAdminViewModel : ObservableObject
 {
     /// <summary>
     /// NotNull lets the generated Title property be read as non-null although the field is declared
@@ -16,6 +16,7 @@ public partial class AreaComAdminViewModel : ObservableObject
     /// </summary>
     [ObservableProperty] [NotNull] private string? _title = "Flächenbindungen - Elwig";
     [ObservableProperty] private string _searchQuery = "";
+    [ObservableProperty] private bool _filterOnlyActive;
 
     [ObservableProperty] private string? _filterSeasonString;
     [ObservableProperty] private string? _fbNrString;
@@ -23,7 +24,7 @@ public partial class AreaComAdminViewModel : ObservableObject
     [ObservableProperty] private string? _yearFromString;
     [ObservableProperty] private string? _yearToString;
     [ObservableProperty] private string? _period;
-    [ObservableProperty] private AreaComType _areaComType;
+    [ObservableProperty] private AreaCmtType _areaCmtType;
     [ObservableProperty] private object? _wineCultObj;
     [ObservableProperty] private string? _comment;
     [ObservableProperty] private AT_Kg? _kg;
@@ -31,7 +32,7 @@ public partial class AreaComAdminViewModel : ObservableObject
     [ObservableProperty] private string? _gstNr;
     [ObservableProperty] private string? _areaString;
 
-    [ObservableProperty] private IEnumerable<AreaComType> _areaComTypeSource = [];
+    [ObservableProperty] private IEnumerable<AreaCmtType> _areaCmtTypeSource = [];
     [ObservableProperty] private IEnumerable<object> _wineCultSource = [];
     [ObservableProperty] private IEnumerable<AT_Kg> _kgSource = [];
     [ObservableProperty] private IEnumerable<object?> _rdSource = [];
@@ -108,5 +109,5 @@ public partial class AreaComAdminViewModel : ObservableObject
         set => AreaString = $"{value}";
     }
 
-    public AreaComAdminViewModel() {}
+    public AreaCmtAdminViewModel() {}
 }

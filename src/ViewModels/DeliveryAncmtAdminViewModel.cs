@@ -10,7 +10,6 @@ using Elwig.Helpers;
 using Elwig.Helpers.Export;
 using Elwig.Models.Dtos;
 using Elwig.Models.Entities;
-using Elwig.Views;
 using ScottPlot;
 using System;
 using System.Collections.Generic;
@@ -126,10 +125,10 @@ public partial class DeliveryAncmtAdminViewModel : ObservableObject {
 	private string statusAncmtModified = "-";
 
 	/// <summary>
-	/// Declared non-nullable but assigned only in Init.
+	/// Holds the ToolTip from Init or the Grid the window builds from the weight data.
 	/// </summary>
 	[ObservableProperty]
-	public partial ToolTip StatusWeightToolTip { get; private set; }
+	public partial object? StatusWeightToolTip { get; set; }
 
 	/// <summary>
 	/// Starts as Visible, the enum's zero value. The editing buttons start Hidden, which keeps

@@ -93,6 +93,15 @@ namespace Elwig.ViewModels {
             StatusAreaCommitmentToolTip = new ToolTip();
         }
 
+        /// <summary>
+        /// The form has nine slots each for e-mail addresses and phone numbers.
+        /// </summary>
+        public MemberAdminViewModel() {
+            EmailAddresses = [.. Enumerable.Repeat<string>(null, 9)];
+            PhoneNrs = [.. Enumerable.Range(0, 9).Select(_ => new PhoneNr())];
+            PhoneNrTypes = [new("landline", "Tel.-Nr."), new("mobile", "Mobiltel.-Nr."), new("fax", "Fax-Nr.")];
+        }
+
         [ObservableProperty]
         private bool isMemberSelected;
 
@@ -283,6 +292,7 @@ namespace Elwig.ViewModels {
         /// </summary>
         [ObservableProperty] public partial ToolTip StatusMembersToolTip { get; private set; }
         [ObservableProperty] public partial ToolTip StatusBusinessSharesToolTip { get; private set; }
+        [ObservableProperty] private TextBlock statusBusinessShares;
 
         [ObservableProperty] private string statusDeliveriesLastSeason;
         [ObservableProperty] private string statusDeliveriesLastSeasonInfo;
