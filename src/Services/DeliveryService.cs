@@ -190,21 +190,21 @@ namespace Elwig.Services {
             // h1 set it spans columns 0–2, and with h1 and h2 set it spans two columns. Rows that
             // have h3 are detail rows and are not bold.
             if (h1 != null)
-                grid.AddToolTipCell($"{h1}:", row, 0, colSpan: h2 == null ? (h3 == null ? 3 : 2) : 1, bold: bold, color: color);
+                grid.AddToolTipCell($"{h1}:", row, 0, colspan: h2 == null ? (h3 == null ? 3 : 2) : 1, bold: bold, color: color);
             if (h2 != null)
-                grid.AddToolTipCell($"{h2}:", row, 1, colSpan: h3 == null ? 2 : 1, bold: bold, color: color);
+                grid.AddToolTipCell($"{h2}:", row, 1, colspan: h3 == null ? 2 : 1, bold: bold, color: color);
             if (h3 != null)
                 grid.AddToolTipCell($"{h3}:", row, 2, bold: bold, color: color);
-            grid.AddToolTipCell($"{weight:N0} kg", row, 3, alignRight: true, bold: bold, color: color);
+            grid.AddToolTipCell($"{weight:N0} kg", row, 3, right: true, bold: bold, color: color);
             // A share is shown only when its total is non-zero, to avoid dividing by zero;
             // otherwise the cell is left empty. Example: 1,250 kg of a 5,000 kg total shows as
             // 25.0 %.
             if (total1 != null && total1 != 0)
-                grid.AddToolTipCell($"{weight * 100.0 / total1:N1} %", row, 4, alignRight: true, bold: bold, color: color);
+                grid.AddToolTipCell($"{weight * 100.0 / total1:N1} %", row, 4, right: true, bold: bold, color: color);
             if (total2 != null && total2 != 0)
-                grid.AddToolTipCell($"{weight * 100.0 / total2:N1} %", row, 5, alignRight: true, bold: bold, color: color);
+                grid.AddToolTipCell($"{weight * 100.0 / total2:N1} %", row, 5, right: true, bold: bold, color: color);
             if (total3 != 0)
-                grid.AddToolTipCell($"{weight * 100.0 / total3:N1} %", row, 6, alignRight: true, bold: bold, color: color);
+                grid.AddToolTipCell($"{weight * 100.0 / total3:N1} %", row, 6, right: true, bold: bold, color: color);
         }
 
         private static void AddGradationToolTipRow(Grid grid, int row, string? h1, string? h2, string? h3, double min, double avg, double max, string? type) {
@@ -215,20 +215,19 @@ namespace Elwig.Services {
                 _ => null,
             };
             if (h1 != null)
-                grid.AddToolTipCell($"{h1}:", row, 0, colSpan: h2 == null ? (h3 == null ? 3 : 2) : 1, bold: bold, color: color);
+                grid.AddToolTipCell($"{h1}:", row, 0, colspan: h2 == null ? (h3 == null ? 3 : 2) : 1, bold: bold, color: color);
             if (h2 != null)
-                grid.AddToolTipCell($"{h2}:", row, 1, colSpan: h3 == null ? 2 : 1, bold: bold, color: color);
+                grid.AddToolTipCell($"{h2}:", row, 1, colspan: h3 == null ? 2 : 1, bold: bold, color: color);
             if (h3 != null)
                 grid.AddToolTipCell($"{h3}:", row, 2, bold: bold, color: color);
-            grid.AddToolTipCell($"{min:N1}°", row, 3, alignRight: true, bold: bold, color: color);
-            grid.AddToolTipCell($"{avg:N1}°", row, 4, alignRight: true, bold: bold, color: color);
-            grid.AddToolTipCell($"{max:N1}°", row, 5, alignRight: true, bold: bold, color: color);
+            grid.AddToolTipCell($"{min:N1}°", row, 3, right: true, bold: bold, color: color);
+            grid.AddToolTipCell($"{avg:N1}°", row, 4, right: true, bold: bold, color: color);
+            grid.AddToolTipCell($"{max:N1}°", row, 5, right: true, bold: bold, color: color);
         }
 
         private static string? GetGroupName(params string?[] parts) {
             // Returns null only when every part is null; otherwise the non-null parts are joined
-            // with " / ", for example ("A", null, "C") gives "A / C". The declared return type is
-            // non-nullable, but null can still come back.
+            // with " / ", for example ("A", null, "C") gives "A / C".
             return parts.All(p => p == null) ? null : string.Join(" / ", parts.Where(p => p != null));
         }
 
