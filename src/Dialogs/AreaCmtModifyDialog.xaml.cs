@@ -14,9 +14,11 @@ namespace Elwig.Dialogs {
 
     /// <summary>
     /// yearFrom and yearTo are the commitment's inclusive season range. A null year leaves that
-    /// bound open.
+    /// bound open. isNotEdit asks for deletion; isNotInitial (not the newest revision) forces a
+    /// retroactive change.
     /// </summary>
-    public AreaCmtModifyDialog(int? yearFrom, int? yearTo, int area, bool delete, bool forceRetroactive = false) {
+    public AreaCmtModifyDialog(int? yearFrom, int? yearTo, int area, bool isNotEdit = false, bool isNotInitial = false) {
+      bool delete = isNotEdit, forceRetroactive = isNotInitial;
       Area = $"{area:N0}";
       OrigYearFrom = $"{yearFrom}";
       OrigYearTo = $"{yearTo}";

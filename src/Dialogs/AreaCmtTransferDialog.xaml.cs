@@ -57,9 +57,9 @@ public partial class AreaCmtTransferDialog : Window
     }
 
     private void SeasonInput_TextChanged(object sender, TextChangedEventArgs evt) {
-        // Assumes the input always holds a value; an empty field would make Value null and this
-        // line would throw.
-        SuccessorSeason = SeasonInput.Value!.Value;
+        // An empty field keeps the last season.
+        if (SeasonInput.Value is not int season) return;
+        SuccessorSeason = season;
         // The runs are assigned directly because the bindings are one-way and the properties raise
         // no change notification.
         CancelSeason1.Text = $"{CancelSeason}";

@@ -34,6 +34,26 @@ public partial class DeleteMemberDialog : Window
     private void CheckBox_Changed(object sender, RoutedEventArgs evt)
         => Update();
 
+    /// <summary>
+    /// Deleting is allowed once every typed word is one of the name words or the member number,
+    /// and every box with something to delete is ticked.
+    /// </summary>
+    private void Update() {
+        var words = NameInput.Text.ToLower().Split(' ').Where(p => p.Length > 0).ToArray();
+        var nameValid = words.Length > 0 && words.All(NameParts.Contains);
+        if (nameValid)
+            NameInput.ClearInputState();
+        else
+            NameInput.SetInputInvalid();
+        UpdateCheckBox(AreaCmtInput);
+        UpdateCheckBox(DeliveryInput);
+        UpdateCheckBox(PaymentInput);
+        ConfirmButton.IsEnabled = nameValid &&
+            (!AreaCmtInput.IsEnabled || AreaCmtInput.IsChecked == true) &&
+            (!DeliveryInput.IsEnabled || DeliveryInput.IsChecked == true) &&
+            (!PaymentInput.IsEnabled || PaymentInput.IsChecked == true);
+    }
+
     private static void UpdateCheckBox(CheckBox cb) {
         if (cb.IsEnabled && cb.IsChecked != true)
             cb.SetInputInvalid();

@@ -8,6 +8,7 @@ namespace Elwig.Windows {
         public AboutWindow() {
             InitializeComponent();
             Version.Text = App.Version.ToString();
+            DataPathLink.NavigateUri = new Uri(App.DataPath);
         }
 
         /// <summary>
