@@ -1,3 +1,5 @@
+using System.Collections;
+using System.Collections.Specialized;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -16,6 +18,23 @@ public class CheckComboBox : ListBox
         nameof(SelectedItemsText), typeof(string), typeof(CheckComboBox), new FrameworkPropertyMetadata(""));
     public static readonly DependencyProperty SelectedItemsTextProperty = SelectedItemsTextPropertyKey.DependencyProperty;
 
+    /// <summary>
+    /// A bindable form of SelectedItems: a list of the view model (e.g. an ObservableCollection)
+    /// that the ticked items are written into, and whose items are ticked when it is set or
+    /// changed.
+    /// </summary>
+    public static readonly DependencyProperty SelectedItemListProperty = DependencyProperty.Register(
+        nameof(SelectedItemList), typeof(IList), typeof(CheckComboBox),
+        new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnSelectedItemListChanged));
+
+    public IList? SelectedItemList
+    {
+        get => (IList?)GetValue(SelectedItemListProperty);
+        set => SetValue(SelectedItemListProperty, value);
+    }
+
+    private bool _syncing = false;
+
     public bool IsDropDownOpen
     {
         get => (bool)GetValue(IsDropDownOpenProperty);
@@ -33,15 +52,56 @@ public class CheckComboBox : ListBox
         SelectionModeProperty.OverrideMetadata(typeof(CheckComboBox), new FrameworkPropertyMetadata(SelectionMode.Multiple));
     }
 
+    private static void OnSelectedItemListChanged(DependencyObject d, DependencyPropertyChangedEventArgs evt)
+    {
+        var c = (CheckComboBox)d;
+        if (evt.OldValue is INotifyCollectionChanged o)
+            o.CollectionChanged -= c.OnSelectedItemListCollectionChanged;
+        if (evt.NewValue is INotifyCollectionChanged n)
+            n.CollectionChanged += c.OnSelectedItemListCollectionChanged;
+        c.SelectFromList();
+    }
+
+    private void OnSelectedItemListCollectionChanged(object? sender, NotifyCollectionChangedEventArgs evt)
+    {
+        SelectFromList();
+    }
+
+    private void SelectFromList()
+    {
+        if (_syncing) return;
+        _syncing = true;
+        // Items are matched by equality, so an item of another context with the same key (if the
+        // entity defines Equals) is found as well.
+        var list = SelectedItemList?.Cast<object>().ToList() ?? [];
+        SetSelectedItems(Items.Cast<object>().Where(i => list.Any(l => Equals(l, i))).ToList());
+        _syncing = false;
+    }
+
     protected override void OnSelectionChanged(SelectionChangedEventArgs evt)
     {
+        if (!_syncing && SelectedItemList is IList list && !list.IsReadOnly && !list.IsFixedSize)
+        {
+            _syncing = true;
+            list.Clear();
+            foreach (var item in SelectedItems)
+                list.Add(item);
+            _syncing = false;
+        }
         UpdateText();
         base.OnSelectionChanged(evt);
     }
 
-    protected override void OnItemsChanged(System.Collections.Specialized.NotifyCollectionChangedEventArgs evt)
+    protected override void OnItemsChanged(NotifyCollectionChangedEventArgs evt)
     {
+        // Items that go away leave the bound list as it is, so that a renewed source (with the
+        // same items) is ticked again from it.
+        var syncing = _syncing;
+        _syncing = true;
         base.OnItemsChanged(evt);
+        _syncing = syncing;
+        if (SelectedItemList != null)
+            SelectFromList();
         UpdateText();
     }
 

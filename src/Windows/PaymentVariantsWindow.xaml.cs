@@ -13,7 +13,6 @@ using Elwig.Helpers.Billing;
 using Elwig.Models.Dtos;
 using Elwig.Models.Entities;
 using Elwig.Services;
-using Elwig.Templates;
 using Elwig.ViewModels;
 using Microsoft.EntityFrameworkCore;
 
