@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.Input;
+using Elwig.Dialogs;
 using Elwig.Helpers;
 using Elwig.Models.Dtos;
 using Elwig.Models.Entities;
@@ -248,9 +249,17 @@ namespace Elwig.Windows {
         }
 
         private async void PredecessorMgNrInput_LostFocus(object sender, RoutedEventArgs evt) {
-            // The name message is awaited before validation runs, so the lost-focus handling for
-            // this field happens only after the lookup has finished.
-            InputLostFocus((TextBox)sender, Validator.CheckPredecessorMgNr, await Services.MemberService.GetNameModifiedButOutdatedMessage(((TextBox)sender).Text, ViewModel.Berechtigung?.BerechtigungNr));
+            InputLostFocus((TextBox)sender, Validator.CheckPredecessorMgNr);
+            // The active area commitments of a newly entered predecessor may be taken over from a
+            // chosen season on (MemberService.UpdateMember does the transfer on saving).
+            if ((!IsEditing && !IsCreating) || !InputHasChanged(PredecessorMgNrInput) || !GetInputValid(PredecessorMgNrInput) ||
+                ViewModel.PredecessorMgNr is not int mgnr) return;
+            using var ctx = new AppDbContext();
+            var p = await ctx.Members.FindAsync(mgnr);
+            var cmts = await ctx.AreaCommitments.Where(c => c.MgNr == mgnr && (c.YearTo == null || c.YearTo >= Utils.CurrentLastSeason)).ToListAsync();
+            if (p == null || cmts.Count == 0) return;
+            var d = new AreaCmtTransferDialog(p.AdministrativeName, ViewModel.SelectedMember?.AdministrativeName ?? ViewModel.Name, cmts.Count, cmts.Sum(c => c.Area));
+            ViewModel.TransferPredecessorAreaCmts = d.ShowDialog() == true ? d.SuccessorSeason : null;
         }
 
         private void EmailAddressInput_TextChanged(object sender, TextChangedEventArgs evt) {
@@ -293,23 +302,17 @@ namespace Elwig.Windows {
 
         private async void ActiveInput_Changed(object sender, RoutedEventArgs evt) {
             CheckBox_Changed(sender, evt);
-
-            if (ViewModel.IsActive) {
-                // AsNoTracking keeps these lookup rows out of the change tracker of the shared
-                // context, so saving the member does not touch them.
-                foreach (var v in App.DB.Vereinigungen.AsNoTracking().Where(v => v.Kellerei == false)) {
-                    var debstkz = await Services.MitgliedEintragService.CountDebstkz(ViewModel.SelectedMember ?? null, v.VereinigungNr);
-
-                    // This only warns. The active flag stays set after the message.
-                    if (debstkz == 4) {
-                        var result = MessageBox.Show(
-                            $"Das Mitglied kann nicht auf Aktiv gesetzt werden weil der DEBSTKZ-4"
-                                + $"-Eintrag in der Vereinigung {v.Name} existiert und nicht gelöscht werden kann.",
-                            "Warnung", MessageBoxButton.OK, MessageBoxImage.Warning
-                        );
-                    }
-                }
+            // When a member is set inactive, the active area commitments may be cancelled after a
+            // chosen season (MemberService.UpdateMember does the cancelling on saving).
+            if (!IsEditing || ViewModel.IsActive || ViewModel.SelectedMember is not Member m) {
+                ViewModel.CancelAreaCmts = null;
+                return;
             }
+            using var ctx = new AppDbContext();
+            var cmts = await ctx.AreaCommitments.Where(c => c.MgNr == m.MgNr && (c.YearTo == null || c.YearTo >= Utils.CurrentLastSeason)).ToListAsync();
+            if (cmts.Count == 0) return;
+            var d = new AreaCmtTransferDialog(m.AdministrativeName, cmts.Count, cmts.Sum(c => c.Area));
+            ViewModel.CancelAreaCmts = d.ShowDialog() == true ? d.CancelSeason : null;
         }
 
         private void JuridicalPersonInput_Changed(object sender, RoutedEventArgs evt) {

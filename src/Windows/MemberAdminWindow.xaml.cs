@@ -21,6 +21,70 @@ namespace Elwig.Windows;
 
 public partial class MemberAdminWindow : AdministrationWindow
 {
+    private readonly RoutedCommand CtrlF = new("CtrlF", typeof(MemberAdminWindow), [new KeyGesture(Key.F, ModifierKeys.Control)]);
+
+    // The nine phone and e-mail rows of the contact block; a row is shown or hidden as a whole.
+    private readonly (ComboBox Type, TextBox Area, TextBox Number)[] PhoneNrInputs;
+    private readonly (Label Label, TextBox Input)[] EmailAddressInputs;
+
+    public MemberAdminViewModel ViewModel => (MemberAdminViewModel)DataContext;
+
+    public MemberAdminWindow()
+    {
+        InitializeComponent();
+        CommandBindings.Add(new CommandBinding(CtrlF, FocusSearchInput));
+        ViewModel.Init();
+
+        PhoneNrInputs = [
+            (PhoneNr1TypeInput, PhoneNr1Input, PhoneNr1CommentInput), (PhoneNr2TypeInput, PhoneNr2Input, PhoneNr2CommentInput),
+            (PhoneNr3TypeInput, PhoneNr3Input, PhoneNr3CommentInput), (PhoneNr4TypeInput, PhoneNr4Input, PhoneNr4CommentInput),
+            (PhoneNr5TypeInput, PhoneNr5Input, PhoneNr5CommentInput), (PhoneNr6TypeInput, PhoneNr6Input, PhoneNr6CommentInput),
+            (PhoneNr7TypeInput, PhoneNr7Input, PhoneNr7CommentInput), (PhoneNr8TypeInput, PhoneNr8Input, PhoneNr8CommentInput),
+            (PhoneNr9TypeInput, PhoneNr9Input, PhoneNr9CommentInput),
+        ];
+        EmailAddressInputs = [
+            (EmailAddress1Label, EmailAddress1Input), (EmailAddress2Label, EmailAddress2Input), (EmailAddress3Label, EmailAddress3Input),
+            (EmailAddress4Label, EmailAddress4Input), (EmailAddress5Label, EmailAddress5Input), (EmailAddress6Label, EmailAddress6Input),
+            (EmailAddress7Label, EmailAddress7Input), (EmailAddress8Label, EmailAddress8Input), (EmailAddress9Label, EmailAddress9Input),
+        ];
+
+        ExemptInputs = [SearchInput, ActiveMemberInput];
+        RequiredInputs = [MgNrInput, NameInput, AddressInput, PlzInput, OrtInput, EntryDateInput, BranchInput];
+
+        ViewModel.MemberListOrderByMgNr = App.Client.OrderingMemberList == 0;
+        ViewModel.MemberListOrderByName = App.Client.OrderingMemberList == 1;
+        ViewModel.MemberListOrderByOrt = App.Client.OrderingMemberList == 2;
+        Menu_BusinessShares.IsEnabled = App.Client.EnableMemberHistory;
+        ViewModel.EnableSearchInputs = true;
+        HideSaveResetCancelButtons();
+        ShowNewEditDeleteButtons();
+        UpdateContactInfoVisibility();
+        LockInputs();
+    }
+
+    protected override async Task OnRenewContext(AppDbContext ctx)
+    {
+        await base.OnRenewContext(ctx);
+        ViewModel.BranchSource = await ctx.FetchBranches().ToListAsync();
+        ViewModel.DefaultKgSource = await ctx.WbKgs.Select(k => k.AtKg).OrderBy(k => k.Name).ToListAsync();
+        await RefreshList();
+    }
+
+    /// <summary>
+    /// Selects the member in the list; filters that hide it are cleared first.
+    /// </summary>
+    public async void FocusMember(int mgnr)
+    {
+        if (IsEditing || IsCreating) return;
+        if (MemberList.ItemsSource?.Cast<Member>().All(m => m.MgNr != mgnr) ?? true)
+        {
+            ViewModel.SearchQuery = "";
+            ViewModel.ShowOnlyActiveMembers = false;
+            await RefreshList();
+        }
+        ControlUtils.SelectItemWithPk(MemberList, mgnr);
+    }
+
     private async Task RefreshList(bool updateSort = false)
     {
         var vm = ViewModel;
@@ -29,19 +93,23 @@ public partial class MemberAdminWindow : AdministrationWindow
         var cursor = Mouse.OverrideCursor != null;
         if (!cursor) Mouse.OverrideCursor = Cursors.Wait;
         var query = (vm.SearchQuery, vm.ShowOnlyActiveMembers);
-        var (titles, members, (c1, c2, c3, m1, m2, m3, m4), infos) = await Task.Run(async () =>
+        var (titles, members, (c1, m1, m2, m3), infos) = await Task.Run(async () =>
         {
-            var (titles, _, infos1) = await SearchService.SearchAll(vm.SearchQuery, vm.TextFilter, membersOnly: true);
-            // The active-only filter is applied in memory after the search: a member counts as
-            // active when the entry date is today or earlier and no leave date is set, so future
-            // entrants are hidden too.
-            var members = vm.ShowOnlyActiveMembers
-                ? MemberService.Search(vm.SearchQuery, vm.TextFilter)
-                    .Where(m => m.Entry <= DateOnly.FromDateTime(DateTime.Today) && m.Leave == null).ToList()
-                : MemberService.Search(vm.SearchQuery, vm.TextFilter);
-            // Counts come from the unfiltered search and ignore the active-only switch, so c1 can
-            // be larger than the listed count; m1 to m3 feed the bracketed share totals.
-            var counts = MemberService.Count(vm.SearchQuery, vm.TextFilter);
+            using var ctx = new AppDbContext();
+            var (titles, q, infos1) = await MemberService.GetFilters(vm, ctx);
+            var members = await q.OrderBy(m => m.MgNr).ToListAsync();
+            // Words that are no filter keyword rank the members; only those scoring above three
+            // quarters of the best score are kept.
+            if (infos1.Count > 0 && members.Count > 0)
+            {
+                var scores = members.ToDictionary(m => m, m => Utils.GetSearchScore(
+                    [m.MgNr.ToString(), m.Name, m.GivenName, m.Address, m.PostalDest.AtPlz?.Ort.Name, m.LfbisNr, m.Comment], infos1));
+                var threshold = scores.Max(a => a.Value) * 3 / 4;
+                members = scores.OrderByDescending(a => a.Value).Where(a => a.Value > threshold).Select(a => a.Key).ToList();
+            }
+            // The bracketed figures cover all members, whatever the filters.
+            var counts = (await ctx.Members.CountAsync(), await ctx.Members.SumAsync(m => m.Shares),
+                await ctx.Members.SumAsync(m => m.SharesRed), await ctx.Members.SumAsync(m => m.SharesWhite));
             return (titles, members, counts, infos1);
         });
         if (!cursor) Mouse.OverrideCursor = null;
@@ -51,18 +119,17 @@ public partial class MemberAdminWindow : AdministrationWindow
         if (query != (ViewModel.SearchQuery, ViewModel.ShowOnlyActiveMembers)) return; // Another search was started
 
         ViewModel.Title = Utils.GetTitle("Mitglieder", titles, infos);
-        // Clearing the selection by default only while a text filter is active; without a filter
-        // the previous selection is kept. Sorting is reapplied only when the caller did not ask
+        // The first member is selected by default only while a text filter is active; without a
+        // filter the previous selection is kept. Sorting is reapplied only when the caller did not ask
         // for updateSort.
         ControlUtils.RenewItemsSource(MemberList, members, MemberList_SelectionChanged,
-            ViewModel.TextFilter.Count > 0 ? ControlUtils.RenewSourceDefault.Clear : ControlUtils.RenewSourceDefault.No, !updateSort);
+            ViewModel.TextFilter.Count > 0 ? ControlUtils.RenewSourceDefault.First : ControlUtils.RenewSourceDefault.None, !updateSort);
         // After a search changes the list, the kept selection is scrolled back into view.
         if (updateSort && MemberList.SelectedItem != null) MemberList.ScrollIntoView(MemberList.SelectedItem);
-        // Shows listed members followed by the overall count, e.g. "120 (135)" when 15 matching
-        // members are hidden by the active-only filter.
+        // Shows listed members followed by the overall count, e.g. "120 (135)" when 15 members
+        // are hidden by the filters.
         ViewModel.StatusMembers = $"{members.Count:N0} ({c1:N0})";
-        // Share sums cover only the members currently listed, unlike m1 to m3 which come from
-        // Count.
+        // Share sums cover only the members currently listed, unlike m1 to m3 which cover all.
         var s1 = members.Sum(m => m.Shares);
         var s2 = members.Sum(m => m.SharesRed);
         var s3 = members.Sum(m => m.SharesWhite);
@@ -86,11 +153,9 @@ public partial class MemberAdminWindow : AdministrationWindow
         rs.AddRange(shsr.Select(s => new Run(s.Item1.ToString("N0")) { Foreground = s.Item2 }).Join(() => new Run("+")));
         rs.Add(new(")"));
         var rsz = rs.ToArray();
-        // The TextBlock is created once and its inlines replaced afterwards, so the bound status
-        // element keeps the same instance across refreshes.
-        if (ViewModel.StatusBusinessShares == null) ViewModel.StatusBusinessShares = new TextBlock();
-        else ViewModel.StatusBusinessShares.Inlines.Clear();
-        ViewModel.StatusBusinessShares.Inlines.AddRange(rsz);
+        // The inlines of the status bar's TextBlock are replaced on every refresh.
+        StatusBusinessShares.Inlines.Clear();
+        StatusBusinessShares.Inlines.AddRange(rsz);
     }
 
     private void RefreshInputs(bool validate = false)
@@ -485,4 +550,40 @@ public partial class MemberAdminWindow : AdministrationWindow
     {
         await MemberService.GenerateMemberList(ViewModel, MemberService.ExportSubject.FromFilters, ExportMode.Print);
     }
+
+    private async Task GenerateDeliveryConfirmation(ExportMode mode)
+    {
+        if (ViewModel.SelectedMember is not { } m) return;
+        if (mode == ExportMode.Email && !InteractionService.AskQuestion("Anlieferungsbestätigung verschicken", "Soll eine E-Mail verschickt werden?", true)) return;
+        await MemberService.GenerateDeliveryConfirmation(m, Utils.CurrentLastSeason, mode);
+    }
+
+    private async void Menu_DeliveryConfirmation_Show_Click(object sender, RoutedEventArgs evt) => await GenerateDeliveryConfirmation(ExportMode.Show);
+    private async void Menu_DeliveryConfirmation_SavePdf_Click(object sender, RoutedEventArgs evt) => await GenerateDeliveryConfirmation(ExportMode.SavePdf);
+    private async void Menu_DeliveryConfirmation_Print_Click(object sender, RoutedEventArgs evt) => await GenerateDeliveryConfirmation(ExportMode.Print);
+    private async void Menu_DeliveryConfirmation_Email_Click(object sender, RoutedEventArgs evt) => await GenerateDeliveryConfirmation(ExportMode.Email);
+
+    /// <summary>
+    /// The credit note of the member's latest payment variant of the current season.
+    /// </summary>
+    private async Task GenerateCreditNote(ExportMode mode)
+    {
+        if (ViewModel.SelectedMember is not { } m) return;
+        int? avnr;
+        using (var ctx = new AppDbContext())
+            avnr = await ctx.Credits.Where(c => c.MgNr == m.MgNr && c.Year == Utils.CurrentLastSeason)
+                .OrderByDescending(c => c.AvNr).Select(c => (int?)c.AvNr).FirstOrDefaultAsync();
+        if (avnr is not int a)
+        {
+            InteractionService.ShowWarning("Traubengutschrift", $"Für die Saison {Utils.CurrentLastSeason} gibt es keine Traubengutschrift für dieses Mitglied.");
+            return;
+        }
+        if (mode == ExportMode.Email && !InteractionService.AskQuestion("Traubengutschrift verschicken", "Soll eine E-Mail verschickt werden?", true)) return;
+        await MemberService.GenerateCreditNote(m, Utils.CurrentLastSeason, a, mode);
+    }
+
+    private async void Menu_CreditNote_Show_Click(object sender, RoutedEventArgs evt) => await GenerateCreditNote(ExportMode.Show);
+    private async void Menu_CreditNote_SavePdf_Click(object sender, RoutedEventArgs evt) => await GenerateCreditNote(ExportMode.SavePdf);
+    private async void Menu_CreditNote_Print_Click(object sender, RoutedEventArgs evt) => await GenerateCreditNote(ExportMode.Print);
+    private async void Menu_CreditNote_Email_Click(object sender, RoutedEventArgs evt) => await GenerateCreditNote(ExportMode.Email);
 }
