@@ -37,7 +37,7 @@ public partial class AreaCmtAdminWindow : AdministrationWindow
         ExemptInputs =
         [
             AreaCommitmentList, RevisionList, NewAreaCommitmentButton, EditAreaCommitmentButton, DeleteAreaCommitmentButton,
-            SaveButton, ResetButton, CancelButton, SearchInput, SeasonInput,
+            SaveButton, ResetButton, CancelButton, SearchInput, SeasonInput, ActiveAreaCommitmentInput,
         ];
 
         RequiredInputs =
