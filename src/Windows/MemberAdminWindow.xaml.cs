@@ -93,23 +93,19 @@ public partial class MemberAdminWindow : AdministrationWindow
         var cursor = Mouse.OverrideCursor != null;
         if (!cursor) Mouse.OverrideCursor = Cursors.Wait;
         var query = (vm.SearchQuery, vm.ShowOnlyActiveMembers);
-        var (titles, members, (c1, m1, m2, m3), infos) = await Task.Run(async () =>
+        var (titles, members, (c1, c2, c3, m1, m2, m3, m4), infos) = await Task.Run(async () =>
         {
-            using var ctx = new AppDbContext();
-            var (titles, q, infos1) = await MemberService.GetFilters(vm, ctx);
-            var members = await q.OrderBy(m => m.MgNr).ToListAsync();
-            // Words that are no filter keyword rank the members; only those scoring above three
-            // quarters of the best score are kept.
-            if (infos1.Count > 0 && members.Count > 0)
-            {
-                var scores = members.ToDictionary(m => m, m => Utils.GetSearchScore(
-                    [m.MgNr.ToString(), m.Name, m.GivenName, m.Address, m.PostalDest.AtPlz?.Ort.Name, m.LfbisNr, m.Comment], infos1));
-                var threshold = scores.Max(a => a.Value) * 3 / 4;
-                members = scores.OrderByDescending(a => a.Value).Where(a => a.Value > threshold).Select(a => a.Key).ToList();
-            }
-            // The bracketed figures cover all members, whatever the filters.
-            var counts = (await ctx.Members.CountAsync(), await ctx.Members.SumAsync(m => m.Shares),
-                await ctx.Members.SumAsync(m => m.SharesRed), await ctx.Members.SumAsync(m => m.SharesWhite));
+            var (titles, _, infos1) = await SearchService.SearchAll(vm.SearchQuery, vm.TextFilter, membersOnly: true);
+            // The active-only filter is applied in memory after the search: a member counts as
+            // active when the entry date is today or earlier and no leave date is set, so future
+            // entrants are hidden too.
+            var members = vm.ShowOnlyActiveMembers
+                ? MemberService.Search(vm.SearchQuery, vm.TextFilter)
+                    .Where(m => m.EntryDate <= DateOnly.FromDateTime(DateTime.Today) && m.ExitDate == null).ToList()
+                : MemberService.Search(vm.SearchQuery, vm.TextFilter);
+            // Counts come from the unfiltered search and ignore the active-only switch, so c1 can
+            // be larger than the listed count; m1 to m3 feed the bracketed share totals.
+            var counts = MemberService.Count(vm.SearchQuery, vm.TextFilter);
             return (titles, members, counts, infos1);
         });
         if (!cursor) Mouse.OverrideCursor = null;
@@ -126,10 +122,11 @@ public partial class MemberAdminWindow : AdministrationWindow
             ViewModel.TextFilter.Count > 0 ? ControlUtils.RenewSourceDefault.First : ControlUtils.RenewSourceDefault.None, !updateSort);
         // After a search changes the list, the kept selection is scrolled back into view.
         if (updateSort && MemberList.SelectedItem != null) MemberList.ScrollIntoView(MemberList.SelectedItem);
-        // Shows listed members followed by the overall count, e.g. "120 (135)" when 15 members
-        // are hidden by the filters.
+        // Shows listed members followed by the overall count, e.g. "120 (135)" when 15 matching
+        // members are hidden by the active-only filter.
         ViewModel.StatusMembers = $"{members.Count:N0} ({c1:N0})";
-        // Share sums cover only the members currently listed, unlike m1 to m3 which cover all.
+        // Share sums cover only the members currently listed, unlike m1 to m3 which come from
+        // Count.
         var s1 = members.Sum(m => m.Shares);
         var s2 = members.Sum(m => m.SharesRed);
         var s3 = members.Sum(m => m.SharesWhite);
@@ -153,9 +150,11 @@ public partial class MemberAdminWindow : AdministrationWindow
         rs.AddRange(shsr.Select(s => new Run(s.Item1.ToString("N0")) { Foreground = s.Item2 }).Join(() => new Run("+")));
         rs.Add(new(")"));
         var rsz = rs.ToArray();
-        // The inlines of the status bar's TextBlock are replaced on every refresh.
-        StatusBusinessShares.Inlines.Clear();
-        StatusBusinessShares.Inlines.AddRange(rsz);
+        // The TextBlock is created once and its inlines replaced afterwards, so the bound status
+        // element keeps the same instance across refreshes.
+        if (ViewModel.StatusBusinessShares == null) ViewModel.StatusBusinessShares = new TextBlock();
+        else ViewModel.StatusBusinessShares.Inlines.Clear();
+        ViewModel.StatusBusinessShares.Inlines.AddRange(rsz);
     }
 
     private void RefreshInputs(bool validate = false)
