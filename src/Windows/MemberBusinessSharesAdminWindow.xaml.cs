@@ -9,10 +9,8 @@
  * times value per share gives the total.
  */
 using Elwig.Helpers;
-using Elwig.Helpers.Jobs;
 using Elwig.Models.Dtos;
 using Elwig.Models.Entities;
-using Elwig.Models.ViewModels;
 using Elwig.Services;
 using Elwig.ViewModels;
 using LinqKit;
@@ -24,7 +22,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using static Elwig.Helpers.Window;
 
 namespace Elwig.Windows {
     public partial class MemberBusinessSharesAdminWindow : AdministrationWindow {
@@ -86,6 +83,7 @@ namespace Elwig.Windows {
             // Every loaded entry gets the viewed member's number as PoVMgNr before the list is
             // rebound.
             l.ForEach(h => h.PoVMgNr = vm.FilterMember.MgNr);
+            vm.History = l;
             ControlUtils.RenewItemsSource(MemberHistoryList, l, MemberHistoryList_SelectionChanged, ControlUtils.RenewSourceDefault.None);
 
             // Called explicitly so the inputs match whatever selection remains after the list
