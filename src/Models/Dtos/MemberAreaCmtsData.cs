@@ -17,13 +17,13 @@ namespace Elwig.Models.Dtos {
         /// Built from optional prefix, given name, middle names and suffix; a null given name makes
         /// the whole value null.
         /// </summary>
-        [Column("name_2")] public string Name2 { get; set; }
+        [Column("name_2")] public string? Name2 { get; set; }
         [Column("address")] public required string Address { get; set; }
         [Column("plz")] public int Plz { get; set; }
         [Column("ort")] public required string Locality { get; set; }
         [Column("sortid")] public required string SortId { get; set; }
-        [Column("attrid")] public string AttrId { get; set; }
-        [Column("cultid")] public string CultId { get; set; }
+        [Column("attrid")] public string? AttrId { get; set; }
+        [Column("cultid")] public string? CultId { get; set; }
         [Column("gstnr")] public required string GstNr { get; set; }
         [Column("area")] public int Area { get; set; }
         [Column("min_kg")] public int MinKg { get; set; }

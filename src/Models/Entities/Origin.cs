@@ -46,10 +46,6 @@ public class AT_Ort
 {
     [Column("okz")]
     public int Okz { get; set; }
-    [Column("gkz")]
-    public int Gkz { get; set; }
-    [Column("kgnr")]
-    public int? KgNr { get; set; }
     [Column("name")]
     public required string Name { get; set; }
 }
