@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Metadata;
 
 using Elwig.Models.Dtos;
 using Elwig.Models.Entities;
@@ -76,6 +77,13 @@ public partial class AppDbContext : DbContext
     static partial void ReadConfigDatabaseFile(ref string? path);
     static partial void ReadOwnZwstId(ref string? zwstid);
 
+    /// <summary>
+    /// Tests set a model built through a context type of their own assembly: to look for a
+    /// compiled model EF reads the attributes of the context's assembly, and one of this
+    /// program's needs WPF.
+    /// </summary>
+    public static IModel? ModelOverride { get; set; }
+
     public static string ConnectionString => new SqliteConnectionStringBuilder
     {
         DataSource = DatabaseFile,
@@ -88,6 +96,7 @@ public partial class AppDbContext : DbContext
     protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
     {
         optionsBuilder.UseSqlite(ConnectionString).UseLazyLoadingProxies();
+        if (ModelOverride is not null) optionsBuilder.UseModel(ModelOverride);
     }
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
