@@ -179,13 +179,14 @@ public static class SyncService
                     .ThenBy(d => d.TimeString)
                     .ThenBy(d => d.LsNr)
                     .ToListAsync();
+                // Still inside the context: the KGs load lazily.
+                vw = members.Where(m => m.DefaultWbKg != null).Select(m => m.DefaultWbKg!)
+                    .Union(areaCmts.Select(c => c.Kg))
+                    .Union(deliveries.SelectMany(d => d.Parts).Where(p => p.Kg != null).Select(p => p.Kg!))
+                    .DistinctBy(k => k.KgNr)
+                    .OrderBy(k => k.KgNr)
+                    .ToList();
             }
-            vw = members.Where(m => m.DefaultWbKg != null).Select(m => m.DefaultWbKg!)
-                .Union(areaCmts.Select(c => c.Kg))
-                .Union(deliveries.SelectMany(d => d.Parts).Where(p => p.Kg != null).Select(p => p.Kg!))
-                .DistinctBy(k => k.KgNr)
-                .OrderBy(k => k.KgNr)
-                .ToList();
 
             // Contracts alone do not trigger an upload; at least one member or delivery must have
             // changed.
@@ -226,7 +227,7 @@ public static class SyncService
     /// Sends every delivery of this branch for the year, not only changed ones, and marks all of
     /// them as exported.
     /// </summary>
-    public static async Task UploadBranchDeliveries(string url, string username, ReadOnlyMemory<char> password, int? year = null, ReadOnlyMemory<char> key = default)
+    public static async Task UploadBranchDeliveries(string url, string username, ReadOnlyMemory<char> password, int? year = null, ReadOnlyMemory<char> encryptionKey = default)
     {
         try
         {
@@ -252,7 +253,7 @@ public static class SyncService
                 }
 
                 var exportedAt = DateTime.Now;
-                await ElwigData.Export(path, deliveries, vw, [$"{year}", "Zweigstelle " + App.BranchName], key);
+                await ElwigData.Export(path, deliveries, vw, [$"{year}", "Zweigstelle " + App.BranchName], encryptionKey);
                 await Utils.UploadExportData(path, url, username, password);
                 await UpdateExportedAt([], [], deliveries, exportedAt);
                 InteractionService.ShowInformation("Lieferungen hochladen", $"Hochladen von {deliveries.Count:N0} Lieferungen erfolgreich!");
