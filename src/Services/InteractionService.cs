@@ -103,7 +103,7 @@ namespace Elwig.Services
                 MessageBoxResult.No) == MessageBoxResult.Yes;
         }
 
-        public static bool AskQuestion(string title, string text, bool defaultResult)
+        public static bool AskQuestion(string title, string text, bool defaultResult = false)
         {
             if (NextQuestion != null)
             {
@@ -162,7 +162,7 @@ namespace Elwig.Services
         }
 
         public static void ShowException(string title, string? text, Exception exc,
-            bool showExcType = false, bool isError = true)
+            bool showExcType = false, bool crit = true)
         {
             // A non-null lead text gets a colon unless it already ends in '.', '!' or '?', then a
             // blank line; null yields no lead at all. E.g. "Speichern fehlgeschlagen" becomes
@@ -216,7 +216,7 @@ namespace Elwig.Services
                 text += exc.Message + (showExcType ? " (" + exc.GetType().Name + ")" : "");
                 if (exc.InnerException != null) text += "\n\n" + exc.InnerException.Message;
             }
-            if (isError) ShowError(title, text);
+            if (crit) ShowError(title, text);
             else ShowWarning(title, text);
         }
 
