@@ -9,9 +9,6 @@ namespace Elwig.Helpers {
     // The Utils members that name App or the dialogs; the work is done in Utils.cs.
     public static partial class Utils {
 
-        public static int CurrentNextSeason => CurrentYear;
-        public static int FollowingSeason => CurrentLastSeason + 1;
-
         public static void CleanupTempFiles() => CleanupTempFiles(App.TempPath);
 
         public static Task<SmtpClient> GetSmtpClient() => GetSmtpClient(App.Config.Smtp ?? throw new InvalidOperationException("Kein SMTP-Server konfiguriert"));

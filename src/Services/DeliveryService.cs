@@ -32,8 +32,8 @@ namespace Elwig.Services {
             List<string> filterNames = [];
 
             IQueryable<DeliveryPart> query;
-            // Only ExportSubject.All is accepted here; every other subject throws.
-            if (subject == ExportSubject.All) {
+            // Only ExportSubject.FromFilters is accepted here; every other subject throws.
+            if (subject == ExportSubject.FromFilters) {
                 (var filters, var _, var deliveryParts, var _, var noMainVarietyFilterNames) = await vm.GetFilters(ctx);
 
                 query = deliveryParts;
@@ -74,7 +74,7 @@ namespace Elwig.Services {
             List<string> filterNames = [];
 
             IQueryable<DeliveryPart> query;
-            if (subject == ExportSubject.All) {
+            if (subject == ExportSubject.FromFilters) {
                 (var filters, var _, var deliveryParts, var _, var noMainVarietyFilterNames) = await vm.GetFilters(ctx);
 
                 query = deliveryParts;
@@ -145,7 +145,7 @@ namespace Elwig.Services {
             List<string> filterNames = [];
 
             IQueryable<DeliveryPart> query;
-            if (subject == ExportSubject.All) {
+            if (subject == ExportSubject.FromFilters) {
                 (var filters, var _, var deliveryParts, var _, var noMainVarietyFilterNames) = await vm.GetFilters(ctx);
 
                 query = deliveryParts;
@@ -225,10 +225,9 @@ namespace Elwig.Services {
             grid.AddToolTipCell($"{max:N1}°", row, 5, right: true, bold: bold, color: color);
         }
 
-        private static string GetGroupName(params string?[] parts) {
+        private static string? GetGroupName(params string?[] parts) {
             // Returns null only when every part is null; otherwise the non-null parts are joined
-            // with " / ", for example ("A", null, "C") gives "A / C". The declared return type is
-            // non-nullable, but null can still come back.
+            // with " / ", for example ("A", null, "C") gives "A / C".
             return parts.All(p => p == null) ? null : string.Join(" / ", parts.Where(p => p != null));
         }
 
@@ -330,7 +329,7 @@ namespace Elwig.Services {
                 // Each tuple is (year, did, dpnr), the composite key of a delivery part. The bulk
                 // updates depend on this order.
                 var dids = await deliveryParts
-                    .Select(p => ValueTuple.Create(p.Year, p.Did, p.DPNr)).ToArrayAsync();
+                    .Select(p => ValueTuple.Create(p.Year, p.DId, p.DPNr)).ToArrayAsync();
 
                 return dids;
             });
