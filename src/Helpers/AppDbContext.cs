@@ -54,6 +54,8 @@ public partial class AppDbContext : DbContext
     public DbSet<MemberAreaCmtTotalsRowSingle> MemberAreaCmtTotalsRows => Set<MemberAreaCmtTotalsRowSingle>();
     public DbSet<MemberDeliveryPerVarietyRowSingle> MemberDeliveryPerVariantRows => Set<MemberDeliveryPerVarietyRowSingle>();
     public DbSet<WeightBreakdownRow> WeightBreakDownRows => Set<WeightBreakdownRow>();
+    public DbSet<CreditNoteDeliveryRowSingle> CreditNoteDeliveryRows => Set<CreditNoteDeliveryRowSingle>();
+    public DbSet<CreditNoteRowSingle> CreditNoteRows => Set<CreditNoteRowSingle>();
 
     /// <summary>
     /// Tests point the program at a database file of their own with this; when null, the path

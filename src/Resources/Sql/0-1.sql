@@ -464,6 +464,10 @@ CREATE TABLE credit (
     modifiers       INTEGER,
     prev_modifiers  INTEGER,
     amount          INTEGER NOT NULL,
+    shares_penalty  INTEGER,
+    ac_penalty      INTEGER,
+    auto_shares     INTEGER,
+    custom_mod      INTEGER,
     PRIMARY KEY (year, tgnr),
     UNIQUE (year, avnr, mgnr),
     FOREIGN KEY (year, avnr) REFERENCES payment_variant (year, avnr) ON UPDATE CASCADE ON DELETE CASCADE
