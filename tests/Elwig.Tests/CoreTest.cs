@@ -116,3 +116,71 @@ public class ConfigTest {
         }
     }
 }
+
+public class UtilsTest {
+
+    [Fact]
+    public void Rules() {
+        Assert.Equal("20241005X007", Utils.GenerateLsNr(new DateOnly(2024, 10, 5), "X", 7));
+        Assert.Equal("20241005A123", Utils.GenerateLsNr(new DateOnly(2024, 10, 5), "A", 123));
+        Assert.Equal(Utils.CurrentLastSeason + 1, Utils.FollowingSeason);
+
+        Assert.Equal(84, Utils.KmwToOe(17.0));
+        Assert.Equal(73, 15.0.KmwToOe());
+        Assert.Equal(17.1, Utils.OeToKmw(84));
+        Assert.Equal(15.0, Utils.OeToKmw(73));
+
+        Assert.Equal(("Hauptstraße", "12a"), Utils.SplitAddress("Hauptstraße 12a"));
+        Assert.Equal(("Straße des 1. Mai", "3/2/7"), Utils.SplitAddress("Straße des 1. Mai 3/2/7"));
+        Assert.Equal(("Am Anger", "5-7"), Utils.SplitAddress(" Am Anger 5-7 "));
+        Assert.Equal(("Kellergasse", ""), Utils.SplitAddress("Kellergasse"));
+
+        Assert.Equal("Gutschrift 2024-1 - A-B", Utils.NormalizeFileName("Gutschrift 2024/1 - A:B"));
+        Assert.Equal("Mitglieder - 2024, \"Huber\" - Elwig", Utils.GetTitle("Mitglieder", ["2024"], ["Huber"]));
+        Assert.Equal("Mitglieder - Elwig", Utils.GetTitle("Mitglieder", [], []));
+
+        Assert.Matches(Utils.DateFromToRegex, "1.5.");
+        Assert.Matches(Utils.DateFromToRegex, "1.5.2024-31.5.2024");
+        Assert.Matches(Utils.DateFromToRegex, "1.5.-");
+        Assert.Matches(Utils.DateFromToRegex, "-31.5.");
+        Assert.DoesNotMatch(Utils.DateFromToRegex, "-");
+        Assert.DoesNotMatch(Utils.DateFromToRegex, "1.5");
+    }
+}
+
+public class ValidatorTest {
+
+    private static readonly string S = Utils.GroupSeparator;
+
+    [Fact]
+    public void Decimal_GroupsDropsAndLimits() {
+        Assert.Equal(($"1{S}234,56", 8, null), Validator.CheckDecimalText("1234,567", 7, false, 4, 2));
+        Assert.Equal(($"1{S}234,5", 4, null), Validator.CheckDecimalText($"12{S}34,5", 4, false, 4, 2));
+        Assert.Equal(("-12,5", 5, null), Validator.CheckDecimalText("-12.5x", 6, false, 2, 1, true));
+        Assert.Equal(("12,5", 4, null), Validator.CheckDecimalText("-12,5", 5, false, 2, 1));
+        Assert.Equal(("123", 3, null), Validator.CheckDecimalText("1234", 4, false, 3, 2));
+        Assert.Equal(("17,", 3, null), Validator.CheckDecimalText("17,", 3, true, 2, 1));
+        Assert.NotNull(Validator.CheckDecimalText("", 0, true, 2, 1).Error);
+        Assert.Null(Validator.CheckDecimalText("", 0, false, 2, 1).Error);
+        Assert.NotNull(Validator.CheckDecimalText("-", 1, false, 2, 1, true).Error);
+        Assert.NotNull(Validator.CheckDecimalText(",", 1, false, 2, 1).Error);
+    }
+
+    [Fact]
+    public void OtherTextRules() {
+        Assert.Equal(("1234", 2, null), Validator.CheckIntegerText("1a2345", 3, true, 4));
+        Assert.NotNull(Validator.CheckIntegerText("abc", 3, true, 4).Error);
+        Assert.Null(Validator.CheckDateText("1.5.2024", 8, true).Error);
+        Assert.NotNull(Validator.CheckDateText("31.2.2024", 9, true).Error);
+        Assert.Equal(("GVK", 3, null), Validator.CheckSortIdText("gv k", 4, true));
+        Assert.NotNull(Validator.CheckSortIdText("G", 1, true).Error);
+        Assert.Null(Validator.CheckEmailAddressText("a.b@example.org", 0, true).Error);
+        Assert.NotNull(Validator.CheckEmailAddressText("a.b@example", 0, true).Error);
+        Assert.NotNull(Validator.CheckAddressText("Hauptstraße", true));
+        Assert.Null(Validator.CheckAddressText("Hauptstraße 1", true));
+        Assert.True(Validator.CheckLfbisNr("1234567"));
+        Assert.False(Validator.CheckLfbisNr("123456"));
+        Assert.True(Validator.CheckUstIdNr("ATU12345678"));
+        Assert.False(Validator.CheckUstIdNr("HUBER"));
+    }
+}
