@@ -85,13 +85,13 @@ namespace Elwig.Helpers {
         /// default; the second line can be set).
         /// </summary>
         public string Sender1 => NameFull;
-        private string? _sender2;
-        [Param("SENDER_2")] public string Sender2 {
-            get => _sender2 ?? $"{Address}, {Plz} {Ort}";
-            set => _sender2 = value == $"{Address}, {Plz} {Ort}" ? null : value;
+        public string Sender2 {
+            get => Sender2Set ?? $"{Address}, {Plz} {Ort}";
+            set => Sender2Set = value == $"{Address}, {Plz} {Ort}" ? null : value;
         }
+        [Param("SENDER_2")] private string? Sender2Set { get; set; }
 
-        private static readonly PropertyInfo[] Params = typeof(ClientParameters).GetProperties()
+        private static readonly PropertyInfo[] Params = typeof(ClientParameters).GetProperties(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
             .Where(p => p.GetCustomAttribute<ParamAttribute>() != null).ToArray();
 
         public ClientParameters() { }
@@ -119,7 +119,7 @@ namespace Elwig.Helpers {
             using var cnx = await AppDbContext.ConnectAsync();
             using var tx = cnx.BeginTransaction();
             foreach (var p in Params) {
-                var v = p.Name == nameof(Sender2) ? _sender2 : p.GetValue(this);
+                var v = p.GetValue(this);
                 using var cmd = cnx.CreateCommand();
                 cmd.Transaction = tx;
                 cmd.CommandText = "INSERT INTO client_parameter (param, value) VALUES ($p, $v) ON CONFLICT (param) DO UPDATE SET value = excluded.value";
