@@ -11,7 +11,7 @@ public class Letterhead : BusinessDocument
 	{
 	}
 
-	protected override void RenderBody(Document doc, PdfDocument pdf)
+	protected override void RenderBody(iText.Layout.Document doc, PdfDocument pdf)
 	{
 		PdfPage page = pdf.AddNewPage();
 		var pageSize = page.GetPageSize();

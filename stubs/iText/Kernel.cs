@@ -121,6 +121,7 @@ namespace iText.Kernel.Pdf
         internal P4.PdfCopy? Copy;
         internal PageSize DefaultPageSize = PageSize.A4;
         internal bool HasContent;
+        internal float[] Margins = [36, 36, 36, 36];
         private bool closed;
 
         public PdfDocument(PdfWriter writer)
@@ -163,7 +164,12 @@ namespace iText.Kernel.Pdf
         /// </summary>
         public PdfPage AddNewPage()
         {
-            Open(DefaultPageSize, [36, 36, 36, 36]);
+            if (Copy != null)
+            {
+                Copy.AddPage(new T4.Rectangle(DefaultPageSize.GetWidth(), DefaultPageSize.GetHeight()), 0);
+                return new PdfPage(this, Copy.PageNumber);
+            }
+            Open(DefaultPageSize, Margins);
             // NewPage ends a page only if something is on it; otherwise the empty page is taken.
             Doc!.NewPage();
             Writer!.PageEmpty = false;
@@ -174,6 +180,8 @@ namespace iText.Kernel.Pdf
         public int GetNumberOfPages() => reader?.NumberOfPages ?? Writer?.PageNumber ?? 0;
 
         public PdfPage GetPage(int pageNum) => new(this, pageNum);
+
+        public int GetPageNumber(PdfPage page) => page.Number;
 
         internal Rectangle GetPageSizeOf(int number)
         {

@@ -75,6 +75,7 @@ namespace iText.Layout
             pdf = pdfDoc;
             this.pageSize = pageSize;
             pdf.DefaultPageSize = pageSize;
+            pdf.Margins = margins;
         }
 
         public Document Add(IBlockElement element)

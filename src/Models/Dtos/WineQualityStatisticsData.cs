@@ -18,7 +18,7 @@ public class WineQualityStatisticsData {
     public record struct QualityRow(string? Variety, string? Attribute, string? Cultivation, string Type,
         string? QualId, double AvgKmw, double Grad, int Num, int Weight);
 
-    public record struct QualitySection(string Name, string Type, Dictionary<string, (double, double, int, int)[]> Data);
+    public record struct QualitySection(string Name, string Type, Dictionary<string, (double Grad, double Deg, int Num, int Weight)[]> Data);
 
     /// <summary>
     /// Expects rows sorted by section name, then quality level, then grade; a name or quality level
