@@ -118,7 +118,7 @@ public class BillingVariant : Billing {
         var prev = await ctx.Credits.Where(c => c.Year == Year && c.AvNr == lastAvNr).ToDictionaryAsync(c => c.MgNr);
         var payments = await ctx.MemberPayments.Where(p => p.Year == Year && p.AvNr == AvNr).ToDictionaryAsync(p => p.MgNr, p => p.AmountValue);
         var mgnrs = payments.Keys.Union(prev.Keys).Order().ToList();
-        var members = await ctx.Members.Where(m => mgnrs.Contains(m.MgNr)).ToDictionaryAsync(m => m.MgNr);
+        var members = await ctx.Members.IgnoreAutoIncludes().Where(m => mgnrs.Contains(m.MgNr)).ToDictionaryAsync(m => m.MgNr);
         var deductions = await GetDeductions(ctx, mgnrs);
         int tgnr = await ctx.Credits.Where(c => c.Year == Year).MaxAsync(c => (int?)c.TgNr) ?? 0;
 
@@ -130,20 +130,20 @@ public class BillingVariant : Billing {
             double vat = m.IsAccounting ? Season.VatNormal : Season.VatFlatrate;
             long vatAmount = Utils.DecToDb(Math.Round(Utils.DecFromDb(net - (prevNet ?? 0), 2) * (decimal)vat, 2), 2);
             long gross = net - (prevNet ?? 0) + vatAmount;
+            // Custom modifiers per member have no place in the schema yet.
             var (sharesPenalty, acPenalty, autoShares) = deductions.GetValueOrDefault(mgnr);
-            long? customMod = null;
             long? prevModifiers = last == null ? null : (last.ModifiersValue ?? 0) + (last.PrevModifiersValue ?? 0);
-            long?[] ded = [sharesPenalty, acPenalty, autoShares, customMod];
+            long?[] ded = [sharesPenalty, acPenalty, autoShares];
             long? total = ded.Any(d => d != null) ? ded.Sum(d => d ?? 0) : null;
             long? modifiers = total == null && prevModifiers == null ? null : (total ?? 0) - (prevModifiers ?? 0);
             long amount = gross + (modifiers ?? 0);
-            await ctx.Database.ExecuteSqlAsync($"""
-                INSERT INTO credit (year, avnr, mgnr, tgnr, net_amount, prev_net_amount, vat, vat_amount, gross_amount,
-                                    modifiers, prev_modifiers, amount, shares_penalty, ac_penalty, auto_shares, custom_mod)
-                VALUES ({Year}, {AvNr}, {mgnr}, {++tgnr}, {net}, {prevNet}, {vat}, {vatAmount}, {gross},
-                        {modifiers}, {prevModifiers}, {amount}, {sharesPenalty}, {acPenalty}, {autoShares}, {customMod})
-                """);
+            ctx.Add(new Credit {
+                Year = Year, TgNr = ++tgnr, AvNr = AvNr, MgNr = mgnr,
+                NetAmountValue = net, PrevNetAmountValue = prevNet, Vat = vat, VatAmountValue = vatAmount, GrossAmountValue = gross,
+                ModifiersValue = modifiers, PrevModifiersValue = prevModifiers, AmountValue = amount,
+            });
         }
+        await ctx.SaveChangesAsync();
         await ctx.PaymentVariants.Where(v => v.Year == Year && v.AvNr == AvNr).ExecuteUpdateAsync(s => s.SetProperty(v => v.TestVariant, false));
         await tx.CommitAsync();
     }
@@ -163,7 +163,7 @@ public class BillingVariant : Billing {
         var weights = parts.GroupBy(p => p.Delivery.MgNr).ToDictionary(g => g.Key, g => g.Sum(p => p.Weight));
         var bound = parts.SelectMany(p => p.Buckets.Where(b => b.Discr != "_").Select(b => (p.Delivery.MgNr, Key: p.SortId + b.Discr, b.Value)))
             .GroupBy(b => (b.MgNr, b.Key)).ToDictionary(g => g.Key, g => g.Sum(b => b.Value));
-        var members = await ctx.Members.Where(m => mgnrs.Contains(m.MgNr)).ToDictionaryAsync(m => m.MgNr);
+        var members = await ctx.Members.IgnoreAutoIncludes().Where(m => mgnrs.Contains(m.MgNr)).ToDictionaryAsync(m => m.MgNr);
         static long Deduct(decimal v) => -Utils.DecToDb(Math.Round(v, 2), 2);
 
         return mgnrs.ToDictionary(mgnr => mgnr, mgnr => {

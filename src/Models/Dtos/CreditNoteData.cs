@@ -27,7 +27,6 @@ public class CreditNoteData(IEnumerable<CreditNoteRow> rows, int year, string na
         ("Vat", "USt.", "%", 12),
         ("VatAmount", "USt.-Betrag", "€", 22),
         ("GrossAmount", "Bruttobetrag", "€", 22),
-        ("Penalties", "Pönalen/GA/Zu-/Abschläge", "€|€|€|€", 80),
         ("Modifiers", "Abzüge", "€", 22),
         ("Amount", "Auszahlungsbetrag", "€", 22),
     ];
@@ -40,8 +39,8 @@ public class CreditNoteData(IEnumerable<CreditNoteRow> rows, int year, string na
                    COALESCE(m.prefix || ' ', '') || m.given_name ||
                    COALESCE(' ' || m.middle_names, '') || COALESCE(' ' || m.suffix, '') AS name_2,
                    m.address, p.plz, o.name AS ort, m.accounting_nr, m.iban, c.year, s.precision, c.tgnr,
-                   c.surcharge, c.net_amount, c.prev_net_amount, c.vat, c.vat_amount, c.gross_amount, c.modifiers,
-                   c.prev_modifiers, c.amount, c.shares_penalty, c.ac_penalty, c.auto_shares, c.custom_mod
+                   NULL AS surcharge, c.net_amount, c.prev_net_amount, c.vat, c.vat_amount, c.gross_amount, c.modifiers,
+                   c.prev_modifiers, c.amount, NULL AS shares_penalty, NULL AS ac_penalty, NULL AS auto_shares, NULL AS custom_mod
             FROM credit c
                 JOIN season s ON s.year = c.year
                 JOIN member m ON m.mgnr = c.mgnr
@@ -73,7 +72,6 @@ public class CreditNoteRow
     public double Vat;
     public decimal VatAmount;
     public decimal GrossAmount;
-    public (decimal?, decimal?, decimal?, decimal?) Penalties;
     public decimal? Modifiers;
     public decimal Amount;
 
@@ -94,7 +92,6 @@ public class CreditNoteRow
         Vat = row.Vat * 100;
         VatAmount = Utils.DecFromDb(row.VatAmount, 2);
         GrossAmount = Utils.DecFromDb(row.GrossAmount, 2);
-        Penalties = (Dec(row.SharesPenalty), Dec(row.AcPenalty), Dec(row.AutoShares), Dec(row.CustomMod));
         Modifiers = Dec(row.Modifiers);
         Amount = Utils.DecFromDb(row.Amount, 2);
     }

@@ -1,7 +1,7 @@
 using System.Text.Json;
 using Elwig.Helpers.Billing;
 
-namespace Elwig.Tests.Billing;
+namespace Elwig.Tests;
 
 public class BillingDataTests {
 

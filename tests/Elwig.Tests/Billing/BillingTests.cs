@@ -1,0 +1,181 @@
+using Elwig.Helpers;
+using Elwig.Helpers.Billing;
+using Elwig.Models.Dtos;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+
+namespace Elwig.Tests;
+
+/// <summary>
+/// Member 1 has area commitments GV/K (1 ha: obligation 4000 kg, right 8000 kg, capped by the
+/// attribute) and GV (0.5 ha: obligation 2500 kg, right 5000 kg); member 2 has none. Each test
+/// works in a season of its own.
+/// </summary>
+public class BillingFixture {
+    public BillingFixture() {
+        ScaffoldDb.Create();
+        BillingTests.Sql("""
+            INSERT INTO wine_variety (sortid, type, name) VALUES ('GV', 'W', 'Grüner Veltliner');
+            INSERT INTO wine_attribute (attrid, name, active, max_kg_per_ha, strict, fill_lower) VALUES ('K', 'Kabinett', 1, 8000, 0, 0);
+            INSERT INTO wine_quality_level (qualid, origin_level, predicate, hidden, min_kmw, name) VALUES ('QUW', 0, 0, 0, 15, 'Qualitätswein');
+            INSERT INTO AT_ort (okz, gkz, name) VALUES (1, 1, 'Ort');
+            INSERT INTO AT_plz_dest (id, plz, okz, country) VALUES ('1', 2000, 1, 40);
+            INSERT INTO area_commitment_type (vtrgid, sortid, attrid, min_kg_per_ha) VALUES ('GV', 'GV', NULL, 5000), ('GVK', 'GV', 'K', 4000);
+            INSERT INTO member (mgnr, name, juridical_pers, deceased, business_shares, business_shares_red, business_shares_white,
+                                business_shares_dormant, full_delivery, accounting, organic, officer, active, country, postal_dest,
+                                address, contact_postal, contact_email, ctime, mtime)
+            VALUES (1, 'Eins', 0, 0, 2, 0, 0, 0, 0, 0, 0, 0, 1, 40, '1', 'Gasse 1', 1, 0, 0, 0),
+                   (2, 'Zwei', 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 1, 40, '1', 'Gasse 2', 1, 0, 0, 0);
+            INSERT INTO area_commitment (fbnr, revnr, mgnr, vtrgid, area, gstnr, ctime, mtime)
+            VALUES (1, 1, 1, 'GVK', 10000, '1', 0, 0), (2, 1, 1, 'GV', 5000, '2', 0, 0);
+            """);
+    }
+}
+
+public class BillingTests(BillingFixture fixture) : IClassFixture<BillingFixture> {
+
+    private readonly BillingFixture Fixture = fixture;
+
+    private const string Curve = """
+        "curves": [{"id": 1, "mode": "oe", "data": {"70oe": 0.40, "80oe": 0.60}, "geb": 0.05}]
+        """;
+
+    public static void Sql(string sql) {
+        using var cnx = new SqliteConnection($"Data Source={AppDbContext.DatabaseFile};Foreign Keys=False");
+        cnx.Open();
+        using var cmd = cnx.CreateCommand();
+        cmd.CommandText = sql;
+        cmd.ExecuteNonQuery();
+    }
+
+    private static void Season(int year, bool allowLower = false, bool avoidUnder = false, string penalties = "NULL, NULL") => Sql($"""
+        INSERT INTO season (year, currency, precision, max_kg_per_ha, vat_normal, vat_flatrate, calc_mode, min_kg_per_share, penalty_per_kg,
+                            billing_allow_attrs_into_lower, billing_avoid_underdeliveries, billing_honor_contracted)
+        VALUES ({year}, 'EUR', 4, 10000, 0.2, 0.13, 0, {penalties}, {(allowLower ? 1 : 0)}, {(avoidUnder ? 1 : 0)}, 0)
+        """);
+
+    private static void Part(int year, int did, int mgnr, string? attrid, int weight, double kmw, bool netWeight = false) => Sql($"""
+        INSERT INTO delivery (year, did, date, zwstid, lnr, lsnr, mgnr, ctime, mtime) VALUES ({year}, {did}, '{year}-10-01', 'X', {did}, '{year}{did}', {mgnr}, 0, 0);
+        INSERT INTO delivery_part (year, did, dpnr, sortid, attrid, weight, kmw, qualid, hkid, net_weight, manual_weighing, ctime, mtime)
+        VALUES ({year}, {did}, 1, 'GV', {(attrid == null ? "NULL" : $"'{attrid}'")}, {weight}, {kmw.ToString(System.Globalization.CultureInfo.InvariantCulture)}, 'QUW', 'WLNO', {(netWeight ? 1 : 0)}, 0, 0, 0);
+        """);
+
+    private static void Variant(int year, int avnr, string date, string data) => Sql($"""
+        INSERT INTO payment_variant (year, avnr, name, date, test_variant, data) VALUES ({year}, {avnr}, 'V{avnr}', '{date}', 1, '{data}')
+        """);
+
+    private static async Task<Dictionary<int, Dictionary<string, int>>> Buckets(int year) {
+        using var ctx = new AppDbContext();
+        return (await ctx.DeliveryPartBuckets.Where(b => b.Year == year).ToListAsync())
+            .GroupBy(b => b.DId).ToDictionary(g => g.Key, g => g.ToDictionary(b => b.Discr, b => b.Value));
+    }
+
+    [Fact]
+    public async Task CalculateBuckets_SplitsBoundUnboundAndIntoLower() {
+        Season(2021, allowLower: true);
+        Part(2021, 1, 1, "K", 10000, 20);
+        Part(2021, 2, 1, null, 4000, 18);
+        Part(2021, 3, 2, null, 3000, 17);
+        var b = await Billing.Create(2021);
+        await b.FinishSeason();
+        await b.CalculateBuckets();
+        var res = await Buckets(2021);
+        // K fills its right (8000); of the rest, the GV bucket (right 5000, 4000 taken by the plain part) takes 1000
+        Assert.Equal(new Dictionary<string, int> { ["_"] = 1000, ["K"] = 8000, [""] = 1000 }, res[1]);
+        Assert.Equal(new Dictionary<string, int> { ["_"] = 0, [""] = 4000 }, res[2]);
+        Assert.Equal(new Dictionary<string, int> { ["_"] = 3000, [""] = 0 }, res[3]);
+
+        // A second run after a change updates the rows in place.
+        Sql("UPDATE delivery_part SET attrid = NULL WHERE year = 2021 AND did = 1");
+        b = await Billing.Create(2021);
+        await b.CalculateBuckets();
+        res = await Buckets(2021);
+        Assert.Equal(new Dictionary<string, int> { ["_"] = 5000, [""] = 5000 }, res[1]);
+        Assert.Equal(new Dictionary<string, int> { ["_"] = 4000, [""] = 0 }, res[2]);
+    }
+
+    [Fact]
+    public async Task CalculateBuckets_AvoidsUnderDeliveries() {
+        Season(2022, allowLower: true, avoidUnder: true);
+        Part(2022, 1, 1, "K", 6000, 20);
+        Part(2022, 2, 1, null, 1000, 18);
+        var b = await Billing.Create(2022);
+        await b.FinishSeason();
+        await b.CalculateBuckets();
+        var res = await Buckets(2022);
+        // K up to its obligation (4000), GV up to its obligation (2500: 1000 own + 1500 from K), then K up to its right
+        Assert.Equal(new Dictionary<string, int> { ["_"] = 0, ["K"] = 4500, [""] = 1500 }, res[1]);
+        Assert.Equal(new Dictionary<string, int> { ["_"] = 0, [""] = 1000 }, res[2]);
+    }
+
+    [Fact]
+    public async Task Calculate_PricesPartsAndMembers() {
+        Season(2023);
+        Part(2023, 1, 1, null, 7000, 15);
+        Part(2023, 2, 2, "K", 1000, 17, netWeight: true);
+        Sql("""
+            INSERT INTO modifier (year, modid, ordering, name, rel, active, redacted) VALUES (2023, 'S', 1, 'Schlecht', -0.1, 1, 0);
+            INSERT INTO delivery_part_mod (year, did, dpnr, modid) VALUES (2023, 1, 1, 'S');
+            """);
+        var data = $$"""{"payment": {"GV": "curve:1", "GV/K": 0.80}, {{Curve}}, "gross_weight_modifier": 0.02""";
+        Variant(2023, 1, "2023-11-01", data + "}");
+        Variant(2023, 2, "2023-11-01", data + ", \"consider_delivery_modifiers\": true}");
+        Variant(2023, 3, "2023-11-01", """{"payment": {"GV/K": 0.80}}""");
+
+        await (await BillingVariant.Create(2023, 1)).Calculate();
+        await (await BillingVariant.Create(2023, 2)).Calculate(false);
+        using var ctx = new AppDbContext();
+        // Part 1 (73 °Oe): 5000 kg bound at 0.51, 2000 kg unbound at 0.46; part 2: 1000 kg at 0.80
+        var prices = await ctx.Database.SqlQuery<long>($"SELECT price AS Value FROM payment_delivery_part_bucket WHERE year = 2023 AND avnr = 1 ORDER BY did, bktnr").ToListAsync();
+        Assert.Equal([4600, 5100, 8000], prices);
+        var parts = await ctx.PaymentDeliveryParts.Where(p => p.Year == 2023).OrderBy(p => p.AvNr).ThenBy(p => p.DId).Select(p => new { p.NetAmountValue, p.AmountValue }).ToListAsync();
+        Assert.Equal([new { NetAmountValue = 34700000L, AmountValue = 34700000L }, new { NetAmountValue = 8000000L, AmountValue = 8000000L },
+                      // gross weight +2 % (3539.40), modifier -10 % of the net amount (-347.00)
+                      new { NetAmountValue = 34700000L, AmountValue = 31924000L }, new { NetAmountValue = 8000000L, AmountValue = 8000000L }], parts);
+        var members = await ctx.MemberPayments.Where(p => p.Year == 2023 && p.AvNr == 2).OrderBy(p => p.MgNr).Select(p => p.AmountValue).ToListAsync();
+        Assert.Equal([31924000L, 8000000L], members);
+
+        var exc = await Assert.ThrowsAsync<KeyNotFoundException>(async () => await (await BillingVariant.Create(2023, 3)).Calculate(false));
+        Assert.Contains("Grüner Veltliner (GV, QUW)", exc.Message);
+    }
+
+    [Fact]
+    public async Task Commit_WritesCreditsAndRevertRemovesThem() {
+        // Business shares × 1500 kg minimum, 0.10 €/kg below it
+        Season(2024, penalties: "1500, 1000");
+        Part(2024, 1, 1, null, 2000, 15);
+        Part(2024, 2, 2, null, 1000, 15);
+        Variant(2024, 1, "2024-11-01", $$"""{"payment": {"GV": "curve:1"}, {{Curve}}, "consider_total_penalty": true}""");
+        Variant(2024, 2, "2024-12-01", """{"payment": {"GV": 0.60}, "consider_total_penalty": true}""");
+
+        var v1 = await BillingVariant.Create(2024, 1);
+        await v1.Calculate();
+        await v1.Commit();
+        var v2 = await BillingVariant.Create(2024, 2);
+        await v2.Calculate();
+        await v2.Commit();
+
+        using (var ctx = new AppDbContext()) {
+            var credits = await ctx.Credits.Where(c => c.Year == 2024).OrderBy(c => c.TgNr)
+                .Select(c => new { c.AvNr, c.MgNr, c.TgNr, c.NetAmountValue, c.PrevNetAmountValue, c.VatAmountValue, c.ModifiersValue, c.AmountValue }).ToListAsync();
+            Assert.Equal([
+                // 2000 kg bound at 0.51, flat-rate VAT 13 %, 1000 kg under the minimum
+                new { AvNr = 1, MgNr = 1, TgNr = 1, NetAmountValue = 102000L, PrevNetAmountValue = (long?)null, VatAmountValue = 13260L, ModifiersValue = (long?)-10000, AmountValue = 105260L },
+                // 1000 kg unbound at 0.46, normal VAT 20 %, 500 kg under the minimum
+                new { AvNr = 1, MgNr = 2, TgNr = 2, NetAmountValue = 46000L, PrevNetAmountValue = (long?)null, VatAmountValue = 9200L, ModifiersValue = (long?)-5000, AmountValue = 50200L },
+                // VAT on the increase only, the penalty is not deducted twice
+                new { AvNr = 2, MgNr = 1, TgNr = 3, NetAmountValue = 120000L, PrevNetAmountValue = (long?)102000, VatAmountValue = 2340L, ModifiersValue = (long?)0, AmountValue = 20340L },
+                new { AvNr = 2, MgNr = 2, TgNr = 4, NetAmountValue = 60000L, PrevNetAmountValue = (long?)46000, VatAmountValue = 2800L, ModifiersValue = (long?)0, AmountValue = 16800L },
+            ], credits);
+            Assert.False((await ctx.PaymentVariants.FindAsync(2024, 2))!.TestVariant);
+            var list = await CreditNoteData.ForPaymentVariant(ctx, 2024, 1);
+            Assert.Equal([1052.60m, 502.00m], list.Rows.Select(r => r.Amount));
+        }
+
+        await v2.Revert();
+        using (var ctx = new AppDbContext()) {
+            Assert.Equal([1], await ctx.Credits.Where(c => c.Year == 2024).Select(c => c.AvNr).Distinct().ToListAsync());
+            Assert.True((await ctx.PaymentVariants.FindAsync(2024, 2))!.TestVariant);
+        }
+    }
+}
