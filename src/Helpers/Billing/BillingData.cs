@@ -107,13 +107,35 @@ public class BillingData {
 
     private decimal GetValue(JsonNode value, double oe, bool bound) {
         if (value.GetValueKind() == JsonValueKind.Number) return value.GetValue<decimal>();
-        var id = int.Parse(value.GetValue<string>()["curve:".Length..]);
-        var curve = (Data["curves"] as JsonArray)?.FirstOrDefault(c => c?["id"]?.GetValue<int>() == id) ??
+        return CurvePrice(GetCurve(int.Parse(value.GetValue<string>()["curve:".Length..])), oe, bound);
+    }
+
+    private JsonNode GetCurve(int id) =>
+        (Data["curves"] as JsonArray)?.FirstOrDefault(c => c?["id"]?.GetValue<int>() == id) ??
             throw new KeyNotFoundException($"Die Preiskurve {id} ist nicht vorhanden");
+
+    private static decimal CurvePrice(JsonNode curve, double oe, bool bound) {
         var price = Interpolate(curve["data"]!, oe);
         if (bound && curve["geb"] is JsonNode geb)
             price = geb.GetValueKind() == JsonValueKind.Number ? price + geb.GetValue<decimal>() : Interpolate(geb, oe);
         return price;
+    }
+
+    /// <summary>
+    /// The curve edit of the price chart: from fromOe to toOe the price rises by step €/kg per °Oe
+    /// (LinearPriceIncreaseDialog.Price) from the price at fromOe. The points in between go, as
+    /// the curve is linear between its points.
+    /// </summary>
+    public void LinearIncrease(int curveId, double fromOe, double toOe, decimal step, bool geb = false) {
+        var curve = GetCurve(curveId);
+        var part = geb ? "geb" : "data";
+        decimal price = CurvePrice(curve, fromOe, geb);
+        var points = curve[part] as JsonObject ?? [];
+        foreach (var key in points.Select(e => e.Key).Where(k => double.Parse(k[..^2], CultureInfo.InvariantCulture) is var oe && oe >= fromOe && oe <= toOe).ToList())
+            points.Remove(key);
+        points[$"{fromOe.ToString(CultureInfo.InvariantCulture)}oe"] = price;
+        points[$"{toOe.ToString(CultureInfo.InvariantCulture)}oe"] = price + step * (decimal)(toOe - fromOe);
+        if (points.Parent == null) curve[part] = points;
     }
 
     /// <summary>

@@ -49,5 +49,13 @@ public class BillingDataTests {
         Assert.Equal(0.80m, data.GetPrice("GV", "K", null, "KAB", 75, true));
         Assert.Equal(0.10m, data.GetPrice("GV", "K", null, "WEI", 75, true));
         Assert.Null(data.GetPrice("ZW", null, null, "QUW", 75, false));
+
+        // From 72 °Oe (0.44) up 0.01 €/kg per °Oe to 76 °Oe; the bound curve becomes points of its own
+        data.LinearIncrease(1, 72, 76, 0.01m);
+        data.LinearIncrease(1, 72, 76, 0.02m, geb: true);
+        var saved = BillingData.FromJson(JsonSerializer.Serialize(data.Data));
+        Assert.Equal(0.46m, saved.GetPrice("GV", null, null, "QUW", 74, false));
+        Assert.Equal(0.54m, saved.GetPrice("GV", null, null, "QUW", 78, false));
+        Assert.Equal(0.53m, saved.GetPrice("GV", null, null, "QUW", 74, true));
     }
 }
