@@ -49,7 +49,7 @@ public class BillingVariant : Billing {
             foreach (var b in p.Buckets.Where(b => b.Value > 0)) {
                 // Unbound weight is priced with the part's attribute, bound weight with its bucket's.
                 var attrid = b.Discr == "_" ? p.AttrId : b.Discr == "" ? null : b.Discr;
-                var price = Data.GetPrice(p.SortId, attrid, p.CultId, p.QualId, Math.Round(p.Oe), b.Discr != "_");
+                var price = Data.GetPrice(p.SortId, attrid, p.CultId, p.QualId, p.Oe, b.Discr != "_");
                 if (price == null) {
                     missing.Add($"{p.Variety.Name} ({p.SortId}{(attrid != null ? "/" + attrid : "")}{(p.CultId != null ? "-" + p.CultId : "")}, {p.QualId})");
                     continue;

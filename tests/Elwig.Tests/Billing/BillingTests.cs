@@ -1,7 +1,6 @@
 using Elwig.Helpers;
 using Elwig.Helpers.Billing;
 using Elwig.Models.Dtos;
-using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 
 namespace Elwig.Tests;
@@ -11,57 +10,55 @@ namespace Elwig.Tests;
 /// attribute) and GV (0.5 ha: obligation 2500 kg, right 5000 kg); member 2 has none. Each test
 /// works in a season of its own.
 /// </summary>
-public class BillingFixture {
-    public BillingFixture() {
-        ScaffoldDb.Create();
-        BillingTests.Sql("""
+public class BillingTests(TestDb db) : IClassFixture<TestDb>, IAsyncLifetime {
+
+    public async Task InitializeAsync() {
+        if (await Scalar("SELECT COUNT(*) FROM member") > 0) return;
+        await Sql("""
+            INSERT INTO AT_gem (gkz, name) VALUES (1, 'Gemeinde');
+            INSERT INTO AT_kg (kgnr, gkz, name) VALUES (1, 1, 'Katastralgemeinde');
+            INSERT INTO wb_kg (kgnr) VALUES (1);
+            INSERT INTO AT_ort (okz, name) VALUES (1, 'Ort');
+            INSERT INTO AT_plz_dest (id, plz, okz) VALUES ('1', 2000, 1);
+            INSERT INTO branch (zwstid, name) VALUES ('X', 'Zentrale');
+            INSERT INTO wine_origin (hkid, name) VALUES ('WLNO', 'Weinland');
             INSERT INTO wine_variety (sortid, type, name) VALUES ('GV', 'W', 'Grüner Veltliner');
-            INSERT INTO wine_attribute (attrid, name, active, max_kg_per_ha, strict, fill_lower) VALUES ('K', 'Kabinett', 1, 8000, 0, 0);
-            INSERT INTO wine_quality_level (qualid, origin_level, predicate, hidden, min_kmw, name) VALUES ('QUW', 0, 0, 0, 15, 'Qualitätswein');
-            INSERT INTO AT_ort (okz, gkz, name) VALUES (1, 1, 'Ort');
-            INSERT INTO AT_plz_dest (id, plz, okz, country) VALUES ('1', 2000, 1, 40);
+            INSERT INTO wine_attribute (attrid, name, max_kg_per_ha) VALUES ('K', 'Kabinett', 8000);
             INSERT INTO area_commitment_type (vtrgid, sortid, attrid, min_kg_per_ha) VALUES ('GV', 'GV', NULL, 5000), ('GVK', 'GV', 'K', 4000);
-            INSERT INTO member (mgnr, name, juridical_pers, deceased, business_shares, business_shares_red, business_shares_white,
-                                business_shares_dormant, full_delivery, accounting, organic, officer, active, country, postal_dest,
-                                address, contact_postal, contact_email, ctime, mtime)
-            VALUES (1, 'Eins', 0, 0, 2, 0, 0, 0, 0, 0, 0, 0, 1, 40, '1', 'Gasse 1', 1, 0, 0, 0),
-                   (2, 'Zwei', 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 1, 40, '1', 'Gasse 2', 1, 0, 0, 0);
-            INSERT INTO area_commitment (fbnr, revnr, mgnr, vtrgid, area, gstnr, ctime, mtime)
-            VALUES (1, 1, 1, 'GVK', 10000, '1', 0, 0), (2, 1, 1, 'GV', 5000, '2', 0, 0);
+            INSERT INTO member (mgnr, name, business_shares, accounting, postal_dest, address)
+            VALUES (1, 'Eins', 2, FALSE, '1', 'Gasse 1'), (2, 'Zwei', 1, TRUE, '1', 'Gasse 2');
+            INSERT INTO area_commitment_contract (fbnr, kgnr) VALUES (1, 1), (2, 1);
+            INSERT INTO area_commitment (fbnr, revnr, mgnr, vtrgid, area, gstnr) VALUES (1, 1, 1, 'GVK', 10000, '1'), (2, 1, 1, 'GV', 5000, '2');
             """);
     }
-}
 
-public class BillingTests(BillingFixture fixture) : IClassFixture<BillingFixture> {
-
-    private readonly BillingFixture Fixture = fixture;
+    public Task DisposeAsync() => Task.CompletedTask;
 
     private const string Curve = """
         "curves": [{"id": 1, "mode": "oe", "data": {"70oe": 0.40, "80oe": 0.60}, "geb": 0.05}]
         """;
 
-    public static void Sql(string sql) {
-        using var cnx = new SqliteConnection($"Data Source={AppDbContext.DatabaseFile};Foreign Keys=False");
-        cnx.Open();
-        using var cmd = cnx.CreateCommand();
-        cmd.CommandText = sql;
-        cmd.ExecuteNonQuery();
+    private Task Sql(string sql) => db.Execute(sql);
+
+    private static async Task<long> Scalar(string sql) {
+        using var cnx = await AppDbContext.ConnectAsync();
+        return (long)(await cnx.ExecuteScalar(sql))!;
     }
 
-    private static void Season(int year, bool allowLower = false, bool avoidUnder = false, string penalties = "NULL, NULL") => Sql($"""
-        INSERT INTO season (year, currency, precision, max_kg_per_ha, vat_normal, vat_flatrate, calc_mode, min_kg_per_share, penalty_per_kg,
-                            billing_allow_attrs_into_lower, billing_avoid_underdeliveries, billing_honor_contracted)
-        VALUES ({year}, 'EUR', 4, 10000, 0.2, 0.13, 0, {penalties}, {(allowLower ? 1 : 0)}, {(avoidUnder ? 1 : 0)}, 0)
+    private Task Season(int year, bool allowLower = false, bool avoidUnder = false, string penalties = "NULL, NULL") => Sql($"""
+        INSERT INTO season (year, currency, precision, vat_normal, vat_flatrate, min_kg_per_share, penalty_per_kg,
+                            billing_allow_attrs_into_lower, billing_avoid_underdeliveries)
+        VALUES ({year}, 'EUR', 4, 0.2, 0.13, {penalties}, {allowLower}, {avoidUnder})
         """);
 
-    private static void Part(int year, int did, int mgnr, string? attrid, int weight, double kmw, bool netWeight = false) => Sql($"""
-        INSERT INTO delivery (year, did, date, zwstid, lnr, lsnr, mgnr, ctime, mtime) VALUES ({year}, {did}, '{year}-10-01', 'X', {did}, '{year}{did}', {mgnr}, 0, 0);
-        INSERT INTO delivery_part (year, did, dpnr, sortid, attrid, weight, kmw, qualid, hkid, net_weight, manual_weighing, ctime, mtime)
-        VALUES ({year}, {did}, 1, 'GV', {(attrid == null ? "NULL" : $"'{attrid}'")}, {weight}, {kmw.ToString(System.Globalization.CultureInfo.InvariantCulture)}, 'QUW', 'WLNO', {(netWeight ? 1 : 0)}, 0, 0, 0);
+    private Task Part(int year, int did, int mgnr, string? attrid, int weight, double kmw, bool netWeight = false) => Sql($"""
+        INSERT INTO delivery (year, did, date, zwstid, lnr, lsnr, mgnr) VALUES ({year}, {did}, '{year}-10-01', 'X', {did}, '{year}{did}', {mgnr});
+        INSERT INTO delivery_part (year, did, dpnr, sortid, attrid, weight, kmw, qualid, hkid, net_weight)
+        VALUES ({year}, {did}, 1, 'GV', {(attrid == null ? "NULL" : $"'{attrid}'")}, {weight}, {kmw.ToString(System.Globalization.CultureInfo.InvariantCulture)}, 'QUW', 'WLNO', {netWeight});
         """);
 
-    private static void Variant(int year, int avnr, string date, string data) => Sql($"""
-        INSERT INTO payment_variant (year, avnr, name, date, test_variant, data) VALUES ({year}, {avnr}, 'V{avnr}', '{date}', 1, '{data}')
+    private Task Variant(int year, int avnr, string date, string data) => Sql($"""
+        INSERT INTO payment_variant (year, avnr, name, date, data) VALUES ({year}, {avnr}, 'V{avnr}', '{date}', '{data}')
         """);
 
     private static async Task<Dictionary<int, Dictionary<string, int>>> Buckets(int year) {
@@ -72,10 +69,10 @@ public class BillingTests(BillingFixture fixture) : IClassFixture<BillingFixture
 
     [Fact]
     public async Task CalculateBuckets_SplitsBoundUnboundAndIntoLower() {
-        Season(2021, allowLower: true);
-        Part(2021, 1, 1, "K", 10000, 20);
-        Part(2021, 2, 1, null, 4000, 18);
-        Part(2021, 3, 2, null, 3000, 17);
+        await Season(2021, allowLower: true);
+        await Part(2021, 1, 1, "K", 10000, 20);
+        await Part(2021, 2, 1, null, 4000, 18);
+        await Part(2021, 3, 2, null, 3000, 17);
         var b = await Billing.Create(2021);
         await b.FinishSeason();
         await b.CalculateBuckets();
@@ -86,7 +83,7 @@ public class BillingTests(BillingFixture fixture) : IClassFixture<BillingFixture
         Assert.Equal(new Dictionary<string, int> { ["_"] = 3000, [""] = 0 }, res[3]);
 
         // A second run after a change updates the rows in place.
-        Sql("UPDATE delivery_part SET attrid = NULL WHERE year = 2021 AND did = 1");
+        await Sql("UPDATE delivery_part SET attrid = NULL WHERE year = 2021 AND did = 1");
         b = await Billing.Create(2021);
         await b.CalculateBuckets();
         res = await Buckets(2021);
@@ -96,9 +93,9 @@ public class BillingTests(BillingFixture fixture) : IClassFixture<BillingFixture
 
     [Fact]
     public async Task CalculateBuckets_AvoidsUnderDeliveries() {
-        Season(2022, allowLower: true, avoidUnder: true);
-        Part(2022, 1, 1, "K", 6000, 20);
-        Part(2022, 2, 1, null, 1000, 18);
+        await Season(2022, allowLower: true, avoidUnder: true);
+        await Part(2022, 1, 1, "K", 6000, 20);
+        await Part(2022, 2, 1, null, 1000, 18);
         var b = await Billing.Create(2022);
         await b.FinishSeason();
         await b.CalculateBuckets();
@@ -110,17 +107,17 @@ public class BillingTests(BillingFixture fixture) : IClassFixture<BillingFixture
 
     [Fact]
     public async Task Calculate_PricesPartsAndMembers() {
-        Season(2023);
-        Part(2023, 1, 1, null, 7000, 15);
-        Part(2023, 2, 2, "K", 1000, 17, netWeight: true);
-        Sql("""
-            INSERT INTO modifier (year, modid, ordering, name, rel, active, redacted) VALUES (2023, 'S', 1, 'Schlecht', -0.1, 1, 0);
+        await Season(2023);
+        await Part(2023, 1, 1, null, 7000, 15);
+        await Part(2023, 2, 2, "K", 1000, 17, netWeight: true);
+        await Sql("""
+            INSERT INTO modifier (year, modid, name, rel) VALUES (2023, 'S', 'Schlecht', -0.1);
             INSERT INTO delivery_part_mod (year, did, dpnr, modid) VALUES (2023, 1, 1, 'S');
             """);
         var data = $$"""{"payment": {"GV": "curve:1", "GV/K": 0.80}, {{Curve}}, "gross_weight_modifier": 0.02""";
-        Variant(2023, 1, "2023-11-01", data + "}");
-        Variant(2023, 2, "2023-11-01", data + ", \"consider_delivery_modifiers\": true}");
-        Variant(2023, 3, "2023-11-01", """{"payment": {"GV/K": 0.80}}""");
+        await Variant(2023, 1, "2023-11-01", data + "}");
+        await Variant(2023, 2, "2023-11-01", data + ", \"consider_delivery_modifiers\": true}");
+        await Variant(2023, 3, "2023-11-01", """{"payment": {"GV/K": 0.80}}""");
 
         await (await BillingVariant.Create(2023, 1)).Calculate();
         await (await BillingVariant.Create(2023, 2)).Calculate(false);
@@ -142,11 +139,11 @@ public class BillingTests(BillingFixture fixture) : IClassFixture<BillingFixture
     [Fact]
     public async Task Commit_WritesCreditsAndRevertRemovesThem() {
         // Business shares × 1500 kg minimum, 0.10 €/kg below it
-        Season(2024, penalties: "1500, 1000");
-        Part(2024, 1, 1, null, 2000, 15);
-        Part(2024, 2, 2, null, 1000, 15);
-        Variant(2024, 1, "2024-11-01", $$"""{"payment": {"GV": "curve:1"}, {{Curve}}, "consider_total_penalty": true}""");
-        Variant(2024, 2, "2024-12-01", """{"payment": {"GV": 0.60}, "consider_total_penalty": true}""");
+        await Season(2024, penalties: "1500, 1000");
+        await Part(2024, 1, 1, null, 2000, 15);
+        await Part(2024, 2, 2, null, 1000, 15);
+        await Variant(2024, 1, "2024-11-01", $$"""{"payment": {"GV": "curve:1"}, {{Curve}}, "consider_total_penalty": true}""");
+        await Variant(2024, 2, "2024-12-01", """{"payment": {"GV": 0.60}, "consider_total_penalty": true}""");
 
         var v1 = await BillingVariant.Create(2024, 1);
         await v1.Calculate();
