@@ -7,8 +7,7 @@ namespace Elwig.Services;
 
 /// <summary>
 /// Extension methods behind the delivery schedule window: the search filter, form state and
-/// saving. The varieties of a schedule are main varieties (priority 1) or other varieties
-/// (priority 2).
+/// saving.
 /// </summary>
 public static class DeliveryScheduleService {
     public static async Task<(List<string> FilterNames, IQueryable<DeliverySchedule> Query, List<string> Filter)>
@@ -77,8 +76,8 @@ public static class DeliveryScheduleService {
         vm.Description = s.Description;
         vm.MaxWeight = s.MaxWeight;
         vm.IsCancelled = s.IsCancelled;
-        vm.MainVarieties = [.. s.Varieties.Where(v => v.Priority == 1).Select(v => v.Variety)];
-        vm.OtherVarieties = [.. s.Varieties.Where(v => v.Priority != 1).Select(v => v.Variety)];
+        vm.MainVarieties = [.. s.Varieties];
+        vm.OtherVarieties = [];
         vm.Attribute = s.Attribute;
         vm.Cultivation = s.Cultivation;
         vm.AncmtFromDate = s.AncmtFrom is DateTime f ? DateOnly.FromDateTime(f) : null;
@@ -111,17 +110,15 @@ public static class DeliveryScheduleService {
             AncmtFrom = vm.AncmtFromDate?.ToDateTime(vm.AncmtFromTime ?? TimeOnly.MinValue),
             AncmtTo = vm.AncmtToDate?.ToDateTime(vm.AncmtToTime ?? new TimeOnly(23, 59)),
         };
-        var varieties = vm.MainVarieties.Select(v => (v.SortId, 1))
-            .Concat(vm.OtherVarieties.Select(v => (v.SortId, 2)))
-            .DistinctBy(v => v.SortId).ToList();
+        var varieties = vm.MainVarieties.Concat(vm.OtherVarieties).Select(v => v.SortId).Distinct().ToList();
         await Task.Run(() => UpdateDeliverySchedule(s, varieties, year is null));
     }
 
     /// <summary>
-    /// Stores s with its varieties, replacing the ones stored before; a new schedule gets the
-    /// next free DsNr of its year. Returns the key.
+    /// Stores s with the varieties it is meant for, replacing the ones stored before; a new
+    /// schedule gets the next free DsNr of its year. Returns the key.
     /// </summary>
-    public static async Task<(int Year, int DsNr)> UpdateDeliverySchedule(DeliverySchedule s, IEnumerable<(string SortId, int Priority)> varieties, bool isNew) {
+    public static async Task<(int Year, int DsNr)> UpdateDeliverySchedule(DeliverySchedule s, IEnumerable<string> sortIds, bool isNew) {
         using var ctx = new AppDbContext();
         using var tx = await ctx.Database.BeginTransactionAsync();
         if (isNew) {
@@ -129,9 +126,14 @@ public static class DeliveryScheduleService {
             ctx.Add(s);
         } else {
             ctx.Update(s);
-            ctx.RemoveRange(ctx.DeliveryScheduleWineVarieties.Where(v => v.Year == s.Year && v.DsNr == s.DsNr));
         }
-        ctx.AddRange(varieties.Select(v => new DeliveryScheduleWineVar { Year = s.Year, DsNr = s.DsNr, SortId = v.SortId, Priority = v.Priority }));
+        await ctx.SaveChangesAsync();
+        ctx.ChangeTracker.Clear();
+
+        var e = await ctx.DeliverySchedules.Include(x => x.Varieties).SingleAsync(x => x.Year == s.Year && x.DsNr == s.DsNr);
+        e.Varieties.Clear();
+        foreach (var v in await ctx.WineVarieties.Where(v => sortIds.Contains(v.SortId)).ToListAsync())
+            e.Varieties.Add(v);
         await ctx.SaveChangesAsync();
         await tx.CommitAsync();
         return (s.Year, s.DsNr);

@@ -20,12 +20,12 @@ public static class MemberBusinessSharesService {
     public static void FillInputs(this MemberBusinessSharesViewModel vm, MemberHistory h) {
         vm.Reason = h.Reason;
         vm.DateNotice = h.DateNotice;
-        vm.DateEffectiveString = h.DateEffectiveString is string e ? string.Join(".", e.Split("-").Reverse()) : null;
+        vm.DateEffective = h.DateEffective;
         vm.Deduct = h.DeductYear is not null;
         vm.DeductYear = h.DeductYear ?? h.DateNotice.Year;
         vm.OtherMgNr = h.FromMgNr == vm.FilterMember.MgNr ? (h.ToMgNr != h.FromMgNr ? h.ToMgNr : null) : h.FromMgNr;
         vm.Shares = h.Shares;
-        vm.ValuePerShare = h.Shares != 0 ? h.TotalValue / h.Shares : null;
+        vm.ValuePerShare = h.ValuePerShare;
         vm.TotalAmount = $"{h.TotalValue:N2}";
     }
 
@@ -68,7 +68,7 @@ public static class MemberBusinessSharesService {
             Reason = vm.Reason!.StartsWith("transfer") ? "transfer" : vm.Reason,
             Shares = vm.Shares ?? 0,
             DeductYear = vm.Deduct ? vm.DeductYear : null,
-            TotalValue = vm.Shares * vm.ValuePerShare,
+            ValuePerShare = vm.ValuePerShare,
         };
         return await Task.Run(() => UpdateMemberHistory(h, adjust));
     }

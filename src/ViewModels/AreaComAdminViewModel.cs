@@ -4,7 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Elwig.Models.Entities;
-using Elwig.Windows;
 
 namespace Elwig.ViewModels;
 
