@@ -1,5 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using Elwig.Models.Entities;
+using System.Collections.ObjectModel;
 using System.Windows;
 
 namespace Elwig.ViewModels;
@@ -26,8 +27,8 @@ public partial class DeliveryScheduleAdminViewModel : ObservableObject {
     [ObservableProperty] private string? _description;
     [ObservableProperty] private string? _maxWeightString;
     [ObservableProperty] private bool _isCancelled;
-    [ObservableProperty] private IEnumerable<WineVar> _mainVarieties = [];
-    [ObservableProperty] private IEnumerable<WineVar> _otherVarieties = [];
+    [ObservableProperty] private ObservableCollection<WineVar> _mainVarieties = [];
+    [ObservableProperty] private ObservableCollection<WineVar> _otherVarieties = [];
     [ObservableProperty] private object? _attribute;
     [ObservableProperty] private object? _cultivation;
     [ObservableProperty] private string? _ancmtFromDateString;
