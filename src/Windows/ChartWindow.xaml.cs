@@ -59,6 +59,8 @@ public partial class ChartWindow : Window
 
     private static string Format(decimal d) => d.ToString(CultureInfo.CurrentCulture);
 
+    private static string OeText(string key) => double.Parse(key[..^2], CultureInfo.InvariantCulture).ToString(CultureInfo.CurrentCulture);
+
     private static bool TryParse(string text, out decimal d) =>
         decimal.TryParse(text.Replace(Utils.GroupSeparator, ""), NumberStyles.Number, CultureInfo.CurrentCulture, out d);
 
@@ -96,7 +98,7 @@ public partial class ChartWindow : Window
             Id = c["id"]!.GetValue<int>(),
             // A flat curve (a single number) is one point, which is flat as well.
             Points = c["data"] is JsonObject pts
-                ? pts.Select(p => new PointRow { Oe = p.Key[..^2], Price = Format(p.Value!.GetValue<decimal>()) }).ToList()
+                ? pts.Select(p => new PointRow { Oe = OeText(p.Key), Price = Format(p.Value!.GetValue<decimal>()) }).ToList()
                 : [new PointRow { Oe = "73", Price = Format(c["data"]!.GetValue<decimal>()) }],
             Geb = c["geb"]?.DeepClone(),
         }).ToList();
@@ -183,18 +185,37 @@ public partial class ChartWindow : Window
         SetChanged();
     }
 
+    /// <summary>
+    /// Raises the selected curve linearly between the first and the last selected point, by the
+    /// dialog's price per °Oe (BillingData.LinearIncrease).
+    /// </summary>
     private void LinearIncreaseButton_Click(object sender, RoutedEventArgs evt)
     {
         if (SelectedCurve is not Curve c) return;
         PointList.CommitEdit(DataGridEditingUnit.Row, true);
+        var selected = PointList.SelectedItems.OfType<PointRow>().ToList();
+        var range = GetPoints(new Curve { Points = selected }).Select(p => p.Oe).ToList();
+        if (range.Count < 2)
+        {
+            InteractionService.ShowWarning("Lineare Preiserhöhung", "Bitte zuerst den Bereich (mindestens zwei Punkte) in der Liste auswählen!");
+            return;
+        }
         var dialog = new LinearPriceIncreaseDialog { Owner = this };
         if (dialog.ShowDialog() != true) return;
-        foreach (var p in c.Points)
+        JsonNode curve;
+        try
         {
-            if (TryParse(p.Price, out var price))
-                p.Price = Format(price + (decimal)dialog.Price);
+            var data = BillingData.FromJson(BuildData().ToJsonString());
+            data.LinearIncrease(c.Id, range.Min(), range.Max(), (decimal)dialog.Price);
+            curve = (data.Data["curves"] as JsonArray)!.First(n => n?["id"]?.GetValue<int>() == c.Id)!;
         }
-        PointList.Items.Refresh();
+        catch (Exception ex)
+        {
+            InteractionService.ShowWarning("Lineare Preiserhöhung", ex.Message);
+            return;
+        }
+        c.Points = ((JsonObject)curve["data"]!).Select(p => new PointRow { Oe = OeText(p.Key), Price = Format(p.Value!.GetValue<decimal>()) }).ToList();
+        PointList.ItemsSource = c.Points;
         SetChanged();
         UpdateChart();
     }
@@ -248,13 +269,12 @@ public partial class ChartWindow : Window
         ChartImage.Source = image;
     }
 
-    private async void SaveButton_Click(object sender, RoutedEventArgs evt)
+    /// <summary>
+    /// The variant data with the prices and curves as edited.
+    /// </summary>
+    private JsonObject BuildData()
     {
-        if (Data == null) return;
-        PaymentList.CommitEdit(DataGridEditingUnit.Row, true);
-        PointList.CommitEdit(DataGridEditingUnit.Row, true);
-
-        var data = (JsonObject)Data.Data.DeepClone();
+        var data = (JsonObject)Data!.Data.DeepClone();
         var rows = Payments.Where(p => p.Key.Trim().Length > 0).ToList();
         JsonNode? PaymentValue(string text) => TryParse(text, out var d) ? JsonValue.Create(d) : JsonValue.Create(text.Trim());
         if (rows.Count == 1 && rows[0].Key.Trim() == "*")
@@ -279,6 +299,17 @@ public partial class ChartWindow : Window
                 ((JsonObject)curves[^1]!).Remove("geb");
         }
         data["curves"] = curves;
+        return data;
+    }
+
+    private async void SaveButton_Click(object sender, RoutedEventArgs evt)
+    {
+        if (Data == null) return;
+        PaymentList.CommitEdit(DataGridEditingUnit.Row, true);
+        PointList.CommitEdit(DataGridEditingUnit.Row, true);
+
+        var data = BuildData();
+        var rows = Payments.Where(p => p.Key.Trim().Length > 0).ToList();
 
         // Every curve a price names must exist; the schema checks the rest.
         var ids = Curves.Select(c => $"curve:{c.Id}").ToHashSet();
