@@ -218,7 +218,7 @@ public partial class DeliveryAdminWindow : AdministrationWindow
         // scrolls to the part just added.
         DeliveryPartList.ScrollIntoView(DeliveryPartList.ItemsSource.Cast<object>().LastOrDefault());
 
-        InitialInputs();
+        InitInputs();
 
         Mouse.OverrideCursor = null;
     }
@@ -713,6 +713,177 @@ public partial class DeliveryAdminWindow : AdministrationWindow
 
     #endregion
 
+
+    #endregion
+
+    #region Lists and inputs
+
+    private Task RefreshDeliveryParts()
+    {
+        if (DeliveryList.SelectedItem is Delivery d)
+        {
+            ViewModel.SelectedDelivery = d;
+            ControlUtils.RenewItemsSource(DeliveryPartList, d.FilteredParts.ToList(), DeliveryPartList_SelectionChanged,
+                ControlUtils.RenewSourceDefault.First);
+        }
+        else
+        {
+            ViewModel.SelectedDelivery = null;
+            DeliveryPartList.ItemsSource = null;
+        }
+        RefreshInputs(false);
+        return Task.CompletedTask;
+    }
+
+    private void RefreshInputs(bool validate = false)
+    {
+        ClearInputStates();
+        if (DeliveryPartList.SelectedItem is DeliveryPart p)
+        {
+            FillInputs(p);
+        }
+        else
+        {
+            ClearOriginalValues();
+            ClearDefaultValues();
+            ClearInputs(validate);
+            ClearInputStates();
+        }
+        GC.Collect();
+    }
+
+    private void FillInputs(DeliveryPart p)
+    {
+        ClearOriginalValues();
+        ClearDefaultValues();
+
+        var d = p.Delivery;
+        ViewModel.LsNr = d.LsNr;
+        ViewModel.Date = $"{d.Date:dd.MM.yyyy}";
+        ViewModel.Time = $"{d.Time:HH:mm}";
+        ControlUtils.SelectItemWithPk(BranchInput, d.ZwstId);
+        ViewModel.MgNr = d.MgNr;
+        ControlUtils.SelectItemWithPk(MemberInput, d.MgNr);
+        ViewModel.MemberAddress = d.Member.FullAddress;
+        ViewModel.Comment = d.Comment;
+
+        SortIdInput.Text = p.SortId;
+        ControlUtils.SelectItemWithPk(WineVarietyInput, p.SortId);
+        if (p.AttrId == null) AttributeInput.SelectedIndex = 0;
+        else ControlUtils.SelectItemWithPk(AttributeInput, p.AttrId);
+        ControlUtils.SelectItemWithPk(CultivationInput, p.CultId);
+        ControlUtils.RenewItemsSource(ModifiersInput, Modifiers.GetValueOrDefault(p.Year, []));
+        ViewModel.Modifiers.Clear();
+        foreach (var m in p.Modifiers) ViewModel.Modifiers.Add(ModifiersInput.ItemsSource.Cast<Modifier>().FirstOrDefault(i => i.ModId == m.ModId) ?? m);
+        ViewModel.GradationKmwString = $"{p.Kmw:N1}";
+        ControlUtils.SelectItemWithPk(WineQualityLevelInput, p.QualId);
+        ControlUtils.SelectItemWithPk(WineKgInput, p.KgNr);
+        ControlUtils.SelectItemWithPk(WineRdInput, p.KgNr, p.RdNr);
+        ControlUtils.SelectItemWithPk(WineOriginInput, p.HkId);
+        ViewModel.Weight = p.Weight;
+        ViewModel.ManualWeighingReason = p.WeighingReason;
+        ViewModel.ScaleTerminalId = p.ScaleTerminalId;
+        ViewModel.WeighingData = p.WeighingData;
+        ManualWeighingInput.IsChecked = p.IsManualWeighing;
+        GerebeltGewogenInput.IsChecked = p.IsNetWeight;
+        HandPickedInput.IsChecked = p.IsHandPicked;
+        ViewModel.IsContracted = p.IsContracted;
+        ViewModel.Unloading = p.Unloading;
+        ViewModel.Temperature = p.Temperature;
+        ViewModel.Acid = p.Acid;
+        ViewModel.PartComment = p.Comment;
+
+        FinishInputFilling();
+    }
+
+    /// <summary>
+    /// A new delivery (or a new part of the selected one): member, date and branch stay from
+    /// the delivery, the part starts empty. Date and time follow the clock (OnSecondPassed).
+    /// </summary>
+    private void InitInputs()
+    {
+        ClearOriginalValues();
+        ClearDefaultValues();
+        var d = DeliveryList.SelectedItem as Delivery;
+        ClearInputs(false);
+        if (d == null)
+        {
+            var now = DateTime.Now;
+            ViewModel.Date = $"{now:dd.MM.yyyy}";
+            ViewModel.Time = $"{now:HH:mm}";
+            ControlUtils.SelectItemWithPk(BranchInput, App.ZwstId);
+        }
+        else
+        {
+            ViewModel.LsNr = d.LsNr;
+            ViewModel.Date = $"{d.Date:dd.MM.yyyy}";
+            ViewModel.Time = $"{d.Time:HH:mm}";
+            ControlUtils.SelectItemWithPk(BranchInput, d.ZwstId);
+            ViewModel.MgNr = d.MgNr;
+            ControlUtils.SelectItemWithPk(MemberInput, d.MgNr);
+            ViewModel.Comment = d.Comment;
+        }
+        SetDefaultValue(DateInput);
+        SetDefaultValue(TimeInput);
+        SetDefaultValue(BranchInput);
+        AttributeInput.SelectedIndex = 0;
+        SetDefaultValue(AttributeInput);
+        ViewModel.ManualWeighingReason = null;
+        ViewModel.ScaleTerminalId = null;
+        ViewModel.WeighingData = null;
+        ViewModel.Modifiers.Clear();
+        // In receipt mode whether the grapes were weighed destemmed must be answered each time.
+        GerebeltGewogenInput.IsChecked = App.Config.WeighingMode == WeighingMode.Net ? true : ViewModel.IsReceipt ? null : false;
+        ValidateRequiredInputs();
+    }
+
+    protected new void ClearInputs(bool validate = false)
+    {
+        ViewModel.Modifiers.Clear();
+        GradationOeInput.Text = "";
+        base.ClearInputs(validate);
+    }
+
+    protected override void UpdateButtons()
+    {
+        if (!IsEditing && !IsCreating) return;
+        bool ch = HasChanged, v = IsValid;
+        ResetButton.IsEnabled = ch;
+        SaveButton.IsEnabled = ch && v;
+        FinishButton.IsEnabled = v;
+        NewDeliveryPartButton.IsEnabled = v;
+    }
+
+    private void LockSearchInputs()
+    {
+        SearchInput.IsEnabled = false;
+        SeasonInput.IsEnabled = false;
+        TodayOnlyInput.IsEnabled = false;
+        AllSeasonsInput.IsEnabled = false;
+    }
+
+    private void UnlockSearchInputs()
+    {
+        SearchInput.IsEnabled = true;
+        SeasonInput.IsEnabled = true;
+        TodayOnlyInput.IsEnabled = true;
+        AllSeasonsInput.IsEnabled = true;
+    }
+
+    private void EnableWeighingButtons()
+    {
+        WeighingManualButton.IsEnabled = true;
+        var n = App.CommandScales.Count;
+        for (int i = 0; i < WeighingButtons.Length; i++)
+            WeighingButtons[i].IsEnabled = i < n;
+    }
+
+    private void DisableWeighingButtons()
+    {
+        WeighingManualButton.IsEnabled = false;
+        foreach (var b in WeighingButtons)
+            b.IsEnabled = false;
+    }
 
     #endregion
 }

@@ -2,6 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Elwig.Controls;
 using Elwig.Helpers;
+using Elwig.Helpers.Export;
 using Elwig.Helpers.Weighing;
 using Elwig.Models.Dtos;
 using Elwig.Models.Entities;
@@ -117,6 +118,7 @@ namespace Elwig.Windows {
             // IsReceipt must be set before the branches below, which read it to choose between the
             // receipt layout and the plain administration layout.
             ViewModel.IsReceipt = receipt;
+            ViewModel.Modifiers.CollectionChanged += Modifiers_CollectionChanged;
 
             SecondsTimer = new DispatcherTimer();
             SecondsTimer.Tick += new(OnSecondPassed);
@@ -137,29 +139,7 @@ namespace Elwig.Windows {
                 ViewModel.Title = $"Übernahme - {App.BranchName} - Elwig";
                 ViewModel.FilterTodayOnly = true;
 
-                // Only as many weighing buttons stay visible as there are command scales, up to
-                // four. With zero scales only the manual button remains.
-                var n = App.CommandScales.Count;
-                if (n < 1) WeighingAButton.Visibility = Visibility.Collapsed;
-                if (n < 2) WeighingBButton.Visibility = Visibility.Collapsed;
-                if (n < 3) WeighingCButton.Visibility = Visibility.Collapsed;
-                if (n < 4) WeighingDButton.Visibility = Visibility.Collapsed;
-                // With a single scale the button shows just "Wiegen". With more than one, each
-                // button is suffixed with its scale's terminal id so they can be told apart.
-                if (n == 1) WeighingAButton.Content = "Wiegen";
-                if (n > 1) WeighingAButton.Content = $"Wiegen {App.CommandScales[0].ScaleTerminalId}";
-                if (n >= 2) WeighingBButton.Content = $"Wiegen {App.CommandScales[1].ScaleTerminalId}";
-                if (n >= 3) WeighingCButton.Content = $"Wiegen {App.CommandScales[2].ScaleTerminalId}";
-                if (n >= 4) WeighingDButton.Content = $"Wiegen {App.CommandScales[3].ScaleTerminalId}";
-                // Each visible scale button takes 32 units of height. For example, n = 2 gives a
-                // top margin of 10 + 2 * 32 = 74, so the manual button sits just below the second
-                // button.
-                WeighingManualButton.Margin = new Thickness(10, 10 + n * 32, 10, 10);
-
-                // Every event scale reports weighings through Scale_Weighing, whether or not it
-                // also has a command button.
-                foreach (var scale in App.EventScales)
-                    scale.WeighingEvent += Scale_Weighing;
+                UpdateScales();
 
                 // For this client the modifiers input becomes required in receipt mode. It is
                 // appended so the earlier list stays intact.
@@ -178,13 +158,13 @@ namespace Elwig.Windows {
             }
 
             // All statistics mode items are cleared first. Then only the one whose index matches
-            // App.Client.OrderingMemberList is checked. A value outside 0–4 leaves none checked.
+            // ViewModel.StatisticsMode is checked. A value outside 0–4 leaves none checked.
             Menu_Statistics_WineQuality_ModeOe.IsChecked = false;
             Menu_Statistics_WineQuality_ModeKmw1.IsChecked = false;
             Menu_Statistics_WineQuality_ModeKmw2.IsChecked = false;
             Menu_Statistics_WineQuality_ModeKmw5.IsChecked = false;
             Menu_Statistics_WineQuality_ModeKmw10.IsChecked = false;
-            switch (App.Client.OrderingMemberList) {
+            switch (ViewModel.StatisticsMode) {
                 case 0: Menu_Statistics_WineQuality_ModeOe.IsChecked = true; break;
                 case 1: Menu_Statistics_WineQuality_ModeKmw1.IsChecked = true; break;
                 case 2: Menu_Statistics_WineQuality_ModeKmw2.IsChecked = true; break;
@@ -230,6 +210,190 @@ namespace Elwig.Windows {
             }
         }
 
+        /// <summary>
+        /// Shows one weighing button per command scale (up to four) and hooks the event scales;
+        /// called when the window is built and by App.UpdateScales after a scale (dis)connects.
+        /// </summary>
+        public void UpdateScales() {
+            if (!ViewModel.IsReceipt) return;
+            WeighingAButton.Visibility = WeighingBButton.Visibility = WeighingCButton.Visibility = WeighingDButton.Visibility = Visibility.Visible;
+            // Only as many weighing buttons stay visible as there are command scales, up to
+            // four. With zero scales only the manual button remains.
+            var n = App.CommandScales.Count;
+            if (n < 1) WeighingAButton.Visibility = Visibility.Collapsed;
+            if (n < 2) WeighingBButton.Visibility = Visibility.Collapsed;
+            if (n < 3) WeighingCButton.Visibility = Visibility.Collapsed;
+            if (n < 4) WeighingDButton.Visibility = Visibility.Collapsed;
+            // With a single scale the button shows just "Wiegen". With more than one, each
+            // button is suffixed with its scale's terminal id so they can be told apart.
+            if (n == 1) WeighingAButton.Content = "Wiegen";
+            if (n > 1) WeighingAButton.Content = $"Wiegen {App.CommandScales[0].ScaleTerminalId}";
+            if (n >= 2) WeighingBButton.Content = $"Wiegen {App.CommandScales[1].ScaleTerminalId}";
+            if (n >= 3) WeighingCButton.Content = $"Wiegen {App.CommandScales[2].ScaleTerminalId}";
+            if (n >= 4) WeighingDButton.Content = $"Wiegen {App.CommandScales[3].ScaleTerminalId}";
+            // Each visible scale button takes 32 units of height. For example, n = 2 gives a
+            // top margin of 10 + 2 * 32 = 74, so the manual button sits just below the second
+            // button.
+            WeighingManualButton.Margin = new Thickness(10, 10 + n * 32, 10, 10);
+
+            // Every event scale reports weighings through Scale_Weighing, whether or not it
+            // also has a command button.
+            foreach (var scale in App.EventScales) {
+                scale.WeighingEvent -= Scale_Weighing;
+                scale.WeighingEvent += Scale_Weighing;
+            }
+
+        }
+
+        /// <summary>
+        /// A command scale weighs on request; the result fills the weight of the part.
+        /// </summary>
+        private async void WeighingButton_Click(object sender, RoutedEventArgs evt) {
+            var index = Array.IndexOf(WeighingButtons, sender);
+            var scales = App.CommandScales;
+            if (index < 0 || index >= scales.Count) return;
+            DisableWeighingButtons();
+            Mouse.OverrideCursor = Cursors.Wait;
+            try {
+                var res = await scales[index].Weigh();
+                SetWeighingResult(scales[index].ScaleTerminalId, res);
+                ViewModel.LastScaleError = null;
+            } catch (Exception ex) {
+                ViewModel.LastScaleError = ex.Message.Split(": ")[^1];
+                InteractionService.ShowError("Waagenfehler", ex.Message);
+            }
+            Mouse.OverrideCursor = null;
+            EnableWeighingButtons();
+        }
+
+        /// <summary>
+        /// An event scale reports a weighing by itself; it counts only while a part is entered.
+        /// </summary>
+        private void Scale_Weighing(object sender, WeighingEventArgs args) {
+            Dispatcher.BeginInvoke(() => {
+                if (!IsCreating && !IsEditing) return;
+                SetWeighingResult(((IScale)sender).ScaleTerminalId, args.Result);
+            });
+        }
+
+        private void SetWeighingResult(string scaleTerminalId, WeighingResult res) {
+            ViewModel.Weight = res.Weight;
+            ViewModel.ScaleTerminalId = scaleTerminalId;
+            ViewModel.WeighingData = res.ToJson();
+            ViewModel.ManualWeighingReason = null;
+            ManualWeighingInput.IsChecked = false;
+        }
+
+        /// <summary>
+        /// While a new delivery is entered, date and time follow the clock until the user changes them.
+        /// </summary>
+        private void OnSecondPassed(object? sender, EventArgs? evt) {
+            if (!IsCreating) return;
+            var now = DateTime.Now;
+            if (!InputIsNotDefault(DateInput)) {
+                ViewModel.Date = $"{now:dd.MM.yyyy}";
+                SetDefaultValue(DateInput);
+            }
+            if (!InputIsNotDefault(TimeInput)) {
+                ViewModel.Time = $"{now:HH:mm}";
+                SetDefaultValue(TimeInput);
+            }
+        }
+
+        protected override async Task OnRenewContext(AppDbContext ctx) {
+            await base.OnRenewContext(ctx);
+            if (ViewModel.FilterMember is Member fm && await ctx.Members.FindAsync(fm.MgNr) is not Member) {
+                Close();
+                return;
+            }
+            WineQualityLevels = await ctx.FetchWineQualityLevels().ToListAsync();
+            Modifiers = (await ctx.Modifiers.OrderBy(m => m.Ordering).ToListAsync()).GroupBy(m => m.Year).ToDictionary(g => g.Key, g => g.ToList());
+            if (!IsEditing && !IsCreating) {
+                ControlUtils.RenewItemsSource(BranchInput, await ctx.FetchBranches().ToListAsync());
+                ControlUtils.RenewItemsSource(WineVarietyInput, await ctx.FetchWineVarieties().ToListAsync());
+                List<object> attrs = await ctx.FetchWineAttributes().Cast<object>().ToListAsync();
+                attrs.Insert(0, new NullItem(""));
+                ControlUtils.RenewItemsSource(AttributeInput, attrs, null, ControlUtils.RenewSourceDefault.First);
+                ControlUtils.RenewItemsSource(CultivationInput, await ctx.FetchWineCultivations().ToListAsync());
+                ControlUtils.RenewItemsSource(WineOriginInput, await ctx.WineOrigins.OrderBy(o => o.Level).ThenBy(o => o.Name).ToListAsync());
+                ControlUtils.RenewItemsSource(WineKgInput, await ctx.WbKgs.Select(k => k.AtKg).OrderBy(k => k.Name).ToListAsync());
+                ControlUtils.RenewItemsSource(MemberInput, await ctx.FetchMembers(isCustomer: !ViewModel.IsReceipt, unfilteredInactive: true).ToListAsync());
+                WineQualityLevelInput.ItemsSource = WineQualityLevels;
+            }
+            await RefreshList();
+        }
+
+        private async Task RefreshList(bool updateSort = false) {
+            var vm = ViewModel;
+            // A cursor set by a caller stays for that caller to reset.
+            var cursor = Mouse.OverrideCursor != null;
+            if (!cursor) Mouse.OverrideCursor = Cursors.Wait;
+            var query = (vm.SearchQuery, vm.FilterSeason, vm.FilterTodayOnly, vm.EnableAllSeasons);
+            var (filterNames, filter, deliveries) = await Task.Run(async () => {
+                using var ctx = new AppDbContext();
+                var (filterNames, deliveryQuery, partQuery, filter, _) = await DeliveryService.GetFilters(vm, ctx);
+                var deliveries = await deliveryQuery.OrderByDescending(d => d.DateString).ThenByDescending(d => d.TimeString).ThenByDescending(d => d.LsNr).ToListAsync();
+                // Each delivery shows only the parts the filters chose.
+                var parts = (await partQuery.ToListAsync()).ToLookup(p => (p.Year, p.DId));
+                foreach (var d in deliveries) d.FilteredParts = parts[(d.Year, d.DId)].OrderBy(p => p.DPNr).ToList();
+                // Free text ranks the deliveries; only those above three quarters of the best score are kept.
+                if (filter.Count > 0 && deliveries.Count > 0) {
+                    var scores = deliveries.ToDictionary(d => d, d => d.SearchScore(filter));
+                    var threshold = scores.Max(a => a.Value) * 3 / 4;
+                    deliveries = scores.OrderByDescending(a => a.Value).Where(a => a.Value > threshold).Select(a => a.Key).ToList();
+                }
+                return (filterNames, filter, deliveries);
+            });
+            if (!cursor) Mouse.OverrideCursor = null;
+            // A newer search started meanwhile: its result counts, not this one.
+            if (query != (vm.SearchQuery, vm.FilterSeason, vm.FilterTodayOnly, vm.EnableAllSeasons)) return;
+
+            if (!vm.IsReceipt) vm.Title = Utils.GetTitle("Lieferungen", filterNames, filter);
+            vm.Deliveries = deliveries;
+            ControlUtils.RenewItemsSource(DeliveryList, deliveries, DeliveryList_SelectionChanged,
+                filter.Count > 0 ? ControlUtils.RenewSourceDefault.First : ControlUtils.RenewSourceDefault.None, !updateSort);
+            if (updateSort && DeliveryList.SelectedItem != null) DeliveryList.ScrollIntoView(DeliveryList.SelectedItem);
+            await RefreshDeliveryParts();
+        }
+
+        private void FocusSearchInput(object sender, RoutedEventArgs evt) {
+            if (!IsEditing && !IsCreating) {
+                SearchInput.Focus();
+                SearchInput.SelectAll();
+            }
+        }
+
+        private async void SearchInput_TextChanged(object sender, RoutedEventArgs evt) {
+            if (!HasContextLoaded) return;
+            ((TextBox)sender).GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
+            await RefreshList(true);
+        }
+
+        private async void SeasonInput_TextChanged(object sender, TextChangedEventArgs evt) {
+            if (!HasContextLoaded || ViewModel.FilterSeason is null) return;
+            await RefreshList();
+        }
+
+        private async void TodayOnlyInput_Changed(object sender, RoutedEventArgs evt) {
+            if (!HasContextLoaded) return;
+            await RefreshList();
+        }
+
+        private async void AllSeasonsInput_Changed(object sender, RoutedEventArgs evt) {
+            if (!HasContextLoaded) return;
+            await RefreshList();
+        }
+
+        /// <summary>
+        /// The gradation grid of the wine quality statistics: °Oe, or KMW in steps of 1, 1/2, 1/5, 1/10.
+        /// </summary>
+        private void Menu_Statistics_WineQuality_Mode_Click(object sender, RoutedEventArgs evt) {
+            MenuItem[] items = [Menu_Statistics_WineQuality_ModeOe, Menu_Statistics_WineQuality_ModeKmw1, Menu_Statistics_WineQuality_ModeKmw2,
+                Menu_Statistics_WineQuality_ModeKmw5, Menu_Statistics_WineQuality_ModeKmw10];
+            ViewModel.StatisticsMode = Array.IndexOf(items, sender);
+            for (int i = 0; i < items.Length; i++) items[i].IsChecked = i == ViewModel.StatisticsMode;
+        }
+
         private async void Menu_DeliveryNote_Show_Click(object sender, RoutedEventArgs evt) {
             // Without a selected delivery, nothing happens.
             if (DeliveryList.SelectedItem is not Delivery delivery) return;
@@ -257,40 +421,39 @@ namespace Elwig.Windows {
         /// Writes the BKI CSV list for the deliveries currently shown in the view model.
         /// </summary>
         private async void Menu_Bki_SaveList_Click(object sender, RoutedEventArgs evt) {
-            FileInfo? output;
-            // The save dialog repeats until the chosen file is writable or the user cancels. Each
-            // time, an open file produces an error asking the user to close it first.
-            do {
-                output = FileService.AskSaveFile("CSV-Datei auswählen", "Upload_BKi.csv", Utils.SpreadsheetFileFilter, FileService.BrowserDocumentsFolder);
-
-                // for multiple attempts to write file when file is already opened
-                if (output != null && FileService.OpenFile(output) is Exception ex)
-                    InteractionService.ShowError(ex.Message + "\nBitte Datei zuerst schließen und danach auf Ok klicken.");
-            } while (output != null && !FileService.IsWritable(output));
             // Cancelling the dialog returns null and ends the export without writing.
-            if (output == null) return;
-            var filePath = output.FullName;
+            var filePath = InteractionService.SaveFile("BKI-Liste", "Upload_BKi", "csv");
+            if (filePath == null) return;
 
             // Only deliveries whose member number is below 1000 are included.
-            var data = ViewModel.Deliveries.Where(d => d.Member.MgNr < 1000).Select(d => new BkiExportDto(d)).ToList();
+            var data = ViewModel.Deliveries.Where(d => d.Member.MgNr < 1000).SelectMany(d => d.FilteredParts).ToList();
 
-            // A write failure is shown to the user and skips the success message and the log
-            // entry.
+            // A write failure (e.g. the file is open elsewhere) is shown to the user and skips the
+            // success message and the log entry.
             try {
-                await FileService.WriteCsvTo(filePath, data, BkiExportDto.Mapping);
+                using var csv = new BkiCsv(filePath);
+                await csv.ExportAsync(data);
             } catch (Exception ex) {
-                InteractionService.ShowError(ex.Message);
+                InteractionService.ShowError("BKI-Liste", ex.Message);
                 return;
             }
 
-            // Rebuilds the name with its extension for the message. For example,
-            // "C:\x\Upload_BKi.csv" is shown as "Upload_BKi.csv".
-            var filename = FileService.GetFilenameOrNull(filePath) + Path.GetExtension(filePath);
-            InteractionService.ShowMessageLine(("In der Datei ", null, false), (filename, null, true),
-                                               (" wurden die Daten ", null, false), ("erfolgreich", Brushes.DarkGreen, true),
-                                               (" gespeichert.", null, false));
-
+            InteractionService.ShowInformation("BKI-Liste", $"In der Datei {Path.GetFileName(filePath)} wurden die Daten erfolgreich gespeichert.");
             Logger.Notice($"BKI Liste erstellt [Datei: \"{filePath}\"]");
+        }
+
+        /// <summary>
+        /// One line per delivery part: delivery note, date, member, variety, attribute, weight,
+        /// gradation, quality level, origin and cadastral community.
+        /// </summary>
+        private class BkiCsv : Csv<DeliveryPart> {
+            public BkiCsv(string filename) : base(filename) {
+                Header = "LsNr;Datum;MgNr;Betriebsnummer;Name;Sorte;Attribut;Gewicht;KMW;Oe;Qualitaetsstufe;Herkunft;KgNr";
+            }
+
+            public override string FormatRow(DeliveryPart p) =>
+                string.Join(Separator, p.Delivery.LsNr, $"{p.Delivery.Date:dd.MM.yyyy}", p.Delivery.MgNr, p.Delivery.Member.LfbisNr,
+                    p.Delivery.Member.AdministrativeName, p.SortId, p.AttrId, p.Weight, $"{p.Kmw:N1}", $"{p.Oe:N0}", p.QualId, p.HkId, p.KgNr);
         }
 
         /// <summary>

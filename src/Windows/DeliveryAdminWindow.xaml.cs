@@ -404,5 +404,75 @@ namespace Elwig.Windows
                 return false;
             }
         }
+
+        /// <summary>
+        /// The highest quality level (no predicate) the gradation reaches, at most max; a
+        /// gradation below the level min gives the lowest level.
+        /// </summary>
+        private WineQualLevel? GetWineQualityLevel(double kmw, string? min, string? max)
+        {
+            var levels = WineQualityLevels.Where(q => !q.IsPredicate).ToList();
+            int i = levels.FindLastIndex(q => (q.MinKmw ?? 0) <= kmw);
+            int lo = levels.FindIndex(q => q.QualId == min), hi = levels.FindIndex(q => q.QualId == max);
+            if (hi >= 0 && i > hi) i = hi;
+            if (lo >= 0 && i < lo) i = 0;
+            return i >= 0 ? levels[i] : null;
+        }
+
+        private void UpdateWineVariety(bool valid)
+        {
+            if (valid)
+            {
+                var text = SortIdInput.Text;
+                ControlUtils.SelectItemWithPk(WineVarietyInput, text.Length >= 2 ? text[..2] : text);
+            }
+            else
+            {
+                WineVarietyInput.SelectedItem = null;
+            }
+        }
+
+        private void SortIdInput_TextChanged(object sender, TextChangedEventArgs evt)
+            => UpdateWineVariety(InputTextChanged((TextBox)sender, CheckSortId));
+
+        private void SortIdInput_LostFocus(object sender, RoutedEventArgs evt)
+            => UpdateWineVariety(InputLostFocus((TextBox)sender, CheckSortId));
+
+        private void WineVarietyInput_SelectionChanged(object sender, SelectionChangedEventArgs evt)
+        {
+            if (WineVarietyInput.SelectedItem is WineVar v && SortIdInput.Text != v.SortId)
+                SortIdInput.Text = v.SortId;
+            UpdateWineQualityLevels();
+        }
+
+        private void AttributeInput_SelectionChanged(object sender, SelectionChangedEventArgs evt)
+            => UpdateWineQualityLevels();
+
+        private bool IsSyncingModifiers = false;
+
+        /// <summary>
+        /// Keeps ViewModel.Modifiers equal to the modifiers ticked in ModifiersInput, in both directions.
+        /// </summary>
+        private void ModifiersInput_Changed(object sender, SelectionChangedEventArgs evt)
+        {
+            if (!IsSyncingModifiers)
+            {
+                IsSyncingModifiers = true;
+                ViewModel.ModifiersSource = ModifiersInput.ItemsSource?.Cast<Modifier>().ToList() ?? [];
+                foreach (var m in evt.RemovedItems.Cast<Modifier>()) ViewModel.Modifiers.Remove(m);
+                foreach (var m in evt.AddedItems.Cast<Modifier>().Where(m => !ViewModel.Modifiers.Contains(m))) ViewModel.Modifiers.Add(m);
+                IsSyncingModifiers = false;
+            }
+            ModifiersInput_SelectionChanged(sender, evt);
+        }
+
+        private void Modifiers_CollectionChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs evt)
+        {
+            if (IsSyncingModifiers) return;
+            IsSyncingModifiers = true;
+            ModifiersInput.SelectedItems.Clear();
+            foreach (var m in ViewModel.Modifiers) ModifiersInput.SelectedItems.Add(m);
+            IsSyncingModifiers = false;
+        }
     }
 }
