@@ -302,7 +302,7 @@ namespace Elwig.Windows
         /// The weight is valid only when it is greater than zero.
         /// </summary>
         private void WeightInput_TextChanged(object sender, TextChangedEventArgs evt)
-            => InputTextChanged((TextBox)sender, new(ViewModel.Weight > 0, null));
+            => InputTextChanged((TextBox)sender, new ValidationResult(ViewModel.Weight > 0, null));
 
         private void TemperatureAcidInput_TextChanged(object sender, TextChangedEventArgs evt)
             => InputTextChanged((TextBox)sender, CheckDecimal((TextBox)sender, false, 2, 1));
