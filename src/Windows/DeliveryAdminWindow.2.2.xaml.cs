@@ -798,9 +798,10 @@ public partial class DeliveryAdminWindow : AdministrationWindow
 
     /// <summary>
     /// A new delivery (or a new part of the selected one): member, date and branch stay from
-    /// the delivery, the part starts empty. Date and time follow the clock (OnSecondPassed).
+    /// the delivery, the part starts empty. Date and time of a new delivery follow the clock
+    /// (OnSecondPassed).
     /// </summary>
-    private void InitInputs()
+    private async void InitInputs()
     {
         ClearOriginalValues();
         ClearDefaultValues();
@@ -808,7 +809,10 @@ public partial class DeliveryAdminWindow : AdministrationWindow
         ClearInputs(false);
         if (d == null)
         {
+            // The delivery note number is provisional; saving numbers the delivery again.
             var now = DateTime.Now;
+            using (var ctx = new AppDbContext())
+                ViewModel.LsNr = Utils.GenerateLsNr(DateOnly.FromDateTime(now), App.ZwstId, await ctx.NextLNr(DateOnly.FromDateTime(now), App.ZwstId));
             ViewModel.Date = $"{now:dd.MM.yyyy}";
             ViewModel.Time = $"{now:HH:mm}";
             ControlUtils.SelectItemWithPk(BranchInput, App.ZwstId);

@@ -49,7 +49,7 @@ public partial class MemberAdminWindow : AdministrationWindow
         ];
 
         ExemptInputs = [SearchInput, ActiveMemberInput];
-        RequiredInputs = [MgNrInput, NameInput, AddressInput, PlzInput, OrtInput, EntryDateInput, BranchInput];
+        RequiredInputs = [MgNrInput, NameInput, AddressInput, PlzInput, OrtInput];
 
         ViewModel.MemberListOrderByMgNr = App.Client.OrderingMemberList == 0;
         ViewModel.MemberListOrderByName = App.Client.OrderingMemberList == 1;
