@@ -288,7 +288,7 @@ namespace Elwig.Windows {
         /// While a new delivery is entered, date and time follow the clock until the user changes them.
         /// </summary>
         private void OnSecondPassed(object? sender, EventArgs? evt) {
-            if (!IsCreating) return;
+            if (!IsCreating || DeliveryList.SelectedItem != null) return;
             var now = DateTime.Now;
             if (!InputIsNotDefault(DateInput)) {
                 ViewModel.Date = $"{now:dd.MM.yyyy}";
