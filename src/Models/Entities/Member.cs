@@ -299,18 +299,16 @@ public class MemberHistory
     [Column("shares")]
     public int Shares { get; set; }
     /// <summary>
-    /// Stored with 2 decimal places.
+    /// The value of the shares moved, stored with 2 decimal places.
     /// </summary>
-    [Column("value_per_share")]
-    public long? ValuePerShareValue { get; set; }
+    [Column("total_value")]
+    public long? TotalValueValue { get; set; }
     [NotMapped]
-    public decimal? ValuePerShare
+    public decimal? TotalValue
     {
-        get => ValuePerShareValue is long l ? l.DecFromDb(2) : null;
-        set => ValuePerShareValue = value?.DecToDb(2);
+        get => TotalValueValue is long l ? l.DecFromDb(2) : null;
+        set => TotalValueValue = value?.DecToDb(2);
     }
-    [NotMapped]
-    public decimal? TotalValue => ValuePerShare * Shares;
     [Column("comment")]
     public string? Comment { get; set; }
 
