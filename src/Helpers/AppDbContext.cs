@@ -41,7 +41,6 @@ public partial class AppDbContext : DbContext
     public DbSet<DeliveryPartBucket> DeliveryPartBuckets => Set<DeliveryPartBucket>();
     public DbSet<DeliveryPartModifier> DeliveryPartModifiers => Set<DeliveryPartModifier>();
     public DbSet<DeliverySchedule> DeliverySchedules => Set<DeliverySchedule>();
-    public DbSet<DeliveryScheduleWineVar> DeliveryScheduleWineVarieties => Set<DeliveryScheduleWineVar>();
     public DbSet<DeliveryAncmt> DeliveryAnnouncements => Set<DeliveryAncmt>();
     public DbSet<PaymentVar> PaymentVariants => Set<PaymentVar>();
     public DbSet<PaymentMember> MemberPayments => Set<PaymentMember>();
@@ -113,6 +112,10 @@ public partial class AppDbContext : DbContext
         modelBuilder.Entity<DeliveryPart>().Navigation(p => p.Attribute).AutoInclude();
         modelBuilder.Entity<DeliveryPart>().Navigation(p => p.Cultivation).AutoInclude();
         modelBuilder.Entity<DeliveryPart>().Navigation(p => p.Quality).AutoInclude();
+        modelBuilder.Entity<DeliverySchedule>().HasMany(s => s.Varieties).WithMany()
+            .UsingEntity("delivery_schedule_wine_variety",
+                r => r.HasOne(typeof(WineVar)).WithMany().HasForeignKey("sortid"),
+                l => l.HasOne(typeof(DeliverySchedule)).WithMany().HasForeignKey("year", "dsnr"));
     }
 
     public static async Task<SqliteConnection> ConnectAsync()

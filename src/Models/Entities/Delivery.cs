@@ -313,8 +313,10 @@ public class DeliverySchedule
     public virtual WineAttr? Attribute { get; private set; }
     [ForeignKey(nameof(CultId))]
     public virtual WineCult? Cultivation { get; private set; }
-    [InverseProperty(nameof(DeliveryScheduleWineVar.Schedule))]
-    public virtual ICollection<DeliveryScheduleWineVar> Varieties { get; private set; } = null!;
+    /// <summary>
+    /// The varieties the day is meant for (table delivery_schedule_wine_variety).
+    /// </summary>
+    public virtual ICollection<WineVar> Varieties { get; private set; } = null!;
     [InverseProperty(nameof(DeliveryAncmt.Schedule))]
     public virtual ICollection<DeliveryAncmt> Announcements { get; private set; } = null!;
 
@@ -330,30 +332,8 @@ public class DeliverySchedule
     public int AnnouncedWeight => AnnouncedWeightOverride ?? Announcements.Sum(a => a.Weight);
 
     public int SearchScore(IEnumerable<string> keywords) => Utils.GetSearchScore([
-        Description, Branch.Name, DateString, Attribute?.Name, Cultivation?.Name, .. Varieties.Select(v => v.Variety.Name),
+        Description, Branch.Name, DateString, Attribute?.Name, Cultivation?.Name, .. Varieties.Select(v => v.Name),
     ], keywords);
-}
-
-/// <summary>
-/// A variety a delivery day is meant for: Priority 1 main variety, 2 other variety.
-/// </summary>
-[Table("delivery_schedule_wine_variety")]
-[PrimaryKey(nameof(Year), nameof(DsNr), nameof(SortId))]
-public class DeliveryScheduleWineVar
-{
-    [Column("year")]
-    public int Year { get; set; }
-    [Column("dsnr")]
-    public int DsNr { get; set; }
-    [Column("sortid")]
-    public required string SortId { get; set; }
-    [Column("priority")]
-    public int Priority { get; set; }
-
-    [ForeignKey($"{nameof(Year)}, {nameof(DsNr)}")]
-    public virtual DeliverySchedule Schedule { get; private set; } = null!;
-    [ForeignKey(nameof(SortId))]
-    public virtual WineVar Variety { get; private set; } = null!;
 }
 
 /// <summary>

@@ -299,16 +299,18 @@ public class MemberHistory
     [Column("shares")]
     public int Shares { get; set; }
     /// <summary>
-    /// The value of the shares moved, stored with 2 decimal places.
+    /// Stored with 2 decimal places.
     /// </summary>
-    [Column("total_value")]
-    public long? TotalValueValue { get; set; }
+    [Column("value_per_share")]
+    public long? ValuePerShareValue { get; set; }
     [NotMapped]
-    public decimal? TotalValue
+    public decimal? ValuePerShare
     {
-        get => TotalValueValue is long l ? l.DecFromDb(2) : null;
-        set => TotalValueValue = value?.DecToDb(2);
+        get => ValuePerShareValue is long l ? l.DecFromDb(2) : null;
+        set => ValuePerShareValue = value?.DecToDb(2);
     }
+    [NotMapped]
+    public decimal? TotalValue => ValuePerShare * Shares;
     [Column("comment")]
     public string? Comment { get; set; }
 

@@ -247,7 +247,7 @@ CREATE TABLE member_history (
     to_type         INTEGER,
     reason          TEXT NOT NULL,
     shares          INTEGER NOT NULL,
-    total_value     INTEGER,
+    value_per_share INTEGER,
     comment         TEXT
 );
 
@@ -381,12 +381,10 @@ CREATE TABLE delivery_schedule (
     PRIMARY KEY (year, dsnr)
 );
 
--- priority: 1 main variety of the day, 2 other variety.
 CREATE TABLE delivery_schedule_wine_variety (
-    year     INTEGER NOT NULL,
-    dsnr     INTEGER NOT NULL,
-    sortid   TEXT NOT NULL REFERENCES wine_variety (sortid) ON UPDATE CASCADE ON DELETE CASCADE,
-    priority INTEGER NOT NULL DEFAULT 1,
+    year   INTEGER NOT NULL,
+    dsnr   INTEGER NOT NULL,
+    sortid TEXT NOT NULL REFERENCES wine_variety (sortid) ON UPDATE CASCADE ON DELETE CASCADE,
     PRIMARY KEY (year, dsnr, sortid),
     FOREIGN KEY (year, dsnr) REFERENCES delivery_schedule (year, dsnr) ON UPDATE CASCADE ON DELETE CASCADE
 );
