@@ -101,7 +101,7 @@ public class SeasonDataTest(TestDb db) : IClassFixture<TestDb>, IAsyncLifetime
         INSERT INTO wine_variety (sortid, type, name) VALUES ('GV', 'W', 'Grüner Veltliner'), ('ZW', 'R', 'Zweigelt');
         INSERT INTO wine_attribute (attrid, name, max_kg_per_ha) VALUES ('S', 'Spezial', 5000);
         INSERT INTO season (year, currency, max_kg_per_ha, min_kg_per_share, max_kg_per_share) VALUES (2024, 'EUR', 10000, 100, 200);
-        INSERT INTO modifier (year, modid, ordering, name, abs) VALUES (2024, 'LW', 1, 'Lesewagen', -50);
+        INSERT INTO modifier (year, modid, ordering, name, abs) VALUES (2024, 'LW', 1, 'Lesewagen', -50), (2024, 'HV', 2, 'Handlese', 100);
         INSERT INTO member (mgnr, given_name, name, postal_dest, address, business_shares) VALUES
             (1, 'Anna', 'Berger', '2000-1', 'Weg 1', 10),
             (2, 'Karl', 'Huber', '2000-1', 'Weg 2', 8);
@@ -234,6 +234,19 @@ public class SeasonDataTest(TestDb db) : IClassFixture<TestDb>, IAsyncLifetime
         Assert.Equal(1, await ctx.NextLNr(new DateOnly(2024, 9, 10), "B"));
         Assert.Equal(2, await ctx.NextRevNr(1));
         Assert.Equal(1, await ctx.NextAvNr(2024));
+    }
+
+    [Fact]
+    public async Task UpdateDeliveryPartModifiers_RemovesAndAdds()
+    {
+        using (var ctx = new AppDbContext())
+        {
+            var part = await ctx.DeliveryParts.SingleAsync(p => p.DId == 1 && p.DPNr == 2);
+            await ctx.UpdateDeliveryPartModifiers(part, ["LW"], ["HV"]);
+            await ctx.SaveChangesAsync();
+        }
+        using (var ctx = new AppDbContext())
+            Assert.Equal(["Handlese"], (await ctx.DeliveryParts.SingleAsync(p => p.DId == 1 && p.DPNr == 2)).Modifiers.Select(m => m.Name));
     }
 
     [Fact]
