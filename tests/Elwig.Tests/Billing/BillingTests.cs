@@ -24,7 +24,7 @@ public class BillingTests(TestDb db) : IClassFixture<TestDb>, IAsyncLifetime {
             INSERT INTO wine_origin (hkid, name) VALUES ('WLNO', 'Weinland');
             INSERT INTO wine_variety (sortid, type, name) VALUES ('GV', 'W', 'Grüner Veltliner');
             INSERT INTO wine_attribute (attrid, name, max_kg_per_ha) VALUES ('K', 'Kabinett', 8000);
-            INSERT INTO area_commitment_type (vtrgid, sortid, attrid, min_kg_per_ha) VALUES ('GV', 'GV', NULL, 5000), ('GVK', 'GV', 'K', 4000);
+            INSERT INTO area_commitment_type (vtrgid, sortid, attrid, min_kg_per_ha, penalty_none) VALUES ('GV', 'GV', NULL, 5000, NULL), ('GVK', 'GV', 'K', 4000, 200000);
             INSERT INTO member (mgnr, name, business_shares, accounting, postal_dest, address)
             VALUES (1, 'Eins', 2, FALSE, '1', 'Gasse 1'), (2, 'Zwei', 1, TRUE, '1', 'Gasse 2');
             INSERT INTO area_commitment_contract (fbnr, kgnr) VALUES (1, 1), (2, 1);
@@ -45,8 +45,8 @@ public class BillingTests(TestDb db) : IClassFixture<TestDb>, IAsyncLifetime {
         return (long)(await cnx.ExecuteScalar(sql))!;
     }
 
-    private Task Season(int year, bool allowLower = false, bool avoidUnder = false, string penalties = "NULL, NULL") => Sql($"""
-        INSERT INTO season (year, currency, precision, vat_normal, vat_flatrate, min_kg_per_share, penalty_per_kg,
+    private Task Season(int year, bool allowLower = false, bool avoidUnder = false, string penalties = "NULL, NULL, NULL, NULL") => Sql($"""
+        INSERT INTO season (year, currency, precision, vat_normal, vat_flatrate, min_kg_per_share, penalty_per_kg, max_kg_per_share, bs_value,
                             billing_allow_attrs_into_lower, billing_avoid_underdeliveries)
         VALUES ({year}, 'EUR', 4, 0.2, 0.13, {penalties}, {allowLower}, {avoidUnder})
         """);
@@ -152,12 +152,12 @@ public class BillingTests(TestDb db) : IClassFixture<TestDb>, IAsyncLifetime {
 
     [Fact]
     public async Task Commit_WritesCreditsAndRevertRemovesThem() {
-        // Business shares × 1500 kg minimum, 0.10 €/kg below it
-        await Season(2024, penalties: "1500, 1000");
+        // Business shares × 1500 kg minimum, 0.10 €/kg below it; × 800 kg maximum, a share (50 €) per 800 kg above it
+        await Season(2024, penalties: "1500, 1000, 800, 500000");
         await Part(2024, 1, 1, null, 2000, 15);
         await Part(2024, 2, 2, null, 1000, 15);
-        await Variant(2024, 1, "2024-11-01", $$"""{"payment": {"GV": "curve:1"}, {{Curve}}, "consider_total_penalty": true}""");
-        await Variant(2024, 2, "2024-12-01", """{"payment": {"GV": 0.60}, "consider_total_penalty": true}""");
+        await Variant(2024, 1, "2024-11-01", $$"""{"payment": {"GV": "curve:1"}, {{Curve}}, "consider_total_penalty": true, "consider_contract_penalties": true, "consider_auto_business_shares": true}""");
+        await Variant(2024, 2, "2024-12-01", """{"payment": {"GV": 0.60}, "consider_total_penalty": true, "consider_contract_penalties": true, "consider_auto_business_shares": true}""");
 
         var v1 = await BillingVariant.Create(2024, 1);
         await v1.Calculate();
@@ -170,17 +170,18 @@ public class BillingTests(TestDb db) : IClassFixture<TestDb>, IAsyncLifetime {
             var credits = await ctx.Credits.Where(c => c.Year == 2024).OrderBy(c => c.TgNr)
                 .Select(c => new { c.AvNr, c.MgNr, c.TgNr, c.NetAmountValue, c.PrevNetAmountValue, c.VatAmountValue, c.ModifiersValue, c.AmountValue }).ToListAsync();
             Assert.Equal([
-                // 2000 kg bound at 0.51, flat-rate VAT 13 %, 1000 kg under the minimum
-                new { AvNr = 1, MgNr = 1, TgNr = 1, NetAmountValue = 102000L, PrevNetAmountValue = (long?)null, VatAmountValue = 13260L, ModifiersValue = (long?)-10000, AmountValue = 105260L },
-                // 1000 kg unbound at 0.46, normal VAT 20 %, 500 kg under the minimum
-                new { AvNr = 1, MgNr = 2, TgNr = 2, NetAmountValue = 46000L, PrevNetAmountValue = (long?)null, VatAmountValue = 9200L, ModifiersValue = (long?)-5000, AmountValue = 50200L },
-                // VAT on the increase only, the penalty is not deducted twice
+                // 2000 kg bound at 0.51, flat-rate VAT 13 %; 1000 kg under the minimum (-100), nothing of GV/K
+                // delivered (-20), one share more (-50)
+                new { AvNr = 1, MgNr = 1, TgNr = 1, NetAmountValue = 102000L, PrevNetAmountValue = (long?)null, VatAmountValue = 13260L, ModifiersValue = (long?)-17000, AmountValue = 98260L },
+                // 1000 kg unbound at 0.46, normal VAT 20 %; 500 kg under the minimum (-50), one share more (-50)
+                new { AvNr = 1, MgNr = 2, TgNr = 2, NetAmountValue = 46000L, PrevNetAmountValue = (long?)null, VatAmountValue = 9200L, ModifiersValue = (long?)-10000, AmountValue = 45200L },
+                // VAT on the increase only, the deductions are not made twice
                 new { AvNr = 2, MgNr = 1, TgNr = 3, NetAmountValue = 120000L, PrevNetAmountValue = (long?)102000, VatAmountValue = 2340L, ModifiersValue = (long?)0, AmountValue = 20340L },
                 new { AvNr = 2, MgNr = 2, TgNr = 4, NetAmountValue = 60000L, PrevNetAmountValue = (long?)46000, VatAmountValue = 2800L, ModifiersValue = (long?)0, AmountValue = 16800L },
             ], credits);
             Assert.False((await ctx.PaymentVariants.FindAsync(2024, 2))!.TestVariant);
             var list = await CreditNoteData.ForPaymentVariant(ctx, 2024, 1);
-            Assert.Equal([1052.60m, 502.00m], list.Rows.Select(r => r.Amount));
+            Assert.Equal([982.60m, 452.00m], list.Rows.Select(r => r.Amount));
         }
 
         await v2.Revert();
