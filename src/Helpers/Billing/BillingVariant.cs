@@ -145,6 +145,9 @@ public class BillingVariant : Billing {
         }
         await ctx.SaveChangesAsync();
         await ctx.PaymentVariants.Where(v => v.Year == Year && v.AvNr == AvNr).ExecuteUpdateAsync(s => s.SetProperty(v => v.TestVariant, false));
+        // Modifiers a committed payment took into account stay on their parts (DeliveryService).
+        if (Data.ConsiderDelieryModifiers)
+            await ctx.Database.ExecuteSqlAsync($"UPDATE delivery_part_mod SET applied = TRUE WHERE year = {Year}");
         await tx.CommitAsync();
     }
 
@@ -200,6 +203,8 @@ public class BillingVariant : Billing {
         using var tx = await ctx.Database.BeginTransactionAsync();
         await ctx.Credits.Where(c => c.Year == Year && c.AvNr == AvNr).ExecuteDeleteAsync();
         await ctx.PaymentVariants.Where(v => v.Year == Year && v.AvNr == AvNr).ExecuteUpdateAsync(s => s.SetProperty(v => v.TestVariant, true));
+        if (!await ctx.PaymentVariants.AnyAsync(v => v.Year == Year && !v.TestVariant))
+            await ctx.Database.ExecuteSqlAsync($"UPDATE delivery_part_mod SET applied = FALSE WHERE year = {Year}");
         await tx.CommitAsync();
     }
 }

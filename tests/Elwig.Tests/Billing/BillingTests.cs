@@ -148,6 +148,13 @@ public class BillingTests(TestDb db) : IClassFixture<TestDb>, IAsyncLifetime {
 
         var exc = await Assert.ThrowsAsync<KeyNotFoundException>(async () => await (await BillingVariant.Create(2023, 3)).Calculate(false));
         Assert.Contains("Grüner Veltliner (GV, QUW)", exc.Message);
+
+        // A committed payment with modifiers keeps them on their parts, until it is reverted
+        var v2 = await BillingVariant.Create(2023, 2);
+        await v2.Commit();
+        Assert.Equal(1, await Scalar("SELECT COUNT(*) FROM delivery_part_mod WHERE year = 2023 AND applied"));
+        await v2.Revert();
+        Assert.Equal(0, await Scalar("SELECT COUNT(*) FROM delivery_part_mod WHERE year = 2023 AND applied"));
     }
 
     [Fact]
