@@ -7,8 +7,9 @@ namespace Elwig.Controls;
 
 /// <summary>
 /// A drop-down list in which any number of items can be ticked. It is a ListBox with multiple
-/// selection (SelectedItems, SelectAll, SelectionChanged) whose default style (Themes/Generic.xaml)
-/// looks like a ComboBox: the closed box shows the ticked items, the popup a check box per item.
+/// selection (SelectedItems, SelectAll, SelectionChanged) whose style (Controls/Styles.xaml,
+/// merged in App.xaml) looks like a ComboBox: the closed box shows the ticked items, the popup a
+/// check box per item.
 /// </summary>
 public class CheckComboBox : ListBox
 {
@@ -48,7 +49,6 @@ public class CheckComboBox : ListBox
 
     static CheckComboBox()
     {
-        DefaultStyleKeyProperty.OverrideMetadata(typeof(CheckComboBox), new FrameworkPropertyMetadata(typeof(CheckComboBox)));
         SelectionModeProperty.OverrideMetadata(typeof(CheckComboBox), new FrameworkPropertyMetadata(SelectionMode.Multiple));
     }
 

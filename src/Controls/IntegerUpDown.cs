@@ -42,11 +42,6 @@ public class IntegerUpDown : TextBox
 
     private bool _updating = false;
 
-    static IntegerUpDown()
-    {
-        DefaultStyleKeyProperty.OverrideMetadata(typeof(IntegerUpDown), new FrameworkPropertyMetadata(typeof(IntegerUpDown)));
-    }
-
     public IntegerUpDown() : base()
     {
         TextAlignment = TextAlignment.Right;

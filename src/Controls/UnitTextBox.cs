@@ -5,7 +5,7 @@ namespace Elwig.Controls;
 
 /// <summary>
 /// A text box that shows its unit (kg, €/kg, %, ...) right of the typed number. The default style
-/// (Themes/Generic.xaml) draws the unit inside the border.
+/// (Controls/Styles.xaml, merged in App.xaml) draws the unit inside the border.
 /// </summary>
 public class UnitTextBox : TextBox
 {
@@ -16,11 +16,6 @@ public class UnitTextBox : TextBox
     {
         get => (string)GetValue(UnitProperty);
         set => SetValue(UnitProperty, value);
-    }
-
-    static UnitTextBox()
-    {
-        DefaultStyleKeyProperty.OverrideMetadata(typeof(UnitTextBox), new FrameworkPropertyMetadata(typeof(UnitTextBox)));
     }
 
     public UnitTextBox() : base()
