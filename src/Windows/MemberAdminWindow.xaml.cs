@@ -56,6 +56,7 @@ public partial class MemberAdminWindow : AdministrationWindow
         ViewModel.MemberListOrderByOrt = App.Client.OrderingMemberList == 2;
         Menu_BusinessShares.IsEnabled = App.Client.EnableMemberHistory;
         ViewModel.EnableSearchInputs = true;
+        ViewModel.JuridicalNameVisibility = Visibility.Hidden;
         HideSaveResetCancelButtons();
         ShowNewEditDeleteButtons();
         UpdateContactInfoVisibility();
