@@ -119,6 +119,8 @@ namespace Elwig.Windows {
             // receipt layout and the plain administration layout.
             ViewModel.IsReceipt = receipt;
             ViewModel.Modifiers.CollectionChanged += Modifiers_CollectionChanged;
+            System.ComponentModel.DependencyPropertyDescriptor.FromProperty(ItemsControl.ItemsSourceProperty, typeof(CheckComboBox)).AddValueChanged(ModifiersInput,
+                (_, _) => ViewModel.ModifiersSource = ModifiersInput.ItemsSource?.Cast<Modifier>().ToList() ?? []);
 
             SecondsTimer = new DispatcherTimer();
             SecondsTimer.Tick += new(OnSecondPassed);
@@ -194,6 +196,7 @@ namespace Elwig.Windows {
         /// </summary>
         protected override async Task OnInit(AppDbContext ctx) {
             await base.OnInit(ctx);
+            await RefreshSources(ctx);
             // Called once directly so the time-dependent display is filled at once rather than
             // after the first one-second tick.
             OnSecondPassed(null, null);
@@ -306,21 +309,27 @@ namespace Elwig.Windows {
                 Close();
                 return;
             }
+            if (!IsEditing && !IsCreating) await RefreshSources(ctx);
+            await RefreshList();
+        }
+
+        /// <summary>
+        /// The lists the inputs choose from: quality levels, modifiers per season, branches,
+        /// varieties, attributes, cultivations, origins, cadastral communities and members.
+        /// </summary>
+        private async Task RefreshSources(AppDbContext ctx) {
             WineQualityLevels = await ctx.FetchWineQualityLevels().ToListAsync();
             Modifiers = (await ctx.Modifiers.OrderBy(m => m.Ordering).ToListAsync()).GroupBy(m => m.Year).ToDictionary(g => g.Key, g => g.ToList());
-            if (!IsEditing && !IsCreating) {
-                ControlUtils.RenewItemsSource(BranchInput, await ctx.FetchBranches().ToListAsync());
-                ControlUtils.RenewItemsSource(WineVarietyInput, await ctx.FetchWineVarieties().ToListAsync());
-                List<object> attrs = await ctx.FetchWineAttributes().Cast<object>().ToListAsync();
-                attrs.Insert(0, new NullItem(""));
-                ControlUtils.RenewItemsSource(AttributeInput, attrs, null, ControlUtils.RenewSourceDefault.First);
-                ControlUtils.RenewItemsSource(CultivationInput, await ctx.FetchWineCultivations().ToListAsync());
-                ControlUtils.RenewItemsSource(WineOriginInput, await ctx.WineOrigins.OrderBy(o => o.Level).ThenBy(o => o.Name).ToListAsync());
-                ControlUtils.RenewItemsSource(WineKgInput, await ctx.WbKgs.Select(k => k.AtKg).OrderBy(k => k.Name).ToListAsync());
-                ControlUtils.RenewItemsSource(MemberInput, await ctx.FetchMembers(isCustomer: !ViewModel.IsReceipt, unfilteredInactive: true).ToListAsync());
-                WineQualityLevelInput.ItemsSource = WineQualityLevels;
-            }
-            await RefreshList();
+            ControlUtils.RenewItemsSource(BranchInput, await ctx.FetchBranches().ToListAsync());
+            ControlUtils.RenewItemsSource(WineVarietyInput, await ctx.FetchWineVarieties().ToListAsync());
+            List<object> attrs = await ctx.FetchWineAttributes().Cast<object>().ToListAsync();
+            attrs.Insert(0, new NullItem(""));
+            ControlUtils.RenewItemsSource(AttributeInput, attrs, null, ControlUtils.RenewSourceDefault.First);
+            ControlUtils.RenewItemsSource(CultivationInput, await ctx.FetchWineCultivations().ToListAsync());
+            ControlUtils.RenewItemsSource(WineOriginInput, await ctx.WineOrigins.OrderBy(o => o.Level).ThenBy(o => o.Name).ToListAsync());
+            ControlUtils.RenewItemsSource(WineKgInput, await ctx.WbKgs.Select(k => k.AtKg).OrderBy(k => k.Name).ToListAsync());
+            ControlUtils.RenewItemsSource(MemberInput, await ctx.FetchMembers(isCustomer: !ViewModel.IsReceipt, unfilteredInactive: true).ToListAsync());
+            WineQualityLevelInput.ItemsSource = WineQualityLevels;
         }
 
         private async Task RefreshList(bool updateSort = false) {
@@ -353,7 +362,9 @@ namespace Elwig.Windows {
             ControlUtils.RenewItemsSource(DeliveryList, deliveries, DeliveryList_SelectionChanged,
                 filter.Count > 0 ? ControlUtils.RenewSourceDefault.First : ControlUtils.RenewSourceDefault.None, !updateSort);
             if (updateSort && DeliveryList.SelectedItem != null) DeliveryList.ScrollIntoView(DeliveryList.SelectedItem);
-            await RefreshDeliveryParts();
+            // The parts of the selected delivery are new objects after a renewal; the form keeps
+            // what is being entered.
+            if (!IsEditing && !IsCreating) await RefreshDeliveryParts();
         }
 
         private void FocusSearchInput(object sender, RoutedEventArgs evt) {

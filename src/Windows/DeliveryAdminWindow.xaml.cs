@@ -458,7 +458,6 @@ namespace Elwig.Windows
             if (!IsSyncingModifiers)
             {
                 IsSyncingModifiers = true;
-                ViewModel.ModifiersSource = ModifiersInput.ItemsSource?.Cast<Modifier>().ToList() ?? [];
                 foreach (var m in evt.RemovedItems.Cast<Modifier>()) ViewModel.Modifiers.Remove(m);
                 foreach (var m in evt.AddedItems.Cast<Modifier>().Where(m => !ViewModel.Modifiers.Contains(m))) ViewModel.Modifiers.Add(m);
                 IsSyncingModifiers = false;

@@ -116,11 +116,11 @@ public partial class MemberAdminWindow : AdministrationWindow
         if (query != (ViewModel.SearchQuery, ViewModel.ShowOnlyActiveMembers)) return; // Another search was started
 
         ViewModel.Title = Utils.GetTitle("Mitglieder", titles, infos);
-        // The first member is selected by default only while a text filter is active; without a
-        // filter the previous selection is kept. Sorting is reapplied only when the caller did not ask
+        // Clearing the selection by default only while a text filter is active; without a filter
+        // the previous selection is kept. Sorting is reapplied only when the caller did not ask
         // for updateSort.
         ControlUtils.RenewItemsSource(MemberList, members, MemberList_SelectionChanged,
-            ViewModel.TextFilter.Count > 0 ? ControlUtils.RenewSourceDefault.First : ControlUtils.RenewSourceDefault.None, !updateSort);
+            ViewModel.TextFilter.Count > 0 ? ControlUtils.RenewSourceDefault.Clear : ControlUtils.RenewSourceDefault.No, !updateSort);
         // After a search changes the list, the kept selection is scrolled back into view.
         if (updateSort && MemberList.SelectedItem != null) MemberList.ScrollIntoView(MemberList.SelectedItem);
         // Shows listed members followed by the overall count, e.g. "120 (135)" when 15 matching
