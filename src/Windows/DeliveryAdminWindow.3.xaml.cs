@@ -262,7 +262,7 @@ namespace Elwig.Windows {
                 SetWeighingResult(scales[index].ScaleTerminalId, res);
                 ViewModel.LastScaleError = null;
             } catch (Exception ex) {
-                ViewModel.LastScaleError = ex.Message.Split(": ")[^1];
+                ViewModel.LastScaleError = ex.Message;
                 InteractionService.ShowError("Waagenfehler", ex.Message);
             }
             Mouse.OverrideCursor = null;
@@ -341,9 +341,12 @@ namespace Elwig.Windows {
             var (filterNames, filter, deliveries) = await Task.Run(async () => {
                 using var ctx = new AppDbContext();
                 var (filterNames, deliveryQuery, partQuery, filter, _) = await DeliveryService.GetFilters(vm, ctx);
-                var deliveries = await deliveryQuery.OrderByDescending(d => d.DateString).ThenByDescending(d => d.TimeString).ThenByDescending(d => d.LsNr).ToListAsync();
+                // What the list and the form read later is loaded here, while the context is open.
+                var deliveries = await deliveryQuery.Include(d => d.Member).ThenInclude(m => m.EmailAddresses).Include(d => d.Branch)
+                    .OrderByDescending(d => d.DateString).ThenByDescending(d => d.TimeString).ThenByDescending(d => d.LsNr).ToListAsync();
                 // Each delivery shows only the parts the filters chose.
-                var parts = (await partQuery.ToListAsync()).ToLookup(p => (p.Year, p.DId));
+                var parts = (await partQuery.Include(p => p.PartModifiers).ThenInclude(m => m.Modifier).Include(p => p.Origin)
+                    .Include(p => p.Kg).Include(p => p.Rd).ToListAsync()).ToLookup(p => (p.Year, p.DId));
                 foreach (var d in deliveries) d.FilteredParts = parts[(d.Year, d.DId)].OrderBy(p => p.DPNr).ToList();
                 // Free text ranks the deliveries; only those above three quarters of the best score are kept.
                 if (filter.Count > 0 && deliveries.Count > 0) {
