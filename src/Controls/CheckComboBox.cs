@@ -2,6 +2,8 @@ using System.Collections;
 using System.Collections.Specialized;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
+using Elwig.Helpers;
 
 namespace Elwig.Controls;
 
@@ -20,17 +22,17 @@ public class CheckComboBox : ListBox
     public static readonly DependencyProperty SelectedItemsTextProperty = SelectedItemsTextPropertyKey.DependencyProperty;
 
     /// <summary>
-    /// A bindable form of SelectedItems: a list of the view model (e.g. an ObservableCollection)
-    /// that the ticked items are written into, and whose items are ticked when it is set or
-    /// changed.
+    /// A bindable form of SelectedItems: the items of the view model's collection are ticked when
+    /// it is set or changes. Ticking writes into the collection if it can grow (e.g. an
+    /// ObservableCollection), else sets a new array of the collection's item type.
     /// </summary>
     public static readonly DependencyProperty SelectedItemListProperty = DependencyProperty.Register(
-        nameof(SelectedItemList), typeof(IList), typeof(CheckComboBox),
+        nameof(SelectedItemList), typeof(IEnumerable), typeof(CheckComboBox),
         new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnSelectedItemListChanged));
 
-    public IList? SelectedItemList
+    public IEnumerable? SelectedItemList
     {
-        get => (IList?)GetValue(SelectedItemListProperty);
+        get => (IEnumerable?)GetValue(SelectedItemListProperty);
         set => SetValue(SelectedItemListProperty, value);
     }
 
@@ -71,21 +73,31 @@ public class CheckComboBox : ListBox
     {
         if (_syncing) return;
         _syncing = true;
-        // Items are matched by equality, so an item of another context with the same key (if the
-        // entity defines Equals) is found as well.
-        var list = SelectedItemList?.Cast<object>().ToList() ?? [];
-        SetSelectedItems(Items.Cast<object>().Where(i => list.Any(l => Equals(l, i))).ToList());
+        // Items are matched by primary key, so entities of another context are found as well.
+        var keys = SelectedItemList?.Cast<object>().Select(ControlUtils.GetPk).ToList() ?? [];
+        SetSelectedItems(Items.Cast<object>().Where(i => keys.Any(k => k.SequenceEqual(ControlUtils.GetPk(i)))).ToList());
         _syncing = false;
     }
 
     protected override void OnSelectionChanged(SelectionChangedEventArgs evt)
     {
-        if (!_syncing && SelectedItemList is IList list && !list.IsReadOnly && !list.IsFixedSize)
+        if (!_syncing && SelectedItemList is IList { IsReadOnly: false, IsFixedSize: false } list)
         {
             _syncing = true;
             list.Clear();
             foreach (var item in SelectedItems)
                 list.Add(item);
+            _syncing = false;
+        }
+        else if (!_syncing && BindingOperations.IsDataBound(this, SelectedItemListProperty))
+        {
+            var type = SelectedItemList?.GetType().GetInterfaces().Append(SelectedItemList.GetType())
+                .FirstOrDefault(t => t.IsGenericType && t.GetGenericTypeDefinition() == typeof(IEnumerable<>))?.GetGenericArguments()[0]
+                ?? (SelectedItems.Count > 0 ? SelectedItems[0]!.GetType() : typeof(object));
+            var array = Array.CreateInstance(type, SelectedItems.Count);
+            SelectedItems.CopyTo(array, 0);
+            _syncing = true;
+            SetCurrentValue(SelectedItemListProperty, array);
             _syncing = false;
         }
         UpdateText();
