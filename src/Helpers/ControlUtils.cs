@@ -15,11 +15,11 @@ namespace Elwig.Helpers {
     public static class ControlUtils {
 
         /// <summary>
-        /// What RenewItemsSource selects when the previous selection is not among the new items:
-        /// nothing (None, SelectedElement) or the first item (First).
+        /// What RenewItemsSource selects: the previous selection again (None, No, SelectedElement),
+        /// else the first item (First); Clear selects nothing.
         /// </summary>
         public enum RenewSourceDefault {
-            None, SelectedElement, First,
+            None, No, SelectedElement, First, Clear,
         }
 
         /// <summary>
@@ -69,7 +69,7 @@ namespace Elwig.Helpers {
                 foreach (var s in sort) c.Items.SortDescriptions.Add(s);
                 if (c is DataGrid dg && dirs != null) for (int i = 0; i < dirs.Count && i < dg.Columns.Count; i++) dg.Columns[i].SortDirection = dirs[i];
             }
-            var newItems = c.Items.Cast<object?>().Where(i => oldPks.Any(pk => HasPk(i, pk))).ToList();
+            var newItems = def == RenewSourceDefault.Clear ? [] : c.Items.Cast<object?>().Where(i => oldPks.Any(pk => HasPk(i, pk))).ToList();
             if (newItems.Count == 0 && def == RenewSourceDefault.First && c.Items.Count > 0) newItems.Add(c.Items[0]);
             if (multi != null) {
                 multi.Clear();
