@@ -106,6 +106,21 @@ public class BillingTests(TestDb db) : IClassFixture<TestDb>, IAsyncLifetime {
     }
 
     [Fact]
+    public async Task CalculateBuckets_HonorsContracted() {
+        await Season(2020);
+        await Sql("UPDATE season SET billing_honor_contracted = TRUE WHERE year = 2020");
+        await Part(2020, 1, 1, null, 4000, 20);
+        await Part(2020, 2, 1, null, 3000, 16);
+        await Sql("UPDATE delivery_part SET contracted = (did = 2) WHERE year = 2020");
+        var b = await Billing.Create(2020);
+        await b.CalculateBuckets();
+        var res = await Buckets(2020);
+        // The better part is not contracted and stays unbound
+        Assert.Equal(new Dictionary<string, int> { ["_"] = 4000, [""] = 0 }, res[1]);
+        Assert.Equal(new Dictionary<string, int> { ["_"] = 0, [""] = 3000 }, res[2]);
+    }
+
+    [Fact]
     public async Task Calculate_PricesPartsAndMembers() {
         await Season(2023);
         await Part(2023, 1, 1, null, 7000, 15);
