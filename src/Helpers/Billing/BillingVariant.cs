@@ -106,10 +106,11 @@ public class BillingVariant : Billing {
     /// Writes one credit per member of this or the last committed variant (last by transfer date,
     /// else date, then AvNr, as PaymentVariantService), and makes the variant committed. VAT
     /// (Member.IsAccounting: normal rate, else flat rate) is due on the increase over the last
-    /// credit only; penalties, automatic business shares and custom modifiers are deducted as
-    /// far as earlier credits have not deducted them.
+    /// credit only; penalties and automatic business shares are deducted as far as earlier credits
+    /// have not deducted them (custom modifiers per member have no place in the schema yet).
     /// </summary>
     public async Task Commit() {
+        if (Data.ConsiderContractPenalties && MemberBuckets == null) await FinishSeason();
         using var ctx = new AppDbContext();
         using var tx = await ctx.Database.BeginTransactionAsync();
         int? lastAvNr = await ctx.PaymentVariants.Where(v => v.Year == Year && !v.TestVariant && v.AvNr != AvNr)
@@ -119,7 +120,7 @@ public class BillingVariant : Billing {
         var payments = await ctx.MemberPayments.Where(p => p.Year == Year && p.AvNr == AvNr).ToDictionaryAsync(p => p.MgNr, p => p.AmountValue);
         var mgnrs = payments.Keys.Union(prev.Keys).Order().ToList();
         var members = await ctx.Members.IgnoreAutoIncludes().Where(m => mgnrs.Contains(m.MgNr)).ToDictionaryAsync(m => m.MgNr);
-        var deductions = await GetDeductions(ctx, mgnrs);
+        var deductions = await GetDeductions(ctx, members);
         int tgnr = await ctx.Credits.Where(c => c.Year == Year).MaxAsync(c => (int?)c.TgNr) ?? 0;
 
         foreach (var mgnr in mgnrs) {
@@ -130,7 +131,6 @@ public class BillingVariant : Billing {
             double vat = m.IsAccounting ? Season.VatNormal : Season.VatFlatrate;
             long vatAmount = Utils.DecToDb(Math.Round(Utils.DecFromDb(net - (prevNet ?? 0), 2) * (decimal)vat, 2), 2);
             long gross = net - (prevNet ?? 0) + vatAmount;
-            // Custom modifiers per member have no place in the schema yet.
             var (sharesPenalty, acPenalty, autoShares) = deductions.GetValueOrDefault(mgnr);
             long? prevModifiers = last == null ? null : (last.ModifiersValue ?? 0) + (last.PrevModifiersValue ?? 0);
             long?[] ded = [sharesPenalty, acPenalty, autoShares];
@@ -159,18 +159,16 @@ public class BillingVariant : Billing {
     /// automatically for delivering more than business shares × Season.MaxKgPerShare.
     /// "None" penalties replace the fixed amounts where nothing was delivered.
     /// </summary>
-    private async Task<Dictionary<int, (long?, long?, long?)>> GetDeductions(AppDbContext ctx, List<int> mgnrs) {
+    private async Task<Dictionary<int, (long?, long?, long?)>> GetDeductions(AppDbContext ctx, Dictionary<int, Member> members) {
         if (!Data.ConsiderTotalPenalty && !Data.ConsiderContractPenalties && !Data.ConsiderAutoBusinessShares) return [];
-        if (MemberBuckets == null) await FinishSeason();
         var parts = await ctx.DeliveryParts.AsNoTracking().Where(p => p.Year == Year).Include(p => p.Delivery).Include(p => p.Buckets).ToListAsync();
         var weights = parts.GroupBy(p => p.Delivery.MgNr).ToDictionary(g => g.Key, g => g.Sum(p => p.Weight));
         var bound = parts.SelectMany(p => p.Buckets.Where(b => b.Discr != "_").Select(b => (p.Delivery.MgNr, Key: p.SortId + b.Discr, b.Value)))
             .GroupBy(b => (b.MgNr, b.Key)).ToDictionary(g => g.Key, g => g.Sum(b => b.Value));
-        var members = await ctx.Members.IgnoreAutoIncludes().Where(m => mgnrs.Contains(m.MgNr)).ToDictionaryAsync(m => m.MgNr);
         static long Deduct(decimal v) => -Utils.DecToDb(Math.Round(v, 2), 2);
 
-        return mgnrs.ToDictionary(mgnr => mgnr, mgnr => {
-            var m = members[mgnr];
+        return members.ToDictionary(e => e.Key, e => {
+            var (mgnr, m) = (e.Key, e.Value);
             int w = weights.GetValueOrDefault(mgnr);
             long? shares = null, ac = null, auto = null;
             if (Data.ConsiderTotalPenalty) {
