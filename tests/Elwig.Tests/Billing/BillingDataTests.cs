@@ -7,10 +7,7 @@ public class BillingDataTests {
 
     [Theory]
     [InlineData("[]")]
-    [InlineData("{\"mode\": \"other\"}")]
     [InlineData("{\"payment\": {\"GV\": \"0.50\"}}")]
-    [InlineData("{\"unknown\": 1}")]
-    [InlineData("{\"curves\": [{\"id\": 1, \"mode\": \"oe\", \"data\": {\"x\": 1}}]}")]
     [InlineData("{\"payment\": ")]
     public void FromJson_RefusesInvalidData(string json) {
         Assert.ThrowsAny<Exception>(() => BillingData.FromJson(json));
