@@ -118,10 +118,10 @@ public class SeasonDataTest(TestDb db) : IClassFixture<TestDb>, IAsyncLifetime
         INSERT INTO delivery (year, did, date, time, zwstid, lnr, lsnr, mgnr) VALUES
             (2024, 1, '2024-09-10', '10:00:00', 'A', 1, '20240910A001', 1),
             (2024, 2, '2024-09-11', NULL, 'B', 1, '20240911B001', 2);
-        INSERT INTO delivery_part (year, did, dpnr, sortid, attrid, weight, kmw, qualid, hkid) VALUES
-            (2024, 1, 1, 'GV', NULL, 4000, 17.0, 'KAB', 'OEST'),
-            (2024, 1, 2, 'ZW', 'S', 3000, 18.0, 'KAB', 'OEST'),
-            (2024, 2, 1, 'GV', NULL, 1500, 15.5, 'QUW', 'OEST');
+        INSERT INTO delivery_part (year, did, dpnr, sortid, attrid, weight, kmw, qualid, hkid, kgnr) VALUES
+            (2024, 1, 1, 'GV', NULL, 4000, 17.0, 'KAB', 'OEST', 10001),
+            (2024, 1, 2, 'ZW', 'S', 3000, 18.0, 'KAB', 'OEST', 10001),
+            (2024, 2, 1, 'GV', NULL, 1500, 15.5, 'QUW', 'OEST', NULL);
         INSERT INTO delivery_part_mod (year, did, dpnr, modid) VALUES (2024, 1, 2, 'LW');
         INSERT INTO delivery_part_bucket (year, did, dpnr, bktnr, discr, value) VALUES
             (2024, 1, 1, 0, '_', 1000), (2024, 1, 1, 1, '', 3000),
@@ -220,6 +220,15 @@ public class SeasonDataTest(TestDb db) : IClassFixture<TestDb>, IAsyncLifetime
         Assert.Equal(["Lesewagen"], rows[1].Modifiers);
         Assert.Equal((89.0, 18.0), rows[1].Gradation);
         Assert.Equal("Anlieferungsbestätigung 2024 – Berger Anna", data[1].FullName);
+    }
+
+    [Fact]
+    public async Task WineLocalityStatistics_PerBranchAndKg()
+    {
+        using var ctx = new AppDbContext();
+        var rows = (await WineLocalityStatisticsData.FromQuery(ctx.DeliveryParts.Where(p => p.Year == 2024), [])).Rows.ToList();
+        Assert.Equal([("Alpha", (int?)10001, 1, 1, 2, 7000, 17.4), ("Beta", null, 1, 1, 1, 1500, 15.5)],
+            rows.Select(r => (r.Branch, r.KgNr, r.Members, r.Deliveries, r.Parts, r.Weight, r.Gradation.Kmw)));
     }
 
     [Fact]
