@@ -12,15 +12,20 @@ public static class AppDbUpdater
     public const int RequiredSchemaVersion = 1;
 
     /// <summary>
-    /// Throws FileNotFoundException when the database file is missing; any other exception means
+    /// Throws FileNotFoundException when the database file is missing, at once rather than in the
+    /// task, so that a caller waiting with Wait() catches it as such; any other exception means
     /// the file is damaged or cannot be upgraded.
     /// </summary>
-    public static async Task CheckDb()
+    public static Task CheckDb()
     {
         var path = AppDbContext.DatabaseFile;
         if (!File.Exists(path))
             throw new FileNotFoundException("Datenbank nicht gefunden", path);
+        return UpdateDb();
+    }
 
+    private static async Task UpdateDb()
+    {
         using var cnx = await AppDbContext.ConnectAsync();
         var version = Convert.ToInt32(await cnx.ExecuteScalar("PRAGMA user_version"));
         if (version > RequiredSchemaVersion)
