@@ -119,6 +119,8 @@ namespace Elwig.Windows {
             // receipt layout and the plain administration layout.
             ViewModel.IsReceipt = receipt;
             ViewModel.Modifiers.CollectionChanged += Modifiers_CollectionChanged;
+            System.ComponentModel.DependencyPropertyDescriptor.FromProperty(ItemsControl.ItemsSourceProperty, typeof(CheckComboBox)).AddValueChanged(ModifiersInput,
+                (_, _) => ViewModel.ModifiersSource = ModifiersInput.ItemsSource?.Cast<Modifier>().ToList() ?? []);
 
             SecondsTimer = new DispatcherTimer();
             SecondsTimer.Tick += new(OnSecondPassed);
@@ -194,6 +196,7 @@ namespace Elwig.Windows {
         /// </summary>
         protected override async Task OnInit(AppDbContext ctx) {
             await base.OnInit(ctx);
+            await RefreshSources(ctx);
             // Called once directly so the time-dependent display is filled at once rather than
             // after the first one-second tick.
             OnSecondPassed(null, null);
@@ -259,7 +262,7 @@ namespace Elwig.Windows {
                 SetWeighingResult(scales[index].ScaleTerminalId, res);
                 ViewModel.LastScaleError = null;
             } catch (Exception ex) {
-                ViewModel.LastScaleError = ex.Message.Split(": ")[^1];
+                ViewModel.LastScaleError = ex.Message;
                 InteractionService.ShowError("Waagenfehler", ex.Message);
             }
             Mouse.OverrideCursor = null;
@@ -306,21 +309,27 @@ namespace Elwig.Windows {
                 Close();
                 return;
             }
+            if (!IsEditing && !IsCreating) await RefreshSources(ctx);
+            await RefreshList();
+        }
+
+        /// <summary>
+        /// The lists the inputs choose from: quality levels, modifiers per season, branches,
+        /// varieties, attributes, cultivations, origins, cadastral communities and members.
+        /// </summary>
+        private async Task RefreshSources(AppDbContext ctx) {
             WineQualityLevels = await ctx.FetchWineQualityLevels().ToListAsync();
             Modifiers = (await ctx.Modifiers.OrderBy(m => m.Ordering).ToListAsync()).GroupBy(m => m.Year).ToDictionary(g => g.Key, g => g.ToList());
-            if (!IsEditing && !IsCreating) {
-                ControlUtils.RenewItemsSource(BranchInput, await ctx.FetchBranches().ToListAsync());
-                ControlUtils.RenewItemsSource(WineVarietyInput, await ctx.FetchWineVarieties().ToListAsync());
-                List<object> attrs = await ctx.FetchWineAttributes().Cast<object>().ToListAsync();
-                attrs.Insert(0, new NullItem(""));
-                ControlUtils.RenewItemsSource(AttributeInput, attrs, null, ControlUtils.RenewSourceDefault.First);
-                ControlUtils.RenewItemsSource(CultivationInput, await ctx.FetchWineCultivations().ToListAsync());
-                ControlUtils.RenewItemsSource(WineOriginInput, await ctx.WineOrigins.OrderBy(o => o.Level).ThenBy(o => o.Name).ToListAsync());
-                ControlUtils.RenewItemsSource(WineKgInput, await ctx.WbKgs.Select(k => k.AtKg).OrderBy(k => k.Name).ToListAsync());
-                ControlUtils.RenewItemsSource(MemberInput, await ctx.FetchMembers(isCustomer: !ViewModel.IsReceipt, unfilteredInactive: true).ToListAsync());
-                WineQualityLevelInput.ItemsSource = WineQualityLevels;
-            }
-            await RefreshList();
+            ControlUtils.RenewItemsSource(BranchInput, await ctx.FetchBranches().ToListAsync());
+            ControlUtils.RenewItemsSource(WineVarietyInput, await ctx.FetchWineVarieties().ToListAsync());
+            List<object> attrs = await ctx.FetchWineAttributes().Cast<object>().ToListAsync();
+            attrs.Insert(0, new NullItem(""));
+            ControlUtils.RenewItemsSource(AttributeInput, attrs, null, ControlUtils.RenewSourceDefault.First);
+            ControlUtils.RenewItemsSource(CultivationInput, await ctx.FetchWineCultivations().ToListAsync());
+            ControlUtils.RenewItemsSource(WineOriginInput, await ctx.WineOrigins.OrderBy(o => o.Level).ThenBy(o => o.Name).ToListAsync());
+            ControlUtils.RenewItemsSource(WineKgInput, await ctx.WbKgs.Select(k => k.AtKg).OrderBy(k => k.Name).ToListAsync());
+            ControlUtils.RenewItemsSource(MemberInput, await ctx.FetchMembers(isCustomer: !ViewModel.IsReceipt, unfilteredInactive: true).ToListAsync());
+            WineQualityLevelInput.ItemsSource = WineQualityLevels;
         }
 
         private async Task RefreshList(bool updateSort = false) {
@@ -332,9 +341,12 @@ namespace Elwig.Windows {
             var (filterNames, filter, deliveries) = await Task.Run(async () => {
                 using var ctx = new AppDbContext();
                 var (filterNames, deliveryQuery, partQuery, filter, _) = await DeliveryService.GetFilters(vm, ctx);
-                var deliveries = await deliveryQuery.OrderByDescending(d => d.DateString).ThenByDescending(d => d.TimeString).ThenByDescending(d => d.LsNr).ToListAsync();
+                // What the list and the form read later is loaded here, while the context is open.
+                var deliveries = await deliveryQuery.Include(d => d.Member).ThenInclude(m => m.EmailAddresses).Include(d => d.Branch)
+                    .OrderByDescending(d => d.DateString).ThenByDescending(d => d.TimeString).ThenByDescending(d => d.LsNr).ToListAsync();
                 // Each delivery shows only the parts the filters chose.
-                var parts = (await partQuery.ToListAsync()).ToLookup(p => (p.Year, p.DId));
+                var parts = (await partQuery.Include(p => p.PartModifiers).ThenInclude(m => m.Modifier).Include(p => p.Origin)
+                    .Include(p => p.Kg).Include(p => p.Rd).ToListAsync()).ToLookup(p => (p.Year, p.DId));
                 foreach (var d in deliveries) d.FilteredParts = parts[(d.Year, d.DId)].OrderBy(p => p.DPNr).ToList();
                 // Free text ranks the deliveries; only those above three quarters of the best score are kept.
                 if (filter.Count > 0 && deliveries.Count > 0) {
@@ -353,7 +365,9 @@ namespace Elwig.Windows {
             ControlUtils.RenewItemsSource(DeliveryList, deliveries, DeliveryList_SelectionChanged,
                 filter.Count > 0 ? ControlUtils.RenewSourceDefault.First : ControlUtils.RenewSourceDefault.None, !updateSort);
             if (updateSort && DeliveryList.SelectedItem != null) DeliveryList.ScrollIntoView(DeliveryList.SelectedItem);
-            await RefreshDeliveryParts();
+            // The parts of the selected delivery are new objects after a renewal; the form keeps
+            // what is being entered.
+            if (!IsEditing && !IsCreating) await RefreshDeliveryParts();
         }
 
         private void FocusSearchInput(object sender, RoutedEventArgs evt) {
