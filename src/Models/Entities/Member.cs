@@ -195,10 +195,6 @@ public class Member : IAddress
 
     public IQueryable<AreaCmt> ActiveAreaCommitments(AppDbContext ctx, int year) =>
         ctx.AreaCommitments.Where(c => c.MgNr == MgNr).ActiveAreaCommitments(year);
-
-    public int SearchScore(IEnumerable<string> keywords) => Utils.GetSearchScore([
-        Name, GivenName, MiddleNames, Comment, MgNr.ToString(),
-    ], keywords);
 }
 
 [Table("member_billing_address")]
