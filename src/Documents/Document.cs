@@ -129,7 +129,7 @@ public abstract class Document : IDisposable
     /// <summary>A cell without borders, with small paddings.</summary>
     protected Cell NewCell(Paragraph? p = null, int rowspan = 1, int colspan = 1)
     {
-        var cell = new Cell(rowspan, colspan).SetBorder(Border.NO_BORDER).SetPaddings(1, 2, 1, 2);
+        var cell = new Cell(rowspan, colspan).SetBorder(Border.NO_BORDER).SetPaddings(1, 1, 1, 1);
         if (p != null) cell.Add(p);
         return cell;
     }
