@@ -65,7 +65,7 @@ namespace Elwig.Helpers {
             Read();
         }
 
-        public void Read() {
+        private void Read() {
             var ini = File.Exists(FileName) ? Parse(File.ReadAllLines(FileName)) : [];
             string? Get(string section, string key) => ini.GetValueOrDefault(section.ToLowerInvariant())?.GetValueOrDefault(key.ToLowerInvariant());
 

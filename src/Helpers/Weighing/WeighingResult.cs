@@ -25,8 +25,4 @@ public class WeighingResult {
         if (Time != null) obj["time"] = $"{Time:HH:mm:ss}";
         return obj.ToJsonString();
     }
-
-    public override string ToString() {
-        return $"{Weight} kg ({FullWeighingId ?? WeighingId ?? "-"}, {Date:yyyy-MM-dd} {Time:HH:mm:ss})";
-    }
 }
