@@ -9,7 +9,7 @@ namespace Elwig.Helpers.Export;
 /// Builds an OpenDocument spreadsheet as a zip archive: tables are streamed into content.xml as
 /// they are added, and the remaining entries are written on dispose.
 /// </summary>
-public class OdsFile : IDisposable {
+public partial class OdsFile : IDisposable {
     protected readonly string FileName;
     protected readonly ZipArchive ZipArchive;
     protected StreamWriter? Content;
@@ -33,6 +33,9 @@ public class OdsFile : IDisposable {
         ZipArchive?.Dispose();
         GC.SuppressFinalize(this);
     }
+
+    // The program version for meta.xml; read in OdsFile.App.cs, which joins the build with App.
+    static partial void ReadVersion(ref string? version);
 
     /// <summary>
     /// Writes every fixed entry and opens content.xml, which stays open for the tables that follow.
@@ -72,12 +75,14 @@ public class OdsFile : IDisposable {
         var me = ZipArchive.CreateEntry("meta.xml");
         using (var writer = new StreamWriter(me.Open(), Utils.UTF8)) {
             var now = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            string? version = null;
+            ReadVersion(ref version);
             await writer.WriteAsync(
                 $"""
                  <?xml version="1.0" encoding="UTF-8" standalone="yes"?>
                  <office:document-meta xmlns:office="urn:oasis:names:tc:opendocument:xmlns:office:1.0" xmlns:meta="urn:oasis:names:tc:opendocument:xmlns:meta:1.0" xmlns:dc="http://purl.org/dc/elements/1.1/" office:version="1.3">
                   <office:meta>
-                   <meta:generator>Elwig {App.Version}</meta:generator>
+                   <meta:generator>Elwig {version}</meta:generator>
                    <meta:initial-creator>Elwig</meta:initial-creator>
                    <dc:creator>Elwig</dc:creator>
                    <meta:creation-date>{now}</meta:creation-date>
