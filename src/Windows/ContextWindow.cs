@@ -1,5 +1,6 @@
 using System.Windows;
 using Elwig.Helpers;
+using Elwig.Services;
 
 namespace Elwig.Windows;
 
@@ -62,6 +63,9 @@ public abstract class ContextWindow : Window
         await EnsureContextRenewed();
     }
 
+    /// <summary>
+    /// A failure is shown; the window stays open and the next hint tries again.
+    /// </summary>
     private async Task RenewContext()
     {
         _lockContext = true;
@@ -71,6 +75,10 @@ public abstract class ContextWindow : Window
             _renewPending = false;
             using var ctx = new AppDbContext();
             await OnRenewContext(ctx);
+        }
+        catch (Exception ex)
+        {
+            InteractionService.ShowException("Daten laden", ex);
         }
         finally
         {
@@ -83,8 +91,12 @@ public abstract class ContextWindow : Window
         _lockContext = true;
         try
         {
-            using (var ctx = new AppDbContext())
-                await OnInit(ctx);
+            using var ctx = new AppDbContext();
+            await OnInit(ctx);
+        }
+        catch (Exception ex)
+        {
+            InteractionService.ShowException("Fenster initialisieren", ex);
         }
         finally
         {
