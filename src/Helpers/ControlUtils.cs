@@ -31,8 +31,8 @@ namespace Elwig.Helpers {
             return attr == null ? [item] : attr.PropertyNames.Select(n => item.GetType().GetProperty(n)!.GetValue(item)).ToArray();
         }
 
-        private static bool HasPk(object? item, object?[] pk) {
-            return GetPk(item).SequenceEqual(pk.Length == 0 ? [null] : pk);
+        private static bool HasPk(object? item, object?[]? pk) {
+            return GetPk(item).SequenceEqual(pk == null || pk.Length == 0 ? [null] : pk);
         }
 
         public static object? GetItemFromSourceWithPk(IEnumerable? source, params object?[] pk) {
@@ -118,22 +118,21 @@ namespace Elwig.Helpers {
             };
         }
 
-        public static IEnumerable<T> FindAllChildren<T>(DependencyObject obj) where T : DependencyObject {
+        // No constraint to a WPF type: that would be loaded with ControlUtils, also in tests.
+        public static IEnumerable<T> FindAllChildren<T>(DependencyObject obj) {
             foreach (var child in LogicalTreeHelper.GetChildren(obj).OfType<DependencyObject>()) {
                 if (child is T t) yield return t;
                 foreach (var c in FindAllChildren<T>(child)) yield return c;
             }
         }
 
-        private static readonly Brush ChangedBrush = new SolidColorBrush(Color.FromRgb(0xFF, 0xC0, 0x40));
-        private static readonly Brush InvalidBrush = Brushes.Red;
-
+        // No static brush fields: the lookups above must run without WPF (in tests).
         public static void SetInputChanged(this Control input) {
-            input.BorderBrush = ChangedBrush;
+            input.BorderBrush = Brushes.Orange;
         }
 
         public static void SetInputInvalid(this Control input) {
-            input.BorderBrush = InvalidBrush;
+            input.BorderBrush = Brushes.Red;
         }
 
         public static void ClearInputState(this Control input) {

@@ -184,3 +184,22 @@ public class ValidatorTest {
         Assert.False(Validator.CheckUstIdNr("HUBER"));
     }
 }
+
+public class ControlUtilsTest {
+
+    [Fact]
+    public void ItemsAreFoundByPrimaryKey() {
+        var s1 = new Elwig.Models.Entities.DeliverySchedule { Year = 2024, DsNr = 1, DateString = "2024-09-01", ZwstId = "X", Description = "A" };
+        var s2 = new Elwig.Models.Entities.DeliverySchedule { Year = 2024, DsNr = 2, DateString = "2024-09-02", ZwstId = "X", Description = "B" };
+        var none = new NullItem();
+        object[] source = [none, s1, s2];
+        Assert.Same(s2, ControlUtils.GetItemFromSourceWithPk(source, 2024, 2));
+        Assert.Null(ControlUtils.GetItemFromSourceWithPk(source, 2023, 2));
+        Assert.Same(none, ControlUtils.GetItemFromSourceWithPk(source, (object?)null));
+        // A new object of the same row (as after a context renewal) finds the one in the source.
+        var b = new Elwig.Models.Entities.Branch { ZwstId = "X", Name = "Matzen" };
+        Assert.Same(b, ControlUtils.GetItemFromSource([new Elwig.Models.Entities.Branch { ZwstId = "Y", Name = "Y" }, b],
+            new Elwig.Models.Entities.Branch { ZwstId = "X", Name = "alt" }));
+        Assert.Equal("B", ControlUtils.GetItemFromSource(["A", "B"], "B"));
+    }
+}
