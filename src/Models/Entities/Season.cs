@@ -102,8 +102,6 @@ public class Currency
 {
     [Column("code")]
     public required string Code { get; set; }
-    [Column("name")]
-    public required string Name { get; set; }
     [Column("symbol")]
     public string? Symbol { get; set; }
 }
@@ -184,8 +182,6 @@ public class WineVar
     public required string Type { get; set; }
     [Column("name")]
     public required string Name { get; set; }
-    [Column("comment")]
-    public string? Comment { get; set; }
     /// <summary>
     /// The highest quality level of a variety outside Qualitätswein; null for QUW varieties.
     /// </summary>

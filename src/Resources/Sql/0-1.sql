@@ -10,10 +10,9 @@ INSERT INTO client_parameter (param, value) VALUES ('ENABLE_TIME_TRIGGERS', '1')
 
 CREATE TABLE currency (
     code   TEXT NOT NULL PRIMARY KEY,
-    name   TEXT NOT NULL,
     symbol TEXT
 );
-INSERT INTO currency (code, name, symbol) VALUES ('EUR', 'Euro', '€');
+INSERT INTO currency (code, symbol) VALUES ('EUR', '€');
 
 CREATE TABLE AT_gem (
     gkz  INTEGER NOT NULL PRIMARY KEY,
@@ -107,7 +106,6 @@ CREATE TABLE wine_variety (
     sortid     TEXT NOT NULL PRIMARY KEY,
     type       TEXT NOT NULL CHECK (type IN ('R', 'W')),
     name       TEXT NOT NULL,
-    comment    TEXT,
     max_qualid TEXT REFERENCES wine_quality_level (qualid)
 );
 
