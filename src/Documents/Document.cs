@@ -141,12 +141,12 @@ public abstract class Document : IDisposable
 
     public void Show()
     {
-        Pdf.Show(GeneratedFile, Title);
+        Pdf.Show(GeneratedFile);
     }
 
     public async Task Print(int copies = 1)
     {
-        await Pdf.Print(GeneratedFile, copies, IsDoublePaged);
+        await Pdf.Print(GeneratedFile, copies);
     }
 
     public MimePart AsEmailAttachment(string filename)

@@ -42,7 +42,7 @@ public static class Pdf
     private static readonly List<Process> Viewers = [];
 
     /// <summary>Opens the file in the system's PDF viewer.</summary>
-    public static void Show(string path, string title)
+    public static void Show(string path)
     {
         var p = Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
         if (p != null) lock (Viewers) Viewers.Add(p);
@@ -50,9 +50,9 @@ public static class Pdf
 
     /// <summary>
     /// Prints the file through the system's PDF program, once per copy. Double-sided printing
-    /// is the printer's setting; the document is already padded to even pages for it.
+    /// is the printer's setting (documents to be printed so are padded to even pages).
     /// </summary>
-    public static async Task Print(string path, int copies, bool doublePaged)
+    public static async Task Print(string path, int copies)
     {
         for (int i = 0; i < copies; i++)
         {
