@@ -32,7 +32,7 @@ public class MemberDataSheet : BusinessDocument
         void Section(string title) => t.AddCell(NewTd(title, 11, 1, 2, false, false, true).SetPaddingTop(8));
         void Row(string label, string? value)
         {
-            t.AddCell(NewTd(label, 10, 1, 1, false, false, false, true)).AddCell(NewTd(value ?? "-", 10));
+            t.AddCell(NewTd(label, 10, 1, 1, false, false, false, true)).AddCell(NewTd(string.IsNullOrEmpty(value) ? "-" : value, 10));
         }
         string? Place(PostalDest? p) => p?.AtPlz is { } plz ? $"{plz.Plz} {plz.Ort.Name}" : null;
 
