@@ -83,7 +83,8 @@ public static class SyncServer {
             var latest = Directory.GetFiles(installers)
                 .Select(f => (File: f, Version: Regex.Match(Path.GetFileName(f), @"\d+(\.\d+)+")))
                 .Where(f => f.Version.Success)
-                .MaxBy(f => Version.Parse(f.Version.Value));
+                .OrderByDescending(f => Version.Parse(f.Version.Value))
+                .FirstOrDefault();
             if (latest.File == null) return Results.NotFound();
             var name = Path.GetFileName(latest.File);
             return Results.Text(new JsonObject {
