@@ -323,6 +323,7 @@ public static class SyncService
 
             // Without confirmation the import runs in AllowOperatorErrors mode.
             await ElwigData.Import(paths, confirmImports ? ElwigData.ImportMode.AskForConfirmation : ElwigData.ImportMode.AllowOperatorErrors, keys);
+            App.HintContextChange();
         }
         catch (HttpRequestException ex)
         {

@@ -11,7 +11,7 @@ namespace Elwig.Helpers.Export;
 
 /// <summary>
 /// The .elwig.zip exchange format between the devices of the branches and the main device: a zip
-/// (AES-256 encrypted when a key is given) holding "meta.json" (time, branch, device and, per kind of
+/// (AES-256 encrypted when a key is given) holding "meta.json" (time, device and, per kind of
 /// record, the count and the filters of the export) and one JSON array of rows per table, each row
 /// an object of its columns. The local bookkeeping columns ctime, mtime, xtime and itime travel not.
 /// </summary>
@@ -55,12 +55,9 @@ public static partial class ElwigData {
                 ("delivery_part", r => ((Delivery)r).Parts),
                 ("delivery_part_mod", r => ((Delivery)r).Parts.SelectMany(p => p.PartModifiers)));
 
-            string? zwstid = null;
-            ReadZwstId(ref zwstid);
             var meta = new JsonObject {
                 ["format"] = "elwig.zip",
                 ["timestamp"] = $"{DateTime.UtcNow:yyyy-MM-ddTHH:mm:ssZ}",
-                ["zwstid"] = zwstid,
                 ["device"] = Environment.MachineName,
                 ["files"] = files,
             };
@@ -191,7 +188,7 @@ public static partial class ElwigData {
             }
 
             var conflicts = counts.Sum(c => c.Value.Conflicts.Count);
-            var summary = $"{Path.GetFileName(filename)} ({meta["zwstid"]}, {meta["device"]}, {meta["timestamp"]}):\n" + string.Join("\n", counts
+            var summary = $"{Path.GetFileName(filename)} ({meta["device"]}, {meta["timestamp"]}):\n" + string.Join("\n", counts
                 .Where(c => data.ContainsKey(c.Key))
                 .Select(c => $"{Names[c.Key]}: {c.Value.New:N0} neu, {c.Value.Changed:N0} geändert, {c.Value.Conflicts.Count:N0} lokal geändert ({string.Join(", ", c.Value.Conflicts)})"));
             if (mode == ImportMode.Interactively && !Ask("Daten importieren", $"Sollen folgende Daten importiert werden?\n\n{summary}"))
@@ -207,9 +204,11 @@ public static partial class ElwigData {
         }
 
         await File.AppendAllLinesAsync(ImportedFilesList, imported);
-        if (mode == ImportMode.Interactively && results.Count > 0)
+        // The sync (SyncService.Download) gives the context hint itself.
+        if (mode == ImportMode.Interactively && results.Count > 0) {
             ShowInformation("Daten importieren", "Import erfolgreich!\n\n" + string.Join("\n\n", results));
-        HintContextChange();
+            HintContextChange();
+        }
     }
 
     private static readonly Dictionary<string, string> Names = new() {
@@ -378,8 +377,7 @@ public static partial class ElwigData {
         return cmd;
     }
 
-    // The reads of App and the dialogs live in ElwigData.App.cs, which joins the build with App.
-    static partial void ReadZwstId(ref string? zwstid);
+    // The dialogs and the read of App live in ElwigData.App.cs.
     static partial void AskUser(string title, string text, ref bool answer);
     static partial void ShowUser(string title, string text);
     static partial void HintContextChange();

@@ -9,7 +9,7 @@ namespace Elwig.Helpers.Export;
 /// Builds an OpenDocument spreadsheet as a zip archive: tables are streamed into content.xml as
 /// they are added, and the remaining entries are written on dispose.
 /// </summary>
-public partial class OdsFile : IDisposable {
+public class OdsFile : IDisposable {
     protected readonly string FileName;
     protected readonly ZipArchive ZipArchive;
     protected StreamWriter? Content;
@@ -33,9 +33,6 @@ public partial class OdsFile : IDisposable {
         ZipArchive?.Dispose();
         GC.SuppressFinalize(this);
     }
-
-    // The program version for meta.xml; read in OdsFile.App.cs, which joins the build with App.
-    static partial void ReadVersion(ref string? version);
 
     /// <summary>
     /// Writes every fixed entry and opens content.xml, which stays open for the tables that follow.
@@ -75,8 +72,8 @@ public partial class OdsFile : IDisposable {
         var me = ZipArchive.CreateEntry("meta.xml");
         using (var writer = new StreamWriter(me.Open(), Utils.UTF8)) {
             var now = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
-            string? version = null;
-            ReadVersion(ref version);
+            // The program version (App.Version), read where App reads it: the assembly's attributes.
+            var version = typeof(OdsFile).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion.Split('+')[0];
             await writer.WriteAsync(
                 $"""
                  <?xml version="1.0" encoding="UTF-8" standalone="yes"?>
