@@ -266,10 +266,9 @@ namespace Elwig.Services
         {
             await Utils.RunForeground(async () =>
             {
-                using var ctx = new AppDbContext();
-                var d = await ctx.Deliveries.Where(d => d.Year == year && d.DId == did).Include(d => d.Member).SingleAsync();
                 using var doc = await DeliveryNote.Initialize(year, did);
-                await doc.ExportDocument(mode, null, (d.Member, $"Lieferschein Nr. {d.LsNr}", $"Im Anhang finden Sie den Lieferschein Nr. {d.LsNr}"));
+                var d = doc.Delivery;
+                await doc.ExportDocument(mode, null, (d.Member, $"{DeliveryNote.Name} Nr. {d.LsNr}", $"Im Anhang finden Sie den {DeliveryNote.Name} Nr. {d.LsNr}"));
             });
         }
 
