@@ -72,14 +72,15 @@ public static class DeliveryScheduleService {
 
     public static void FillInputs(this DeliveryScheduleAdminViewModel vm, DeliverySchedule s) {
         vm.Date = s.Date;
-        vm.Branch = s.Branch;
+        // The inputs show the items of the sources; the schedule's own objects come from another context.
+        vm.Branch = (Branch?)ControlUtils.GetItemFromSourceWithPk(vm.BranchSource, s.ZwstId) ?? s.Branch;
         vm.Description = s.Description;
         vm.MaxWeight = s.MaxWeight;
         vm.IsCancelled = s.IsCancelled;
-        vm.MainVarieties = [.. s.Varieties];
+        vm.MainVarieties = [.. s.Varieties.Select(v => (WineVar?)ControlUtils.GetItemFromSourceWithPk(vm.WineVarietySource, v.SortId) ?? v)];
         vm.OtherVarieties = [];
-        vm.Attribute = s.Attribute;
-        vm.Cultivation = s.Cultivation;
+        vm.Attribute = ControlUtils.GetItemFromSourceWithPk(vm.AttributeSource, s.AttrId) ?? s.Attribute;
+        vm.Cultivation = ControlUtils.GetItemFromSourceWithPk(vm.CultivationSource, s.CultId) ?? s.Cultivation;
         vm.AncmtFromDate = s.AncmtFrom is DateTime f ? DateOnly.FromDateTime(f) : null;
         vm.AncmtFromTime = s.AncmtFrom is DateTime ft ? TimeOnly.FromDateTime(ft) : null;
         vm.AncmtToDate = s.AncmtTo is DateTime t ? DateOnly.FromDateTime(t) : null;

@@ -31,6 +31,10 @@ public partial class DeliveryScheduleAdminViewModel : ObservableObject {
     [ObservableProperty] private ObservableCollection<WineVar> _otherVarieties = [];
     [ObservableProperty] private object? _attribute;
     [ObservableProperty] private object? _cultivation;
+    [ObservableProperty] private IEnumerable<Branch> _branchSource = [];
+    [ObservableProperty] private IEnumerable<WineVar> _wineVarietySource = [];
+    [ObservableProperty] private IEnumerable<object> _attributeSource = [];
+    [ObservableProperty] private IEnumerable<object> _cultivationSource = [];
     [ObservableProperty] private string? _ancmtFromDateString;
     [ObservableProperty] private string? _ancmtFromTimeString;
     [ObservableProperty] private string? _ancmtToDateString;
