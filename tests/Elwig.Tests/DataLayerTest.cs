@@ -101,7 +101,7 @@ public class SeasonDataTest(TestDb db) : IClassFixture<TestDb>, IAsyncLifetime
         INSERT INTO wine_variety (sortid, type, name) VALUES ('GV', 'W', 'Grüner Veltliner'), ('ZW', 'R', 'Zweigelt');
         INSERT INTO wine_attribute (attrid, name, max_kg_per_ha) VALUES ('S', 'Spezial', 5000);
         INSERT INTO season (year, currency, max_kg_per_ha, min_kg_per_share, max_kg_per_share) VALUES (2024, 'EUR', 10000, 100, 200);
-        INSERT INTO modifier (year, modid, ordering, name, abs) VALUES (2024, 'LW', 1, 'Lesewagen', -50);
+        INSERT INTO modifier (year, modid, ordering, name, abs) VALUES (2024, 'LW', 1, 'Lesewagen', -50), (2024, 'HV', 2, 'Handlese', 100);
         INSERT INTO member (mgnr, given_name, name, postal_dest, address, business_shares) VALUES
             (1, 'Anna', 'Berger', '2000-1', 'Weg 1', 10),
             (2, 'Karl', 'Huber', '2000-1', 'Weg 2', 8);
@@ -118,10 +118,10 @@ public class SeasonDataTest(TestDb db) : IClassFixture<TestDb>, IAsyncLifetime
         INSERT INTO delivery (year, did, date, time, zwstid, lnr, lsnr, mgnr) VALUES
             (2024, 1, '2024-09-10', '10:00:00', 'A', 1, '20240910A001', 1),
             (2024, 2, '2024-09-11', NULL, 'B', 1, '20240911B001', 2);
-        INSERT INTO delivery_part (year, did, dpnr, sortid, attrid, weight, kmw, qualid, hkid) VALUES
-            (2024, 1, 1, 'GV', NULL, 4000, 17.0, 'KAB', 'OEST'),
-            (2024, 1, 2, 'ZW', 'S', 3000, 18.0, 'KAB', 'OEST'),
-            (2024, 2, 1, 'GV', NULL, 1500, 15.5, 'QUW', 'OEST');
+        INSERT INTO delivery_part (year, did, dpnr, sortid, attrid, weight, kmw, qualid, hkid, kgnr) VALUES
+            (2024, 1, 1, 'GV', NULL, 4000, 17.0, 'KAB', 'OEST', 10001),
+            (2024, 1, 2, 'ZW', 'S', 3000, 18.0, 'KAB', 'OEST', 10001),
+            (2024, 2, 1, 'GV', NULL, 1500, 15.5, 'QUW', 'OEST', NULL);
         INSERT INTO delivery_part_mod (year, did, dpnr, modid) VALUES (2024, 1, 2, 'LW');
         INSERT INTO delivery_part_bucket (year, did, dpnr, bktnr, discr, value) VALUES
             (2024, 1, 1, 0, '_', 1000), (2024, 1, 1, 1, '', 3000),
@@ -223,6 +223,15 @@ public class SeasonDataTest(TestDb db) : IClassFixture<TestDb>, IAsyncLifetime
     }
 
     [Fact]
+    public async Task WineLocalityStatistics_PerBranchAndKg()
+    {
+        using var ctx = new AppDbContext();
+        var rows = (await WineLocalityStatisticsData.FromQuery(ctx.DeliveryParts.Where(p => p.Year == 2024), [])).Rows.ToList();
+        Assert.Equal([("Alpha", (int?)10001, 1, 1, 2, 7000, 17.4), ("Beta", null, 1, 1, 1, 1500, 15.5)],
+            rows.Select(r => (r.Branch, r.KgNr, r.Members, r.Deliveries, r.Parts, r.Weight, r.Gradation.Kmw)));
+    }
+
+    [Fact]
     public async Task NextNumbers_FollowTheHighestInUse()
     {
         using var ctx = new AppDbContext();
@@ -234,6 +243,19 @@ public class SeasonDataTest(TestDb db) : IClassFixture<TestDb>, IAsyncLifetime
         Assert.Equal(1, await ctx.NextLNr(new DateOnly(2024, 9, 10), "B"));
         Assert.Equal(2, await ctx.NextRevNr(1));
         Assert.Equal(1, await ctx.NextAvNr(2024));
+    }
+
+    [Fact]
+    public async Task UpdateDeliveryPartModifiers_RemovesAndAdds()
+    {
+        using (var ctx = new AppDbContext())
+        {
+            var part = await ctx.DeliveryParts.SingleAsync(p => p.DId == 1 && p.DPNr == 2);
+            await ctx.UpdateDeliveryPartModifiers(part, ["LW"], ["HV"]);
+            await ctx.SaveChangesAsync();
+        }
+        using (var ctx = new AppDbContext())
+            Assert.Equal(["Handlese"], (await ctx.DeliveryParts.SingleAsync(p => p.DId == 1 && p.DPNr == 2)).Modifiers.Select(m => m.Name));
     }
 
     [Fact]
