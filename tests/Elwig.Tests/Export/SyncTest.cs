@@ -4,12 +4,14 @@ using Microsoft.EntityFrameworkCore;
 
 using Elwig.Helpers;
 using Elwig.Helpers.Export;
+using Elwig.Services;
 
 namespace Elwig.Tests.Export;
 
 /// <summary>
 /// The requests of the sync (Utils.UploadExportData, GetExportMetaData, GetHttpClient + DownloadAsync,
-/// GetLatestInstallerUrl, as SyncService and MainWindow make them) against the stand-in server.
+/// GetLatestInstallerUrl, SyncService.GetFilesToImport, as SyncService and MainWindow make them)
+/// against the stand-in server.
 /// </summary>
 public class SyncTest(TestDb db) : IClassFixture<TestDb>, IAsyncLifetime
 {
@@ -63,14 +65,27 @@ public class SyncTest(TestDb db) : IClassFixture<TestDb>, IAsyncLifetime
         Assert.True(DateTime.TryParseExact(f["timestamp"]!.GetValue<string>(), "yyyy-MM-ddTHH:mm:ssK", CultureInfo.InvariantCulture, DateTimeStyles.None, out var t));
         Assert.True(t > DateTime.Now.AddMinutes(-5));
 
-        var downloaded = Path.Combine(_dir, "download.elwig.zip");
+        // Files of this device are not offered for import; those of another device are, until imported.
+        Assert.Empty(await SyncService.GetFilesToImport(sync, "zweigstelle", "pw".AsMemory()));
+        using (var client = Utils.GetHttpClient("zweigstelle", "pw".AsMemory()))
+        using (var file = File.OpenRead(path))
+        using (var content = new MultipartFormDataContent {
+            { new StringContent("""{"device":"anderes-geraet","zwstid":"B"}"""), "meta" },
+            { new StreamContent(file), "file", "2024-09-12_19-00-00_B.elwig.zip" },
+        })
+            (await client.PostAsync(sync, content)).EnsureSuccessStatusCode();
+        var (name, uri) = Assert.Single(await SyncService.GetFilesToImport(sync, "zweigstelle", "pw".AsMemory()));
+        Assert.Equal("2024-09-12_19-00-00_B.elwig.zip", name);
+
+        var downloaded = Path.Combine(_dir, name);
         using (var client = Utils.GetHttpClient("zweigstelle", "pw".AsMemory()))
         using (var stream = new FileStream(downloaded, FileMode.Create))
-            await client.DownloadAsync(f["url"]!.GetValue<string>(), stream);
+            await client.DownloadAsync(uri, stream);
         await db.Execute("DELETE FROM delivery");
         await ElwigData.Import([downloaded], ElwigData.ImportMode.AllowOperatorErrors, ["k".AsMemory()]);
         using (var cnx = await AppDbContext.ConnectAsync())
             Assert.Equal(2500L, await cnx.ExecuteScalar("SELECT sum(weight) FROM delivery_part"));
+        Assert.Empty(await SyncService.GetFilesToImport(sync, "zweigstelle", "pw".AsMemory()));
         File.Delete(Path.Combine(Path.GetDirectoryName(db.FileName)!, "imported.txt"));
     }
 
