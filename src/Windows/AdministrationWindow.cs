@@ -175,8 +175,17 @@ public abstract class AdministrationWindow : ContextWindow
         }
     }
 
+    private HashSet<TextBox>? _readOnlyInputs;
+
+    /// <summary>
+    /// The text boxes that are read-only before the first LockInputs/UnlockInputs (set so in the
+    /// XAML, e.g. an address shown for the chosen member): UnlockInputs leaves them read-only.
+    /// </summary>
+    private HashSet<TextBox> ReadOnlyInputs => _readOnlyInputs ??= Inputs.OfType<TextBox>().Where(t => t.IsReadOnly).ToHashSet();
+
     protected void LockInputs()
     {
+        _ = ReadOnlyInputs;
         foreach (var input in Inputs)
         {
             if (input is TextBox tb)
@@ -191,7 +200,7 @@ public abstract class AdministrationWindow : ContextWindow
         foreach (var input in Inputs)
         {
             if (input is TextBox tb)
-                tb.IsReadOnly = false;
+                tb.IsReadOnly = ReadOnlyInputs.Contains(tb);
             else
                 input.IsEnabled = true;
         }
