@@ -108,10 +108,10 @@ public class CreditNote : BusinessDocument
         if (Credit != null)
         {
             var vat = Member.IsAccounting ? season.VatNormal : season.VatFlatrate;
-            t.AddCell(NewTd("Nettobetrag:", 9, 1, 7, false, false)).AddCell(NewTd($"{season.DecFromDb(Credit.NetAmountValue):N2}", 9, 1, 1, false, true));
-            t.AddCell(NewTd($"USt. ({vat:P0}):", 9, 1, 7, false, false)).AddCell(NewTd($"{season.DecFromDb(Credit.VatAmountValue):N2}", 9, 1, 1, false, true));
+            t.AddCell(NewTd("Nettobetrag:", 9, 1, 7, false, false)).AddCell(NewTd($"{Credit.NetAmountValue.DecFromDb(2):N2}", 9, 1, 1, false, true));
+            t.AddCell(NewTd($"USt. ({vat:P0}):", 9, 1, 7, false, false)).AddCell(NewTd($"{Credit.VatAmountValue.DecFromDb(2):N2}", 9, 1, 1, false, true));
             t.AddCell(NewTd("Gesamtbetrag:", 10, 1, 7, false, false, true, false, true))
-                .AddCell(NewTd($"{season.DecFromDb(Credit.AmountValue):N2}", 10, 1, 1, false, true, true, false, true));
+                .AddCell(NewTd($"{Credit.Amount:N2}", 10, 1, 1, false, true, true, false, true));
         }
         else
         {
