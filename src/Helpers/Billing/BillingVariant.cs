@@ -107,7 +107,7 @@ public class BillingVariant : Billing {
     /// else date, then AvNr, as PaymentVariantService), and makes the variant committed. VAT
     /// (Member.IsAccounting: normal rate, else flat rate) is due on the increase over the last
     /// credit only; penalties and automatic business shares are deducted as far as earlier credits
-    /// have not deducted them (custom modifiers per member have no place in the schema yet).
+    /// have not deducted them, as are the custom modifiers per member (payment_custom).
     /// </summary>
     public async Task Commit() {
         if (Data.ConsiderContractPenalties && MemberBuckets == null) await FinishSeason();
@@ -133,7 +133,8 @@ public class BillingVariant : Billing {
             long gross = net - (prevNet ?? 0) + vatAmount;
             var (sharesPenalty, acPenalty, autoShares) = deductions.GetValueOrDefault(mgnr);
             long? prevModifiers = last == null ? null : (last.ModifiersValue ?? 0) + (last.PrevModifiersValue ?? 0);
-            long?[] ded = [sharesPenalty, acPenalty, autoShares];
+            long? custom = Data.ConsiderCustomModifiers ? await ctx.Database.SqlQuery<long?>($"SELECT amount AS Value FROM payment_custom WHERE year = {Year} AND mgnr = {mgnr}").SingleOrDefaultAsync() ?? 0 : null;
+            long?[] ded = [sharesPenalty, acPenalty, autoShares, custom];
             long? total = ded.Any(d => d != null) ? ded.Sum(d => d ?? 0) : null;
             long? modifiers = total == null && prevModifiers == null ? null : (total ?? 0) - (prevModifiers ?? 0);
             long amount = gross + (modifiers ?? 0);
@@ -142,8 +143,9 @@ public class BillingVariant : Billing {
                 NetAmountValue = net, PrevNetAmountValue = prevNet, Vat = vat, VatAmountValue = vatAmount, GrossAmountValue = gross,
                 ModifiersValue = modifiers, PrevModifiersValue = prevModifiers, AmountValue = amount,
             });
+            await ctx.SaveChangesAsync();
+            await ctx.Database.ExecuteSqlAsync($"UPDATE credit SET shares_penalty = {sharesPenalty}, ac_penalty = {acPenalty}, auto_shares = {autoShares}, custom_mod = {custom} WHERE year = {Year} AND tgnr = {tgnr}");
         }
-        await ctx.SaveChangesAsync();
         await ctx.PaymentVariants.Where(v => v.Year == Year && v.AvNr == AvNr).ExecuteUpdateAsync(s => s.SetProperty(v => v.TestVariant, false));
         // Modifiers a committed payment took into account stay on their parts (DeliveryService).
         if (Data.ConsiderDelieryModifiers)

@@ -40,7 +40,7 @@ public class CreditNoteData(IEnumerable<CreditNoteRow> rows, int year, string na
                    COALESCE(' ' || m.middle_names, '') || COALESCE(' ' || m.suffix, '') AS name_2,
                    m.address, p.plz, o.name AS ort, m.accounting_nr, m.iban, c.year, s.precision, c.tgnr,
                    NULL AS surcharge, c.net_amount, c.prev_net_amount, c.vat, c.vat_amount, c.gross_amount, c.modifiers,
-                   c.prev_modifiers, c.amount, NULL AS shares_penalty, NULL AS ac_penalty, NULL AS auto_shares, NULL AS custom_mod
+                   c.prev_modifiers, c.amount, c.shares_penalty, c.ac_penalty, c.auto_shares, c.custom_mod
             FROM credit c
                 JOIN season s ON s.year = c.year
                 JOIN member m ON m.mgnr = c.mgnr

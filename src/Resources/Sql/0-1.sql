@@ -448,6 +448,14 @@ CREATE TABLE payment_delivery_part_bucket (
     FOREIGN KEY (year, did, dpnr, avnr) REFERENCES payment_delivery_part (year, did, dpnr, avnr) ON UPDATE CASCADE ON DELETE CASCADE
 );
 
+CREATE TABLE payment_custom (
+    year    INTEGER NOT NULL REFERENCES season (year) ON DELETE CASCADE,
+    mgnr    INTEGER NOT NULL REFERENCES member (mgnr) ON UPDATE CASCADE ON DELETE CASCADE,
+    amount  INTEGER NOT NULL,
+    comment TEXT,
+    PRIMARY KEY (year, mgnr)
+);
+
 -- Amounts of credit notes are stored with 2 decimal places.
 CREATE TABLE credit (
     year            INTEGER NOT NULL,

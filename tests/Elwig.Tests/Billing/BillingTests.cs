@@ -178,8 +178,9 @@ public class BillingTests(TestDb db) : IClassFixture<TestDb>, IAsyncLifetime {
         await Season(2024, penalties: "1500, 1000, 800, 500000");
         await Part(2024, 1, 1, null, 2000, 15);
         await Part(2024, 2, 2, null, 1000, 15);
-        await Variant(2024, 1, "2024-11-01", $$"""{"payment": {"GV": "curve:1"}, {{Curve}}, "consider_total_penalty": true, "consider_contract_penalties": true, "consider_auto_business_shares": true}""");
-        await Variant(2024, 2, "2024-12-01", """{"payment": {"GV": 0.60}, "consider_total_penalty": true, "consider_contract_penalties": true, "consider_auto_business_shares": true}""");
+        await Sql("INSERT INTO payment_custom (year, mgnr, amount) VALUES (2024, 1, 3000)");
+        await Variant(2024, 1, "2024-11-01", $$"""{"payment": {"GV": "curve:1"}, {{Curve}}, "consider_total_penalty": true, "consider_contract_penalties": true, "consider_auto_business_shares": true, "consider_custom_modifiers": true}""");
+        await Variant(2024, 2, "2024-12-01", """{"payment": {"GV": 0.60}, "consider_total_penalty": true, "consider_contract_penalties": true, "consider_auto_business_shares": true, "consider_custom_modifiers": true}""");
 
         var v1 = await BillingVariant.Create(2024, 1);
         await v1.Calculate();
@@ -193,17 +194,19 @@ public class BillingTests(TestDb db) : IClassFixture<TestDb>, IAsyncLifetime {
                 .Select(c => new { c.AvNr, c.MgNr, c.TgNr, c.NetAmountValue, c.PrevNetAmountValue, c.VatAmountValue, c.ModifiersValue, c.AmountValue }).ToListAsync();
             Assert.Equal([
                 // 2000 kg bound at 0.51, flat-rate VAT 13 %; 1000 kg under the minimum (-100), nothing of GV/K
-                // delivered (-20), one share more (-50)
-                new { AvNr = 1, MgNr = 1, TgNr = 1, NetAmountValue = 102000L, PrevNetAmountValue = (long?)null, VatAmountValue = 13260L, ModifiersValue = (long?)-17000, AmountValue = 98260L },
+                // delivered (-20), one share more (-50), custom +30
+                new { AvNr = 1, MgNr = 1, TgNr = 1, NetAmountValue = 102000L, PrevNetAmountValue = (long?)null, VatAmountValue = 13260L, ModifiersValue = (long?)-14000, AmountValue = 101260L },
                 // 1000 kg unbound at 0.46, normal VAT 20 %; 500 kg under the minimum (-50), one share more (-50)
                 new { AvNr = 1, MgNr = 2, TgNr = 2, NetAmountValue = 46000L, PrevNetAmountValue = (long?)null, VatAmountValue = 9200L, ModifiersValue = (long?)-10000, AmountValue = 45200L },
                 // VAT on the increase only, the deductions are not made twice
                 new { AvNr = 2, MgNr = 1, TgNr = 3, NetAmountValue = 120000L, PrevNetAmountValue = (long?)102000, VatAmountValue = 2340L, ModifiersValue = (long?)0, AmountValue = 20340L },
                 new { AvNr = 2, MgNr = 2, TgNr = 4, NetAmountValue = 60000L, PrevNetAmountValue = (long?)46000, VatAmountValue = 2800L, ModifiersValue = (long?)0, AmountValue = 16800L },
             ], credits);
+            Assert.Equal(["-10000 -2000 -5000 3000", "-5000 0 -5000 0", "-10000 -2000 -5000 3000", "-5000 0 -5000 0"], await ctx.Database.SqlQuery<string>(
+                $"SELECT shares_penalty || ' ' || ac_penalty || ' ' || auto_shares || ' ' || custom_mod AS Value FROM credit WHERE year = 2024 ORDER BY tgnr").ToListAsync());
             Assert.False((await ctx.PaymentVariants.FindAsync(2024, 2))!.TestVariant);
             var list = await CreditNoteData.ForPaymentVariant(ctx, 2024, 1);
-            Assert.Equal([982.60m, 452.00m], list.Rows.Select(r => r.Amount));
+            Assert.Equal([1012.60m, 452.00m], list.Rows.Select(r => r.Amount));
         }
 
         await v2.Revert();
