@@ -114,10 +114,15 @@ public static class AreaCmtService {
         return grid;
     }
 
+    /// <summary>
+    /// The inputs show the items of the sources; what they lack is loaded by its key (the
+    /// contract's own context may be gone).
+    /// </summary>
     public static void FillInputs(this AreaCmtAdminViewModel vm, AreaCmtContract c) {
+        using var ctx = new AppDbContext();
         vm.FbNr = c.FbNr;
-        vm.Kg = (AT_Kg?)ControlUtils.GetItemFromSourceWithPk(vm.KgSource, c.KgNr) ?? c.Kg.AtKg;
-        vm.Rd = c.RdNr is null ? null : (WbRd?)ControlUtils.GetItemFromSourceWithPk(vm.RdSource, c.KgNr, c.RdNr) ?? c.Rd;
+        vm.Kg = (AT_Kg?)ControlUtils.GetItemFromSourceWithPk(vm.KgSource, c.KgNr) ?? ctx.Katastralgemeinden.Find(c.KgNr);
+        vm.Rd = c.RdNr is null ? null : (WbRd?)ControlUtils.GetItemFromSourceWithPk(vm.RdSource, c.KgNr, c.RdNr) ?? ctx.WbRde.Find(c.KgNr, c.RdNr);
         vm.Comment = c.Comment;
     }
 
@@ -127,12 +132,13 @@ public static class AreaCmtService {
         vm.YearFrom = a.YearFrom;
         vm.YearTo = a.YearTo;
         vm.Period = $"{a.YearFrom}–{a.YearTo}";
-        // A revision built in memory has no navigations; the loaded type and cultivation are
-        // kept when their keys already match.
+        // A revision built in memory has no navigations; the type and cultivation shown are kept
+        // when their keys already match.
+        using var ctx = new AppDbContext();
         if (vm.AreaCmtType?.VtrgId != a.VtrgId)
-            vm.AreaCmtType = (AreaCmtType?)ControlUtils.GetItemFromSourceWithPk(vm.AreaCmtTypeSource, a.VtrgId) ?? a.AreaCmtType;
+            vm.AreaCmtType = (AreaCmtType?)ControlUtils.GetItemFromSourceWithPk(vm.AreaCmtTypeSource, a.VtrgId) ?? ctx.AreaCommitmentTypes.Find(a.VtrgId)!;
         if (vm.WineCult?.CultId != a.CultId)
-            vm.WineCult = (WineCult?)ControlUtils.GetItemFromSourceWithPk(vm.WineCultSource, a.CultId) ?? a.WineCult;
+            vm.WineCult = (WineCult?)ControlUtils.GetItemFromSourceWithPk(vm.WineCultSource, a.CultId) ?? (a.CultId is null ? null : ctx.WineCultivations.Find(a.CultId));
         vm.GstNr = a.GstNr;
         vm.Area = a.Area;
     }

@@ -71,16 +71,17 @@ public static class DeliveryScheduleService {
     }
 
     public static void FillInputs(this DeliveryScheduleAdminViewModel vm, DeliverySchedule s) {
+        using var ctx = new AppDbContext();
         vm.Date = s.Date;
         // The inputs show the items of the sources; the schedule's own objects come from another context.
-        vm.Branch = (Branch?)ControlUtils.GetItemFromSourceWithPk(vm.BranchSource, s.ZwstId) ?? s.Branch;
+        vm.Branch = (Branch?)ControlUtils.GetItemFromSourceWithPk(vm.BranchSource, s.ZwstId) ?? ctx.Branches.Find(s.ZwstId);
         vm.Description = s.Description;
         vm.MaxWeight = s.MaxWeight;
         vm.IsCancelled = s.IsCancelled;
         vm.MainVarieties = [.. s.Varieties.Select(v => (WineVar?)ControlUtils.GetItemFromSourceWithPk(vm.WineVarietySource, v.SortId) ?? v)];
         vm.OtherVarieties = [];
-        vm.Attribute = ControlUtils.GetItemFromSourceWithPk(vm.AttributeSource, s.AttrId) ?? s.Attribute;
-        vm.Cultivation = ControlUtils.GetItemFromSourceWithPk(vm.CultivationSource, s.CultId) ?? s.Cultivation;
+        vm.Attribute = ControlUtils.GetItemFromSourceWithPk(vm.AttributeSource, s.AttrId) ?? (s.AttrId is null ? null : ctx.WineAttributes.Find(s.AttrId));
+        vm.Cultivation = ControlUtils.GetItemFromSourceWithPk(vm.CultivationSource, s.CultId) ?? (s.CultId is null ? null : ctx.WineCultivations.Find(s.CultId));
         vm.AncmtFromDate = s.AncmtFrom is DateTime f ? DateOnly.FromDateTime(f) : null;
         vm.AncmtFromTime = s.AncmtFrom is DateTime ft ? TimeOnly.FromDateTime(ft) : null;
         vm.AncmtToDate = s.AncmtTo is DateTime t ? DateOnly.FromDateTime(t) : null;
