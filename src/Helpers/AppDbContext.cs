@@ -111,6 +111,17 @@ public partial class AppDbContext : DbContext
         modelBuilder.Entity<DeliveryPart>().Navigation(p => p.Attribute).AutoInclude();
         modelBuilder.Entity<DeliveryPart>().Navigation(p => p.Cultivation).AutoInclude();
         modelBuilder.Entity<DeliveryPart>().Navigation(p => p.Quality).AutoInclude();
+        modelBuilder.Entity<AreaCmt>().Navigation(a => a.AreaCmtType).AutoInclude();
+        modelBuilder.Entity<AreaCmt>().Navigation(a => a.WineCult).AutoInclude();
+        modelBuilder.Entity<AreaCmtType>().Navigation(t => t.WineVar).AutoInclude();
+        modelBuilder.Entity<AreaCmtType>().Navigation(t => t.WineAttr).AutoInclude();
+        modelBuilder.Entity<AreaCmtContract>().Navigation(c => c.Kg).AutoInclude();
+        modelBuilder.Entity<AreaCmtContract>().Navigation(c => c.Rd).AutoInclude();
+        modelBuilder.Entity<WbKg>().Navigation(k => k.AtKg).AutoInclude();
+        modelBuilder.Entity<DeliverySchedule>().Navigation(s => s.Branch).AutoInclude();
+        modelBuilder.Entity<DeliverySchedule>().Navigation(s => s.Attribute).AutoInclude();
+        modelBuilder.Entity<DeliverySchedule>().Navigation(s => s.Cultivation).AutoInclude();
+        modelBuilder.Entity<DeliverySchedule>().Navigation(s => s.Varieties).AutoInclude();
         modelBuilder.Entity<DeliverySchedule>().HasMany(s => s.Varieties).WithMany()
             .UsingEntity("delivery_schedule_wine_variety",
                 r => r.HasOne(typeof(WineVar)).WithMany().HasForeignKey("sortid"),

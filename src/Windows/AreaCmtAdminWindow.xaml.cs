@@ -239,9 +239,11 @@ public partial class AreaCmtAdminWindow : AdministrationWindow
         ViewModel.FilterMember = m;
 
         var k = await ctx.WbKgs.Include(k => k.AtKg.WbKg.Rds).Select(k => k.AtKg).OrderBy(k => k.Name).ToListAsync();
+        ViewModel.KgSource = k;
         KgInput.RenewItemsSource(k);
 
         var c = await ctx.AreaCommitmentTypes.Include(c => c.WineVar).Include(c => c.WineAttr).OrderBy(v => v.VtrgId).ToListAsync();
+        ViewModel.AreaCmtTypeSource = c;
         AreaCmtTypeInput.RenewItemsSource(c);
 
         var b = await ctx.FetchMembers(showInactive: true).ToListAsync();
@@ -250,6 +252,7 @@ public partial class AreaCmtAdminWindow : AdministrationWindow
         var f = await ctx.FetchWineCultivations().Cast<object>().ToListAsync();
         // A null item at the top lets the cultivation stay unset.
         f.Insert(0, new NullItem("- Keine Angabe -"));
+        ViewModel.WineCultSource = f;
         WineCultivationInput.RenewItemsSource(f, null, ControlUtils.RenewSourceDefault.First);
 
         await RefreshList();
@@ -636,6 +639,7 @@ public partial class AreaCmtAdminWindow : AdministrationWindow
         {
             var rds = ((IEnumerable<object>) k.WbKg.Rds.OrderBy(r => r.Name)).ToList();
             rds.Insert(0, new NullItem("- Keine Angabe -"));
+            ViewModel.RdSource = rds;
             RdInput.RenewItemsSource(rds, null, ControlUtils.RenewSourceDefault.First);
         }
         else

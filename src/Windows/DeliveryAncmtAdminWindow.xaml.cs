@@ -113,6 +113,7 @@ namespace Elwig.Windows {
             // The editor's schedule picker always gets every schedule of the season, ignoring the
             // upcoming filter, so an existing announcement for a past date can still be shown and
             // edited.
+            ViewModel.DeliveryScheduleSource = schedules;
             DeliveryScheduleInput.RenewItemsSource(schedules, DeliveryScheduleInput_SelectionChanged);
         }
 

@@ -173,8 +173,10 @@ public partial class DeliveryScheduleAdminWindow : AdministrationWindow
         // Lookup lists are reloaded on every context renewal, and the schedule list is refreshed
         // last.
         var branches = await ctx.FetchBranches(null, true).ToListAsync();
+        ViewModel.BranchSource = branches;
         ControlUtils.RenewItemsSource(BranchInput, branches);
         var wineVarieties = await ctx.FetchWineVarieties().ToListAsync();
+        ViewModel.WineVarietySource = wineVarieties;
         ControlUtils.RenewItemsSource(MainWineVarietiesInput, wineVarieties);
         // Both variety pickers share the same list instance.
         ControlUtils.RenewItemsSource(OtherWineVarietiesInput, wineVarieties);
@@ -182,9 +184,11 @@ public partial class DeliveryScheduleAdminWindow : AdministrationWindow
         // A NullItem at index 0 stands for no attribute and is selected by default. Cultivation
         // does the same two lines below.
         wineAttributes.Insert(0, new NullItem("- Keine Angabe -"));
+        ViewModel.AttributeSource = wineAttributes;
         ControlUtils.RenewItemsSource(AttributeInput, wineAttributes, null, ControlUtils.RenewSourceDefault.First);
         var wineCultivations = await ctx.FetchWineCultivations().Cast<object>().ToListAsync();
         wineCultivations.Insert(0, new NullItem("- Kein Angabe -"));
+        ViewModel.CultivationSource = wineCultivations;
         ControlUtils.RenewItemsSource(CultivationInput, wineCultivations, null, ControlUtils.RenewSourceDefault.First);
 
         await RefreshList();
