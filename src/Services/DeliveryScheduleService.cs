@@ -78,8 +78,10 @@ public static class DeliveryScheduleService {
         vm.Description = s.Description;
         vm.MaxWeight = s.MaxWeight;
         vm.IsCancelled = s.IsCancelled;
-        vm.MainVarieties = [.. s.Varieties.Select(v => (WineVar?)ControlUtils.GetItemFromSourceWithPk(vm.WineVarietySource, v.SortId) ?? v)];
-        vm.OtherVarieties = [];
+        var others = ctx.Database.SqlQuery<string>($"SELECT sortid AS Value FROM delivery_schedule_wine_variety WHERE year = {s.Year} AND dsnr = {s.DsNr} AND priority = 2").ToList();
+        var varieties = s.Varieties.Select(v => (WineVar?)ControlUtils.GetItemFromSourceWithPk(vm.WineVarietySource, v.SortId) ?? v).ToList();
+        vm.MainVarieties = [.. varieties.Where(v => !others.Contains(v.SortId))];
+        vm.OtherVarieties = [.. varieties.Where(v => others.Contains(v.SortId))];
         vm.Attribute = ControlUtils.GetItemFromSourceWithPk(vm.AttributeSource, s.AttrId) ?? (s.AttrId is null ? null : ctx.WineAttributes.Find(s.AttrId));
         vm.Cultivation = ControlUtils.GetItemFromSourceWithPk(vm.CultivationSource, s.CultId) ?? (s.CultId is null ? null : ctx.WineCultivations.Find(s.CultId));
         vm.AncmtFromDate = s.AncmtFrom is DateTime f ? DateOnly.FromDateTime(f) : null;
@@ -113,7 +115,10 @@ public static class DeliveryScheduleService {
             AncmtTo = vm.AncmtToDate?.ToDateTime(vm.AncmtToTime ?? new TimeOnly(23, 59)),
         };
         var varieties = vm.MainVarieties.Concat(vm.OtherVarieties).Select(v => v.SortId).Distinct().ToList();
-        await Task.Run(() => UpdateDeliverySchedule(s, varieties, year is null));
+        var (y, n) = await Task.Run(() => UpdateDeliverySchedule(s, varieties, year is null));
+        using var ctx = new AppDbContext();
+        foreach (var sortid in vm.OtherVarieties.Select(v => v.SortId).Except(vm.MainVarieties.Select(v => v.SortId)))
+            await ctx.Database.ExecuteSqlAsync($"UPDATE delivery_schedule_wine_variety SET priority = 2 WHERE year = {y} AND dsnr = {n} AND sortid = {sortid}");
     }
 
     /// <summary>

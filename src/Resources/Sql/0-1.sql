@@ -383,6 +383,7 @@ CREATE TABLE delivery_schedule_wine_variety (
     year   INTEGER NOT NULL,
     dsnr   INTEGER NOT NULL,
     sortid TEXT NOT NULL REFERENCES wine_variety (sortid) ON UPDATE CASCADE ON DELETE CASCADE,
+    priority INTEGER NOT NULL DEFAULT 1, -- 1: main variety, 2: other variety
     PRIMARY KEY (year, dsnr, sortid),
     FOREIGN KEY (year, dsnr) REFERENCES delivery_schedule (year, dsnr) ON UPDATE CASCADE ON DELETE CASCADE
 );
