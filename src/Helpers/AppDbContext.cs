@@ -121,11 +121,11 @@ public partial class AppDbContext : DbContext
         modelBuilder.Entity<DeliverySchedule>().Navigation(s => s.Branch).AutoInclude();
         modelBuilder.Entity<DeliverySchedule>().Navigation(s => s.Attribute).AutoInclude();
         modelBuilder.Entity<DeliverySchedule>().Navigation(s => s.Cultivation).AutoInclude();
-        modelBuilder.Entity<DeliverySchedule>().Navigation(s => s.Varieties).AutoInclude();
         modelBuilder.Entity<DeliverySchedule>().HasMany(s => s.Varieties).WithMany()
             .UsingEntity("delivery_schedule_wine_variety",
                 r => r.HasOne(typeof(WineVar)).WithMany().HasForeignKey("sortid"),
                 l => l.HasOne(typeof(DeliverySchedule)).WithMany().HasForeignKey("year", "dsnr"));
+        modelBuilder.Entity<DeliverySchedule>().Navigation(s => s.Varieties).AutoInclude();
     }
 
     public static async Task<SqliteConnection> ConnectAsync()

@@ -19,9 +19,10 @@ public class DeliveryScheduleServiceTest(TestDb db) : IClassFixture<TestDb> {
         await DeliveryScheduleService.UpdateDeliverySchedule(edit, ["GV"], false);
 
         Assert.Equal(((2024, 1), (2024, 2)), (key, key2));
-        using var ctx2 = new AppDbContext();
-        var list = await ctx2.DeliverySchedules.Include(x => x.Varieties).OrderBy(x => x.DsNr).ToListAsync();
-        Assert.Equal([("Nur GV", true, (int?)null, "GV"), ("Rot", false, null, "ZW")],
-            list.Select(x => (x.Description, x.IsCancelled, x.MaxWeight, string.Join(",", x.Varieties.Select(v => v.SortId).Order()))));
+        // The list is read after its context is closed, as the window's list is.
+        List<DeliverySchedule> list;
+        using (var ctx2 = new AppDbContext()) list = await ctx2.DeliverySchedules.OrderBy(x => x.DsNr).ToListAsync();
+        Assert.Equal([("Nur GV", true, (int?)null, "GV", "Hauptstelle"), ("Rot", false, null, "ZW", "Hauptstelle")],
+            list.Select(x => (x.Description, x.IsCancelled, x.MaxWeight, string.Join(",", x.Varieties.Select(v => v.SortId).Order()), x.Branch.Name)));
     }
 }
