@@ -383,6 +383,7 @@ CREATE TABLE delivery_schedule_wine_variety (
     year   INTEGER NOT NULL,
     dsnr   INTEGER NOT NULL,
     sortid TEXT NOT NULL REFERENCES wine_variety (sortid) ON UPDATE CASCADE ON DELETE CASCADE,
+    priority INTEGER NOT NULL DEFAULT 1, -- 1: main variety, 2: other variety
     PRIMARY KEY (year, dsnr, sortid),
     FOREIGN KEY (year, dsnr) REFERENCES delivery_schedule (year, dsnr) ON UPDATE CASCADE ON DELETE CASCADE
 );
@@ -446,6 +447,14 @@ CREATE TABLE payment_delivery_part_bucket (
     PRIMARY KEY (year, did, dpnr, bktnr, avnr),
     FOREIGN KEY (year, did, dpnr, bktnr) REFERENCES delivery_part_bucket (year, did, dpnr, bktnr) ON UPDATE CASCADE ON DELETE CASCADE,
     FOREIGN KEY (year, did, dpnr, avnr) REFERENCES payment_delivery_part (year, did, dpnr, avnr) ON UPDATE CASCADE ON DELETE CASCADE
+);
+
+CREATE TABLE payment_custom (
+    year    INTEGER NOT NULL REFERENCES season (year) ON DELETE CASCADE,
+    mgnr    INTEGER NOT NULL REFERENCES member (mgnr) ON UPDATE CASCADE ON DELETE CASCADE,
+    amount  INTEGER NOT NULL,
+    comment TEXT,
+    PRIMARY KEY (year, mgnr)
 );
 
 -- Amounts of credit notes are stored with 2 decimal places.
