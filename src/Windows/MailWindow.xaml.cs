@@ -125,8 +125,10 @@ namespace Elwig.Windows {
                 // otherwise the current calendar year.
                 Year = year ?? ctx.Seasons.OrderByDescending(s => s.Year).FirstOrDefault()?.Year ?? DateTime.Today.Year;
                 Title = $"Rundschreiben - Lese {Year} - Elwig";
+                // Listed at once, so that AddDeliveryConfirmation and AddCreditNote find them in a
+                // window that has just been opened.
+                AvaiableDocumentsList.ItemsSource = GetDocuments(ctx.Seasons.Include(s => s.PaymentVariants).SingleOrDefault(s => s.Year == Year));
             }
-            AvaiableDocumentsList.ItemsSource = AvaiableDocuments;
             SelectedDocumentsList.ItemsSource = SelectedDocs;
             DocumentNonDeliverersInput.Visibility = Visibility.Hidden;
             DocumentFooterLabel.Visibility = Visibility.Hidden;
@@ -163,18 +165,21 @@ namespace Elwig.Windows {
             EmailBodyInput.Text = App.Client.TextEmailBody ?? "Sehr geehrtes Mitglied,\n\nim Anhang finden Sie das aktuelle Rundschreiben.\n\nIhre Winzergenossenschaft\n";
         }
 
-        protected async override Task OnRenewContext(AppDbContext ctx) {
-            var season = await ctx.Seasons.Include(s => s.PaymentVariants).Where(s => s.Year == Year).SingleOrDefaultAsync();
-
-            // Without a season for the year, only the member data sheet is offered. Each credit
-            // note entry follows the format "<name> – <variant name>", and the variant name is
-            // split back out later.
+        // Without a season for the year, only the member data sheet is offered. Each credit
+        // note entry follows the format "<name> – <variant name>", and the variant name is
+        // split back out later.
+        private List<string> GetDocuments(Season? season) {
             var docs = new List<string> { MemberDataSheet.Name };
             if (season != null) {
                 docs.Add($"{DeliveryConfirmation.Name} {Year}");
                 docs.AddRange(season.PaymentVariants.OrderBy(v => v.AvNr).Select(v => CreditNote.Name + " – " + v.Name));
             }
-            AvaiableDocumentsList.ItemsSource = docs;
+            return docs;
+        }
+
+        protected async override Task OnRenewContext(AppDbContext ctx) {
+            var season = await ctx.Seasons.Include(s => s.PaymentVariants).Where(s => s.Year == Year).SingleOrDefaultAsync();
+            AvaiableDocumentsList.ItemsSource = GetDocuments(season);
 
             ControlUtils.RenewItemsSource(MemberBranchInput, await ctx.FetchBranches().ToListAsync(),
                                           MemberInput_SelectionChanged);
