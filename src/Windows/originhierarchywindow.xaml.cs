@@ -13,6 +13,7 @@ namespace Elwig.Windows;
 public partial class OriginHierarchyWindow : ContextWindow
 {
     private bool isUpdating = false;
+    private int? _focusKgNr;
 
     public OriginHierarchyWindow()
     {
@@ -54,6 +55,11 @@ public partial class OriginHierarchyWindow : ContextWindow
         UpdateWbKgs();
         UpdateWbGlKgs();
         UpdateWbRds();
+        if (_focusKgNr is int kgnr)
+        {
+            _focusKgNr = null;
+            FocusKgNr(kgnr);
+        }
     }
 
     private void UpdateWbGems()
@@ -288,6 +294,12 @@ public partial class OriginHierarchyWindow : ContextWindow
 
     public void FocusKgNr(int kgnr)
     {
+        // A window just opened has no lists yet: the KG is focused once they are loaded.
+        if (WbGls.ItemsSource == null)
+        {
+            _focusKgNr = kgnr;
+            return;
+        }
         using var ctx = new AppDbContext();
         var kg = ctx.Katastralgemeinden.Find(kgnr);
         // A KG without a Großlage gives a null key, which is passed on to the selection helper
