@@ -46,13 +46,15 @@ public abstract class AdministrationWindow : ContextWindow
 
     public AdministrationWindow() : base()
     {
-        CommandBindings.Add(new(CtrlN, (_, _) => ShortcutNew()));
-        CommandBindings.Add(new(CtrlB, (_, _) => ShortcutEdit()));
-        CommandBindings.Add(new(CtrlL, (_, _) => ShortcutDelete()));
-        CommandBindings.Add(new(CtrlS, (_, _) => ShortcutSave()));
-        CommandBindings.Add(new(CtrlR, (_, _) => ShortcutReset()));
         Loaded += (_, _) =>
         {
+            // Added after the window's own bindings, so that its gestures come first (Ctrl+L saves
+            // the delivery journal in DeliveryAdminWindow).
+            CommandBindings.Add(new(CtrlN, (_, _) => ShortcutNew()));
+            CommandBindings.Add(new(CtrlB, (_, _) => ShortcutEdit()));
+            CommandBindings.Add(new(CtrlL, (_, _) => ShortcutDelete()));
+            CommandBindings.Add(new(CtrlS, (_, _) => ShortcutSave()));
+            CommandBindings.Add(new(CtrlR, (_, _) => ShortcutReset()));
             // Selection changes of combo boxes count as input even where the XAML wires no handler.
             foreach (var input in Inputs)
             {
