@@ -209,6 +209,19 @@ public class BillingTests(TestDb db) : IClassFixture<TestDb>, IAsyncLifetime {
             Assert.Equal([1012.60m, 452.00m], list.Rows.Select(r => r.Amount));
         }
 
+        // The credit note of member 1 for the second variant shows its credit (in cents).
+        Elwig.Documents.Document.TempDir = Path.GetTempPath();
+        Elwig.Documents.Document.Client = new ClientParameters();
+        var pdf = Path.Combine(Path.GetTempPath(), $"elwig-cn-{Guid.NewGuid():N}.pdf");
+        using (var ctx = new AppDbContext())
+        using (var doc = await Elwig.Documents.CreditNote.Initialize(2024, 2, 1)) {
+            await doc.Generate(ctx);
+            doc.SaveTo(pdf);
+        }
+        using (var read = UglyToad.PdfPig.PdfDocument.Open(pdf))
+            Assert.Contains($"{203.40m:N2}", string.Join(" ", read.GetPages().Select(pg => pg.Text)));
+        File.Delete(pdf);
+
         await v2.Revert();
         using (var ctx = new AppDbContext()) {
             Assert.Equal([1], await ctx.Credits.Where(c => c.Year == 2024).Select(c => c.AvNr).Distinct().ToListAsync());
