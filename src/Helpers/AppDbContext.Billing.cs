@@ -5,8 +5,7 @@ using Elwig.Models.Dtos;
 namespace Elwig.Helpers;
 
 /// <summary>
-/// The keyless rows of the payment variant summary (its class is in PaymentVariantSummaryData.cs,
-/// which joins the build with the document it names).
+/// The keyless rows of the payment variant summary (its class is in PaymentVariantSummaryData.cs).
 /// </summary>
 public partial class AppDbContext
 {

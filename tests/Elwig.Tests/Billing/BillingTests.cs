@@ -148,18 +148,11 @@ public class BillingTests(TestDb db) : IClassFixture<TestDb>, IAsyncLifetime {
         Assert.Equal([31924000L, 8000000L], members);
 
         // The credit note lines read the same: per bucket, and the modifiers as the rest of the amount
-        var model = AppDbContext.ModelOverride;
-        AppDbContext.ModelOverride = null;
-        AppDbContext.ModelOverride = new RowsContext().Model;
-        try {
-            using var rctx = new AppDbContext();
-            var row = (await CreditNoteDeliveryData.ForPaymentVariant(rctx.Set<CreditNoteDeliveryRowSingle>(), rctx.PaymentVariants, 2023, 2))[1].Rows.Single();
-            Assert.Equal([("geb. GV", 5000, 0.51m, 2550m), ("ungeb.", 2000, 0.46m, 920m)], row.Buckets);
-            Assert.Equal(["Schlecht"], row.Modifiers);
-            Assert.Equal((3192.40m, -347.00m), (row.Amount, row.TotalModifiers));
-        } finally {
-            AppDbContext.ModelOverride = model;
-        }
+        using var rctx = new AppDbContext();
+        var row = (await CreditNoteDeliveryData.ForPaymentVariant(rctx.CreditNoteDeliveryRows, rctx.PaymentVariants, 2023, 2))[1].Rows.Single();
+        Assert.Equal([("geb. GV", 5000, 0.51m, 2550m), ("ungeb.", 2000, 0.46m, 920m)], row.Buckets);
+        Assert.Equal(["Schlecht"], row.Modifiers);
+        Assert.Equal((3192.40m, -347.00m), (row.Amount, row.TotalModifiers));
 
         var exc = await Assert.ThrowsAsync<KeyNotFoundException>(async () => await (await BillingVariant.Create(2023, 3)).Calculate(false));
         Assert.Contains("Grüner Veltliner (GV, QUW)", exc.Message);
@@ -226,17 +219,6 @@ public class BillingTests(TestDb db) : IClassFixture<TestDb>, IAsyncLifetime {
         using (var ctx = new AppDbContext()) {
             Assert.Equal([1], await ctx.Credits.Where(c => c.Year == 2024).Select(c => c.AvNr).Distinct().ToListAsync());
             Assert.True((await ctx.PaymentVariants.FindAsync(2024, 2))!.TestVariant);
-        }
-    }
-
-    /// <summary>
-    /// The keyless rows of the credit notes join AppDbContext with the documents; until then the
-    /// test adds them to the model.
-    /// </summary>
-    private class RowsContext : AppDbContext {
-        protected override void OnModelCreating(ModelBuilder modelBuilder) {
-            base.OnModelCreating(modelBuilder);
-            modelBuilder.Entity<CreditNoteDeliveryRowSingle>();
         }
     }
 }
