@@ -534,7 +534,7 @@ public partial class App : Application
     {
         var wnd = FocusBaseData();
         wnd.Seasons.Focus();
-        Helpers.ControlUtils.SelectItemWithPk(wnd.SeasonList, year);
+        wnd.FocusSeason(year);
         return wnd;
     }
 

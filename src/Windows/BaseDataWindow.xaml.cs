@@ -30,6 +30,16 @@ namespace Elwig.Windows;
 /// Interaction logic for BaseDataWindow.xaml
 /// </summary>
 public partial class BaseDataWindow : AdministrationWindow {
+    private int? _focusSeason;
+
+    /// <summary>
+    /// Selects the season; a window just opened has no seasons yet, so it is selected once they are loaded.
+    /// </summary>
+    public void FocusSeason(int year) {
+        if (this.SeasonList.ItemsSource == null) _focusSeason = year;
+        else ControlUtils.SelectItemWithPk(this.SeasonList, year);
+    }
+
     /// <summary>
     /// Sets up which inputs the base window treats specially, hides the fill-lower controls and
     /// starts with every input locked.
@@ -218,6 +228,10 @@ public partial class BaseDataWindow : AdministrationWindow {
         // Seasons are loaded before the modifier list because the modifiers shown belong to the
         // season selected here.
         ControlUtils.RenewItemsSource(this.SeasonList, await ctx.FetchSeasons(fullList: true).ToListAsync(), null, ControlUtils.RenewSourceDefault.First);
+        if (_focusSeason is int focusYear) {
+            _focusSeason = null;
+            ControlUtils.SelectItemWithPk(this.SeasonList, focusYear);
+        }
         // Null when no season exists; year 0 is then passed to FetchModifiers below.
         var year = (this.SeasonList.SelectedItem as Season)?.Year;
 
