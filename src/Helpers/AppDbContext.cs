@@ -1,6 +1,5 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Metadata;
 
 using Elwig.Models.Dtos;
 using Elwig.Models.Entities;
@@ -78,13 +77,6 @@ public partial class AppDbContext : DbContext
     static partial void ReadConfigDatabaseFile(ref string? path);
     static partial void ReadOwnZwstId(ref string? zwstid);
 
-    /// <summary>
-    /// Tests set a model built through a context type of their own assembly: to look for a
-    /// compiled model EF reads the attributes of the context's assembly, and one of this
-    /// program's needs WPF.
-    /// </summary>
-    public static IModel? ModelOverride { get; set; }
-
     public static string ConnectionString => new SqliteConnectionStringBuilder
     {
         DataSource = DatabaseFile,
@@ -97,7 +89,6 @@ public partial class AppDbContext : DbContext
     protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
     {
         optionsBuilder.UseSqlite(ConnectionString).UseLazyLoadingProxies();
-        if (ModelOverride is not null) optionsBuilder.UseModel(ModelOverride);
     }
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)

@@ -22,15 +22,8 @@ public sealed class TestDb : IAsyncLifetime
     {
         File.WriteAllBytes(FileName, []);
         AppDbContext.DatabaseFileOverride = FileName;
-        AppDbContext.ModelOverride ??= new ModelContext().Model;
         await AppDbUpdater.CheckDb();
     }
-
-    /// <summary>
-    /// Builds the model of AppDbContext without reading the program assembly's attributes (one of
-    /// them needs WPF).
-    /// </summary>
-    private class ModelContext : AppDbContext { }
 
     public async Task Execute(string sql)
     {
