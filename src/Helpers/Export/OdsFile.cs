@@ -72,14 +72,12 @@ public class OdsFile : IDisposable {
         var me = ZipArchive.CreateEntry("meta.xml");
         using (var writer = new StreamWriter(me.Open(), Utils.UTF8)) {
             var now = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
-            // The program version (App.Version), read where App reads it: the assembly's attributes.
-            var version = typeof(OdsFile).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion.Split('+')[0];
             await writer.WriteAsync(
                 $"""
                  <?xml version="1.0" encoding="UTF-8" standalone="yes"?>
                  <office:document-meta xmlns:office="urn:oasis:names:tc:opendocument:xmlns:office:1.0" xmlns:meta="urn:oasis:names:tc:opendocument:xmlns:meta:1.0" xmlns:dc="http://purl.org/dc/elements/1.1/" office:version="1.3">
                   <office:meta>
-                   <meta:generator>Elwig {version}</meta:generator>
+                   <meta:generator>Elwig {App.Version}</meta:generator>
                    <meta:initial-creator>Elwig</meta:initial-creator>
                    <dc:creator>Elwig</dc:creator>
                    <meta:creation-date>{now}</meta:creation-date>
