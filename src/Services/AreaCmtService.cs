@@ -127,7 +127,7 @@ public static class AreaCmtService {
     }
 
     public static void FillInputs(this AreaCmtAdminViewModel vm, AreaCmt a) {
-        vm.FbNr = a.FbNr;
+        // The contract's number (FillInputs of the contract) stays: a follow-up built in memory has none.
         vm.MgNr = a.MgNr;
         vm.YearFrom = a.YearFrom;
         vm.YearTo = a.YearTo;

@@ -4,6 +4,9 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Media;
 
 namespace Elwig.Services
 {
@@ -149,6 +152,41 @@ namespace Elwig.Services
                 return;
             }
             MessageBox.Show(text, title, MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+
+        public static void ShowError(string text)
+        {
+            ShowError("Fehler", text);
+        }
+
+        /// <summary>
+        /// An information message made of runs of text, each with its own colour (null: the
+        /// default) and weight. Handlers receive the runs joined as plain text.
+        /// </summary>
+        public static void ShowMessageLine(params (string Text, Brush? Color, bool Bold)[] runs)
+        {
+            var text = string.Concat(runs.Select(r => r.Text));
+            if (NextInformation != null || Override != null)
+            {
+                ShowInformation("Information", text);
+                return;
+            }
+            var line = new TextBlock { Margin = new Thickness(20, 20, 20, 10), TextWrapping = TextWrapping.Wrap, MaxWidth = 500 };
+            foreach (var (t, color, bold) in runs)
+                line.Inlines.Add(new Run(t) { Foreground = color ?? SystemColors.ControlTextBrush, FontWeight = bold ? FontWeights.Bold : FontWeights.Normal });
+            var ok = new Button { Content = "OK", IsDefault = true, IsCancel = true, Width = 80, Margin = new Thickness(10), HorizontalAlignment = HorizontalAlignment.Right };
+            var owner = Application.Current?.Windows.Cast<Window>().FirstOrDefault(w => w.IsActive);
+            var window = new Window
+            {
+                Title = "Information",
+                Content = new StackPanel { Children = { line, ok } },
+                SizeToContent = SizeToContent.WidthAndHeight,
+                ResizeMode = ResizeMode.NoResize,
+                Owner = owner,
+                WindowStartupLocation = owner != null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen,
+            };
+            ok.Click += (_, _) => window.Close();
+            window.ShowDialog();
         }
 
         public static void ShowException(Exception exc, bool showExcType = false, bool isError = true)

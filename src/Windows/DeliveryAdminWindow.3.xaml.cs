@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Elwig.Controls;
 using Elwig.Helpers;
-using Elwig.Helpers.Export;
 using Elwig.Helpers.Weighing;
 using Elwig.Models.Dtos;
 using Elwig.Models.Entities;
@@ -435,39 +434,40 @@ namespace Elwig.Windows {
         /// Writes the BKI CSV list for the deliveries currently shown in the view model.
         /// </summary>
         private async void Menu_Bki_SaveList_Click(object sender, RoutedEventArgs evt) {
+            FileInfo? output;
+            // The save dialog repeats until the chosen file is writable or the user cancels. Each
+            // time, an open file produces an error asking the user to close it first.
+            do {
+                output = FileService.AskSaveFile("CSV-Datei auswählen", "Upload_BKi.csv", Utils.SpreadsheetFileFilter, FileService.BrowserDocumentsFolder);
+
+                // for multiple attempts to write file when file is already opened
+                if (output != null && FileService.OpenFile(output) is Exception ex)
+                    InteractionService.ShowError(ex.Message + "\nBitte Datei zuerst schließen und danach auf Ok klicken.");
+            } while (output != null && !FileService.IsWritable(output));
             // Cancelling the dialog returns null and ends the export without writing.
-            var filePath = InteractionService.SaveFile("BKI-Liste", "Upload_BKi", "csv");
-            if (filePath == null) return;
+            if (output == null) return;
+            var filePath = output.FullName;
 
             // Only deliveries whose member number is below 1000 are included.
-            var data = ViewModel.Deliveries.Where(d => d.Member.MgNr < 1000).SelectMany(d => d.FilteredParts).ToList();
+            var data = ViewModel.Deliveries.Where(d => d.Member.MgNr < 1000).Select(d => new BkiExportDto(d)).ToList();
 
-            // A write failure (e.g. the file is open elsewhere) is shown to the user and skips the
-            // success message and the log entry.
+            // A write failure is shown to the user and skips the success message and the log
+            // entry.
             try {
-                using var csv = new BkiCsv(filePath);
-                await csv.ExportAsync(data);
+                await FileService.WriteCsvTo(filePath, data, BkiExportDto.Mapping);
             } catch (Exception ex) {
-                InteractionService.ShowError("BKI-Liste", ex.Message);
+                InteractionService.ShowError(ex.Message);
                 return;
             }
 
-            InteractionService.ShowInformation("BKI-Liste", $"In der Datei {Path.GetFileName(filePath)} wurden die Daten erfolgreich gespeichert.");
+            // Rebuilds the name with its extension for the message. For example,
+            // "C:\x\Upload_BKi.csv" is shown as "Upload_BKi.csv".
+            var filename = FileService.GetFilenameOrNull(filePath) + Path.GetExtension(filePath);
+            InteractionService.ShowMessageLine(("In der Datei ", null, false), (filename, null, true),
+                                               (" wurden die Daten ", null, false), ("erfolgreich", Brushes.DarkGreen, true),
+                                               (" gespeichert.", null, false));
+
             Logger.Notice($"BKI Liste erstellt [Datei: \"{filePath}\"]");
-        }
-
-        /// <summary>
-        /// One line per delivery part: delivery note, date, member, variety, attribute, weight,
-        /// gradation, quality level, origin and cadastral community.
-        /// </summary>
-        private class BkiCsv : Csv<DeliveryPart> {
-            public BkiCsv(string filename) : base(filename) {
-                Header = "LsNr;Datum;MgNr;Betriebsnummer;Name;Sorte;Attribut;Gewicht;KMW;Oe;Qualitaetsstufe;Herkunft;KgNr";
-            }
-
-            public override string FormatRow(DeliveryPart p) =>
-                string.Join(Separator, p.Delivery.LsNr, $"{p.Delivery.Date:dd.MM.yyyy}", p.Delivery.MgNr, p.Delivery.Member.LfbisNr,
-                    p.Delivery.Member.AdministrativeName, p.SortId, p.AttrId, p.Weight, $"{p.Kmw:N1}", $"{p.Oe:N0}", p.QualId, p.HkId, p.KgNr);
         }
 
         /// <summary>

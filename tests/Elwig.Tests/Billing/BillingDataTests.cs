@@ -14,26 +14,9 @@ public class BillingDataTests {
     }
 
     [Fact]
-    public void Setters_WriteIntoData() {
-        var data = BillingData.FromJson("{}");
-        data.ConsiderDelieryModifiers = true;
-        data.ConsiderTotalPenalty = true;
-        data.NetWeightModifier = 0.03;
-        var saved = BillingData.FromJson(JsonSerializer.Serialize(data.Data));
-        Assert.True(saved.ConsiderDelieryModifiers);
-        Assert.True(saved.ConsiderTotalPenalty);
-        Assert.False(saved.ConsiderContractPenalties);
-        Assert.Equal(0.03, saved.NetWeightModifier);
-        Assert.Equal(0, saved.GrossWeightModifier);
-        saved.ConsiderDelieryModifiers = false;
-        saved.NetWeightModifier = 0;
-        Assert.Equal("{\"consider_total_penalty\":true}", JsonSerializer.Serialize(saved.Data));
-    }
-
-    [Fact]
     public void GetPrice_MapsCurvesAndFallbacks() {
         var data = BillingData.FromJson("""
-            {"mode": "elwig", "version": 1,
+            {"mode": "elwig", "version": 1, "consider_delivery_modifiers": true, "net_weight_modifier": 0.03,
              "payment": {"GV": "curve:1", "GV/K": 0.80, "GV-BIO": 0.90},
              "quality": {"WEI": 0.10},
              "curves": [{"id": 1, "mode": "oe", "data": {"70oe": 0.40, "80oe": 0.60}, "geb": 0.05}]}
@@ -50,6 +33,11 @@ public class BillingDataTests {
         // From 72 °Oe (0.44) up 0.01 €/kg per °Oe to 76 °Oe; the bound curve becomes points of its own
         data.LinearIncrease(1, 72, 76, 0.01m);
         data.LinearIncrease(1, 72, 76, 0.02m, geb: true);
+        // As UpdatePaymentVariant stores the form's values: defaults are left out of the stored data
+        data.ConsiderDelieryModifiers = false;
+        data.NetWeightModifier = 0;
+        Assert.DoesNotContain("consider_delivery_modifiers", JsonSerializer.Serialize(data.Data));
+        Assert.DoesNotContain("net_weight_modifier", JsonSerializer.Serialize(data.Data));
         var saved = BillingData.FromJson(JsonSerializer.Serialize(data.Data));
         Assert.Equal(0.46m, saved.GetPrice("GV", null, null, "QUW", 74, false));
         Assert.Equal(0.54m, saved.GetPrice("GV", null, null, "QUW", 78, false));

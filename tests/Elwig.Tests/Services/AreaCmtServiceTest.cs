@@ -23,10 +23,12 @@ public class AreaCmtServiceTest(TestDb db) : IClassFixture<TestDb> {
         var (fbnr, rev) = await AreaCmtService.UpdateAreaCommitment(vm, null, null);
         Assert.Equal((100, 1), (fbnr, rev));
 
-        // As the window does it: the old revision ends 2023, the changed area starts in 2024.
+        // As the window does it: the old revision ends 2023, the changed area goes into a follow-up
+        // (built in memory, without FbNr) from 2024.
+        var next = new Elwig.Models.Entities.AreaCmt { MgNr = 1, YearFrom = 2024, VtrgId = "GV", GstNr = "12/3", Area = 6000 };
         vm.YearTo = 2023;
         await AreaCmtService.UpdateAreaCommitment(vm, 100, 1);
-        (vm.YearFrom, vm.YearTo, vm.Area) = (2024, null, 6000);
+        AreaCmtService.FillInputs(vm, next);
         (fbnr, rev) = await AreaCmtService.UpdateAreaCommitment(vm, 100, null);
 
         Assert.Equal((100, 2), (fbnr, rev));

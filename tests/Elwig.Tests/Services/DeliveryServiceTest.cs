@@ -131,4 +131,21 @@ public class DeliveryServiceTest(TestDb db) : IClassFixture<TestDb> {
         Assert.Contains("Zweigelt", names);
         Assert.DoesNotContain("Zweigelt", noVarietyNames);
     }
+
+    [Fact]
+    public async Task BkiList_OneLinePerDeliveryWithWeightAndMeanGradation() {
+        await AddDelivery(20, "L20");
+        await AddDelivery(21, "L21", 2);
+        await db.Execute("UPDATE member SET lfbis_nr = '1234567' WHERE mgnr = 1");
+        List<Delivery> deliveries;
+        using (var ctx = new AppDbContext())
+            deliveries = await ctx.Deliveries.Where(d => d.LsNr == "L20" || d.LsNr == "L21").Include(d => d.Member).Include(d => d.Parts).OrderBy(d => d.DId).ToListAsync();
+        var file = Path.Combine(Path.GetTempPath(), $"elwig-bki-{Guid.NewGuid():N}.csv");
+
+        await FileService.WriteCsvTo(file, deliveries.Select(d => new Elwig.Models.Dtos.BkiExportDto(d)).ToList(), Elwig.Models.Dtos.BkiExportDto.Mapping);
+
+        Assert.Equal(["Lieferschein;Datum;MgNr;Name;Betriebsnummer;Gewicht;KMW",
+            $"L20;10.09.2024;1;Müller Anna;1234567;3000;{17.7:N1}", $"L21;10.09.2024;2;Huber Bernd;;3000;{17.7:N1}"], File.ReadAllLines(file));
+        File.Delete(file);
+    }
 }
