@@ -94,6 +94,16 @@ public partial class AppDbContext : DbContext
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
         modelBuilder.Entity<Member>().Navigation(m => m.PostalDest).AutoInclude();
+        modelBuilder.Entity<Member>().Navigation(m => m.BillingAddress).AutoInclude();
+        modelBuilder.Entity<Member>().Navigation(m => m.Branch).AutoInclude();
+        modelBuilder.Entity<Member>().Navigation(m => m.DefaultWbKg).AutoInclude();
+        modelBuilder.Entity<Member>().Navigation(m => m.TelephoneNumbers).AutoInclude();
+        modelBuilder.Entity<Member>().Navigation(m => m.EmailAddresses).AutoInclude();
+        modelBuilder.Entity<Season>().Navigation(s => s.Currency).AutoInclude();
+        modelBuilder.Entity<Modifier>().Navigation(m => m.Season).AutoInclude();
+        modelBuilder.Entity<PaymentVar>().Navigation(v => v.Season).AutoInclude();
+        modelBuilder.Entity<WineAttr>().Navigation(a => a.MinQualityLevel).AutoInclude();
+        modelBuilder.Entity<WineAttr>().Navigation(a => a.MaxQualityLevel).AutoInclude();
         modelBuilder.Entity<BillingAddr>().Navigation(a => a.PostalDest).AutoInclude();
         modelBuilder.Entity<Branch>().Navigation(b => b.PostalDest).AutoInclude();
         modelBuilder.Entity<PostalDest>().Navigation(p => p.AtPlz).AutoInclude();
@@ -155,7 +165,23 @@ public partial class AppDbContext : DbContext
         var q = Seasons.AsQueryable();
         if (year is not null) q = q.Where(s => s.Year == year);
         if (fullList) q = q.Include(s => s.Currency).Include(s => s.Modifiers);
-        return q.OrderByDescending(s => s.Year).AsAsyncEnumerable();
+        return fullList ? WithDates(q.OrderByDescending(s => s.Year).AsAsyncEnumerable()) : q.OrderByDescending(s => s.Year).AsAsyncEnumerable();
+    }
+
+    /// <summary>
+    /// Sets the dates of each season's first and last delivery, queried as such.
+    /// </summary>
+    private async IAsyncEnumerable<Season> WithDates(IAsyncEnumerable<Season> seasons)
+    {
+        var dates = await Deliveries.GroupBy(d => d.Year)
+            .Select(g => new { Year = g.Key, Start = g.Min(d => d.DateString), End = g.Max(d => d.DateString) })
+            .ToDictionaryAsync(g => g.Year);
+        await foreach (var s in seasons)
+        {
+            if (dates.TryGetValue(s.Year, out var d))
+                (s.StartDate, s.EndDate) = (DateOnly.ParseExact(d.Start, "yyyy-MM-dd"), DateOnly.ParseExact(d.End, "yyyy-MM-dd"));
+            yield return s;
+        }
     }
 
     public IAsyncEnumerable<WineVar> FetchWineVarieties() =>

@@ -326,7 +326,7 @@ namespace Elwig.Windows {
             ControlUtils.RenewItemsSource(AttributeInput, attrs, null, ControlUtils.RenewSourceDefault.First);
             ControlUtils.RenewItemsSource(CultivationInput, await ctx.FetchWineCultivations().ToListAsync());
             ControlUtils.RenewItemsSource(WineOriginInput, await ctx.WineOrigins.OrderBy(o => o.Level).ThenBy(o => o.Name).ToListAsync());
-            ControlUtils.RenewItemsSource(WineKgInput, await ctx.WbKgs.Select(k => k.AtKg).OrderBy(k => k.Name).ToListAsync());
+            ControlUtils.RenewItemsSource(WineKgInput, await ctx.Katastralgemeinden.Where(k => k.WbKg != null).Include(k => k.WbKg).Include(k => k.Gem.WbGem!.Origin).OrderBy(k => k.Name).ToListAsync());
             ControlUtils.RenewItemsSource(MemberInput, await ctx.FetchMembers(isCustomer: !ViewModel.IsReceipt, unfilteredInactive: true).ToListAsync());
             WineQualityLevelInput.ItemsSource = WineQualityLevels;
         }

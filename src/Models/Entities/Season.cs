@@ -85,12 +85,13 @@ public class Season
     public virtual ICollection<Delivery> Deliveries { get; private set; } = null!;
 
     /// <summary>
-    /// The dates of the first and last delivery of the season; null without deliveries.
+    /// The dates of the first and last delivery of the season (set by FetchSeasons with the full
+    /// list); null without deliveries.
     /// </summary>
     [NotMapped]
-    public DateOnly? StartDate => Deliveries.Select(d => (DateOnly?)d.Date).Min();
+    public DateOnly? StartDate { get; set; }
     [NotMapped]
-    public DateOnly? EndDate => Deliveries.Select(d => (DateOnly?)d.Date).Max();
+    public DateOnly? EndDate { get; set; }
 
     public decimal DecFromDb(long value) => value.DecFromDb(Precision);
     public long DecToDb(decimal value) => value.DecToDb(Precision);
