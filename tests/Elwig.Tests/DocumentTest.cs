@@ -4,6 +4,7 @@ using UglyToad.PdfPig;
 using Elwig.Documents;
 using Elwig.Helpers;
 using Elwig.Models.Dtos;
+using Elwig.Services;
 
 namespace Elwig.Tests;
 
@@ -79,6 +80,43 @@ public class DocumentTest(TestDb db) : IClassFixture<TestDb>, IAsyncLifetime
         Assert.DoesNotContain("20240911B001", text);
         Assert.Contains($"ungeb.: {1000:N0}", text);
         Assert.Contains($"Gesamt: 1 Lieferungen (2) {7000:N0}", text);
+    }
+
+    private Task AddContacts() => db.Execute("""
+        UPDATE member SET zwstid = 'A', default_kgnr = 10001 WHERE mgnr = 1;
+        INSERT INTO member_email_address (mgnr, nr, address) VALUES (1, 1, 'anna@example.org');
+        INSERT INTO member_billing_address (mgnr, name, postal_dest, address) VALUES (1, 'Weingut Berger', '2000-1', 'Hof 3');
+        """);
+
+    [Fact]
+    public async Task MemberDataSheet_OfAMemberFoundBySearch()
+    {
+        await AddContacts();
+        // As the members window: the search's context is closed before the form and the data sheet read the member.
+        var m = MemberService.Search("berger", ["berger"]).Single();
+        Assert.Equal(["anna@example.org"], m.EmailAddresses.Select(a => a.Address));
+        using var doc = new MemberDataSheet(m);
+        using var ctx = new AppDbContext();
+        await doc.Generate(ctx);
+        var text = string.Join(" ", Text(doc));
+        Assert.Contains("Rechnungsadresse Weingut Berger, Hof 3, 2000 Ort, Teil Zweigstelle Alpha Stammgemeinde Kg", text);
+        Assert.Contains("Mobiltelefon +43 660 1 E-Mail anna@example.org", text);
+    }
+
+    [Fact]
+    public async Task DeliveryConfirmation_OfAMailRecipient_GoesToTheBillingAddress()
+    {
+        await AddContacts();
+        // As the mail window loads its recipients, in a context that is closed when the documents are made.
+        List<Elwig.Models.Entities.Member> recipients;
+        using (var rctx = new AppDbContext())
+            recipients = await rctx.Members.Where(m => m.IsActive).Include(m => m.Branch).Include(m => m.EmailAddresses).Include(m => m.TelephoneNumbers).ToListAsync();
+        using var ctx = new AppDbContext();
+        var data = await DeliveryConfirmationDeliveryData.ForSeason(ctx.DeliveryParts, 2024);
+        var m = recipients.Single(m => m.MgNr == 1);
+        using var doc = new DeliveryConfirmation(2024, m, new DateOnly(2024, 12, 1), data[1]);
+        await doc.Generate(ctx);
+        Assert.Contains("Weingut Berger Hof 3 2000 Ort, Teil", Text(doc)[0]);
     }
 
     [Fact]

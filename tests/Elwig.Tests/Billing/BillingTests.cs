@@ -154,6 +154,13 @@ public class BillingTests(TestDb db) : IClassFixture<TestDb>, IAsyncLifetime {
         Assert.Equal(["Schlecht"], row.Modifiers);
         Assert.Equal((3192.40m, -347.00m), (row.Amount, row.TotalModifiers));
 
+        // The variants window keeps its list after its context is closed; the summary reads the season from it.
+        Elwig.Models.Entities.PaymentVar v1;
+        using (var wctx = new AppDbContext())
+            v1 = (await wctx.PaymentVariants.Where(v => v.Year == 2023).OrderBy(v => v.AvNr).ToListAsync())[0];
+        var summary = await PaymentVariantSummaryData.ForPaymentVariant(v1, rctx.PaymentVariantSummaryRows);
+        Assert.Equal([3470m, 800m], summary.Rows.Select(r => r.Amount));
+
         var exc = await Assert.ThrowsAsync<KeyNotFoundException>(async () => await (await BillingVariant.Create(2023, 3)).Calculate(false));
         Assert.Contains("Grüner Veltliner (GV, QUW)", exc.Message);
 
