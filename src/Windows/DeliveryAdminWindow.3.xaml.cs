@@ -341,7 +341,7 @@ namespace Elwig.Windows {
                 using var ctx = new AppDbContext();
                 var (filterNames, deliveryQuery, partQuery, filter, _) = await DeliveryService.GetFilters(vm, ctx);
                 // What the list and the form read later is loaded here, while the context is open.
-                var deliveries = await deliveryQuery.Include(d => d.Member).ThenInclude(m => m.EmailAddresses).Include(d => d.Branch)
+                var deliveries = await deliveryQuery.Include(d => d.Member).ThenInclude(m => m.EmailAddresses).Include(d => d.Branch).Include(d => d.Parts)
                     .OrderByDescending(d => d.DateString).ThenByDescending(d => d.TimeString).ThenByDescending(d => d.LsNr).ToListAsync();
                 // Each delivery shows only the parts the filters chose.
                 var parts = (await partQuery.Include(p => p.PartModifiers).ThenInclude(m => m.Modifier).Include(p => p.Origin)

@@ -48,6 +48,7 @@ public partial class OriginHierarchyWindow : ContextWindow
         }
 
         var glS = await ctx.WbGls.OrderBy(g => g.GlNr).Include(g => g.Kgs).ThenInclude(k => k.Rds)
+            .Include(g => g.Kgs).ThenInclude(k => k.AtKg.Gem.WbGem)
             .ToListAsync();
         ControlUtils.RenewItemsSource(WbGls, glS, WbGls_SelectionChanged, ControlUtils.RenewSourceDefault.First);
 
