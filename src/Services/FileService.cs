@@ -1,3 +1,4 @@
+using Elwig.Helpers;
 using Elwig.Helpers.Export;
 using Microsoft.Win32;
 using System;
@@ -54,18 +55,7 @@ public static class FileService {
     /// A header of the column titles, then one line a row of the mapped values.
     /// </summary>
     public static async Task WriteCsvTo<T>(string path, IEnumerable<T> rows, (string Title, Func<T, object?> Value)[] mapping) {
-        using var csv = new MappedCsv<T>(path, mapping);
-        await csv.ExportAsync(rows);
-    }
-
-    private class MappedCsv<T> : Csv<T> {
-        private readonly (string Title, Func<T, object?> Value)[] Mapping;
-
-        public MappedCsv(string filename, (string Title, Func<T, object?> Value)[] mapping) : base(filename) {
-            Mapping = mapping;
-            Header = string.Join(Separator, mapping.Select(m => m.Title));
-        }
-
-        public override string FormatRow(T row) => FormatRow(Mapping.Select(m => m.Value(row)));
+        using var csv = new CsvSimple(path, ';', Utils.UTF8);
+        await csv.ExportAsync([mapping.Select(m => m.Title), .. rows.Select(r => mapping.Select(m => m.Value(r)))]);
     }
 }
