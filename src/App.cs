@@ -216,6 +216,8 @@ namespace Elwig {
                 await AppDbUpdater.CheckDb();
             } catch (FileNotFoundException exc) {
                 InteractionService.ShowException("Datenbank nicht gefunden", "Die Datenbank konnte nicht gefunden werden", exc, false, true);
+                ShutdownNow();
+                return;
             } catch (Exception exc) {
                 // The update check runs before the error dialog so a broken database can still be
                 // replaced by a newer installer that may handle it.
@@ -339,6 +341,7 @@ namespace Elwig {
                         "Ungültige Zweigstelle in Konfigurationsdatei!"
                     );
                     ShutdownNow();
+                    return;
                 } else {
                     SetBranch(branches[Config.Branch.ToLower()]);
                 }
@@ -350,6 +353,7 @@ namespace Elwig {
                     "Erkennen der lokalen Zweigstelle nicht möglich!"
                 );
                 ShutdownNow();
+                return;
             }
 
             // A weighing mode set in the configuration always wins; otherwise it is chosen per
