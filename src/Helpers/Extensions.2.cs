@@ -118,7 +118,7 @@ public static class Extensions {
         // 0.5.
         var progressWrapper = new Progress<long>(totalBytes => progress.Report((double) totalBytes / contentLength.Value));
         await download.CopyToAsync(destination, 81920, progressWrapper, cancellationToken);
-        progress.Report(100);
+        progress.Report(1.0);
     }
 
     public static async Task CheckIntegrity(this ZipArchive zip) {
