@@ -125,7 +125,7 @@ namespace Elwig.Helpers {
             });
 
             await download.CopyToAsync(destination, 81920, relativeProgress, cancellationToken);
-            progress.Report(100);
+            progress.Report(1);
         }
 
         /// <summary>
