@@ -156,7 +156,8 @@ public static partial class Normalizer
             .Select(w => StreetArticles.Contains(w) || StreetPrepositions.Contains(w) ? w : w[..1].ToUpper() + w[1..])
             .Select(w => w == "Ddr." ? "DDr." : w == "Lh" || w == "Osr" ? w.ToUpper() : w)
             .ToList();
-        // words[0] throws if the name had only separators, because the split then leaves no words.
+        // A name made only of separators leaves no words after the split.
+        if (words.Count == 0) return "";
         if (words[0] == "Di") {
             words[0] = "DI";
         }
@@ -287,9 +288,9 @@ public static partial class Normalizer
         if (space == '-' && StreetPrepositions.Contains(words[0]) && words[0] != "von" && words[0] != "van") {
             space = ' ';
             int i;
-            // Index checked after reading words[i], so a name made only of prepositions reads past
+            // Index checked before reading words[i], so a name made only of prepositions stops at
             // the end of the list.
-            for (i = 0; StreetPrepositions.Contains(words[i]) && i < words.Count; i++) { }
+            for (i = 0; i < words.Count && StreetPrepositions.Contains(words[i]); i++) { }
             var nu = string.Join('-', words.Skip(i));
             words = words.Take(i).Append(nu).ToList();
         }
