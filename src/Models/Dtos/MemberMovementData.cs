@@ -45,7 +45,7 @@ public class MemberMovementData : DataTable<MemberMovementDataRow> {
             // shares of the same type; any other type change is rejected.
             if (c.ToMgNr == c.FromMgNr) {
                 if (c.ToType == BusinessShareType.Dormant) section = 3;
-                else if (c.FromType == c.ToType) section = 2;
+                else if (c.FromType == c.ToType) section = 1;
                 else throw new NotImplementedException();
             } else if (c.DateNotice <= c.ToMember?.EntryDate && c.DateNotice >= c.FromMember?.ExitDate) {
                 section = 2;
@@ -99,7 +99,7 @@ public class MemberMovementData : DataTable<MemberMovementDataRow> {
             };
             // A member's own notice leaves the total unchanged, because dormant shares still
             // count; e.g. 10 old with a notice of 3 gives diff -3 but new 10.
-            r.SharesNew = [r.SharesOld[^1] + (c.FromMgNr != c.ToMgNr ? r.SharesDiff[^1] : 0)];
+            r.SharesNew = [r.SharesOld[^1] + (section != 3 ? r.SharesDiff[^1] : 0)];
 
             if (other != null) {
                 var histOther = history[other.MgNr].GetValueOrDefault(c.DateNotice);

@@ -1,5 +1,6 @@
 using Elwig.Helpers;
 using Elwig.Models;
+using Elwig.Models.Dtos;
 using Elwig.Models.Entities;
 using Elwig.Services;
 using Microsoft.EntityFrameworkCore;
@@ -37,5 +38,22 @@ public class MemberBusinessSharesServiceTest(TestDb db) : IClassFixture<TestDb> 
         using var ctx2 = new AppDbContext();
         Assert.False(await ctx2.MemberHistory.AnyAsync());
         Assert.Equal(2, histnr2);
+    }
+
+    [Fact]
+    public async Task MemberMovements_ExtraSharesToThemselves_AreListedAsPurchase() {
+        using var ctx = new AppDbContext();
+        if (!await ctx.Branches.AnyAsync()) await db.Execute(ServiceTestData.Sql);
+        await ctx.Members.SingleAsync(m => m.MgNr == 2);
+        // Added, not saved: the context fixes up both members of the entry.
+        var h = new MemberHistory { DateNoticeString = "2024-05-01", FromMgNr = 2, FromType = BusinessShareType.Normal, ToMgNr = 2, ToType = BusinessShareType.Normal, Reason = "purchase", Shares = 3 };
+        ctx.Add(h);
+        var history = new Dictionary<int, SortedDictionary<DateOnly, MemberHistoryPoint>> { [2] = new() { [h.DateNotice] = new(4, 0, 0, 1) } };
+
+        var data = MemberMovementData.FromMemberHistory("ausstehend", [h], history);
+        var (title, rows) = data.Sections.Single(s => s.Rows.Any());
+        Assert.Equal("Nachzeichnung (GA)", title);
+        var r = Assert.Single(rows);
+        Assert.Equal((4, 3, 7), (r.SharesOld[0], r.SharesDiff[0], r.SharesNew[0]));
     }
 }
