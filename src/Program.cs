@@ -20,11 +20,10 @@ namespace Elwig {
             App.InitializeConfig(config);
 
             try {
-                // A missing database file is only reported; startup then continues without
-                // returning.
-                AppDbUpdater.CheckDb().Wait();
+                AppDbUpdater.CheckDb().GetAwaiter().GetResult();
             } catch (FileNotFoundException ex) {
                 InteractionService.ShowException("Datenbank nicht gefunden", "Die Datenbank konnte nicht gefunden werden", ex, false, true);
+                return 1;
             } catch (Exception ex) {
                 // Before reporting a broken database, a newer installer is offered if one exists.
                 // Accepting it exits with 0, and any failure during the lookup is swallowed so the

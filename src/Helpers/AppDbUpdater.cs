@@ -13,7 +13,7 @@ public static class AppDbUpdater
 
     /// <summary>
     /// Throws FileNotFoundException when the database file is missing, at once rather than in the
-    /// task, so that a caller waiting with Wait() catches it as such; any other exception means
+    /// task, so that a waiting caller catches it as such; any other exception means
     /// the file is damaged or cannot be upgraded.
     /// </summary>
     public static Task CheckDb()
