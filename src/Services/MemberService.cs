@@ -976,7 +976,8 @@ public static class MemberService
                 var h = await ctx.AreaCommitments
                     .Where(c => c.MgNr == predecessor && (c.YearTo == null || c.YearTo >= year))
                     .ToListAsync();
-                var h2 = await Task.WhenAll(h.Select(async (c, i) => new AreaCmt()
+                var h2 = new List<AreaCmt>();
+                foreach (var c in h) h2.Add(new AreaCmt()
                 {
                     FbNr = c.FbNr,
                     RevNr = await ctx.NextRevNr(c.FbNr),
@@ -987,7 +988,7 @@ public static class MemberService
                     GstNr = c.GstNr,
                     YearFrom = year,
                     YearTo = c.YearTo,
-                }));
+                });
                 ctx.AddRange(h2);
                 foreach (var c in h)
                     c.YearTo = year - 1;
