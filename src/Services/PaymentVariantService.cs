@@ -361,7 +361,11 @@ public static class PaymentVariantService {
             avnr = v.AvNr;
             // Update attaches the whole entity, so every column is overwritten with the form
             // values.
-            ctx.Update(v);
+            if (oldAvNr == null) {
+                ctx.Add(v);
+            } else {
+                ctx.Update(v);
+            }
             await ctx.SaveChangesAsync();
         });
         // The modifier now matches what was saved.
