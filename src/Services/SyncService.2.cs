@@ -147,6 +147,8 @@ public static class SyncService
             var filename = $"{DateTime.Now:yyyy-MM-dd_HH-mm-ss}_{App.ZwstId}.elwig.zip";
             var path = Path.Combine(App.TempPath, filename);
 
+            // One second back, so an edit in the same second as the queries is sent again next time.
+            var exportedAt = DateTime.Now.AddSeconds(-1);
             List<Member> members;
             List<AreaCmtContract> areaCmts;
             List<Delivery> deliveries;
@@ -172,16 +174,14 @@ public static class SyncService
                 .Union(deliveries.SelectMany(d => d.Parts).Where(p => p.Kg != null).Select(p => p.Kg!))
                 .DistinctBy(k => k.KgNr).OrderBy(k => k.KgNr).ToList();
 
-            // Changed contracts alone do not lead to an upload. This step only runs if a member or
-            // a delivery has changed.
-            if (members.Count == 0 && deliveries.Count == 0)
+            // This step only runs if a member, a contract or a delivery has changed.
+            if (members.Count == 0 && areaCmts.Count == 0 && deliveries.Count == 0)
             {
                 InteractionService.ShowInformation("Mitglieder und Lieferungen hochladen",
                     "Es gibt keine geänderten Mitglieder oder Lieferungen, die hochgeladen werden könnten!");
                 return;
             }
 
-            var exportedAt = DateTime.Now;
             await new ElwigData.ElwigExport
             {
                 Members = (members, ["geändert seit letztem Export"]),
