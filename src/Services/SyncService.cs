@@ -41,6 +41,9 @@ public static class SyncService
             var filename = $"{DateTime.Now:yyyy-MM-dd_HH-mm-ss}_{App.ZwstId}.elwig.zip";
             var path = Path.Combine(App.TempPath, filename);
 
+            // Taken before the queries and one second back, so an edit made during or after them
+            // leaves MTime above the stored xtime, and that record is sent again next time.
+            var exportedAt = DateTime.Now.AddSeconds(-1);
             var members = await query
                 .Include(m => m.TelephoneNumbers)
                 .Include(m => m.EmailAddresses)
@@ -78,9 +81,6 @@ public static class SyncService
                 return;
             }
 
-            // Taken before the export and upload. An edit made in a later second during the upload
-            // leaves MTime above the stored xtime, so that record is sent again next time.
-            var exportedAt = DateTime.Now;
             // Export, upload, then mark as exported: this order must hold so records are never
             // marked before the server has them.
             await ElwigData.Export(path, members, history, areaCmts, vw, filterNames, key);
@@ -109,6 +109,7 @@ public static class SyncService
             var filename = $"{DateTime.Now:yyyy-MM-dd_HH-mm-ss}_{App.ZwstId}.elwig.zip";
             var path = Path.Combine(App.TempPath, filename);
 
+            var exportedAt = DateTime.Now.AddSeconds(-1);
             var deliveries = await query.Select(p => p.Delivery).Distinct()
                 .Include(n => n.Parts).ThenInclude(p => p.PartModifiers)
                 .ToListAsync();
@@ -123,7 +124,6 @@ public static class SyncService
                 return;
             }
 
-            var exportedAt = DateTime.Now;
             await ElwigData.Export(path, deliveries, vw, filterNames, key);
             await Utils.UploadExportData(path, url, username, password);
             await UpdateExportedAt([], [], deliveries, exportedAt);
@@ -155,6 +155,9 @@ public static class SyncService
             List<AreaCmtContract> areaCmts;
             List<Delivery> deliveries;
             List<WbKg> vw;
+            // Taken before the queries and one second back, so an edit made during or after them
+            // leaves MTime above the stored xtime.
+            var exportedAt = DateTime.Now.AddSeconds(-1);
             using (var ctx = new AppDbContext())
             {
                 members = await ctx.Members.Where(ChangedMembers)
@@ -188,15 +191,13 @@ public static class SyncService
                     .ToList();
             }
 
-            // Contracts alone do not trigger an upload; at least one member or delivery must have
-            // changed.
-            if (members.Count == 0 && deliveries.Count == 0)
+            // At least one member, contract or delivery must have changed.
+            if (members.Count == 0 && areaCmts.Count == 0 && deliveries.Count == 0)
             {
                 InteractionService.ShowInformation("Mitglieder und Lieferungen hochladen", "Es gibt keine geänderten Mitglieder oder Lieferungen, die hochgeladen werden könnten!");
                 return;
             }
 
-            var exportedAt = DateTime.Now;
             await new ElwigData.ElwigExport
             {
                 Members = (members, ["geändert seit letztem Export"]),
@@ -236,6 +237,7 @@ public static class SyncService
             var filename = $"{DateTime.Now:yyyy-MM-dd_HH-mm-ss}_{App.ZwstId}.elwig.zip";
             var path = Path.Combine(App.TempPath, filename);
 
+            var exportedAt = DateTime.Now.AddSeconds(-1);
             using (var ctx = new AppDbContext())
             {
                 var deliveries = await ctx.Deliveries
@@ -252,7 +254,6 @@ public static class SyncService
                     return;
                 }
 
-                var exportedAt = DateTime.Now;
                 await ElwigData.Export(path, deliveries, vw, [$"{year}", "Zweigstelle " + App.BranchName], encryptionKey);
                 await Utils.UploadExportData(path, url, username, password);
                 await UpdateExportedAt([], [], deliveries, exportedAt);
