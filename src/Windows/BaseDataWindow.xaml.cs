@@ -409,6 +409,8 @@ public partial class BaseDataWindow : AdministrationWindow {
         this._branchChanged = false;
         this._attrChanged = false;
         this._cultChanged = false;
+        this._actChanged = false;
+        this._seasonChanged = false;
         this._modChanged = false;
         // Replaces the working lists and their id dictionaries, so edited, added and deleted rows
         // return to their stored state.
@@ -775,9 +777,8 @@ public partial class BaseDataWindow : AdministrationWindow {
         this._modChanged = true;
         var i = this.SeasonModifierList.SelectedIndex;
         var mod = this._modList[i];
-        // The current id is used as key here; for a loaded row that was not renamed this is its
-        // loaded id.
-        this._mods[mod.ModId] = null;
+        // The loaded id is used as key here; a row added in this edit falls back to its current id.
+        this._mods[this._modIds?.GetValueOrDefault(mod) ?? mod.ModId] = null;
         this._modList.RemoveAt(i);
         // Keeps a selection near the deleted row: deleting index 2 of three rows selects the new
         // last row at 1, and deleting the only row leaves -1.
@@ -1298,7 +1299,7 @@ public partial class BaseDataWindow : AdministrationWindow {
         this._attrChanged = true;
         var i = this.WineAttributeList.SelectedIndex;
         var attr = this._attrList[i];
-        this._attrs[attr.AttrId] = null;
+        this._attrs[this._attrIds?.GetValueOrDefault(attr) ?? attr.AttrId] = null;
         this._attrList.RemoveAt(i);
         this.WineAttributeList.SelectedIndex = i < this._attrList.Count ? i : i - 1;
         this.UpdateButtons();
@@ -1483,7 +1484,7 @@ public partial class BaseDataWindow : AdministrationWindow {
         this._cultChanged = true;
         var i = this.WineCultivationList.SelectedIndex;
         var cult = this._cultList[i];
-        this._cults[cult.CultId] = null;
+        this._cults[this._cultIds?.GetValueOrDefault(cult) ?? cult.CultId] = null;
         this._cultList.RemoveAt(i);
         this.WineCultivationList.SelectedIndex = i < this._cultList.Count ? i : i - 1;
         this.UpdateButtons();
@@ -1645,7 +1646,7 @@ public partial class BaseDataWindow : AdministrationWindow {
         this._actChanged = true;
         var i = this.AreaCommitmentTypeList.SelectedIndex;
         var act = this._actList[i];
-        this._acts[act.VtrgId] = null;
+        this._acts[this._actIds?.GetValueOrDefault(act) ?? act.VtrgId] = null;
         this._actList.RemoveAt(i);
         this.AreaCommitmentTypeList.SelectedIndex = i < this._actList.Count ? i : i - 1;
         this.UpdateButtons();
@@ -1840,7 +1841,7 @@ public partial class BaseDataWindow : AdministrationWindow {
         this._branchChanged = true;
         var i = this.BranchList.SelectedIndex;
         var branch = this._branchList[i];
-        this._branches[branch.ZwstId] = null;
+        this._branches[this._branchIds?.GetValueOrDefault(branch) ?? branch.ZwstId] = null;
         this._branchList.RemoveAt(i);
         this.BranchList.SelectedIndex = i < this._branchList.Count ? i : i - 1;
         this.UpdateButtons();
