@@ -730,6 +730,7 @@ namespace Elwig.Windows {
                     part.Weight = decimal.Round(part.Weight - newpart.Weight, 2);
                     if (part.CntPart != null) part.CntPart.ContractWeight = decimal.Round(part.CntPart.ContractWeight.GetValueOrDefault() - newpart.Weight, 2);
                 }
+                await db.SaveChangesAsync();
                 dev.Refresh(db);
                 ResetDelivery();
             } catch (Exception ex) { HandleException(ex); }
@@ -1059,7 +1060,7 @@ namespace Elwig.Windows {
             // value the caret goes to the start; otherwise it is measured back from the end of the
             // text.
             var pos = WeightInput.Caret ?? (WeightInput.Length - 2);
-            if (!Weight!.Value.HasValue) WeightInput.Caret = 0;
+            if (Weight?.Value == null) WeightInput.Caret = 0;
             else WeightInput.Caret = WeightInput.Text.Length - pos - 2;
         }
 
