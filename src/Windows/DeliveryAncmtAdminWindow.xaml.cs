@@ -124,9 +124,9 @@ namespace Elwig.Windows {
             var cursor = Mouse.OverrideCursor is not null;
             if (!cursor) Mouse.OverrideCursor = Cursors.Wait;
             // The tuple is taken before the background query and compared after it; if the user
-            // changed search, season or upcoming filter meanwhile, this result is stale and
-            // dropped, so an older, slower query never overwrites a newer list.
-            var query = (vm.SearchQuery, vm.FilterSeason, vm.FilterOnlyUpcoming, vm.FilterOnlyUpcoming);
+            // changed search, season, upcoming or schedule filter meanwhile, this result is stale
+            // and dropped, so an older, slower query never overwrites a newer list.
+            var query = (vm.SearchQuery, vm.FilterSeason, vm.FilterOnlyUpcoming, vm.FilterFromAllSchedules, DeliveryScheduleList.SelectedItem);
             var r = await Task.Run(async () => {
                 using var ctx = new AppDbContext();
                 var (filterNames, deliveryAncmtQuery, filter) = await DeliveryAncmtService.GetFilters(vm, ctx);
@@ -155,7 +155,7 @@ namespace Elwig.Windows {
             if (!cursor) Mouse.OverrideCursor = null;
             // Returning here leaves the grid, title and status bar as they were; the refresh
             // started by the newer filter change is expected to fill them.
-            if (query != (ViewModel.SearchQuery, ViewModel.FilterSeason, ViewModel.FilterOnlyUpcoming, ViewModel.FilterOnlyUpcoming)) {
+            if (query != (ViewModel.SearchQuery, ViewModel.FilterSeason, ViewModel.FilterOnlyUpcoming, ViewModel.FilterFromAllSchedules, DeliveryScheduleList.SelectedItem)) {
                 return;
             }
             ViewModel.Title = Utils.GetTitle("Anmeldungen", filterNames, filter);
