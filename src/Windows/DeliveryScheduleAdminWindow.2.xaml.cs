@@ -88,7 +88,7 @@ namespace Elwig.Windows {
             if (query != (ViewModel.SearchQuery, ViewModel.FilterSeason, ViewModel.FilterOnlyUpcoming)) return;
             ControlUtils.RenewItemsSource(DeliveryScheduleList, tmp,
                 DeliveryScheduleList_SelectionChanged, 
-                ViewModel.TextFilter.Count > 0 ? ControlUtils.RenewSourceDefault.Last : ControlUtils.RenewSourceDefault.None,
+                ViewModel.TextFilter.Count > 0 ? ControlUtils.RenewSourceDefault.First : ControlUtils.RenewSourceDefault.None,
                 !updateSort);
             // Scrolling happens only for refreshes started by typing a search, so the chosen match
             // is visible.
