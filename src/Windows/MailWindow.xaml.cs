@@ -871,6 +871,8 @@ namespace Elwig.Windows {
                 // These membership numbers let print mode 1 ("no email") skip exactly the members
                 // who actually get an email. The stored PostalNoEmailCount may not match this set.
                 var emailRecipients = email.Select(d => d.Key.MgNr).ToHashSet();
+                if (email.Count > 0)
+                    EmailDocuments = email;
                 foreach (var (item1, index1) in email.Select((e, i) => (item: e, index: i))) {
                     foreach (var (item2, index2) in item1.Value.Select((d, i) => (item: d, index: i))) {
                         // Each member's email share is split evenly across that member's
@@ -881,8 +883,6 @@ namespace Elwig.Windows {
                             new Progress<double>(v => App.MainDispatcher.Invoke(() => ProgressBar.Value = offset + v * (index2 + 1) / item1.Value.Count / totalNum + 100.0 * index1 / totalNum)));
                     }
                 }
-                if (email.Count > 0)
-                    EmailDocuments = email;
                 // The email phase takes one unit per mailed member. The print phase that follows
                 // starts at this offset and scales by printNum.
                 offset += 100.0 * email.Count / totalNum;
@@ -944,7 +944,7 @@ namespace Elwig.Windows {
                     PrintDocument?.SaveTo(dlg.FolderName + "/Print.pdf");
                     if (EmailDocuments != null) {
                         foreach (var (member, docs) in EmailDocuments) {
-                            var folder = dlg.FolderName + "/E-Mail/" + member.AdministrativeName.Trim();
+                            var folder = dlg.FolderName + "/E-Mail/" + Utils.NormalizeFileName(member.AdministrativeName.Trim());
                             Directory.CreateDirectory(folder);
                             foreach (var (doc, i) in docs.Select((p, i) => (doc: p, index: i))) {
                                 var name = Utils.NormalizeFileName(doc.Title);
