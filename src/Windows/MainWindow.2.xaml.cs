@@ -275,15 +275,15 @@ public partial class MainWindow : ContextWindow
         {
             try
             {
-                // Only files named database.*.zip count. Sorting by size ascending makes files[0]
-                // the smallest match; a missing or unparsable "modified" leaves Timestamp null.
+                // Only files named database.*.zip count. Sorting by timestamp descending makes files[0]
+                // the newest match; a missing or unparsable "modified" leaves Timestamp null.
                 var files = (await Utils.GetExportMetaData(App.Config.SyncUrl, App.Config.SyncUsername, App.Config.SyncPassword)).Select(f => new
                 {
                     Name = f!["name"]!.AsValue().GetValue<string>(),
                     Timestamp = f["modified"] != null && DateTime.TryParseExact(f["modified"]!.AsValue().GetValue<string>(), "yyyy-MM-ddTHH:mm:ssK", CultureInfo.InvariantCulture, DateTimeStyles.None, out var t) ? t : (DateTime?) null,
                     Url = f["url"]!.AsValue().GetValue<string>(),
                     Size = f["size"]!.AsValue().GetValue<long>(),
-                }).Where(f => f.Name.StartsWith("database.") && f.Name.EndsWith(".zip")).OrderBy(f => f.Size).ToList();
+                }).Where(f => f.Name.StartsWith("database.") && f.Name.EndsWith(".zip")).OrderByDescending(f => f.Timestamp).ToList();
                 if (files.Count == 0)
                 {
                     InteractionService.ShowError("Datenbank herunterladen", "Die Datenbank wurde noch nicht vom Hauptgerät hochgeladen!");
