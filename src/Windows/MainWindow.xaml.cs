@@ -234,7 +234,7 @@ public partial class MainWindow : ContextWindow {
                                                       System.Globalization.DateTimeStyles.None, out var t) ? t : (DateTime?)null,
                     Url: f["url"]!.AsValue().GetValue<string>(),
                     Size: f["size"]!.AsValue().GetValue<long>()
-                )).Where(f => f.Name.StartsWith("database.") && f.Name.EndsWith(".zip")).OrderBy(f => f.Size).ToList();
+                )).Where(f => f.Name.StartsWith("database.") && f.Name.EndsWith(".zip")).OrderByDescending(f => f.Timestamp).ToList();
                 if (backups.Count == 0) {
                     InteractionService.ShowError("Datenbank herunterladen", "Die Datenbank wurde noch nicht vom Hauptgerät hochgeladen!");
                     return;
