@@ -402,8 +402,9 @@ namespace Elwig.Windows {
                 if (App.MainDispatcher is null) return;
                 var certs = await OrganicService.FetchTracesCertificates(null, nr);
                 // The view model is updated on the UI thread. Results arrive after the lookup
-                // finishes, so a slow lookup can overwrite a newer one.
+                // finishes, so a result is dropped when the number or organic flag has changed.
                 await App.MainDispatcher.BeginInvoke(() => {
+                    if (!ViewModel.IsOrganic || ViewModel.LfbisNr != nr) return;
                     // When no certificate is found, the organic fields are filled with null.
                     if (certs.Length == 0) {
                         MemberService.FillOrganicInputs(ViewModel, null);
