@@ -35,11 +35,11 @@ public partial class PaymentVariantsWindow : ContextWindow
     private bool TransferDateChanged = false;
 
     /// <summary>
-    /// These gestures supply the shortcuts shown in the menu. Oem3 is the key listed there as Ü.
+    /// These gestures supply the shortcuts shown in the menu. Oem1 is the key listed there as Ü.
     /// </summary>
     private readonly RoutedCommand CtrlL = new("CtrlL", typeof(MemberAdminWindow), new InputGestureCollection { new KeyGesture(Key.L, ModifierKeys.Control) });
     private readonly RoutedCommand CtrlP = new("CtrlP", typeof(MemberAdminWindow), new InputGestureCollection { new KeyGesture(Key.P, ModifierKeys.Control) });
-    private readonly RoutedCommand CtrlÜ = new("CtrlÜ", typeof(MemberAdminWindow), new InputGestureCollection { new KeyGesture(Key.Oem3, ModifierKeys.Control) });
+    private readonly RoutedCommand CtrlÜ = new("CtrlÜ", typeof(MemberAdminWindow), new InputGestureCollection { new KeyGesture(Key.Oem1, ModifierKeys.Control) });
     private readonly RoutedCommand CtrlShiftP = new("CtrlShiftP", typeof(MemberAdminWindow), new InputGestureCollection { new KeyGesture(Key.P, ModifierKeys.Control | ModifierKeys.Shift) });
 
     public PaymentVariantsWindow(int year)
@@ -355,6 +355,7 @@ public partial class PaymentVariantsWindow : ContextWindow
         await EnsureContextRenewed();
         // Each change handler is re-run against the reloaded variant, so the change and validity
         // flags and the input markings reflect the saved state.
+        NameInput_TextChanged(null, null);
         CommentInput_TextChanged(null, null);
         DateInput_TextChanged(null, null);
         TransferDateInput_TextChanged(null, null);
@@ -371,7 +372,7 @@ public partial class PaymentVariantsWindow : ContextWindow
         App.FocusBaseDataSeason(Year);
     }
 
-    private void NameInput_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs evt)
+    private void NameInput_TextChanged(object? sender, System.Windows.Controls.TextChangedEventArgs? evt)
     {
         if (PaymentVariantList.SelectedItem is not PaymentVar v)
         {
