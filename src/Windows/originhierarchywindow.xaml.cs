@@ -308,6 +308,6 @@ public partial class OriginHierarchyWindow : ContextWindow
         ControlUtils.SelectItemWithPk(WbGls, kg?.WbKg?.GlNr);
         ControlUtils.SelectItemWithPk(WbGlKgs, kg?.KgNr);
         WbGlKgs.Focus();
-        WbGlKgs.ScrollIntoView(kg?.WbKg?.Gl);
+        WbGlKgs.ScrollIntoView(WbGlKgs.SelectedItem);
     }
 }
