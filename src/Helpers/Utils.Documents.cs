@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 namespace Elwig.Helpers {
     public static partial class Utils {
 
-        // --- documents (issue 7): names App (SMTP sender), so it joins the build with App ---
+        // --- documents: names App (SMTP sender), so it joins the build with App ---
 
         /// <summary>
         /// Generates the document (through a context of its own) and shows, saves (to filename,

@@ -24,7 +24,7 @@ namespace Elwig.Helpers;
 
 public static partial class Utils {
 
-    // ---- data layer (issue 4) ----
+    // ---- data layer ----
 
     public static int CurrentYear => DateTime.Now.Year;
 
@@ -65,7 +65,7 @@ public static partial class Utils {
 
 public static partial class Utils {
 
-    // --- core helpers (issue 5); members that name App are in Utils.App.cs ---
+    // --- core helpers; members that name App are in Utils.App.cs ---
 
     /// <summary>
     /// The season running now or, before its harvest, the one to come.
