@@ -72,7 +72,7 @@ public partial class AreaCmtAdminWindow : AdministrationWindow
             Mouse.OverrideCursor = Cursors.Wait;
         
         var query = (vm.SearchQuery, vm.FilterSeason);
-        var (filterNames, filter, contracts, areaCmts, areaCmtCount, areaComptToolTipData) = await Task.Run(async () =>
+        var (filterNames, filter, contracts, areaCmts, areaCmtCount, areaCmtToolTipData) = await Task.Run(async () =>
         {
             using var ctx = new AppDbContext();
             var (filterNames, contractQuery, areaCmtQuery, filter) = await AreaCmtService.GetFilters(vm, ctx);
@@ -122,7 +122,7 @@ public partial class AreaCmtAdminWindow : AdministrationWindow
         if (filter.Count == 0)
         {
             vm.StatusAreaCommitments = $"{areaCmtCount:N0}";
-            (string text, var sums) = areaComptToolTipData;
+            (string text, var sums) = areaCmtToolTipData;
             vm.StatusArea = text;
             vm.StatusAreaToolTip = AreaCmtService.GenerateToolTip(sums);
         }

@@ -708,8 +708,8 @@ public partial class BaseDataWindow : AdministrationWindow {
         // For each surviving entry the row with the loaded id (the key) gets the current id (the
         // value); entries whose id did not change update a row onto itself. The interpolated
         // values are sent as SQL parameters.
-        foreach (var (c, old) in this._mods.Where(m => m.Value != null)!) {
-            await ctx.Database.ExecuteSqlAsync($"UPDATE modifier SET modid = {old} WHERE (year, modid) = ({year}, {c})");
+        foreach (var (old, modid) in this._mods.Where(m => m.Value != null)!) {
+            await ctx.Database.ExecuteSqlAsync($"UPDATE modifier SET modid = {modid} WHERE (year, modid) = ({year}, {old})");
         }
 
         // New modifiers are added last, after deletes and renames have run, so an id freed by them
@@ -1585,8 +1585,8 @@ public partial class BaseDataWindow : AdministrationWindow {
         await ctx.SaveChangesAsync();
 
         // Only ids that actually changed are renamed.
-        foreach (var (old, c) in this._acts.Where(a => a.Value != null && a.Key != a.Value)!) {
-            await ctx.Database.ExecuteSqlAsync($"UPDATE area_commitment_type SET vtrgid = {c} WHERE vtrgid = {old}");
+        foreach (var (old, vtrgid) in this._acts.Where(a => a.Value != null && a.Key != a.Value)!) {
+            await ctx.Database.ExecuteSqlAsync($"UPDATE area_commitment_type SET vtrgid = {vtrgid} WHERE vtrgid = {old}");
         }
 
         // New commitment types are added last, after deletes and renames.

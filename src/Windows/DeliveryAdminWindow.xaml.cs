@@ -31,7 +31,7 @@ namespace Elwig.Windows
             }
 
             double kmw = ViewModel.GradationKmw.Value;
-            string minV = ViewModel.WineAttr?.MinQualId;
+            string minA = ViewModel.WineAttr?.MinQualId;
             string maxA = ViewModel.WineAttr?.MaxQualId;
             string maxV = ViewModel.WineVar?.MaxQualId;
             // With no variety selected, QUW rules apply.
@@ -44,7 +44,7 @@ namespace Elwig.Windows
                 .ToList();
             // QUW varieties are capped by the attribute's maximum, all others by the variety's
             // maximum.
-            var level = GetWineQualityLevel(kmw, minV, quw ? maxA : maxV);
+            var level = GetWineQualityLevel(kmw, minA, quw ? maxA : maxV);
             SetDefaultValue(WineQualityLevelInput, level);
             // A predicate level already selected is kept. Otherwise the computed level replaces
             // the selection.
@@ -239,8 +239,8 @@ namespace Elwig.Windows
         private void UpdateWineOrigin()
         {
             var ql = this.WineQualityLevelInput.SelectedItem as WineQualLevel;
-            var winename = (this.WineKgInput.SelectedItem as AT_Kg)?.WbKg;
-            if (ql == null || winename == null)
+            var wbKg = (this.WineKgInput.SelectedItem as AT_Kg)?.WbKg;
+            if (ql == null || wbKg == null)
             {
                 WineOriginInput.IsEnabled = IsEditing || IsCreating;
                 UnsetDefaultValue(WineOriginInput);
@@ -249,7 +249,7 @@ namespace Elwig.Windows
             }
             // The origin is derived here and cannot be edited by hand.
             WineOriginInput.IsEnabled = false;
-            var wo = winename.Origin;
+            var wo = wbKg.Origin;
             while (wo != null && wo.Level > ql.OriginLevel) wo = wo.Parent;
             SetDefaultValue(WineOriginInput, wo);
             ControlUtils.SelectItem(WineOriginInput, wo);

@@ -621,9 +621,9 @@ namespace Elwig.Windows {
                 update = true;
             }
 
-            var along = DoublePagedInput.IsChecked ?? false;
-            if (along != App.Client.MailDoublePaged) {
-                App.Client.MailDoublePaged = along;
+            var doublePaged = DoublePagedInput.IsChecked ?? false;
+            if (doublePaged != App.Client.MailDoublePaged) {
+                App.Client.MailDoublePaged = doublePaged;
                 update = true;
             }
             var sender2 = PostalSender2.Text.Trim();
@@ -784,9 +784,9 @@ namespace Elwig.Windows {
                 // Recipient counts are dependency properties, so they have to be read on the UI
                 // thread. This method runs inside Task.Run.
                 var (printNum, emailNum) = App.MainDispatcher.Invoke(() => {
-                    double num = printMode == 3 ? PostalAllCount : printMode == 2 ? PostalWishCount : printMode == 1 ? PostalNoEmailCount : 0;
-                    double em = emailMode == 2 ? EmailAllCount : emailMode == 1 ? EmailWishCount : 0;
-                    return (num, em);
+                    double printCount = printMode == 3 ? PostalAllCount : printMode == 2 ? PostalWishCount : printMode == 1 ? PostalNoEmailCount : 0;
+                    double emailCount = emailMode == 2 ? EmailAllCount : emailMode == 1 ? EmailWishCount : 0;
+                    return (printCount, emailCount);
                 });
                 // The progress budget is printNum + emailNum + recipients/2. The first half-unit
                 // per recipient covers building the per-member document objects, and the rest

@@ -368,20 +368,20 @@ public partial class MainWindow : ContextWindow {
     private async void SeasonInput_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs evt) {
         using var ctx = new AppDbContext();
         int? year = SeasonInput.Value;
-        var ss = await ctx.FetchSeasons(year).SingleOrDefaultAsync() != null;
-        DeliveryConfirmationButton.IsEnabled = ss;
-        PaymentButton.IsEnabled = ss;
-        OverUnderDeliveryButton.IsEnabled = ss;
-        BreakdownButton.IsEnabled = ss;
-        AreaCommitmentsButton.IsEnabled = ss;
-        BreakdownMemberVarietyButton.IsEnabled = ss;
+        var seasonExists = await ctx.FetchSeasons(year).SingleOrDefaultAsync() != null;
+        DeliveryConfirmationButton.IsEnabled = seasonExists;
+        PaymentButton.IsEnabled = seasonExists;
+        OverUnderDeliveryButton.IsEnabled = seasonExists;
+        BreakdownButton.IsEnabled = seasonExists;
+        AreaCommitmentsButton.IsEnabled = seasonExists;
+        BreakdownMemberVarietyButton.IsEnabled = seasonExists;
         SeasonStatMembersTotal.Text = "-";
         SeasonStatMembersCtrd.Text = "-";
         SeasonStatWeightTotal.Text = "-";
         SeasonStatWeightCtrd.Text = "-";
         SeasonStatWeightUnCtrd.Text = "-";
         SeasonStatArea.Text = "-";
-        if (ss) {
+        if (seasonExists) {
             await Task.Run(async () => {
                 var membersTotal = await ctx.Deliveries.Where(d => d.Year == year).Select(d => d.Member).Distinct().CountAsync();
                 var areaCmts = Utils.ActiveAreaCommitments(ctx.AreaCommitments, year!.Value);

@@ -161,7 +161,7 @@ namespace Elwig.Windows {
                 var c = true;
 
                 for (var i = 0; i < EmailAddressInputs.Length; i++) {
-                    var hasValue = !string.IsNullOrWhiteSpace(EmailAddressInputs[i].Item2.Text)
+                    var hasValue = !string.IsNullOrWhiteSpace(EmailAddressInputs[i].Input.Text)
                         || (m?.EmailAddresses.Any(a => a.Nr - 1 == i) ?? false);
 
                     var v = hasValue || (extra && c);
@@ -179,7 +179,7 @@ namespace Elwig.Windows {
                 var c = true;
 
                 for (var i = 0; i < PhoneNrInputs.Length; i++) {
-                    var hasValue = !string.IsNullOrWhiteSpace(PhoneNrInputs[i].Item2.Text)
+                    var hasValue = !string.IsNullOrWhiteSpace(PhoneNrInputs[i].Number.Text)
                         || (m?.TelephoneNumbers.Any(t => t.Nr - 1 == i) ?? false);
 
                     var v = hasValue || (extra && c);

@@ -24,7 +24,7 @@ public partial class MemberAdminWindow : AdministrationWindow
     private readonly RoutedCommand CtrlF = new("CtrlF", typeof(MemberAdminWindow), [new KeyGesture(Key.F, ModifierKeys.Control)]);
 
     // The nine phone and e-mail rows of the contact block; a row is shown or hidden as a whole.
-    private readonly (ComboBox Type, TextBox Area, TextBox Number)[] PhoneNrInputs;
+    private readonly (ComboBox Type, TextBox Number, TextBox Comment)[] PhoneNrInputs;
     private readonly (Label Label, TextBox Input)[] EmailAddressInputs;
 
     public MemberAdminViewModel ViewModel => (MemberAdminViewModel)DataContext;
@@ -94,7 +94,7 @@ public partial class MemberAdminWindow : AdministrationWindow
         var cursor = Mouse.OverrideCursor != null;
         if (!cursor) Mouse.OverrideCursor = Cursors.Wait;
         var query = (vm.SearchQuery, vm.ShowOnlyActiveMembers);
-        var (titles, members, (c1, c2, c3, m1, m2, m3, m4), infos) = await Task.Run(async () =>
+        var (titles, members, (memberCount, _, _, allShares, allSharesRed, allSharesWhite, _), infos) = await Task.Run(async () =>
         {
             var (titles, _, infos1) = await SearchService.SearchAll(vm.SearchQuery, vm.TextFilter, membersOnly: true);
             // The active-only filter is applied in memory after the search: a member counts as
@@ -104,8 +104,8 @@ public partial class MemberAdminWindow : AdministrationWindow
                 ? MemberService.Search(vm.SearchQuery, vm.TextFilter)
                     .Where(m => m.EntryDate <= DateOnly.FromDateTime(DateTime.Today) && m.ExitDate == null).ToList()
                 : MemberService.Search(vm.SearchQuery, vm.TextFilter);
-            // Counts come from the unfiltered search and ignore the active-only switch, so c1 can
-            // be larger than the listed count; m1 to m3 feed the bracketed share totals.
+            // Counts come from the unfiltered search and ignore the active-only switch, so memberCount
+            // can be larger than the listed count; the share sums feed the bracketed share totals.
             var counts = MemberService.Count(vm.SearchQuery, vm.TextFilter);
             return (titles, members, counts, infos1);
         });
@@ -125,37 +125,36 @@ public partial class MemberAdminWindow : AdministrationWindow
         if (updateSort && MemberList.SelectedItem != null) MemberList.ScrollIntoView(MemberList.SelectedItem);
         // Shows listed members followed by the overall count, e.g. "120 (135)" when 15 matching
         // members are hidden by the active-only filter.
-        ViewModel.StatusMembers = $"{members.Count:N0} ({c1:N0})";
-        // Share sums cover only the members currently listed, unlike m1 to m3 which come from
+        ViewModel.StatusMembers = $"{members.Count:N0} ({memberCount:N0})";
+        // Share sums cover only the members currently listed, unlike the ones that come from
         // Count.
-        var s1 = members.Sum(m => m.Shares);
-        var s2 = members.Sum(m => m.SharesRed);
-        var s3 = members.Sum(m => m.SharesWhite);
-        var shs = new List<(int, Brush?)>();
-        if (s1 > 0) shs.Add((s1, null));
-        if (s2 > 0) shs.Add((s2, Brushes.DarkRed));
-        if (s3 > 0) shs.Add((s3, Brushes.DarkGreen));
+        var shares = members.Sum(m => m.Shares);
+        var sharesRed = members.Sum(m => m.SharesRed);
+        var sharesWhite = members.Sum(m => m.SharesWhite);
+        var shareParts = new List<(int, Brush?)>();
+        if (shares > 0) shareParts.Add((shares, null));
+        if (sharesRed > 0) shareParts.Add((sharesRed, Brushes.DarkRed));
+        if (sharesWhite > 0) shareParts.Add((sharesWhite, Brushes.DarkGreen));
         // With no shares at all a single uncoloured zero is shown so the line never reads as empty
         // brackets.
-        if (shs.Count == 0) shs.Add((0, null));
-        var shsr = new List<(int, Brush?)>();
-        if (m1 > 0) shsr.Add((m1, null));
-        if (m2 > 0) shsr.Add((m2, Brushes.DarkRed));
-        if (m3 > 0) shsr.Add((m3, Brushes.DarkGreen));
-        if (shsr.Count == 0) shsr.Add((0, null));
-        var rs = new List<Run> { new("Geschäftsanteile: ") };
+        if (shareParts.Count == 0) shareParts.Add((0, null));
+        var allShareParts = new List<(int, Brush?)>();
+        if (allShares > 0) allShareParts.Add((allShares, null));
+        if (allSharesRed > 0) allShareParts.Add((allSharesRed, Brushes.DarkRed));
+        if (allSharesWhite > 0) allShareParts.Add((allSharesWhite, Brushes.DarkGreen));
+        if (allShareParts.Count == 0) allShareParts.Add((0, null));
+        var runs = new List<Run> { new("Geschäftsanteile: ") };
         // Non-zero parts are joined with "+", e.g. 40 plain, 12 red and 0 white gives "40+12" with
         // 12 in dark red.
-        rs.AddRange(shs.Select(s => new Run(s.Item1.ToString("N0")) { Foreground = s.Item2 }).Join(() => new Run("+")));
-        rs.Add(new(" ("));
-        rs.AddRange(shsr.Select(s => new Run(s.Item1.ToString("N0")) { Foreground = s.Item2 }).Join(() => new Run("+")));
-        rs.Add(new(")"));
-        var rsz = rs.ToArray();
+        runs.AddRange(shareParts.Select(s => new Run(s.Item1.ToString("N0")) { Foreground = s.Item2 }).Join(() => new Run("+")));
+        runs.Add(new(" ("));
+        runs.AddRange(allShareParts.Select(s => new Run(s.Item1.ToString("N0")) { Foreground = s.Item2 }).Join(() => new Run("+")));
+        runs.Add(new(")"));
         // The TextBlock is created once and its inlines replaced afterwards, so the bound status
         // element keeps the same instance across refreshes.
         if (ViewModel.StatusBusinessShares == null) ViewModel.StatusBusinessShares = new TextBlock();
         else ViewModel.StatusBusinessShares.Inlines.Clear();
-        ViewModel.StatusBusinessShares.Inlines.AddRange(rsz);
+        ViewModel.StatusBusinessShares.Inlines.AddRange(runs);
     }
 
     private void RefreshInputs(bool validate = false)
@@ -221,14 +220,14 @@ public partial class MemberAdminWindow : AdministrationWindow
             // Rows are 30 units apart starting at 10, so position 2 lands at a top margin of 70.
             var p = 10 + position.Value * 30;
             input.Type.Margin = new(6, p, 5, 0);
-            input.Area.Margin = new(0, p, 5, 0);
-            input.Number.Margin = new(0, p, 10, 0);
+            input.Number.Margin = new(0, p, 5, 0);
+            input.Comment.Margin = new(0, p, 10, 0);
         }
         // Hidden rather than Collapsed keeps the grid layout stable while rows are toggled.
         var v = visible ? Visibility.Visible : Visibility.Hidden;
         input.Type.Visibility = v;
-        input.Area.Visibility = v;
         input.Number.Visibility = v;
+        input.Comment.Visibility = v;
     }
 
     private void SetEmailAddressInputVisible(int nr, bool visible, int? position = null)

@@ -298,13 +298,13 @@ namespace Elwig.Windows {
             Mouse.OverrideCursor = Cursors.Wait;
             SaveButton.IsEnabled = false;
 
-            int mgnr;
+            int histnr;
             try {
                 // HistNr is null when creating. The last argument is true when editing, or when a
                 // new entry's notice date is at most 14 days old or in the future: a notice from
                 // 10 days ago gives true, one from 20 days ago gives false, and no date gives
                 // false.
-                mgnr = await MemberBusinessSharesService.UpdateMemberHistory(ViewModel, ViewModel.SelectedHistoryEntry?.HistNr, IsEditing || ((ViewModel.DateNotice != null) && (ViewModel.DateNotice >= DateOnly.FromDateTime(DateTime.Today).AddDays(-14))));
+                histnr = await MemberBusinessSharesService.UpdateMemberHistory(ViewModel, ViewModel.SelectedHistoryEntry?.HistNr, IsEditing || ((ViewModel.DateNotice != null) && (ViewModel.DateNotice >= DateOnly.FromDateTime(DateTime.Today).AddDays(-14))));
                 App.HintContextChange();
             } catch (Exception ex) {
                 InteractionService.ShowDbException("Geschäftsanteilbewegung aktualisieren", ex);
@@ -332,7 +332,7 @@ namespace Elwig.Windows {
 
             // Works here only because IsEditing and IsCreating were cleared above;
             // FocusMemberHistory ignores calls during editing.
-            FocusMemberHistory(mgnr);
+            FocusMemberHistory(histnr);
         }
 
         protected override void ShortcutReset() {

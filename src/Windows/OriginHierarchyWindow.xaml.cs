@@ -124,8 +124,8 @@ public partial class OriginHierarchyWindow : ContextWindow
             StatusWbRds.Text += $"{wbRds:N0}";
             var activeMembers = await ctx.Members.Where(m => m.IsActive && m.DefaultKgNr == k.KgNr).CountAsync();
             // Counts members of every status; it appears in parentheses after the active count.
-            var vw = await ctx.Members.Where(m => m.DefaultKgNr == k.KgNr).CountAsync();
-            StatusDefaultKgs.Text += $"{activeMembers:N0} ({vw:N0})";
+            var allMembers = await ctx.Members.Where(m => m.DefaultKgNr == k.KgNr).CountAsync();
+            StatusDefaultKgs.Text += $"{activeMembers:N0} ({allMembers:N0})";
             var current = Utils.CurrentNextSeason;
             // Active commitments are counted for the current or next season as given by
             // Utils.CurrentNextSeason.

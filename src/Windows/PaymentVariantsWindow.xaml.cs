@@ -228,8 +228,8 @@ public partial class PaymentVariantsWindow : ContextWindow
         using var ctx = new AppDbContext();
         // The mail window takes the variant's position among this year's variants ordered by AvNr,
         // not the AvNr itself. For AvNrs 1, 2 and 4, AvNr 4 is passed as index 2.
-        var vars = await ctx.PaymentVariants.Where(v => pv.Year == v.Year).OrderBy(v => v.AvNr).Select(v => v.AvNr).ToArrayAsync();
-        App.FocusMailWindow(pv.Year).AddCreditNote(Array.IndexOf(vars, pv.AvNr));
+        var avnrs = await ctx.PaymentVariants.Where(v => pv.Year == v.Year).OrderBy(v => v.AvNr).Select(v => v.AvNr).ToArrayAsync();
+        App.FocusMailWindow(pv.Year).AddCreditNote(Array.IndexOf(avnrs, pv.AvNr));
     }
 
     private async void Menu_SummaryExport_Click(object sender, RoutedEventArgs evt)
@@ -612,15 +612,15 @@ public partial class PaymentVariantsWindow : ContextWindow
         }
         // Parsed with the current culture, so "1,5" reads as 1.5 only where the comma is the
         // decimal separator.
-        var neww = WeightModifierInput.Text.Length > 0 && res.IsValid ? double.Parse(WeightModifierInput.Text) : 0;
+        var weightModifier = WeightModifierInput.Text.Length > 0 && res.IsValid ? double.Parse(WeightModifierInput.Text) : 0;
         // The box shows percent while the billing data stores fractions, so each stored value is
         // scaled by 100 and rounded to 8 places to drop float noise (0.015 becomes 1.5). A value
         // matching either the net or the gross modifier counts as unchanged. An empty or invalid
         // entry becomes 0, which counts as a change only while either stored modifier is non-zero.
         ViewModel.WeightModifierChanged =
-            neww != Math.Round(ViewModel.BillingData.NetWeightModifier * 100, 8) &&
-            neww != Math.Round(ViewModel.BillingData.GrossWeightModifier * 100, 8) ||
-            neww == 0 && (ViewModel.BillingData.NetWeightModifier != 0 || ViewModel.BillingData.GrossWeightModifier != 0);
+            weightModifier != Math.Round(ViewModel.BillingData.NetWeightModifier * 100, 8) &&
+            weightModifier != Math.Round(ViewModel.BillingData.GrossWeightModifier * 100, 8) ||
+            weightModifier == 0 && (ViewModel.BillingData.NetWeightModifier != 0 || ViewModel.BillingData.GrossWeightModifier != 0);
         if (ViewModel.WeightModifierChanged)
         {
             ControlUtils.SetInputChanged(WeightModifierInput);
