@@ -267,7 +267,7 @@ public static class DeliveryAncmtService {
 
             // The entity is built with the old key values when editing, so that Update targets the
             // existing row; the key itself is changed afterwards by raw SQL.
-            var delivery = new DeliveryAncmt {
+            var ancmt = new DeliveryAncmt {
                 Year = oldYear ?? year,
                 DsNr = oldDsNr ?? dsnr,
                 MgNr = oldMgNr ?? newMgNr,
@@ -279,16 +279,16 @@ public static class DeliveryAncmtService {
             // A non-null oldDsNr marks an edit; otherwise a new announcement is inserted with type
             // "manual".
             if (oldDsNr != null)
-                ctx.Update(delivery);
+                ctx.Update(ancmt);
             else
-                ctx.Add(delivery);
+                ctx.Add(ancmt);
             await ctx.SaveChangesAsync();
 
             // EF Core cannot change a tracked primary key, so the row is first saved under its old
             // key and then renamed here. This must run after SaveChangesAsync, because the WHERE
             // clause still uses the old key.
             if (oldDsNr != null && (oldYear != year || oldDsNr != dsnr || oldMgNr != newMgNr || oldSortId != newSortId)) {
-                await ctx.Database.ExecuteSqlAsync($"UPDATE delivery_announcement SET year = {year}, dsnr = {dsnr}, mgnr = {newMgNr}, sortid = {newSortId} WHERE (year, dsnr, mgnr, sortid) = ({delivery.Year}, {delivery.DsNr}, {delivery.MgNr}, {delivery.SortId})");
+                await ctx.Database.ExecuteSqlAsync($"UPDATE delivery_announcement SET year = {year}, dsnr = {dsnr}, mgnr = {newMgNr}, sortid = {newSortId} WHERE (year, dsnr, mgnr, sortid) = ({ancmt.Year}, {ancmt.DsNr}, {ancmt.MgNr}, {ancmt.SortId})");
             }
 
             return (year, dsnr, newMgNr, newSortId);

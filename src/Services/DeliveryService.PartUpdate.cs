@@ -31,14 +31,14 @@ public static partial class DeliveryService
         var isNewDel = oldDid is null;
         var isNewPart = oldDpnr is null;
         var originalDelivery = d;
-        var originalDate = DateOnly.ParseExact(vm.Date, "dd.MM.yyyy");
+        var date = DateOnly.ParseExact(vm.Date, "dd.MM.yyyy");
         var oldMgNr = d?.MgNr;
         var originalMemberKgNr = d?.Member.DefaultKgNr;
 
         // A new delivery, or one whose date changed, gets a fresh LNr and slip number for that
         // date and branch. Otherwise the stored LNr and the form's LsNr are kept.
-        var lNr = isNewDel || dateHasChanged ? await context.NextLNr(originalDate, vm.Branch.ZwstId) : (int?)null;
-        var lsNr = lNr is not null ? Utils.GenerateLsNr(originalDate, vm.Branch.ZwstId, lNr.Value) : null;
+        var lNr = isNewDel || dateHasChanged ? await context.NextLNr(date, vm.Branch.ZwstId) : (int?)null;
+        var lsNr = lNr is not null ? Utils.GenerateLsNr(date, vm.Branch.ZwstId, lNr.Value) : null;
 
         string? time = null;
         // A new part saved with the default time takes the current clock time. A time from the
@@ -51,7 +51,7 @@ public static partial class DeliveryService
         var delivery = new Delivery() {
             Year = year,
             DId = did,
-            DateString = $"{originalDate:yyyy-MM-dd}",
+            DateString = $"{date:yyyy-MM-dd}",
             TimeString = time ?? d?.TimeString,
             LNr = lNr ?? d!.LNr,
             ZwstId = vm.Branch.ZwstId,

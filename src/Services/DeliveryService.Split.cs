@@ -19,7 +19,7 @@ public static partial class DeliveryService
             .Include(d => d.Parts)
                 .ThenInclude(p => p.PartModifiers)
             .SingleAsync();
-        var newDelivery = false;
+        var sourceKeepsParts = false;
         // Part numbers in the target start at its next free number and rise once per moved or
         // split part, so they never collide.
         var dpnr = await db.NextDPNr(d.Year, d.DId);
@@ -30,7 +30,7 @@ public static partial class DeliveryService
             // deleted.
             if (w <= 0)
             {
-                newDelivery = true;
+                sourceKeepsParts = true;
                 continue;
             }
             if (w >= s.Weight)
@@ -41,7 +41,7 @@ public static partial class DeliveryService
                 continue;
             }
 
-            newDelivery = true;
+            sourceKeepsParts = true;
             s.Weight -= w;
             db.Update(s);
 
@@ -74,7 +74,7 @@ public static partial class DeliveryService
         // first.
         await db.SaveChangesAsync();
         // The source is deleted only when every part moved whole and it is not the target itself.
-        if (!newDelivery && d.LsNr != delivery.LsNr)
+        if (!sourceKeepsParts && d.LsNr != delivery.LsNr)
             await db.Database.ExecuteSqlAsync($"DELETE FROM delivery WHERE (year, did) = ({delivery.Year}, {delivery.DId})");
         return d;
     }

@@ -29,7 +29,6 @@ public static partial class DeliveryService {
             .Single();
         var stats = $"{stat.Weight:N0} kg";
         var construct = new List<(string?, string?, string?, int, int?, int?, int, string?)>();
-        var wstats = "-";
         var constructs = new List<(string?, string?, string?, double, double, double, string?)>();
         var kmwstats = "-";
 

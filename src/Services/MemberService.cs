@@ -844,14 +844,14 @@ public static class MemberService
                         .ToListAsync();
                     // Exported KGs are those referenced as a member's default or by an exported
                     // contract.
-                    var keys = members
+                    var kgs = members
                         .Where(m => m.DefaultWbKg != null)
                         .Select(m => m.DefaultWbKg!)
                         .Union(cmts.Select(c => c.Kg))
                         .Distinct()
                         .OrderBy(k => k.KgNr)
                         .ToList();
-                    await ElwigData.Export(filename, members, history, cmts, keys, filterNames);
+                    await ElwigData.Export(filename, members, history, cmts, kgs, filterNames);
                 });
                 return;
             }

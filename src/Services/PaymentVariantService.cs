@@ -180,9 +180,9 @@ public static class PaymentVariantService {
                 // VAT applies only to what this variant adds per member over the last payout.
                 // Example: current 1000, last 600, rate 0.10 gives 40 VAT. A member missing from
                 // the last payout is taxed on the full amount.
-                foreach (int div in currentPayments.Keys) {
-                    var p = currentPayments[div];
-                    var q = n.GetValueOrDefault(div);
+                foreach (int mgnr in currentPayments.Keys) {
+                    var p = currentPayments[mgnr];
+                    var q = n.GetValueOrDefault(mgnr);
                     vatSum += (p.Amount - (q?.Amount ?? 0)) * (decimal)(p.Member.IsAccounting ? v.Season.VatNormal : v.Season.VatFlatrate);
                 }
             } else {
