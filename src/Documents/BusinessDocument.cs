@@ -21,7 +21,7 @@ public abstract class BusinessDocument : Document
     public bool IncludeSender = false;
     public DateOnly Date = DateOnly.FromDateTime(DateTime.Today);
 
-    /// <summary>Where the letter goes: the given address, or else the member's, or else (useBillingAddress) the member's billing address if there is one.</summary>
+    /// <summary>Where the letter goes: the given address, or else (useMemberAddress) the member's, or else the member's billing address if there is one, or else the member's.</summary>
     private readonly IAddress Recipient;
 
     /// <summary>The printed address as one line.</summary>

@@ -29,13 +29,13 @@ public class CreditNote : BusinessDocument
     private bool CreditLoaded;
 
     /// <summary>Without a credit, the member's credit of the variant is looked up when the document is generated.</summary>
-    public CreditNote(PaymentMember p, DateOnly date, BillingData data, CreditNoteDeliveryData rows, Credit? credit)
+    public CreditNote(PaymentMember p, DateOnly date, BillingData billingData, CreditNoteDeliveryData data, Credit? credit)
         : base($"{Name} {p.Member.AdministrativeName} – {p.Variant.Name}", p.Member)
     {
         Payment = p;
         Date = date;
-        BillingData = data;
-        Data = rows;
+        BillingData = billingData;
+        Data = data;
         Credit = credit;
         CreditLoaded = credit != null;
         IsPreview = p.Variant.TestVariant;

@@ -188,15 +188,15 @@ namespace Elwig.Helpers {
             cmd.CommandText = "PRAGMA quick_check";
             using var reader = await cmd.ExecuteReaderAsync();
 
-            var pragmaStmt = new List<string>();
+            var results = new List<string>();
             while (await reader.ReadAsync()) {
-                pragmaStmt.Add(reader.GetString(0));
+                results.Add(reader.GetString(0));
             }
             // A clean database yields exactly one row, "ok". Otherwise there is one row per
             // problem, and the message lists at most 50.
-            if (pragmaStmt.Count != 1 || pragmaStmt[0] != "ok") {
-                throw new DatabaseIntegrityException($"Integrity problems ({pragmaStmt.Count}):\n"
-                        + string.Join("\n", pragmaStmt.Take(50)));
+            if (results.Count != 1 || results[0] != "ok") {
+                throw new DatabaseIntegrityException($"Integrity problems ({results.Count}):\n"
+                        + string.Join("\n", results.Take(50)));
             }
         }
 
@@ -205,13 +205,13 @@ namespace Elwig.Helpers {
             cmd.CommandText = "PRAGMA integrity_check";
             using var reader = await cmd.ExecuteReaderAsync();
 
-            var pragmaStmt = new List<string>();
+            var results = new List<string>();
             while (await reader.ReadAsync()) {
-                pragmaStmt.Add(reader.GetString(0));
+                results.Add(reader.GetString(0));
             }
-            if (pragmaStmt.Count != 1 || pragmaStmt[0] != "ok") {
-                throw new DatabaseIntegrityException($"Integrity problems ({pragmaStmt.Count}):\n"
-                        + string.Join("\n", pragmaStmt.Take(50)));
+            if (results.Count != 1 || results[0] != "ok") {
+                throw new DatabaseIntegrityException($"Integrity problems ({results.Count}):\n"
+                        + string.Join("\n", results.Take(50)));
             }
         }
 
@@ -220,19 +220,19 @@ namespace Elwig.Helpers {
             cmd.CommandText = "PRAGMA foreign_key_check";
             using var reader = await cmd.ExecuteReaderAsync();
 
-            var pragmaStmt = new List<(string, long, string, long)>();
+            var violations = new List<(string, long, string, long)>();
             while (await reader.ReadAsync()) {
                 string table = reader.GetString(0);
                 long rowId = reader.GetInt64(1);
                 string parent = reader.GetString(2);
                 long fkId = reader.GetInt64(3);
-                pragmaStmt.Add((table, rowId, parent, fkId));
+                violations.Add((table, rowId, parent, fkId));
             }
             // Each row holds the child table, rowid, parent table and foreign key index. No rows
             // means no violations.
-            if (pragmaStmt.Count > 0) {
-                throw new DatabaseForeignKeyViolationException($"Foreign key violations ({pragmaStmt.Count}):\n"
-                        + string.Join("\n", pragmaStmt.Take(50).Select(v => $"{v.Item1} - {v.Item2} - {v.Item3} - {v.Item4}")));
+            if (violations.Count > 0) {
+                throw new DatabaseForeignKeyViolationException($"Foreign key violations ({violations.Count}):\n"
+                        + string.Join("\n", violations.Take(50).Select(v => $"{v.Item1} - {v.Item2} - {v.Item3} - {v.Item4}")));
             }
         }
 

@@ -34,7 +34,7 @@ namespace Elwig.Helpers {
             } else if (mode == ExportMode.Email && email is var (m, subject, text)) {
                 using var client = await GetSmtpClient();
                 using var msg = new MimeMessage {
-                    From = { new MailboxAddress(App.Client.NameFull, App.Config.Smtp!.Value.Item6) },
+                    From = { new MailboxAddress(App.Client.NameFull, App.Config.Smtp!.Value.From) },
                     Subject = subject,
                     Body = new Multipart("mixed") {
                         new TextPart("plain") { Text = text },

@@ -1020,7 +1020,7 @@ namespace Elwig.Windows {
                         await Utils.AddSentMailBody(subject, text, EmailDocuments.Count);
                         foreach (var (member, docs) in EmailDocuments) {
                             using MimeMessage msg = new() {
-                                From = { new MailboxAddress(App.Client.NameFull, App.Config.Smtp.Value.Item6) },
+                                From = { new MailboxAddress(App.Client.NameFull, App.Config.Smtp.Value.From) },
                             };
                             // All of a member's addresses go into a single message, in order of
                             // Nr.

@@ -291,7 +291,7 @@ namespace iText.Layout.Element
             Widths = Enumerable.Repeat(1f, numColumns).ToArray();
         }
 
-        public Table SetFixedLayout() => (Table)this;
+        public Table SetFixedLayout() => this;
         public Table SetBorderCollapse(BorderCollapsePropertyValue collapsePropertyValue) => Set(Property.BORDER_COLLAPSE, collapsePropertyValue);
 
         /// <summary>Header cells are repeated at the top of every page the table runs on.</summary>

@@ -4,10 +4,7 @@ namespace Elwig.Helpers.Weighing;
 
 public interface IEventScale : IScale, IDisposable {
 
-    /// <summary>
-    /// The nested delegate's type parameter shadows the name WeighingEventArgs.
-    /// </summary>
-    public delegate void EventHandler<WeighingEventArgs>(object sender, WeighingEventArgs args);
+    public delegate void EventHandler<TEventArgs>(object sender, TEventArgs args);
     event EventHandler<WeighingEventArgs> WeighingEvent;
 
 }
