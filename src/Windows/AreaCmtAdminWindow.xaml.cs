@@ -401,7 +401,7 @@ public partial class AreaCmtAdminWindow : AdministrationWindow
                 // update saves the old revision with only its end year changed, while the edited
                 // values captured in next go into the follow-up.
                 RefreshInputs();
-                (ViewModel.YearTo, next.YearFrom) = (yearTo, (int?) yearTo + 1);
+                (ViewModel.YearTo, next.YearFrom) = (yearTo, yearTo + 1);
             }
 
             (id, rev) = await AreaCmtService.UpdateAreaCommitment(ViewModel,

@@ -127,7 +127,7 @@ namespace Elwig.Windows {
             // changed search, season, upcoming or schedule filter meanwhile, this result is stale
             // and dropped, so an older, slower query never overwrites a newer list.
             var query = (vm.SearchQuery, vm.FilterSeason, vm.FilterOnlyUpcoming, vm.FilterFromAllSchedules, DeliveryScheduleList.SelectedItem);
-            var r = await Task.Run(async () => {
+            var (filterNames, filter, deliveryAncmts, weightToolTip) = await Task.Run(async () => {
                 using var ctx = new AppDbContext();
                 var (filterNames, deliveryAncmtQuery, filter) = await DeliveryAncmtService.GetFilters(vm, ctx);
                 var deliveryAncmts = await deliveryAncmtQuery.ToListAsync();
@@ -151,7 +151,6 @@ namespace Elwig.Windows {
                 var weightToolTip = await DeliveryAncmtService.GenerateToolTipData(deliveryAncmtQuery);
                 return (filterNames, filter, deliveryAncmts, weightToolTip);
             });
-            var (filterNames, filter, deliveryAncmts, weightToolTip) = r;
             if (!cursor) Mouse.OverrideCursor = null;
             // Returning here leaves the grid, title and status bar as they were; the refresh
             // started by the newer filter change is expected to fill them.
