@@ -219,7 +219,7 @@ public partial class BaseDataWindow : AdministrationWindow {
         ControlUtils.RenewItemsSource(this.ParameterReceiptMaxQualityLevelInput, qualList);
 
         ControlUtils.RenewItemsSource(this.AreaCommitmentTypeWineVariantInput, await ctx.FetchWineVarieties().ToListAsync());
-        var allAttrList = await ctx.FetchWineAttributes(active: true).Cast<object>().ToListAsync();
+        var allAttrList = await ctx.FetchWineAttributes().Cast<object>().ToListAsync();
         // The blank first entry lets a commitment type have no attribute; it is not a WineAttr, so
         // AreaCommitmentType_Changed stores a null AttrId for it.
         allAttrList.Insert(0, new NullItem(""));
@@ -236,7 +236,7 @@ public partial class BaseDataWindow : AdministrationWindow {
         var year = (this.SeasonList.SelectedItem as Season)?.Year;
 
         ControlUtils.RenewItemsSource(this.BranchList, await ctx.FetchBranches(fullList: true).ToListAsync(), null, ControlUtils.RenewSourceDefault.First);
-        ControlUtils.RenewItemsSource(this.WineAttributeList, await ctx.FetchWineAttributes(active: true).ToListAsync(), null, ControlUtils.RenewSourceDefault.First);
+        ControlUtils.RenewItemsSource(this.WineAttributeList, await ctx.FetchWineAttributes().ToListAsync(), null, ControlUtils.RenewSourceDefault.First);
         ControlUtils.RenewItemsSource(this.AreaCommitmentTypeList, await ctx.AreaCommitmentTypes.OrderBy(t => t.VtrgId).ToListAsync(), null, ControlUtils.RenewSourceDefault.First);
         ControlUtils.RenewItemsSource(this.WineCultivationList, await ctx.FetchWineCultivations().ToListAsync(), null, ControlUtils.RenewSourceDefault.First);
         ControlUtils.RenewItemsSource(this.SeasonModifierList, await ctx.FetchModifiers(year ?? 0, true).ToListAsync(), null, ControlUtils.RenewSourceDefault.First);
@@ -1180,11 +1180,11 @@ public partial class BaseDataWindow : AdministrationWindow {
     private bool _attrUpdate = false;
 
     /// <summary>
-    /// Builds the attribute working copy in the same way as the modifiers, using the attributes
-    /// fetched with active: true.
+    /// Builds the attribute working copy in the same way as the modifiers, inactive attributes
+    /// included.
     /// </summary>
     private async Task WineAttributesInitEditing(AppDbContext ctx) {
-        this._attrList = new(await ctx.FetchWineAttributes(active: true).ToListAsync());
+        this._attrList = new(await ctx.FetchWineAttributes().ToListAsync());
         this._attrs = this._attrList.ToDictionary(a => a.AttrId, a => a.AttrId);
         this._attrIds = this._attrList.ToDictionary(a => a, a => a.AttrId);
         ControlUtils.RenewItemsSource(this.WineAttributeList, this._attrList);
@@ -1195,7 +1195,7 @@ public partial class BaseDataWindow : AdministrationWindow {
     /// Reloads the attribute list from the database and drops the working copy.
     /// </summary>
     private async Task WineAttributesFinishEditing(AppDbContext ctx) {
-        ControlUtils.RenewItemsSource(this.WineAttributeList, await ctx.FetchWineAttributes(active: true).ToListAsync());
+        ControlUtils.RenewItemsSource(this.WineAttributeList, await ctx.FetchWineAttributes().ToListAsync());
         this._attrList = null;
         this._attrs = null;
         this._attrIds = null;
